@@ -1,0 +1,15 @@
+using System;
+
+namespace WelveRex
+{
+    [Flags]
+    internal enum THScreenshotMapPhase : uint
+    {
+        /// <summary>
+        /// Zero means no flags set, so HasFlag(Normal) is always true.
+        /// </summary>
+        Normal = 0,
+        Parallax = 1,
+        Foreground = 2
+    }
+}

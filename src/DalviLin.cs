@@ -25,6 +25,23 @@ namespace WelveRex
 		/// Logic waits until at least this many 60 fps frames have built up.
 		/// </summary>
 		private const float PREFERRED_UPDATE_PERIOD = 1.0f;
+		/// <summary>
+		/// 60 * 60: frames in a minute at 60 fps (and seconds in an hour).
+		/// </summary>
+		internal const float SECONDS_PER_HOUR = 3600.0f;
+		/// <summary>
+		/// The game screen is the standard 432 pixels wide, not an extra wide one.
+		/// </summary>
+		internal const bool EXTRA_WIDE_SCREEN = false;
+
+		/// <summary>
+		/// Sound priorities, used as the number of instances a sound effect may play at once.
+		/// </summary>
+		internal static class PRIORITY
+		{
+			internal const int _3FLUFF = 3;
+			internal const int _4TEMP = 4;
+		}
 
 		private float mElapsedFramesSinceLastUpdate;
 		private float mElapsedMusicFramesSinceLastUpdate;
@@ -112,7 +129,9 @@ namespace WelveRex
 
 		private THEpic mEpic;
 
+#if WINDOWS
 		private THCutsceneEditor mCutsceneEditor;
+#endif
 
 		// mouse state
 		private MouseState mOldMouseState;
@@ -298,18 +317,24 @@ namespace WelveRex
 			return THLanguageOption.English;
 		}
 
+#if WINDOWS
 		internal void OnEditorClosed(THCutsceneEditor editor)
 		{
 			mCutsceneEditor = null;
 		}
+#endif
 
 		internal bool IsEditorOpen()
 		{
+#if WINDOWS
 			return mCutsceneEditor != null;
+#else
+			return false;
+#endif
 		}
 		
 		// clean up when game is exiting
-		protected override void OnExiting(object sender, EventArgs args)
+		protected override void OnExiting(object sender, ExitingEventArgs args)
 		{
 			base.OnExiting(sender, args);
 
@@ -811,10 +836,12 @@ namespace WelveRex
 			mTimeStretch = timeStretch;
 		}
 
+#if WINDOWS
 		internal void SetMouseCursor(System.Windows.Forms.Cursor cursor)
 		{
 			((System.Windows.Forms.Form) System.Windows.Forms.Control.FromHandle(Window.Handle)).Cursor = cursor;
 		}
+#endif
 
 		/// <summary>
 		/// Gets the mouse state and converts its position to game coordinates
@@ -843,6 +870,7 @@ namespace WelveRex
 					mWorldMousePos = new Point((int)topLeft.X + mMousePos.X, (int)topLeft.Y + mMousePos.Y);
 				}
 
+#if WINDOWS
 				if (mCutsceneEditor != null)
 				{
 					if (mMouseState.LeftButton == ButtonState.Pressed)
@@ -864,6 +892,7 @@ namespace WelveRex
 						mCutsceneEditor.OnInGameMouseMove(mMousePos.X, mMousePos.Y, mWorldMousePos.X, mWorldMousePos.Y, mMouseState.LeftButton == ButtonState.Pressed);
 					}
 				}
+#endif
 			}
 		}
 
@@ -944,11 +973,13 @@ namespace WelveRex
             KeyboardState keyboardState = Keyboard.GetState();
             // The editor opens once on F8; OnEditorClosed clears the reference so it can be opened
             // again.
+#if WINDOWS
             if (keyboardState.IsKeyDown(Keys.F8) && mCutsceneEditor == null)
             {
                 mCutsceneEditor = new THCutsceneEditor(this, mContent);
                 mCutsceneEditor.Show();
             }
+#endif
 
 			UpdateMouse();
 
@@ -1015,7 +1046,7 @@ namespace WelveRex
 				mUIStateManager.Draw(mSpriteBatch);
 
 				// special composite shader for Breach because it uses multiple layers
-				if (gameplayState != null && gameplayState.GetCurrentWorldLayerType() == THWorldLayer.THBreach)
+				if (gameplayState != null && gameplayState.GetCurrentWorldLayerType() == THWorldLayerType.Breach)
 				{
 					mGraphics.DrawBreachComposite(target, parallaxTarget);
 				}

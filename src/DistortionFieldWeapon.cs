@@ -75,7 +75,7 @@ namespace WelveRex
             bool playedImpactSound = false;
 
             THWeaponData weaponData = mWeapon.mWeaponData;
-            string action = mWeapon.GetAction();
+            THInputActions action = mWeapon.GetAction();
             THInput input = DalviLin.mGame.mInput;
             // Boost can be triggered in any state, including on the way out.
             if(input.CancelDepressed())

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna;
-using Microsoft.Xna.Framework.Storage;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;

@@ -8,6 +8,18 @@ namespace WelveRex {
     // ============================================================================
     // ============================================================================
     internal class THAIAggroState : THAIState {
+        #region Type Declarations
+
+        enum THAIActionResult
+        {
+            NONE,
+            SCHEDULED_NEW_ACTION,
+            CANNOT_FIND_ENEMY,
+            EXECUTED,
+        }
+
+        #endregion
+
 
         /// <summary>
         /// Zero decline means suspicion never decays while in aggro.
@@ -174,8 +186,8 @@ namespace WelveRex {
                             THCharacter target = mAIComponent.TargetEnemy.mCharacter;
 
                             // Facing is forced only for deliberate attacks and not for
-                            // opportunistic ones during movement. THFacingDirs.E is skipped.
-                            if ( opportunityOnly == false && nextAction.GetDesiredFacing() != THFacingDirs.E ) {
+                            // opportunistic ones during movement. THFacingDirs.None is skipped.
+                            if ( opportunityOnly == false && nextAction.GetDesiredFacing() != THFacingDirs.None ) {
                                 mNPC.SetFacing( nextAction.GetDesiredFacing() );
                                 mNPC.GetSprite().SetFacing( nextAction.GetDesiredFacing() );
                             }
@@ -278,7 +290,7 @@ namespace WelveRex {
                     break;
 
                 case THAINPCState.ACTION:
-                case THAINPCState.LOCOMOTE:
+                case THAINPCState.LOCOMOTION:
                     // While moving or acting, an attack happens only if the target was seen this
                     // frame. Otherwise planning waits for a think frame.
                     if ( mAIComponent.TargetSeenThisFrame && mAIComponent.IsInNextActionRange() ) {

@@ -91,7 +91,7 @@ namespace WelveRex
                     break;
 
                 case THAINPCState.EMOTING:
-                case THAINPCState.LOCOMOTING:
+                case THAINPCState.LOCOMOTION:
                     break;
             }
 

@@ -44,7 +44,7 @@ namespace WelveRex
                     break;
 
                 case THAINPCState.EMOTING:
-                case THAINPCState.LOCOMOTING:
+                case THAINPCState.LOCOMOTION:
                     break;
             }
 

@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using System.Windows.Forms;
 
 namespace WelveRex
 {

@@ -439,7 +439,7 @@ namespace WelveRex
                         DalviLin.mGame.GetSaveManager().SaveObject(settingsData, "Settings.xml");
 
                         // notify of save issues
-                        if (THSaveManager.GetSaveResult() != THSaveResult.OK)
+                        if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
                         {
                             // The dirty flag is cleared before the dialog is shown, so each failed
                             // save reports at most once. Failures other than running out of disk

@@ -13,6 +13,19 @@ namespace WelveRex
     /// </summary>
     class THAimingSprite : THSprite
     {
+        #region Type Declarations
+
+        public enum THAmbulationIntensity
+        {
+            Walk,
+            Jog,
+            Run,
+            Mono,
+            NONE,
+        }
+
+        #endregion
+
         internal const float MIN_WALK_SPEED = 1f;
         internal const float MAX_WALK_SPEED = 1.4f;
 

@@ -46,7 +46,7 @@ namespace WelveRex
           string projName,
           float aggroRange,
           float firingRate)
-          : base(content, npcData, position, (string)null)
+          : base(content, npcData, position, (THMapObject)null)
         {
             this.mSprite.PlayAnimation(idleAnim, true);
             this.mPosition = position;

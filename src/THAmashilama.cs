@@ -102,7 +102,7 @@ namespace WelveRex
         {
             // The boss spawns only after the avatar state is past LOCKED. Otherwise the factory
             // gets null and no boss is placed.
-            if (DalviLin.mGame.GetCurrentSave().GetAvatarState() > THAvatarStates.LOCKED)
+            if (DalviLin.mGame.GetCurrentSave().GetAvatarState() > THAvatarState.NORMAL)
             {
                 return new THAmashilama(content, npcData, position, mapObject);
             }

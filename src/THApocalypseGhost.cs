@@ -55,8 +55,8 @@ namespace WelveRex
         public THApocalypseGhost(ContentManager content, THNPCData npcData, THMapObject mapObject, Vector2 position, bool flipH)
             : base(content, npcData, position, mapObject)
         {
-            mIdle1 = mBaddieHelper.GetProperty("Idle1");
-            mIdle2 = mBaddieHelper.GetProperty("Idle2");
+            mIdle1 = mMapObject.GetProperty("Idle1");
+            mIdle2 = mMapObject.GetProperty("Idle2");
 
             mSprite.PlayAnimation(mIdle1, true);
 

@@ -10,6 +10,16 @@ namespace WelveRex
 	/// </summary>
 	internal class THApocalypseSaveStation : THSaveStation
 	{
+		#region Type Declarations
+
+		enum THApocalypseSaveStationGlowState
+		{
+			FADE_OUT,
+			FADE_IN,
+		}
+
+		#endregion
+
 		protected THMapObject mMapObject;
 		protected THCollidable mSaveStationBounds;
 		private THSprite mGlowSprite;

@@ -351,7 +351,7 @@ namespace WelveRex
                 // skips it.
                 case THApocalypseSaveStationLoadSubState.MESSAGE_BOX:
                 {
-                    if (mMessageBox.UpdateLoop(elapsedFrames) == THMessageBoxState.FINISHED)
+                    if (mMessageBox.UpdateLoop(elapsedFrames) != THMessageboxResult.CONTINUE)
                     {
                         mMessageBox = null;
                         mFrameCount = 0;
@@ -389,11 +389,11 @@ namespace WelveRex
 
                     if (!DalviLin.GetGameplay().GetIsFinalBattle() && !DalviLin.GetGameplay().IsEscapeSequence())
                     {
-                        Vector2 backroomSpot = curRoom.GetPixelBounds().Center;
+                        Vector2 backroomSpot = curRoom.GetPixelBounds().Center.ToVector2();
 
                         // The intake position is stored in the slot for the current layer, so
                         // front and back layers keep separate respawn points.
-                        if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.BACK)
+                        if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.Inside)
                         {
                             DalviLin.mGame.GetCurrentSave().mSaveRoomPos = mSaveStation.GetIntakePos();
                         }

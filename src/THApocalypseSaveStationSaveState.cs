@@ -123,7 +123,7 @@ namespace WelveRex
 
                 case THApocalypseSaveStationSaveSubState.MESSAGE_BOX:
                 {
-                    if (mMessageBox.UpdateLoop(elapsedFrames) == THMessageBoxState.FINISHED)
+                    if (mMessageBox.UpdateLoop(elapsedFrames) != THMessageboxResult.CONTINUE)
                     {
                         mMessageBox = null;
                         mFrameCount = 0;

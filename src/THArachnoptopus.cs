@@ -11,6 +11,16 @@ namespace WelveRex
     //--------------------------------------------------------------
     class THArachnoptopus : THNPC
     {
+        #region Type Declarations
+
+        public enum ArachnoptopusMovingDirs
+        {
+            Left,
+            Right,
+        }
+
+        #endregion
+
         private enum ArachnoptopusState
         {
             IDLE,

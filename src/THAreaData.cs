@@ -23,6 +23,10 @@ namespace WelveRex
 
     public class THAreaData
     {
+        // One auto-map cell covers one screen.
+        public const int AUTOMAP_SCREEN_WIDTH = THWorldLayer.SCREEN_WIDTH;
+        public const int AUTOMAP_SCREEN_HEIGHT = THWorldLayer.SCREEN_HEIGHT;
+
         public string mName;
 
         public string mMusicTrack;

@@ -31,9 +31,9 @@ namespace WelveRex
         /// </summary>
         public override void Fire(THCharacter character, string muzzleName, THAllegiance allegiance, float angle)
         {
-            THMapLayerType layerType = DalviLin.GetGameplay().GetCurrentWorldLayerType();
+            THWorldLayerType layerType = DalviLin.GetGameplay().GetCurrentWorldLayerType();
 
-            if(layerType == THMapLayerType.OUTSIDE)
+            if(layerType == THWorldLayerType.Outside)
             {
                 if (THBreachPortal.CanTeleport((THHero)character))
                 { 

@@ -12,6 +12,16 @@ namespace WelveRex
     [THFactory(typeof(THArtichoker))]
     class THArtichoker : THNPC
     {
+        #region Type Declarations
+
+        public enum ArtichokerMovingDirs
+        {
+            Right,
+            Left,
+        }
+
+        #endregion
+
         enum ArtichokerState
         {
             HIDING,

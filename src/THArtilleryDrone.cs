@@ -13,6 +13,18 @@ namespace WelveRex
     [THFactory(typeof(THArtilleryDrone))]
     class THArtilleryDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THArtilleryDroneState
+        {
+            IDLE,
+            PATROL,
+            COOLDOWN,
+            AIM,
+        }
+
+        #endregion
+
         public static void AddToFactory()
         {
             // The string key must match the NPC type name used by map data, or the factory cannot

@@ -95,6 +95,16 @@ namespace WelveRex
 	internal class THAudio
 	{
 		/// <summary>
+		/// Options given where CreateSoundEffect takes its instance count. LOOPING asks for a
+		/// single instance; the effect is not set to loop, so a sound started with it ends by
+		/// itself.
+		/// </summary>
+		internal static class THPlayOptions
+		{
+			internal const int LOOPING = 1;
+		}
+
+		/// <summary>
 		/// Shared by QueueSong, FadeOutSong and Update to decide whether to play now, queue, or
 		/// finish a fade.
 		/// </summary>
@@ -505,7 +515,7 @@ namespace WelveRex
 		/// Out-of-range indexes are ignored; a negative index is not checked and throws on the list
 		/// access.
 		/// </summary>
-		internal void PlaySong(int index, bool repeat)
+		internal void PlaySong(int index, bool repeat = true)
 		{
 			List<THTrackListing> tracks = this.mSoundTrackData.mTracks;
 			if (index < tracks.Count)
@@ -665,7 +675,7 @@ namespace WelveRex
 		/// through the clamp. Example: beat 1, beatsPerPulse 1, offset 0.5, amplitude 1 gives
 		/// sin(1.5π) = -1, so 0.
 		/// </summary>
-		internal float GetPulseValue(float beatsPerPulse, float amplitude, float phaseOffset)
+		internal float GetPulseValue(float beatsPerPulse, float amplitude = 1f, float phaseOffset = 0f)
 		{
 			float sinValue = (float)Math.Sin(this.GetBeatCount() * 3.14159274f / beatsPerPulse + 3.14159274f * phaseOffset) * amplitude;
 			float clippedValue = MathHelper.Clamp(sinValue, -1f, 1f);
@@ -676,7 +686,7 @@ namespace WelveRex
 		/// Effects are cached by name. The first call sets maxInstances, and later calls with
 		/// another count get the existing effect unchanged.
 		/// </summary>
-		internal virtual THSoundEffect CreateSoundEffect(string name, int maxInstances)
+		internal virtual THSoundEffect CreateSoundEffect(string name, int maxInstances = 1)
 		{
 			if (!this.mSoundEffects.ContainsKey(name))
 			{
@@ -689,7 +699,7 @@ namespace WelveRex
 		/// Not added to the cache, so PauseGame, ResumeGame and StopAllSoundEffects never reach
 		/// these effects.
 		/// </summary>
-		internal virtual THSoundEffect CreateUniqueSoundEffect(string name, int maxInstances)
+		internal virtual THSoundEffect CreateUniqueSoundEffect(string name, int maxInstances = 1)
 		{
 			return new THXNASoundEffect(this, name, maxInstances);
 		}

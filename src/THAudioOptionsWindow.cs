@@ -162,7 +162,7 @@ namespace WelveRex
 						// The dirty flag is cleared so the same failure is reported only once.
 						// Only out of disk space shows a dialog; other errors are dropped
 						// silently.
-						if (THSaveManager.GetSaveResult() != THSaveResult.OK && THSaveManager.mSaveResultDirty == true)
+						if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty == true)
 						{
 							THSaveManager.mSaveResultDirty = false;
 

@@ -108,6 +108,9 @@ namespace WelveRex
 
         public const int MAX_REMINDERS = 2;
 
+        // The low 16 bits of a cell hold the room index; THAutoMapCellFlags uses the bits above.
+        public const uint ROOM_INDEX_FLAGS = 0x0000FFFF;
+
         public string mWorldName;
         public int mWidthScreens;
         public int mHeightScreens;
@@ -284,7 +287,7 @@ namespace WelveRex
                 // afterwards. This keeps screen counts free of duplicates.
                 if ((data & (uint)(THAutoMapCellFlags.VISITED)) == 0)
                 {
-                    THWorldLayerType worldType = room.GetWorldLayer();
+                    THWorldLayerType worldType = room.GetWorldLayer().GetWorldType();
                     // Inside-layer screens are marked but never counted, and areas flagged as
                     // excluded are skipped as well.
                     if (mWorldType != THWorldLayerType.Inside)

@@ -366,7 +366,7 @@ namespace WelveRex
         return false;
     }
 
-    public virtual void PlayAnimation(string rootName, bool restart)
+    public virtual void PlayAnimation(string rootName, bool restart = false)
     {
       // Overrides that do not call the base leave mCurrentAnimationName unchanged.
       mCurrentAnimationName = rootName;
@@ -413,12 +413,38 @@ namespace WelveRex
       return 0;
     }
 
+    // Frame, animation, sprite-data and attachment access exist only on THSprite; the other
+    // sprite types have none.
+    public virtual THSpriteData GetSpriteData()
+    {
+      return null;
+    }
+
+    public virtual THFrameData GetCurrentFrame()
+    {
+      return null;
+    }
+
+    public virtual THSpriteAnimation GetCurrentAnimation()
+    {
+      return null;
+    }
+
+    public virtual THSpriteAnimation GetAnimation(string rootName)
+    {
+      return null;
+    }
+
+    internal virtual void AttachSprite(THBaseSprite sprite, int index)
+    {
+    }
+
     internal virtual bool IsNewFrame()
     {
       return false;
     }
 
-    internal virtual void QueueAnimation(string rootName, int frame)
+    internal virtual void QueueAnimation(string rootName, int frame = 0)
     {
        // Only records the request. Playing it is up to PlayQueuedAnimation in derived sprites.
        mQueuedAnimationName = rootName;
@@ -435,7 +461,7 @@ namespace WelveRex
         return mQueuedAnimationFrame;
     }
 
-    internal virtual void SetReverse(bool onoff)
+    internal virtual void SetReverse(bool onoff = true)
     {
       mReverse = onoff;
     }

@@ -13,6 +13,21 @@ namespace WelveRex
     [THFactory(typeof(THBlastShell))]
     class THBlastShell : THNPC
     {
+        #region Type Declarations
+
+        enum THBlastShellState
+        {
+            TOHUNKER,
+            TOATTACK,
+            ATTACK,
+            FROMATTACK,
+            FROMHUNKER,
+            RUN,
+            IDLE,
+        }
+
+        #endregion
+
         public static void AddToFactory()
         {
             THNPCFactory.AddDelegate("THBlastShell", new THNPCCreationDelegate(Create));

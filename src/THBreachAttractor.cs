@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TH.Sound;
-using TH.Sprites;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -18,6 +16,17 @@ namespace WelveRex
     [THFactory(typeof(THBreachAttractor))]
     class THBreachAttractor : THNPC
     {
+        #region Type Declarations
+
+        public enum THBreachAttractorStates
+        {
+            WAITING_FOR_POWER_CELL,
+            INACTIVE,
+            IDLE,
+        }
+
+        #endregion
+
         private const float SPAWN_INTERVAL = 600.0f;
         private const float DISTANCE_BETWEEN_TEETH = 48.0f;
         private const float MAX_ELEVATOR_SPEED = 3.0f;

@@ -1,4 +1,3 @@
-using TH.Sprites;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 

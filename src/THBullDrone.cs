@@ -510,11 +510,11 @@ namespace WelveRex
                 if (direction.Length() < VISION_RANGE)
                 {
                     // The player is seen only in front of the drone and within VISION_RANGE, and
-                    // only when line of sight returns a point.
+                    // only when line of sight returns a distance.
                     if ((mFacing == THFacingDirs.Right && direction.X >= 0) ||
                         (mFacing == THFacingDirs.Left && direction.X < 0))
                     {
-                        Vector2? collisionPt = THAIComponent.HasLineOfSight(eyePos, VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
+                        float? collisionPt = THAIComponent.HasLineOfSight(eyePos, VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
                         if (collisionPt != null)
                         {
                             EnterAggro();

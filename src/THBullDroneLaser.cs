@@ -12,6 +12,18 @@ namespace WelveRex
     [THFactory(typeof(THBullDroneLaser))]
     class THBullDroneLaser : THSpineSubNPC
     {
+        #region Type Declarations
+
+        enum THBullDroneLaserStates
+        {
+            IDLE,
+            TARGETING,
+            PAUSE,
+            FIRING,
+        }
+
+        #endregion
+
         // States for Laser Turret behavior.
         private THBullDroneLaserStates mState = THBullDroneLaserStates.IDLE;
 

@@ -12,6 +12,16 @@ namespace WelveRex
     /// </summary>
     class THButtonPrompt
     {
+        #region Type Declarations
+
+        enum THButtonPromptCenteringType
+        {
+            CENTER_ON_TOTAL_TEXTBLOCK_AND_ICON,
+            CENTER_ON_ICON,
+        }
+
+        #endregion
+
 		internal static int ITEM_MESSAGE_Y = 48;
 		internal static int ITEM_MARGIN_TOP = 16;
 
@@ -50,8 +60,7 @@ namespace WelveRex
 			// Chinese text uses the medium font; all other languages use the small font.
 			switch (DalviLin.mGame.GetLanguage())
 			{
-				case THLanguageOption.ZH_CN:
-				case THLanguageOption.ZH_TW:
+				case THLanguageOption.Chinese:
 					descriptionFont = DalviLin.mGame.GetMediumFont();
 					break;
 				default:

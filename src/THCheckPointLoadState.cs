@@ -63,7 +63,7 @@ namespace WelveRex
             mCheckPoint.SetTriggered(true);
             // The hero is placed on the bottom centre of the checkpoint bounds so it stands on the
             // floor.
-            Rectangle cpRect = mCheckPoint.GetBounds().CreateBoundingRect();
+            RectangleF cpRect = mCheckPoint.GetBounds().CreateBoundingRect();
 
             Vector2 bottomCenter = cpRect.GetBottomCenter();
 
@@ -184,8 +184,8 @@ namespace WelveRex
                     mSubState = THCheckPointLoadSubState.MESSAGE_BOX;
                     break;
                 case THCheckPointLoadSubState.MESSAGE_BOX:
-                    THMessageBox.THMessageBoxResult mResult = mMessageBox.UpdateLoop(elapsedFrames);
-                    if (mResult != THMessageBox.THMessageBoxResult.THMSG_RES_NONE)
+                    THMessageboxResult mResult = mMessageBox.UpdateLoop(elapsedFrames);
+                    if (mResult != THMessageboxResult.CONTINUE)
                     {
                         mMessageBox = null;
                         mFrameCount = 0.0f;

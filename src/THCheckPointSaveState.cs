@@ -128,7 +128,7 @@ namespace WelveRex
                     THSaveManager.ClearResults();
                     DalviLin.mGame.GetSaveManager().SaveGame(DalviLin.mGame.GetCurrentSave(), DalviLin.mGame.GetCurrentSaveIndex());
                     DalviLin.mGame.GetSaveManager().SaveObject(DalviLin.mGame.GetSettingsData(), "Settings.xml");
-                    if (THSaveManager.GetSaveResult() != THSaveResult.Success)
+                    if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
                     {
                         // On failure only out-of-disk-space shows a dialog; the icon still slides
                         // out either way.

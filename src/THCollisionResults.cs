@@ -27,7 +27,7 @@ namespace WelveRex
         public THSpriteCollisionFlags mSourceFlags;
         public THSpriteCollisionFlags mTargetFlags;
 
-        public THCollisionResults(Vector2 position, Vector2 velocity, float deltaT, THCollisionDirs collisionDirs)
+        public THCollisionResults(Vector2 position, Vector2 velocity, float deltaT, THCollisionDirs collisionDirs = THCollisionDirs.None)
         {
             mNewPosition = position;
             mCollisionPos = position;

@@ -28,7 +28,7 @@ namespace WelveRex
 
         private Vector2 mPivot;
 
-        private THCollidable mWorldHitBounds = null;
+        private THCollidable mWorldHitBounds = default;
         private RectangleF mVisualBounds;
 
         #endregion

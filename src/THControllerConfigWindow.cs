@@ -627,9 +627,9 @@ internal class THControllerConfigWindow : THGenericConfigWindow
                             // Toggle icon style
                             THControllerIconStyle iconStyle = DalviLin.mGame.GetSettingsData().mIconStyle;
                             // Steps through the icon styles and wraps around after the last one,
-                            // NumIcons - 1.
+                            // COUNT - 1.
                             iconStyle = (THControllerIconStyle)(iconStyle + 1);
-                            if(iconStyle >= THControllerIconStyle.NumIcons)
+                            if(iconStyle >= THControllerIconStyle.COUNT)
                             {
                                 iconStyle = THControllerIconStyle.XBox360;
                             }

@@ -13,6 +13,18 @@ namespace WelveRex
     [THFactory(typeof(THCrate))]
     class THCrate : THTileNPC
     {
+        #region Type Declarations
+
+        internal enum THCrateState
+        {
+            FALLINGSLAB,
+            IDLE,
+            FALL_DELAY,
+            FALL,
+        }
+
+        #endregion
+
         const int FALLINGSLAB_HARDNESS = 4; // low for rock
         THCrateState mSubState;
         bool mDestructsOnTouch = false;

@@ -176,7 +176,7 @@ namespace WelveRex
                 DalviLin.mGame.mAudio.CreateSoundEffect(eventData.mSoundEffect).Play();
             }
 
-            if (DalviLin.IsGameplay() && eventData.mHeroFacingDir != THFacingDirection.NONE)
+            if (DalviLin.IsGameplay() && eventData.mHeroFacingDir != THFacingDirs.None)
             {
                 if (DalviLin.GetGameplay().GetHero() != null)
                 {

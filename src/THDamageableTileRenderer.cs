@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using Tactile;
 
 namespace WelveRex
 {
@@ -40,7 +39,7 @@ namespace WelveRex
 			}
 
 			mVertexBuffer = new DynamicVertexBuffer(DalviLin.mGame.GraphicsDevice, THDamageableTileVertex.VertexDeclaration, mVertices.Length, BufferUsage.WriteOnly);
-			mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short), mIndices.Length, BufferUsage.WriteOnly);
+			mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits, mIndices.Length, BufferUsage.WriteOnly);
 		}
 
 		public void Shutdown()
@@ -79,7 +78,7 @@ namespace WelveRex
 			else
 			{
 				Texture2D crackedTileTexture;
-				if (tileMapGroup.GetWorldType() == THTileMapGroup.WorldType.Breach)
+				if (tileMapGroup.GetWorldType() == THWorldLayerType.Breach)
 				{
 					crackedTileTexture = DalviLin.GetGameplay().GetCrackedTileBreachTexture();
 				}

@@ -6,6 +6,18 @@ namespace WelveRex
     [THFactory(typeof(THDaraga))]
     class THDaraga : THNPC
     {
+        #region Type Declarations
+
+        enum THDaragaState
+        {
+            RISE,
+            SPITOUT,
+            RETURN,
+            IDLE,
+        }
+
+        #endregion
+
         THDaragaState mState;
 
         const float SWALLOW_RADIUS = 16.0f;

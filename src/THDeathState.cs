@@ -152,7 +152,7 @@ namespace WelveRex
                 // The respawn moves to Indra's room only when the save says the player is piloting
                 // the drone and the current layer is not Outside. Update repeats this condition to
                 // pick its spawn branch, so the two must stay in step.
-                if ((save.GetAvatarState() == THAvatarState.Drone) &&
+                if ((save.GetAvatarState() == THAvatarState.TRAPPED_AS_DRONE) &&
                     (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.Outside))
                 {
                     mDestRoomName = DalviLin.GetGameplay().GetIndra().GetCurrentRoomName();
@@ -179,7 +179,7 @@ namespace WelveRex
             {
                 // Note we need to know what the destination world is, so this goes after the check for the indra/drone interaction above.
                 bool mute = !mFastTraveling;
-                if ((save.GetAvatarState() == THAvatarState.Drone) &&
+                if ((save.GetAvatarState() == THAvatarState.TRAPPED_AS_DRONE) &&
                     (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.Outside))
                 {
                     mute = false;
@@ -259,7 +259,7 @@ namespace WelveRex
 
             if ((mCharacter == DalviLin.GetGameplay().GetIndra()) ||
                 DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside ||
-                DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarState.Drone)
+                DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarState.TRAPPED_AS_DRONE)
             {
                 if(DalviLin.GetGameplay().GetIsFinalBattle())
                 {
@@ -460,7 +460,7 @@ namespace WelveRex
                         // respawns at a save point instead of at Indra.
                         if ((mCharacter == DalviLin.GetGameplay().GetIndra()) ||
                             DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside || 
-                            DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarState.Drone) 
+                            DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarState.TRAPPED_AS_DRONE) 
                         {
                             THRoom room;
                             if (mRoomChangeAction != THRoomChangeAction.STAY_IN_ROOM)

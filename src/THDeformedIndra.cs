@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using TH.GUI;
-using TH.Sprites;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

@@ -1,5 +1,3 @@
-using TH.GUI;
-using TH.Sprites;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

@@ -126,10 +126,10 @@ namespace WelveRex
 
                 case THDemoEndState.THDemoEndSubState.DISPLAY_MESSAGE:
                     {
-                        THMessageBox.THState messageBoxState = mMessageBox.UpdateLoop(elapsedFrames);
-                        // Any state other than OPEN, including closing, moves on to the second
-                        // fade.
-                        if (messageBoxState != THMessageBox.THState.OPEN)
+                        THMessageboxResult messageBoxState = mMessageBox.UpdateLoop(elapsedFrames);
+                        // Any result other than CONTINUE, given once the box has closed, moves on
+                        // to the second fade.
+                        if (messageBoxState != THMessageboxResult.CONTINUE)
                         {
                             mFrameCount = 0;
                             mSubState = THDemoEndState.THDemoEndSubState.FADE_OUT2;

@@ -48,6 +48,44 @@ namespace WelveRex
         THParticleSpawner mDustSpawner;
 
 
+        #region Constructor
+        public THDemolishable(ContentManager content, THNPCData npcData, THMapObject mapObject)
+            : base(content, npcData, mapObject.GetBounds().Center, mapObject)
+        {
+            mMapObject = mapObject;
+            mTileMapGroup = DalviLin.GetGameplay().GetCurrentTileMapGroup();
+            RectangleF bounds = mapObject.GetBounds();
+            mWorldCollisionBounds = new THCollidable(bounds);
+            // The map object is in pixels; the tile bounds use 16-pixel tiles.
+            mStartingBounds = new Rectangle((int)bounds.X / 16, (int)bounds.Y / 16, (int)bounds.Width / 16, (int)bounds.Height / 16);
+            mCurrentBounds = mStartingBounds;
+
+            // "RenderLayer" names the tile layers the building is drawn on, comma-separated
+            // (for example "FG,BG").
+            mRenderLayers = new List<THRenderLayer>();
+            foreach (string layerName in mapObject.GetProperty("RenderLayer").Split(','))
+            {
+                mRenderLayers.Add((THRenderLayer)System.Enum.Parse(typeof(THRenderLayer), layerName.Trim(), true));
+            }
+
+            // The rubble is a tile region of the rubble layer, as wide as the building, with its
+            // top-left tile at (RubbleX, RubbleY) and RubbleHeight rows tall.
+            mRubbleLayer = (THRenderLayer)System.Enum.Parse(typeof(THRenderLayer), mapObject.GetProperty("RubbleLayer"), true);
+            mRubbleBounds = new Rectangle(mapObject.GetPropertyAsInt("RubbleX"), mapObject.GetPropertyAsInt("RubbleY"),
+                mStartingBounds.Width, mapObject.GetPropertyAsInt("RubbleHeight"));
+
+            // Dust rises along the bottom of the building; it is silent until the first hit.
+            THParticleManager pm = DalviLin.GetGameplay().GetEffectsManager().GetParticleManager();
+            mDustSpawner = pm.AllocateSpawner(content, pm.GetSpawnerData("DemolishableDust"), DalviLin.mGame.GetSpriteEffect());
+            mDustSpawner.SetPosition(new Vector2(bounds.X, bounds.Bottom));
+            mDustSpawner.SetBounds(new Rectangle(0, -DUST_SPAWNER_HEIGHT, (int)bounds.Width, DUST_SPAWNER_HEIGHT));
+            mDustSpawner.SetEmissionScale(0.0f);
+
+            mState = THDemolishableState.IDLE;
+        }
+        #endregion
+
+
         #region Public Methods
         /// <summary>
         /// Adds this NPC type to the NPC Factory.

@@ -5,6 +5,16 @@ using Microsoft.Xna.Framework.Graphics;
 namespace WelveRex {
     [THFactory(typeof(THDodgeCrab))]
     class THDodgeCrab : THNPC {
+        #region Type Declarations
+
+        public enum DodgeCrabMovingDirs
+        {
+            Left,
+            Right,
+        }
+
+        #endregion
+
         private enum THDodgeCrabState {
             WALK,
             JUMP,
@@ -136,9 +146,9 @@ namespace WelveRex {
         /// that is mid-throw is skipped.
         /// </summary>
         private void Fire() {
-            if (mLeftClaw != null && mLeftClaw.GetState() == THDodgeCrabClaw.THClawState.IDLE) {
+            if (mLeftClaw != null && mLeftClaw.GetState() == THDodgeCrabClaw.THDodgeCrabClawState.IDLE) {
                 mLeftClaw.BeginAttack();
-            } else if (mRightClaw != null && mRightClaw.GetState() == THDodgeCrabClaw.THClawState.IDLE) {
+            } else if (mRightClaw != null && mRightClaw.GetState() == THDodgeCrabClaw.THDodgeCrabClawState.IDLE) {
                 mRightClaw.BeginAttack();
             }
         }
@@ -310,13 +320,13 @@ namespace WelveRex {
             base.UpdateInternal(elapsedFrames);
             // Idle claws follow the body's attachment points and angles after the base update.
             // This happens even while the crab is paused or knocked back.
-            if (mLeftClaw != null && mLeftClaw.GetState() == THDodgeCrabClaw.THClawState.IDLE) {
+            if (mLeftClaw != null && mLeftClaw.GetState() == THDodgeCrabClaw.THDodgeCrabClawState.IDLE) {
                 Vector2 attachmentPoint = mSprite.GetAttachmentPoint(0);
                 float attachmentAngle = mSprite.GetAttachmentAngle(0);
                 mLeftClaw.SetPosition(attachmentPoint);
                 mLeftClaw.GetSprite().SetAngle(attachmentAngle);
             }
-            if (mRightClaw != null && mRightClaw.GetState() == THDodgeCrabClaw.THClawState.IDLE) {
+            if (mRightClaw != null && mRightClaw.GetState() == THDodgeCrabClaw.THDodgeCrabClawState.IDLE) {
                 Vector2 attachmentPoint2 = mSprite.GetAttachmentPoint(1);
                 float attachmentAngle2 = mSprite.GetAttachmentAngle(1);
                 mRightClaw.SetPosition(attachmentPoint2);

@@ -11,6 +11,17 @@ namespace WelveRex
     [THFactory(typeof(THDodgeCrabClaw))]
     class THDodgeCrabClaw : THNPC
     {
+        #region Type Declarations
+
+        internal enum THDodgeCrabClawState
+        {
+            IDLE,
+            ATTRACT,
+            RETURN,
+        }
+
+        #endregion
+
         #region Private Members
 
         private const float MAX_SPEED = 3.0f;

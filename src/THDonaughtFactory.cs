@@ -86,7 +86,7 @@ namespace WelveRex
                 mCurrentDonaught = null;
                 // Needs mBreachAttractor to be set. A respawn delay is reset only while the
                 // attractor is idle; otherwise the old remaining delay stays.
-                if (mBreachAttractor.GetState() == THBreachAttractor.THBreachAttractorState.IDLE)
+                if (mBreachAttractor.GetState() == THBreachAttractor.THBreachAttractorStates.IDLE)
                 {
                     mSprite.PlayAnimation("DonaughtFactoryAssemble", true);
                     mSpawnFrames = mRandom.NextFloat(MIN_SPAWN_INTERVAL, MAX_SPAWN_INTERVAL);
@@ -152,7 +152,7 @@ namespace WelveRex
                     {
                         if (mBreachAttractor != null)
                         {
-                            if (!mBreachAttractor.IsDyingOrDead() && mBreachAttractor.GetState() == THBreachAttractor.THBreachAttractorState.IDLE)
+                            if (!mBreachAttractor.IsDyingOrDead() && mBreachAttractor.GetState() == THBreachAttractor.THBreachAttractorStates.IDLE)
                             {
                                 // The countdown pauses while a gunship is alive or the attractor
                                 // is busy, and resumes from where it stopped.

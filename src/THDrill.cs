@@ -10,6 +10,18 @@ namespace WelveRex
     [THFactory(typeof(THDrill))]
     class THDrill : THWeapon
     {
+        #region Type Declarations
+
+        enum THDrillState
+        {
+            RETRACTED,
+            EMERGING,
+            EMERGED,
+            RETRACTING,
+        }
+
+        #endregion
+
         #region CONSTANTS
 
         /// <summary>

@@ -12,6 +12,19 @@ namespace WelveRex
     [THFactory(typeof(THDrometon))]
     class THDrometon : THNPC
     {
+        #region Type Declarations
+
+        enum THDrometonState
+        {
+            HIDE,
+            TURNTOHIDE,
+            IDLE,
+            TURN,
+            RUN,
+        }
+
+        #endregion
+
         // Constants.
         const float c_fAggroRangeX = 128.0f;
         /// <summary>

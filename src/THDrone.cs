@@ -191,7 +191,7 @@ namespace WelveRex
 					}
 					else if(equippedItems[i] == "ArmUman")
 					{
-						if(mSaveData.GetAvatarState() == THAvatarState.ALIVE)
+						if(mSaveData.GetAvatarState() == THAvatarState.NORMAL)
 						{
 							mSaveData.EquipItem(THHeroType.Drone, "ExitDrone", i);
 						}
@@ -486,7 +486,7 @@ namespace WelveRex
 		{
 			// While the avatar is not ALIVE the drone is the host, so it reports the shared hit
 			// points rather than the drone pool.
-			if(GetSaveData().GetAvatarState() != THAvatarState.ALIVE) // if hosting nano
+			if(GetSaveData().GetAvatarState() != THAvatarState.NORMAL) // if hosting nano
 			{
 				return GetSaveData().GetHitPoints();
 			}
@@ -710,7 +710,7 @@ namespace WelveRex
 						// The charge is mapped to vortex animations 1 to 4. The truncating cast
 						// means 4 is only reached at full charge.
 						int prefix = (int)MathHelper.Lerp(1, 4, lerpVal);
-						if(DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldType.ALTERNATE)
+						if(DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Breach)
 						{
 							mZipChargeSprite.PlayAnimation("ChargingVortexBreach" + prefix, false);
 						}
@@ -826,7 +826,7 @@ namespace WelveRex
 			mSprite.Draw(spriteBatch);
 			spriteBatch.End();
 			
-			if(layer.GetWorldType() != THWorldType.NORMAL)
+			if(layer.GetWorldType() != THWorldLayerType.Outside)
 			{
 				mClipOnFlashlight.DrawSprite(spriteBatch, camera);
 			}

@@ -200,7 +200,7 @@ namespace WelveRex
                 if(mDrone.mSprite.IsFinished() == true) {
                     // When the mantle finishes, the drone runs if it has a move direction and
                     // idles otherwise.
-                    if(mDrone.mMovingDir != THMovingDirs.NONE) {                     
+                    if(mDrone.mMovingDir != THFacingDirs.None) {                     
                         mDrone.mSprite.PlayAnimation("Ambulate", true);
                         return mDrone.SetState(THHeroStates.RUN).Update(elapsedFrames);
                     } else {

@@ -94,7 +94,7 @@ namespace WelveRex
         {
             // The take-off animation plays once, then "Fly" is queued to follow it.
             mSprite.PlayAnimation("TakeOff", true);
-            mSprite.QueueAnimation("Fly", THFrameFlags.NONE);
+            mSprite.QueueAnimation("Fly", 0);
             mState = THDuckState.FLY;
 
             // Play a splash
@@ -108,7 +108,7 @@ namespace WelveRex
                 if (mState != THDuckState.FLY)
                 {
                     // wb is computed here but not used below.
-                    THDebugHitRect wb = GetWorldCollisionBounds();
+                    THCollidable wb = GetWorldCollisionBounds();
 
                     THCharacter hero = DalviLin.GetGameplay().GetHero();
                     Vector2 heroDelta = Vector2.Zero;

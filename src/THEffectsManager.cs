@@ -206,7 +206,7 @@ namespace WelveRex
 			return explosion;
 		}
 		
-		public THSpriteExplosion StartExplosion(string name, Vector2 position, THWeapon weapon, THCharacter character)
+		public THSpriteExplosion StartExplosion(string name, Vector2 position, THWeapon weapon = null, THCharacter character = null)
 		{
 			THAllegiance allegiance = THAllegiance.NONE;
 			if(character != null)

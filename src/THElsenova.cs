@@ -544,7 +544,7 @@ namespace WelveRex
 		{
 			if(mIsAlive && mMultiSprite.GetVisible())
 			{
-				int beatCount = DalviLin.mGame.mAudio.GetNonSyncedBeatCount();
+				int beatCount = (int)DalviLin.mGame.mAudio.GetNonSyncedBeatCount();
 				// Pulse colour is kept as 0-255 values and scaled to 0-1 for the shader.
 				Vector4 pulseColor = mNPCData.mPulseColor / 255;
 				float intensity = 0;

@@ -282,7 +282,7 @@ namespace WelveRex
 					{
 						// The condition matches LOAD_NEXT, which picks the final score screen over
 						// the credits for the same saves.
-						if (currentSave.mIsSpeedRun || currentSave.GetAvatarState() == THAvatarStates.OPEN_EYES)
+						if (currentSave.mIsSpeedRun || currentSave.GetAvatarState() == THAvatarState.NANO)
 						{
 							this.LoadFinalScoreState();
 						}
@@ -403,7 +403,7 @@ namespace WelveRex
 				break;
 			}
 			case THEndingState.THEndingSubState.LOAD_NEXT:
-				if (currentSave.mIsSpeedRun || currentSave.GetAvatarState() == THAvatarStates.OPEN_EYES)
+				if (currentSave.mIsSpeedRun || currentSave.GetAvatarState() == THAvatarState.NANO)
 				{
 					// Each screen is added only once, and an error is logged if it is already
 					// present; either way the state ends.

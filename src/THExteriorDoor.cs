@@ -48,6 +48,30 @@ namespace WelveRex
         Vector4 mStartTint;
         Vector4 mEndTint;
 
+        public THExteriorDoor(THMapObject mapObject, ContentManager content, THWorldLayerType groupType) : base(mapObject.GetBounds().Location)
+        {
+            mMapObject = mapObject;
+            mTileMapGroupType = groupType;
+            mBounds = mapObject.GetBounds();
+
+            // A map object with no SubType is a hinged door.
+            string subType = mapObject.GetProperty("SubType");
+            mSubType = string.IsNullOrEmpty(subType) ? DoorSubType.Hinged : (DoorSubType)Enum.Parse(typeof(DoorSubType), subType, true);
+
+            mSprite = new THSprite(content, "Content/Art/Sprites/Packed/Doors.xml");
+            mSprite.PlayAnimation(mapObject.GetProperty("IdleAnimation"), true);
+
+            // Doors without a PowerSwitch are always powered. A doorway is always open; the
+            // other doors start closed, the sliding ones with the panel fully down.
+            mPowerOn = true;
+            mState = mSubType == DoorSubType.Doorway ? DoorStates.OPEN : DoorStates.CLOSED;
+            mHeightPixels = mBounds.Height;
+
+            // Inside doors pulse between full and half brightness.
+            mStartTint = Vector4.One;
+            mEndTint = new Vector4(0.5f, 0.5f, 0.5f, 1.0f);
+        }
+
         #region UIHooks
         internal override THButtonPromptDetectionType GetButtonPromptDetectionType()
         {

@@ -16,6 +16,17 @@ namespace WelveRex
     [THFactory(typeof(THEyeCopter))]
     class THEyeCopter : THNPC
     {
+        #region Type Declarations
+
+        enum THEyeCopterState
+        {
+            IDLE,
+            DIVE,
+            RISE,
+        }
+
+        #endregion
+
         #region Private Members
 
         // State

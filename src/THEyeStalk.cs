@@ -222,7 +222,7 @@ namespace WelveRex
                                     if (distToThrust <= mFiringRange)
                                     {
                                         THRay ray = new THRay(muzzlePosition, mEyeDir, distToThrust);
-                                        THCollisionResults? collisionResults = THAIComponent.HasLineOfSight(ray, DalviLin.GetGameplay().GetCurrentTileMapGroup(), rect);
+                                        float? collisionResults = THAIComponent.HasLineOfSight(ray, DalviLin.GetGameplay().GetCurrentTileMapGroup(), rect);
                                         if (collisionResults != null)
                                         {
                                             mSprite.PlayAnimation("Attack", true);
@@ -239,7 +239,7 @@ namespace WelveRex
                         if (mSpawners != null)
                         {
                             THSprite sprite = (THSprite)mSprite;
-                            THFrame currentFrame = sprite.GetCurrentFrame();
+                            THFrameData currentFrame = sprite.GetCurrentFrame();
                             // Gas is emitted only on frames flagged FIRE. Attachment points and
                             // angles are read again on each such frame, so the spawners follow the
                             // animation.

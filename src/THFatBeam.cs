@@ -8,6 +8,19 @@ namespace WelveRex
 {
     class THFatBeam : THWeapon
     {
+        #region Type Declarations
+
+        public enum THFatBeamState
+        {
+            IDLE,
+            COOLDOWN,
+            FIRING,
+            FINISHED,
+            TARGETING,
+        }
+
+        #endregion
+
         public THLaser mTargetingLaser;
         public THSprite mBeamEndCapSprite;
         public THSprite mBeamBodySprite;

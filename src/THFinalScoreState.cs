@@ -561,7 +561,7 @@ namespace WelveRex
 
         public override RenderTarget2D Draw(SpriteBatch spriteBatch)
         {
-            int nextBeat = DalviLin.mGame.mAudio.GetBeatCount();
+            int nextBeat = (int)DalviLin.mGame.mAudio.GetBeatCount();
             // The parallax layers are pre-rendered before the target switches to the UI buffer
             // they are composited into.
             mParallaxSet.PreRender(spriteBatch, mCamera, new RectangleF(0, 0, mCamera.GetPixelBounds().Width, mCamera.GetPixelBounds().Height));

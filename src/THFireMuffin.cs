@@ -15,6 +15,17 @@ namespace WelveRex
     [THFactory(typeof(THFireMuffin))]
     class THFireMuffin : THNPC
     {
+        #region Type Declarations
+
+        enum THFireMuffinState
+        {
+            FALL,
+            IDLE,
+            WALK,
+        }
+
+        #endregion
+
         #region Private Members
 
         THFireMuffinState mState = THFireMuffinState.WALK;
@@ -175,7 +186,7 @@ namespace WelveRex
                 }
                 else
                 {
-                    THGameplayRoom room = DalviLin.GetGameplay();
+                    THGameplayState room = DalviLin.GetGameplay();
                     THTileMapGroup tileMapGroup = room.GetCurrentTileMapGroup();
 
                     // Update cooldown
@@ -299,7 +310,7 @@ namespace WelveRex
                                         // Snaps to the terrain height. If no ground is found the
                                         // crawler starts falling and the rest of the walk step is
                                         // skipped.
-                                        bool foundGround = THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref mPosition, localBounds, computeTerrainAngle: true, performInterpolation: true, out heightOffsetAdjustment);
+                                        bool foundGround = THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref mPosition, localBounds, true, true, out heightOffsetAdjustment);
 
                                         THCollisionResults localCollisionResults;
                                         changeDir = THRectanglePhysics.ComputeCollision(tileMapGroup,
@@ -307,8 +318,8 @@ namespace WelveRex
                                                localBounds,
                                                mVelocity,
                                                elapsedFrames,
-                                               boundPositionToLocalRoom: foundGround,
-                                               computeTerrainAngle: false,
+                                               foundGround,
+                                               false,
                                                out localCollisionResults);
                                         if (!foundGround)
                                         {

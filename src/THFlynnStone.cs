@@ -9,6 +9,19 @@ namespace WelveRex
     /// </summary>
     class THFlynnStone : THNPC
     {
+        #region Type Declarations
+
+        enum THFlynnStoneState
+        {
+            IDLE,
+            WALK,
+            REV,
+            CHARGE,
+            FALL,
+        }
+
+        #endregion
+
         // Constants.
         const float c_fAggroRangeX = 160.0f;
         /// <summary>

@@ -118,8 +118,8 @@ namespace WelveRex {
 				// Kanji and Hangul languages always wrap per character whatever the font setting
 				// says.
 				switch (DalviLin.mGame.GetLanguage()) {
-					case THLanguageOption.KANJI:
-					case THLanguageOption.HANGUL:
+					case THLanguageOption.Japanese:
+					case THLanguageOption.Chinese:
 						usesSpaces = false;
 						break;
 					default:

@@ -16,6 +16,23 @@ namespace WelveRex
     [THFactory(typeof(THFungine))]
     class THFungine : THNPC
     {
+        #region Type Declarations
+
+        enum THFungineState
+        {
+            SWIMMING,
+            FIRE,
+        }
+
+        enum THFungineMovinDir
+        {
+            STRAIGHT,
+            RIGHT,
+            LEFT,
+        }
+
+        #endregion
+
         #region FACTORY
         public static void AddToFactory()
         {

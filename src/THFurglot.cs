@@ -9,6 +9,16 @@ namespace WelveRex
     [THFactory(typeof(THFurglot))]
     class THFurglot : THNPC
     {
+        #region Type Declarations
+
+        public enum FurglotMovingDirs
+        {
+            Right,
+            Left,
+        }
+
+        #endregion
+
         /// <summary>
         /// States for the furglot.
         /// </summary>

@@ -195,7 +195,7 @@ namespace WelveRex
 		/// </summary>
 		public override void Initialize()
 		{
-			SetPaused(pause: false);
+			SetPaused(false);
 			RebuildRenderTargets();
 			float mStepY = 1f / 11f;
 			float mPolarity = 0.5f;
@@ -292,7 +292,7 @@ namespace WelveRex
 			mHeroes.Add(mIndra);
 			if (current.GetAvatarState() == THAvatarState.TRAPPED_AS_DRONE)
 			{
-				mIndra.SetVisible(visible: false);
+				mIndra.SetVisible(false);
 			}
 			mDrone = new THDrone(mContent, bottomCenter, current);
 			mDrone.SetPosition(bottomCenter);
@@ -311,7 +311,7 @@ namespace WelveRex
 				// When the drone is active and Indra is intact, Indra is put back in her saved
 				// room and shown under drone control. savedWorld is null when no Indra position
 				// has been stored.
-				if (current.GetAvatarState() == THAvatarState.INTACT && savedWorld != null)
+				if (current.GetAvatarState() == THAvatarState.NORMAL && savedWorld != null)
 				{
 					THWorldLayerType newWorldType = (THWorldLayerType)Enum.Parse(typeof(THWorldLayerType), savedWorld, ignoreCase: true);
 					mWorldLayers[(int)newWorldType].GetRoom(savedRoom).AddHero(mIndra);
@@ -328,12 +328,12 @@ namespace WelveRex
 			}
 			else if (mApocalypseSaveStation != null)
 			{
-				DalviLinState initialState2 = new THApocalypseSaveStationLoadState(mCurrentHero, savePointName, null, fromInsideStation: false, fromInsideStationDuck: false);
+				DalviLinState initialState2 = new THApocalypseSaveStationLoadState(mCurrentHero, savePointName, null, false, false);
 				DalviLin.mGame.AddUIState(initialState2);
 			}
 			else
 			{
-				DalviLinState initialState3 = new THCheckPointLoadState(mCurrentHero, savePointName, null, ApocalypseDoor: false, setKiRestorationDelay: true);
+				DalviLinState initialState3 = new THCheckPointLoadState(mCurrentHero, savePointName, null, false, true);
 				DalviLin.mGame.AddUIState(initialState3);
 			}
 		}
@@ -697,7 +697,7 @@ namespace WelveRex
 				mCurrentRoom.AddHero(hero);
 				// An intact Indra who was left in this room while the drone was active is re-added
 				// alongside the entering hero.
-				if (hero != mIndra && DalviLin.mGame.GetCurrentSave().GetAvatarState() == THAvatarState.INTACT && mIndra.GetCurrentRoom() == mCurrentRoom)
+				if (hero != mIndra && DalviLin.mGame.GetCurrentSave().GetAvatarState() == THAvatarState.NORMAL && mIndra.GetCurrentRoom() == mCurrentRoom)
 				{
 					mCurrentRoom.AddHero(mIndra);
 				}
@@ -891,10 +891,10 @@ namespace WelveRex
 		{
 			if (mCurrentHero != null)
 			{
-				mCurrentHero.SetActiveHero(active: false);
+				mCurrentHero.SetActiveHero(false);
 			}
 			mCurrentHero = hero;
-			hero.SetActiveHero(active: true);
+			hero.SetActiveHero(true);
 			DalviLin.mGame.GetCurrentSave().SetCurrentHero(hero.GetHeroType());
 			mHUD.UpdateSelectedItems();
 		}
@@ -981,7 +981,7 @@ namespace WelveRex
 			}
 			if (mSwarmTransformState != null)
 			{
-				mSwarmTransformState.SetFinished(finished: true);
+				mSwarmTransformState.SetFinished(true);
 				mSwarmTransformState.Shutdown();
 				mSwarmTransformState = null;
 			}
@@ -1032,7 +1032,7 @@ namespace WelveRex
 			THCollisionResults outResults = default(THCollisionResults);
 			THRoom currentRoom = DalviLin.GetGameplay().GetCurrentRoom();
 			THCollidable localCollisionBounds = destHero.GetLocalCollisionBounds();
-			THRectanglePhysics.ComputeCharacterVersusRoomCollision(destHero, currentRoom, position, localCollisionBounds, Vector2.Zero, 1f, forElevator: false, out outResults);
+			THRectanglePhysics.ComputeCharacterVersusRoomCollision(destHero, currentRoom, position, localCollisionBounds, Vector2.Zero, 1f, false, out outResults);
 			bool canTransform = false;
 			if (outResults.mCollisionDirs != 0)
 			{
@@ -1040,7 +1040,7 @@ namespace WelveRex
 				if (offset.Length() <= 8f)
 				{
 					position = outResults.mNewPosition;
-					THRectanglePhysics.ComputeCharacterVersusRoomCollision(destHero, currentRoom, position, localCollisionBounds, Vector2.Zero, 1f, forElevator: false, out outResults);
+					THRectanglePhysics.ComputeCharacterVersusRoomCollision(destHero, currentRoom, position, localCollisionBounds, Vector2.Zero, 1f, false, out outResults);
 					if (outResults.mCollisionDirs == 0)
 					{
 						canTransform = true;
@@ -1063,7 +1063,7 @@ namespace WelveRex
 			}
 			destHero.SetFacing(sourceHero.GetFacing());
 			destHero.SetPosition(position);
-			destHero.SetVisible(visible: false);
+			destHero.SetVisible(false);
 			THNPC groundNPC = sourceHero.GetGroundNPC();
 			if (groundNPC != null)
 			{
@@ -1081,18 +1081,18 @@ namespace WelveRex
 			Vector2 velocity = sourceHero.GetVelocity();
 			mSwarmTransformState = new THSwarmTransformState(sourceHero, destHero, mMaxFrames);
 			DalviLin.mGame.AddUIState(mSwarmTransformState);
-			sourceHero.SetPaused(pause: true);
-			sourceHero.SetInputPaused(pause: true);
-			sourceHero.SetVisible(visible: false);
+			sourceHero.SetPaused(true);
+			sourceHero.SetInputPaused(true);
+			sourceHero.SetVisible(false);
 			DalviLin.GetGameplay().mCamera.SetPositionSmoothing(10f);
-			DalviLin.GetGameplay().mCamera.SetGradualDisablePositionSmooth(on: true);
+			DalviLin.GetGameplay().mCamera.SetGradualDisablePositionSmooth(true);
 			DalviLin.GetGameplay().mCamera.Follow(destHero.GetSprite());
 			// SetHero must run after destHero's state is set up, because it flags the active hero,
 			// records it in the save and refreshes the HUD items.
 			DalviLin.GetGameplay().SetHero(destHero);
 			destHero.GetFlashlight().CopyPosition(sourceHero.GetFlashlight());
-			destHero.SetInputPaused(pause: false);
-			destHero.SetPaused(pause: false);
+			destHero.SetInputPaused(false);
+			destHero.SetPaused(false);
 			destHero.SetVelocity(velocity);
 			currentRoom.RemoveHero(sourceHero);
 			if (!currentRoom.ContainsHero(destHero))
@@ -1508,9 +1508,9 @@ namespace WelveRex
 
 		private void DrawVisionEffectPost(SpriteBatch spriteBatch)
 		{
-			Color interiorColor = new Color(255, 0, 84, byte.MaxValue);
-			Color outlineColor = new Color(164, 0, 194, byte.MaxValue);
-			Color gridColor = new Color(215, 0, 120, byte.MaxValue);
+			Color interiorColor = new Color(255, 0, 84, 255);
+			Color outlineColor = new Color(164, 0, 194, 255);
+			Color gridColor = new Color(215, 0, 120, 255);
 			Effect visionEffect = mVisionEffect;
 			visionEffect.CurrentTechnique = visionEffect.Techniques["PostTechnique"];
 			Texture2D rasterDistortionTexture = DalviLin.mGraphics.GetRasterDistortionTexture();
@@ -1524,7 +1524,7 @@ namespace WelveRex
 			THGraphics.SetEffectParameter(visionEffect, "OutlineColor", outlineColor.ToVector4());
 			THGraphics.SetEffectParameter(visionEffect, "GridColor", gridColor.ToVector4());
 			THGraphics.SetEffectParameter(visionEffect, "VisionRadius", mVisionEffectRadius);
-			Color darkeningColor = new Color(0, 0, 0, byte.MaxValue);
+			Color darkeningColor = new Color(0, 0, 0, 255);
 			// Scales the full opacity of 255 by mVisionEffectDarkening, e.g. 0.5 gives alpha 127.
 			// The value is not clamped, so it is expected to stay in the 0..1 range.
 			darkeningColor.A = (byte)((float)(int)darkeningColor.A * mVisionEffectDarkening);
@@ -1712,9 +1712,9 @@ namespace WelveRex
 			int screenHeight = 240;
 			byte[] textureData = new byte[4 * screenWidth * screenHeight];
 			THHero iHero = mCurrentHero;
-			iHero.SetVisible(visible: false);
-			iHero.SetPaused(pause: true);
-			iHero.SetInputPaused(pause: true);
+			iHero.SetVisible(false);
+			iHero.SetPaused(true);
+			iHero.SetInputPaused(true);
 			THCamera camera = mCamera;
 			camera.Detach();
 			THWorldLayer currentWorldLayer = GetCurrentWorldLayer();
@@ -1729,9 +1729,9 @@ namespace WelveRex
 			// clamp and ambient sound, which each ScreenshotLayer call changes.
 			SetWorldLayer(iHero, currentWorldLayer.GetWorldType(), currentRoom.GetName());
 			camera.Follow(iHero.GetSprite());
-			iHero.SetVisible(visible: true);
-			iHero.SetPaused(pause: false);
-			iHero.SetInputPaused(pause: false);
+			iHero.SetVisible(true);
+			iHero.SetPaused(false);
+			iHero.SetInputPaused(false);
 			SetScreenshotMapPhase(THScreenshotMapPhase.Normal);
 			GC.Collect();
 		}
@@ -1765,7 +1765,7 @@ namespace WelveRex
 					// heroes and sound are set up. It is then lit and stepped once with zero
 					// elapsed time, so its first-frame state is drawn.
 					LoadRoom(world, mCurrentHero, room.GetName());
-					room.SetLit(on: true, everything: false);
+					room.SetLit(true, false);
 					room.Update(0f);
 					Rectangle autoMapBounds = room.GetAutoMapBounds();
 					for (int j = autoMapBounds.Y; j < autoMapBounds.Bottom; j++)

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
-using WelveRex.THLibrary;
 using System;
 using System.Linq;
 

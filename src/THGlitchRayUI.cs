@@ -5,6 +5,17 @@ using Microsoft.Xna.Framework.Content;
 
 namespace WelveRex {
 	class THGlitchRayUI {
+		#region Type Declarations
+
+		public enum THGlitchRayUIState
+		{
+			HIDDEN,
+			SHOWN,
+			HIDING,
+		}
+
+		#endregion
+
 		THGlitchRayUIState mState;
 		THHUD mHUD;
 		ContentManager mContent;

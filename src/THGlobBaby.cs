@@ -1,4 +1,3 @@
-using FuncWorks.XNA.XTiled;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -12,6 +11,16 @@ namespace WelveRex
     [THFactory(typeof(THGlobBaby))]
     class THGlobBaby : THNPC
     {
+        #region Type Declarations
+
+        enum GlobBabyMovingDirs
+        {
+            Right,
+            Left,
+        }
+
+        #endregion
+
         /// <summary>
         /// Ranges are in world units and are compared directly against the plain distance computed
         /// each frame, not a squared one.

@@ -11,9 +11,21 @@ namespace WelveRex
     /// </summary>
     internal class THGraphics
     {
+        #region Type Declarations
+
+        enum THScreenScaleType
+        {
+        }
+
+        #endregion
+
         public const int DEFAULT_DRAW_BUFFER_WIDTH = 432;
 
         public const int DEFAULT_DRAW_BUFFER_HEIGHT = 240;
+
+        public const int HORZ_RESOLUTION = DEFAULT_DRAW_BUFFER_WIDTH;
+
+        public const int VERT_RESOLUTION = DEFAULT_DRAW_BUFFER_HEIGHT;
 
         public const int SCREEN_WIDTH_TILES = 27;
 

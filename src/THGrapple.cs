@@ -12,6 +12,17 @@ namespace WelveRex
 	[THFactory(typeof(THGrapple))]
 	internal class THGrapple : THWeapon
 	{
+		#region Type Declarations
+
+		enum THGrappleSubState
+		{
+			FIRE,
+			SWING,
+			LATCH,
+		}
+
+		#endregion
+
 		public static void AddToFactory()
 		{
 			THWeaponFactory.AddDelegate("Grapple", new THWeaponCreationDelegate(THGrapple.Create));
@@ -95,7 +106,7 @@ namespace WelveRex
 			RectangleF r2 = this.mTipSprite.GetWorldHitBounds().CreateBoundingRect();
 			if (r.Intersects(r2))
 			{
-				consumable.OnAcquire(DalviLin.GetGameplay().GetHero(null));
+				consumable.OnAcquire(DalviLin.GetGameplay().GetHero());
 			}
 		}
 

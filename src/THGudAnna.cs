@@ -341,8 +341,8 @@ namespace WelveRex
         void Explode()
         {
             // Damage tile map
-            mTileX = (int)mExplosionCenter.X / THTileMapManager.TILE_WIDTH;
-            mTileY = (int)mExplosionCenter.Y / THTileMapManager.TILE_HEIGHT;
+            mTileX = (int)mExplosionCenter.X / THConstants.TILE_WIDTH;
+            mTileY = (int)mExplosionCenter.Y / THConstants.TILE_HEIGHT_PIXELS;
             THTileMapGroup tileMap = DalviLin.GetGameplay().GetCurrentRoom().GetTileMapGroup();
             DamageTile(tileMap, mTileX, mTileY);
 
@@ -370,7 +370,7 @@ namespace WelveRex
                                                                                          null,
                                                                                          null,
                                                                                          THAllegiance.NONE);
-                ScaleExplosion(distortion, THTileMapManager.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, AFTERSHOCK_PERIOD);
+                ScaleExplosion(distortion, THConstants.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, AFTERSHOCK_PERIOD);
 
                 // Fast shockwave effect
                 var sw = DalviLin.GetGameplay().GetEffectsManager().StartExplosion("GudAnnaShockwaveFast",
@@ -378,7 +378,7 @@ namespace WelveRex
                                                                                  null,
                                                                                  mHero,
                                                                                  mHero.GetAllegiance());
-                ScaleExplosion(sw, THTileMapManager.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 3 * AFTERSHOCK_PERIOD);
+                ScaleExplosion(sw, THConstants.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 3 * AFTERSHOCK_PERIOD);
             }
 
 
@@ -388,7 +388,7 @@ namespace WelveRex
                                                                                             this,
                                                                                             mHero,
                                                                                             mHero.GetAllegiance());
-            ScaleExplosion(exp, THTileMapManager.TILE_WIDTH, DAMAGE_PIXEL_RADIUS, AFTERSHOCK_PERIOD);
+            ScaleExplosion(exp, THConstants.TILE_WIDTH, DAMAGE_PIXEL_RADIUS, AFTERSHOCK_PERIOD);
 
             // Slow shockwave effect
             var sw2 = DalviLin.GetGameplay().GetEffectsManager().StartExplosion("GudAnnaShockwaveSlow",
@@ -396,7 +396,7 @@ namespace WelveRex
                                                                              this,
                                                                              mHero,
                                                                              mHero.GetAllegiance());
-            ScaleExplosion(sw2, THTileMapManager.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, SHOCKWAVE_FRAMES);
+            ScaleExplosion(sw2, THConstants.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, SHOCKWAVE_FRAMES);
 
             // Play sound effects
             GetDetonationSound().Play();
@@ -510,7 +510,7 @@ namespace WelveRex
                         float l = mDamageFrameCount / DAMAGE_FRAMES;
                         // The damage circle grows from one tile (16 px) to 80 px while
                         // mDamageFrameCount counts down from 18 to 0.
-                        var size = MathHelper.Lerp(THTileMapManager.TILE_WIDTH, DAMAGE_PIXEL_RADIUS, 1 - l);
+                        var size = MathHelper.Lerp(THConstants.TILE_WIDTH, DAMAGE_PIXEL_RADIUS, 1 - l);
                         var col = new THCollidable(mExplosionCenter, size);
                         ComputeBombCharacterCollisionAndDamage(mHero, mHero.GetAllegiance(), col, false);
 
@@ -586,7 +586,7 @@ namespace WelveRex
                                                                                                      null,
                                                                                                      mHero,
                                                                                                      mHero.GetAllegiance());
-                                    ScaleExplosion(sw, THTileMapManager.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 3 * AFTERSHOCK_PERIOD);
+                                    ScaleExplosion(sw, THConstants.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 3 * AFTERSHOCK_PERIOD);
                                 }
                                 mNumAfterShocks++;
                             }
@@ -594,7 +594,7 @@ namespace WelveRex
 
                         // The shockwave circle grows from 16 px to 160 px over SHOCKWAVE_FRAMES
                         // and only shakes loose hanging objects.
-                        float size = MathHelper.Lerp(THTileMapManager.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 1 - lerp2);
+                        float size = MathHelper.Lerp(THConstants.TILE_WIDTH, SHOCKWAVE_PIXEL_RADIUS, 1 - lerp2);
                         var col2 = new THCollidable(mExplosionCenter, size);
                         ComputeBombCharacterCollisionAndDamage(mHero, mHero.GetAllegiance(), col2, true); // Shockwave damage
                     }

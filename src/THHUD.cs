@@ -115,7 +115,7 @@ namespace WelveRex {
       RectangleF rect = RIGHTMOST_ITEM_FRAME_BOUNDS;
       for (int i = 0; i < 5; ++i) {
         mEquippedItemFrames[i] = new THWindowFrame(DalviLin.mGame.mContent, (Rectangle)rect, true, false);
-        mEquippedItemFrames[i].SetStyle(THWindowStyleEnum.TILED,
+        mEquippedItemFrames[i].SetStyle(1,
           DalviLin.mGame.GetGameConstants().mFrameOuterBorderColor,
           DalviLin.mGame.GetGameConstants().mFrameOuterBGColor, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 0, 0);
         rect.X -= RIGHTMOST_ITEM_FRAME_BOUNDS.Width + 8;
@@ -131,7 +131,7 @@ namespace WelveRex {
       }
 
       mLastSelectedItemFrame = new THWindowFrame(DalviLin.mGame.mContent, (Rectangle)LAST_USED_ITEM_FRAME_BOUNDS, true, false);
-      mLastSelectedItemFrame.SetStyle(THWindowStyleEnum.TILED,
+      mLastSelectedItemFrame.SetStyle(1,
         DalviLin.mGame.GetGameConstants().mFrameOuterBorderColor,
         DalviLin.mGame.GetGameConstants().mFrameOuterBGColor, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 0, 0);
       mLastSelectedItemSprite = new THSprite(DalviLin.mGame.GetItemFactory().GetDefaultSpriteData(), DalviLin.mGame.GetItemFactory().GetDefaultTexture());
@@ -156,7 +156,7 @@ namespace WelveRex {
       }
 
       mMapFrame  = new THWindowFrame(DalviLin.mGame.mContent, (Rectangle)MAP_FRAME_BOUNDS, true, false);
-      mMapFrame.SetStyle(THWindowStyleEnum.TILED,
+      mMapFrame.SetStyle(1,
         DalviLin.mGame.GetGameConstants().mFrameInnerBorderColor,
         DalviLin.mGame.GetGameConstants().mFrameInnerBGColor, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 0, 0);
     }
@@ -379,7 +379,7 @@ namespace WelveRex {
 
       // From IndraInBody on, one bar shows the active hero in drone colours, and the separate
       // drone bar is not updated.
-      if(mSaveData.GetAvatarState() >= THAvatarState.IndraInBody) {
+      if(mSaveData.GetAvatarState() >= THAvatarState.TRAPPED_AS_DRONE) {
         mIndraHealthBarUI.SetColor(DRONE_HEALTH_COLOR);
       } else {
         mIndraHealthBarUI.SetColor(INDRA_HEALTH_COLOR);
@@ -392,7 +392,7 @@ namespace WelveRex {
         }
       }
 
-      if(mSaveData.GetAvatarState() >= THAvatarState.IndraInBody) {
+      if(mSaveData.GetAvatarState() >= THAvatarState.TRAPPED_AS_DRONE) {
         mIndraHealthBarUI.SetHP(hero.GetHitPoints(), hero.GetMaxHitPoints());
         if(hero.GetHeroType() == THHeroType.Drone) {
           mIndraHealthBarUI.SetTexture(mDroneHealthFG, mDroneHealthBG);
@@ -427,7 +427,7 @@ namespace WelveRex {
           currentPosition.Y += 8;
         }
 
-        if (mSaveData.GetAvatarState() < THAvatarState.IndraInBody) {
+        if (mSaveData.GetAvatarState() < THAvatarState.TRAPPED_AS_DRONE) {
           if(drone.GetIsActiveHero() || drone.GetHitPoints() < drone.GetMaxHitPoints()) {
             currentPosition.Y += 8;
           }
@@ -512,7 +512,7 @@ namespace WelveRex {
       if(indra.GetStaminaPoints() < mSaveData.GetMaxStaminaPoints()) {
         mStaminaUI.CustomDraw(spriteBatch, RasterizerState.CullNone);
       }
-      if(mSaveData.GetAvatarState() < THAvatarState.IndraInBody && mSaveData.mHasDrone) {
+      if(mSaveData.GetAvatarState() < THAvatarState.TRAPPED_AS_DRONE && mSaveData.mHasDrone) {
         if(drone.GetIsActiveHero() || drone.GetHitPoints() < drone.GetMaxHitPoints()) {
           mDroneHealthBarUI.CustomDraw(spriteBatch, RasterizerState.CullNone);
         }

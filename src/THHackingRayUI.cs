@@ -10,6 +10,17 @@ namespace WelveRex
     // the NPC can be hacked or not.
     internal class THHackingRayUI
     {
+        #region Type Declarations
+
+        public enum THHackingRayUIState
+        {
+            SHOWN,
+            HIDING,
+            HIDDEN,
+        }
+
+        #endregion
+
         private THHackingRayUIState mState;
         private THHUD mHUD;
         private ContentManager mContent;

@@ -175,7 +175,7 @@ namespace WelveRex
                     c3Text.SetColor(DISABLED_COLOR);
                 }
 
-                THStatusHack statusHack = mNPC.GetStatusHack(currentHack.mType);
+                THHackEffect statusHack = mNPC.GetStatusHack(currentHack.mType);
                 // Checked after the disabled test, so an already-active hack shows in the active
                 // colour even when it is also unaffordable.
                 if(statusHack != null)

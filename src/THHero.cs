@@ -13,6 +13,12 @@ namespace WelveRex
 		protected THHeroType mHeroType;
 
 		protected bool mIsActiveHero;
+		protected bool mTargetableWhenInactive;
+
+		/// <summary>
+		/// Sum of the equipped items' wielder push-back this frame, applied by the hero states.
+		/// </summary>
+		public Vector2 mPushVector;
 
 
 		protected THSaveData mSaveData;
@@ -394,7 +400,7 @@ namespace WelveRex
 					mSaveData.EquipItem(THHeroType.Indra, def.mName, 1);
 
 					// equip the drone based on its state
-					if (mSaveData.GetAvatarState() == THAvatarState.MELTED)
+					if (mSaveData.GetAvatarState() == THAvatarState.NORMAL)
 					{
 						mSaveData.EquipItem(THHeroType.Drone, "ExitDrone", 1);
 					}
@@ -1118,7 +1124,7 @@ namespace WelveRex
 			SetState(THHeroStates.IDLE);
 		}
 
-		internal void PlayIdleAnim(bool restart)
+		internal void PlayIdleAnim(bool restart = false)
 		{
 			if (mInput.ActionDown(THInputActions.LockPosition) && mSprite.HasAnimation("LockPositionStanding"))
 			{
@@ -1426,7 +1432,7 @@ namespace WelveRex
 			}
 			else if (mRequestedFacing == THFacingDirs.Left)
 			{
-				if (aimingDir == THAimingDirs.H || aimingDir == THAimingDirs.None)
+				if (aimingDir == THAimingDirs.H || aimingDir == THAimingDirs.NONE)
 				{
 					return MathHelper.ToRadians(180);
 				}
@@ -1483,7 +1489,7 @@ namespace WelveRex
 		/// </summary>
 		public virtual void UpdateAimingDir(float elapsedFrames)
 		{
-			if (mCurrentState.GetAimingDirOverride() != THAimingDirs.None)
+			if (mCurrentState.GetAimingDirOverride() != THAimingDirs.NONE)
 			{
 				mAimingDir = mCurrentState.GetAimingDirOverride();
 				return;
@@ -2082,9 +2088,9 @@ namespace WelveRex
 			// is dropped with the invalid sound rather than retried.
 			if (CanInterruptAttack())
 			{
-				ulong inputTest = (ulong)THInputActions.QuickItem1;
+				ulong inputTest = (ulong)THInputActions.ItemQuickSelect1;
 				// Nine quick-item actions are assumed to be consecutive bits starting at
-				// QuickItem1; the shift walks them in order.
+				// ItemQuickSelect1; the shift walks them in order.
 				for (int i = 0; i < 9; ++i)
 				{
 					if (DalviLin.mGame.mInput.ActionDepressed((THInputActions)inputTest))

@@ -211,7 +211,7 @@ namespace WelveRex
                     jumpState.Init(mHero, THJumpSubState.STARTJUMP, THJumpSourceState.DEFAULT);
                     return jumpState.Update(elapsedFrames);
                 }
-                else if (canInterruptAttack && mHero.mMovingDir != THFacingDirs.IDLE && mHero.HasState(THHeroStates.CROUCHWALK))
+                else if (canInterruptAttack && mHero.mMovingDir != THFacingDirs.None && mHero.HasState(THHeroStates.CROUCHWALK))
                 {
                     mHero.InterruptAttack();
                     mHero.mSprite.PlayAnimation("CrouchWalk", true);

@@ -84,7 +84,7 @@ namespace WelveRex
                 {
                     // Standing with no direction held goes to idle; holding a direction goes
                     // straight to running.
-                    if (mHero.mMovingDir == THFacingDirs.IDLE)
+                    if (mHero.mMovingDir == THFacingDirs.None)
                     {
                         mHero.mSprite.PlayAnimation("FromCrouch", true);
 
@@ -106,7 +106,7 @@ namespace WelveRex
                     }
                 }                
             }
-            else if (mHero.GetInput().ActionDown(THInputActions.LockPosition) || mHero.mMovingDir == THFacingDirs.IDLE)
+            else if (mHero.GetInput().ActionDown(THInputActions.LockPosition) || mHero.mMovingDir == THFacingDirs.None)
             {
                 THRoom rm = DalviLin.GetGameplay().GetCurrentRoom();
                 if (rm.EnteredDoorFromAbove(mHero))

@@ -122,7 +122,7 @@ namespace WelveRex
             }
             else if (canChangeState && !mHero.GetInput().ActionDown(THInputActions.LockPosition))
             {
-                if (canInterruptAttack && mHero.mMovingDir != THFacingDirs.IDLE)
+                if (canInterruptAttack && mHero.mMovingDir != THFacingDirs.None)
                 {
                     bool canMoveImmediately = false;
                     

@@ -318,7 +318,7 @@ namespace WelveRex
                                 {
                                     sprite.PlayAnimation("WalkingLand", restart);
                                 }
-                                mHero.mSprite.QueueAnimation("Ambulate", AnimAction.Action_LoopAnimationSynced);
+                                mHero.mSprite.QueueAnimation("Ambulate", 0);
                             }
                             else
                             {
@@ -392,12 +392,12 @@ namespace WelveRex
                     mHero.HasState(THHeroStates.CROUCH))
                 {
                     mHero.mSprite.PlayAnimation(weapon.GetCharacterCrouchingAnimation(), false);
-                    mHero.mSprite.QueueAnimation("Crouch", AnimAction.Action_LoopAnimation);
+                    mHero.mSprite.QueueAnimation("Crouch", 0);
                     return mHero.SetState(THHeroStates.CROUCH);
                 }
                 SetSubState(THJumpSubState.LAND, true);
                 mHero.mSprite.PlayAnimation(weapon.GetCharacterStandingAnimation(), false);
-                mHero.mSprite.QueueAnimation("Idle", AnimAction.Action_LoopAnimation);
+                mHero.mSprite.QueueAnimation("Idle", 0);
                 return mHero.SetState(THHeroStates.IDLE);
             }
 
@@ -452,13 +452,13 @@ namespace WelveRex
                 {
                     mHero.InterruptAttack();
                     mHero.mSprite.PlayAnimation("ToCrouch", true);
-                    mHero.mSprite.QueueAnimation("Crouch", AnimAction.Action_LoopAnimation);
+                    mHero.mSprite.QueueAnimation("Crouch", 0);
                     return mHero.SetState(THHeroStates.CROUCH);
                 }
             }
             mRunning = false;
             SetSubState(THJumpSubState.LAND, true);
-            mHero.mSprite.QueueAnimation("Idle", AnimAction.Action_LoopAnimation);
+            mHero.mSprite.QueueAnimation("Idle", 0);
             THHeroIdleState state = mHero.SetState(THHeroStates.IDLE) as THHeroIdleState;
             return state.Init(mHero, skipLandAnimation, false);
         }
@@ -750,7 +750,7 @@ namespace WelveRex
 
             float newXSpeed;
             // Update position.
-            if (!mUseMomentum || (mHero.GetCurrentWorldType() == THWorldType.OuterWorld) && (mSourceState != THJumpSourceState.ZIPPING && mSourceState != THJumpSourceState.TURBO_ZIPPING))
+            if (!mUseMomentum || (mHero.GetCurrentWorldType() == THWorldLayerType.Outside) && (mSourceState != THJumpSourceState.ZIPPING && mSourceState != THJumpSourceState.TURBO_ZIPPING))
             {
                 if (lockPosition)
                 {

@@ -8,6 +8,17 @@ namespace WelveRex
     /// </summary>
     class THHeroSwimState : THHeroState
     {
+        #region Type Declarations
+
+        internal enum THSwimSubState
+        {
+            SWIM,
+            TREAD_WATER,
+            DROWN,
+        }
+
+        #endregion
+
         /// <summary>
         /// Negative Y is upward, so this pushes the hero up each frame. For example, after 10
         /// frames from rest the vertical velocity is -0.25.

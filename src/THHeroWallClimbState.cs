@@ -376,7 +376,7 @@ namespace WelveRex
 						else
 						{
 							tileIndex = tileMapGroup.GetTileIndexAtPixel(grabPos.X,grabPos.Y);
-							if(tileMapGroup.GetCollisionShape(tileIndex) != THCollisionBasis.NONE)
+							if(tileMapGroup.GetCollisionShape(tileIndex) != THTileCollisionShape.SQUARE)
 							{
 								stop = true;
 							}
@@ -395,7 +395,7 @@ namespace WelveRex
 						else
 						{
 							tileIndex = tileMapGroup.GetTileIndexAtPixel(basePos.X,basePos.Y);
-							if(tileMapGroup.GetCollisionShape(tileIndex) != THCollisionBasis.NONE)
+							if(tileMapGroup.GetCollisionShape(tileIndex) != THTileCollisionShape.SQUARE)
 							{
 								stop = true;
 							}

@@ -54,7 +54,7 @@ namespace WelveRex
 			}
 			
 			//without a direction, presume the damage is horizontal and comes from the facing side
-			if(collisionDirs == THCollisionDirs.NONE)
+			if(collisionDirs == THCollisionDirs.None)
 			{
 				if(this.mHero.mFacing == THFacingDirs.Left)
 				{
@@ -228,7 +228,7 @@ namespace WelveRex
 						THSaveData save = DalviLin.mGame.GetCurrentSave();
 
 						//update deaths
-						if(this.mHero.GetHeroType() == THHeroType.Indra || save.GetAvatarState() >= THAvatarState.Showed)
+						if(this.mHero.GetHeroType() == THHeroType.Indra || save.GetAvatarState() >= THAvatarState.TRAPPED_AS_DRONE)
 						{
 							save.mNumDeaths += 1;
 						}

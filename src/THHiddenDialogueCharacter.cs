@@ -29,7 +29,7 @@ namespace WelveRex
 		{
 			// Speech is anchored at the centre of the collision bounds, as there is no sprite to
 			// take a mouth from.
-			return mWorldCollision.GetBounds().Center;
+			return GetWorldCollisionBounds().GetCenter();
 		}
 
 		protected override void UpdateInternal(float elapsedFrames)

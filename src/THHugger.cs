@@ -198,9 +198,9 @@ namespace WelveRex
                             if ( mLeechPeriods >= LEECH_PERIODS ) {
                                 BeginDeath();
                             }
-                            int result = DalviLin.GetGameplay().GetHero().LeechDamage(
+                            THDamageResult result = DalviLin.GetGameplay().GetHero().LeechDamage(
                                 (int)mNPCData.mMeleeWeapon.mDamage );
-                            if ( result != 0 ) {
+                            if ( result != THDamageResult.NONE ) {
                                 GetAdditionalSound( "Roar1" ).Play();
                             }
                         }

@@ -5,6 +5,17 @@ namespace WelveRex
     [THFactory(typeof(THHydroThermalDrone))]
     internal class THHydroThermalDrone : THPowerCollectorDrone
     {
+        #region Type Declarations
+
+        enum THHydroThermalDroneState
+        {
+            IDLE,
+            FLEE,
+            RETURN,
+        }
+
+        #endregion
+
         private const float SPEED = 2f;
 
         private const float FLEE_RADIUS = 120f;

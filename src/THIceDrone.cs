@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using WelveRex.Events;
 
 namespace WelveRex
 {
@@ -15,6 +14,18 @@ namespace WelveRex
     [THFactory(typeof(THIceDrone))]
     class THIceDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THIceDroneState
+        {
+            IDLE,
+            TOSUBMERGED,
+            TOSURFACE,
+            DRIVE,
+        }
+
+        #endregion
+
         #region Factory
 
         public static void AddToFactory()

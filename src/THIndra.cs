@@ -13,6 +13,16 @@ namespace WelveRex
 	/// </summary>
 	class THIndra : THHero
 	{
+		#region Type Declarations
+
+		enum THDroneControlState
+		{
+			ACTIVE,
+			INACTIVE,
+		}
+
+		#endregion
+
 		private THNanoSwarm mSpawnSwarm;
 		private THNanoSwarm mTransformSwarm;
 		private THDroneControlState mDroneControlState;
@@ -411,9 +421,9 @@ namespace WelveRex
 
 		protected override void UpdateInternal(float elapsedFrames)
 		{
-			// Health regenerates only while unpaused, active, and in dialog mode. The drone's
+			// Health regenerates only while unpaused, active, and in the NORMAL avatar state. The drone's
 			// regen timer drives it.
-			if (!this.mPaused && this.GetIsActiveHero() && this.mSaveData.GetAvatarState() == THAvatarState.DialogMode) // Dialog Mode regens health
+			if (!this.mPaused && this.GetIsActiveHero() && this.mSaveData.GetAvatarState() == THAvatarState.NORMAL)
 			{
 				DalviLin.GetGameplay().GetDrone().UpdateHPRegen(elapsedFrames);
 			}
@@ -449,7 +459,7 @@ namespace WelveRex
 		/// </summary>
 		public override void Draw(SpriteBatch spriteBatch, THCamera camera, Effect effect)
 		{
-			if (!this.mbIsVisible) return;
+			if (!this.mIsVisible) return;
 			foreach (THWeapon weapon in mAllItems)
 			{
 				if (weapon.RequiresUpdate())

@@ -9,6 +9,27 @@ namespace WelveRex
 [THFactory(typeof(THIndraApocalypse))]
 class THIndraApocalypse : THNPC
 {
+	#region Type Declarations
+
+	enum THIndraApocalypseState
+	{
+		SWARM_LEAVES,
+		DIALOGUE3,
+		SWARMCOALESCE,
+		AWAITINGSPAWN,
+		DEATH,
+		DIALOGUE2,
+		IDLE,
+		RUN,
+		MELEE,
+		JUMP,
+		THROW,
+		DIALOGUE1,
+		SWARM_EXPANDS,
+	}
+
+	#endregion
+
 	enum THIndraApocalypseAction
 	{
 		MELEE,

@@ -13,6 +13,16 @@ namespace WelveRex
 	[THFactory(typeof(THIndraHallucination))]
 	class THIndraHallucination : THNPC
 	{
+		#region Type Declarations
+
+		enum THIndraHallucinationState
+		{
+			LEAVE,
+			IDLE,
+		}
+
+		#endregion
+
 		private THIndraHallucinationState mState;
 		private const float LEAVE_RANGE = 200.0f;
 		private const float SPEED = 2.0f;

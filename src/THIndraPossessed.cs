@@ -1,5 +1,3 @@
-using TH.GUI;
-using TH.Sprites;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -14,6 +12,15 @@ namespace WelveRex
     [THFactory(typeof(THIndraPossessed))]
     class THIndraPossessed : THNPC
     {
+        #region Type Declarations
+
+        enum THIndraPossessedState
+        {
+            IDLE,
+        }
+
+        #endregion
+
         private THIndraPossessedState mState;
         private THNanoSwarm mSwarm;
 
@@ -103,7 +110,7 @@ namespace WelveRex
 
         public override void Draw(SpriteBatch spriteBatch, THCamera camera, Effect effect)
         {
-            if (bi)
+            if (mIsVisible)
                 base.Draw(spriteBatch, camera, effect);
         }
 

@@ -15,7 +15,7 @@ namespace WelveRex
 		{
 			// Created only when the saved avatar state is not HUMAN; otherwise null places
 			// nothing.
-			if (DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarMode.HUMAN)
+			if (DalviLin.mGame.GetCurrentSave().GetAvatarState() != THAvatarState.NORMAL)
 			{
 				return new THIndraSleeping(content, npcData, mapObject, position, flipH);
 			}

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Content;
 
 using Microsoft.Xna.Framework.Graphics;
 
-using Microsoft.Assets;
 
 
 using Spine;

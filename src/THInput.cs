@@ -9,6 +9,16 @@ namespace WelveRex
 {
 	class THInput
     {
+		#region Type Declarations
+
+		enum THInputDeviceType
+		{
+			GAMEPAD,
+			KEYBOARD,
+		}
+
+		#endregion
+
 		public GamePadState mGamePadState = default(GamePadState);
 
 		public KeyboardState mKeyboardState = default(KeyboardState);

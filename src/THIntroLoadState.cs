@@ -198,7 +198,7 @@ namespace WelveRex
 				case THIntroLoadSubState.BEGIN_PLAY:
 				{
 					THRoom curRoom = DalviLin.GetGameplay().GetCurrentRoom();
-					Vector2 roomCenter = curRoom.GetPixelBounds().Center;
+					Vector2 roomCenter = curRoom.GetPixelBounds().Center.ToVector2();
 
 					// Saving the hero's landed position makes a reload respawn the hero at the
 					// landing spot.

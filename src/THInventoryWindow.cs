@@ -88,7 +88,7 @@ class THInventoryWindow:THWindow
     public THInventoryWindow(ContentManager content, RectangleF bounds, bool startOpen)
     :base(content, bounds, startOpen, false)
     {
-        SetStyle((byte)THWindowFrameStyle.THWINDOW_RENDER_BG,
+        SetStyle(1,
                  DalviLin.mGame.GetGameConstants().mFrameOuterBorderColor,
                  DalviLin.mGame.GetGameConstants().mFrameOuterBGColor, 
                  THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 
@@ -107,7 +107,7 @@ class THInventoryWindow:THWindow
                                                                     EQUIPMENT_FRAME_WIDTH,
                                                                     EQUIPMENT_FRAME_HEIGHT),
                                                      true, false);
-        mEquipmentFrame.SetStyle((byte)THWindowFrameStyle.THWINDOW_RENDER_BG,
+        mEquipmentFrame.SetStyle(1,
                                      DalviLin.mGame.GetGameConstants().mFrameInnerBorderColor,
                                      DalviLin.mGame.GetGameConstants().mFrameInnerBGColor,
                                      THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 
@@ -120,7 +120,7 @@ class THInventoryWindow:THWindow
                                                                   ITEMS_FRAME_WIDTH,
                                                                   ITEMS_FRAME_HEIGHT),
                                                    true, false);
-        mItemsFrame.SetStyle((byte)THWindowFrameStyle.THWINDOW_RENDER_BG,
+        mItemsFrame.SetStyle(1,
                                  DalviLin.mGame.GetGameConstants().mFrameInnerBorderColor,
                                  DalviLin.mGame.GetGameConstants().mFrameInnerBGColor,
                                  THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 
@@ -134,7 +134,7 @@ class THInventoryWindow:THWindow
                                                                      EQUIPPED_FRAME_WIDTH,
                                                                      EQUIPPED_FRAME_HEIGHT),
                                                       true, false);
-        mEquippedFrame.SetStyle((byte)THWindowFrameStyle.THWINDOW_RENDER_BG,
+        mEquippedFrame.SetStyle(1,
                                     DalviLin.mGame.GetGameConstants().mFrameInnerBorderColor,
                                     DalviLin.mGame.GetGameConstants().mFrameInnerBGColor,
                                     THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 
@@ -865,10 +865,10 @@ class THInventoryWindow:THWindow
                     mItemMessage.Open(true);
                 }
                 Vector2 pointerPos = mItemCursorGroup.GetCurrentStop().GetPosition();
-                // Walks QuickSelect1 onward by shifting one bit each time. This relies on the
+                // Walks ItemQuickSelect1 onward by shifting one bit each time. This relies on the
                 // QuickSelect actions being consecutive single-bit flags, one per mQuickSelect
                 // entry (10).
-                UInt64 btnMask = (UInt64)THInputActions.QuickSelect1;
+                UInt64 btnMask = (UInt64)THInputActions.ItemQuickSelect1;
                 for(int i=0; i<mQuickSelect.Length; ++i)
                 {
                     if(DalviLin.mGame.mInput.ActionDepressed((THInputActions)btnMask))

@@ -3,8 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Pathfinder;
-using THEngine;
 
 namespace WelveRex
 {

@@ -11,6 +11,18 @@ class JormFlags
 [THFactory(typeof(THJorm))]
 class THJorm : THNPC
 {
+    #region Type Declarations
+
+    enum JormMovingDirs
+    {
+        DOWN,
+        UP,
+        Left,
+        Right,
+    }
+
+    #endregion
+
     public static void AddToFactory()
     {
         THNPCFactory.AddDelegate("THJorm", Create);
@@ -43,9 +55,9 @@ class THJorm : THNPC
         Vector2 tilePos =
             new Vector2(
                 (float)(Math.Floor(
-                    (position.X) / (THDefinitions.TileWidth))),
+                    (position.X) / (THConstants.TILE_WIDTH_PIXELS))),
                 (float)(Math.Floor(
-                    (position.Y - 1) / (THDefinitions.TileHeight))));
+                    (position.Y - 1) / (THConstants.TILE_HEIGHT_PIXELS))));
 
         // Solid neighbours are checked in the order left, right, above. With none, the crawler
         // sits on the floor.
@@ -55,7 +67,7 @@ class THJorm : THNPC
             // Attach to left
             Attach(THCollisionDirs.Left);
             // Snaps against the wall's tile edge and lifts 8 px off the floor.
-            mPosition.X = tilePos.X * THDefinitions.TileWidth;
+            mPosition.X = tilePos.X * THConstants.TILE_WIDTH_PIXELS;
             mPosition.Y -= 8;
             mMovingDir = JormMovingDirs.DOWN;
             mVelocity.Y = mSpeed;
@@ -65,7 +77,7 @@ class THJorm : THNPC
         {
             // Attach to right
             Attach(THCollisionDirs.Right);
-            mPosition.X = (tilePos.X + 1) * THDefinitions.TileWidth;
+            mPosition.X = (tilePos.X + 1) * THConstants.TILE_WIDTH_PIXELS;
             mPosition.Y -= 8;
             mMovingDir = JormMovingDirs.UP;
             mVelocity.Y = -mSpeed;
@@ -74,7 +86,7 @@ class THJorm : THNPC
                      .GetTilePassableOrPlatform(new Vector2(tilePos.X, tilePos.Y - 1)))
         {
             // Attach to top
-            mPosition.Y = tilePos.Y * THDefinitions.TileHeight;
+            mPosition.Y = tilePos.Y * THConstants.TILE_HEIGHT_PIXELS;
             Attach(THCollisionDirs.Top);
             mMovingDir = JormMovingDirs.Left;
             mVelocity.X = -mSpeed;
@@ -172,7 +184,7 @@ class THJorm : THNPC
                         mPosition = results.mCollisionPos;
                         // Rounding to the tile width keeps the new wall contact on the grid so
                         // later probes hit the wall edge.
-                        mPosition.X = THUtil.Round(mPosition.X, THDefinitions.TileWidth);
+                        mPosition.X = THUtil.Round(mPosition.X, THConstants.TILE_WIDTH_PIXELS);
                         Attach(THCollisionDirs.Left);
                         mMovingDir = JormMovingDirs.DOWN;
                     }
@@ -193,7 +205,7 @@ class THJorm : THNPC
                         mVelocity.X = 0;
                         mVelocity.Y = -mSpeed;
                         mPosition = results.mCollisionPos;
-                        mPosition.X = THUtil.Round(mPosition.X, THDefinitions.TileWidth);
+                        mPosition.X = THUtil.Round(mPosition.X, THConstants.TILE_WIDTH_PIXELS);
                         Attach(THCollisionDirs.Right);
                         mMovingDir = JormMovingDirs.UP;
                     }
@@ -217,7 +229,7 @@ class THJorm : THNPC
                         mVelocity.X = -mSpeed;
                         mVelocity.Y = 0;
                         mPosition = results.mCollisionPos;
-                        mPosition.Y = THUtil.Round(mPosition.Y, THDefinitions.TileHeight);
+                        mPosition.Y = THUtil.Round(mPosition.Y, THConstants.TILE_HEIGHT_PIXELS);
                         Attach(THCollisionDirs.Top);
                         mMovingDir = JormMovingDirs.Left;
                     }
@@ -235,7 +247,7 @@ class THJorm : THNPC
                         mVelocity.X = mSpeed;
                         mVelocity.Y = 0;
                         mPosition = results.mCollisionPos;
-                        mPosition.Y = THUtil.Round(mPosition.Y, THDefinitions.TileHeight);
+                        mPosition.Y = THUtil.Round(mPosition.Y, THConstants.TILE_HEIGHT_PIXELS);
                         Attach(THCollisionDirs.Bottom);
                         mMovingDir = JormMovingDirs.Right;
                     }
@@ -259,7 +271,7 @@ class THJorm : THNPC
                         mVelocity.X = 0;
                         mVelocity.Y = -mSpeed;
                         mPosition = results.mCollisionPos;
-                        mPosition.X = THUtil.Round(mPosition.X, THDefinitions.TileWidth);
+                        mPosition.X = THUtil.Round(mPosition.X, THConstants.TILE_WIDTH_PIXELS);
                         Attach(THCollisionDirs.Right);
                         mMovingDir = JormMovingDirs.UP;
                     }
@@ -278,7 +290,7 @@ class THJorm : THNPC
                         mVelocity.X = 0;
                         mVelocity.Y = mSpeed;
                         mPosition = results.mCollisionPos;
-                        mPosition.X = THUtil.Round(mPosition.X, THDefinitions.TileWidth);
+                        mPosition.X = THUtil.Round(mPosition.X, THConstants.TILE_WIDTH_PIXELS);
                         Attach(THCollisionDirs.Left);
                         mMovingDir = JormMovingDirs.DOWN;
                     }
@@ -302,7 +314,7 @@ class THJorm : THNPC
                         mVelocity.X = mSpeed;
                         mVelocity.Y = 0;
                         mPosition = results.mCollisionPos;
-                        mPosition.Y = THUtil.Round(mPosition.Y, THDefinitions.TileHeight);
+                        mPosition.Y = THUtil.Round(mPosition.Y, THConstants.TILE_HEIGHT_PIXELS);
                         Attach(THCollisionDirs.Bottom);
                         mMovingDir = JormMovingDirs.Right;
                     }
@@ -321,7 +333,7 @@ class THJorm : THNPC
                         mVelocity.X = -mSpeed;
                         mVelocity.Y = 0;
                         mPosition = results.mCollisionPos;
-                        mPosition.Y = THUtil.Round(mPosition.Y, THDefinitions.TileHeight);
+                        mPosition.Y = THUtil.Round(mPosition.Y, THConstants.TILE_HEIGHT_PIXELS);
                         Attach(THCollisionDirs.Top);
                         mMovingDir = JormMovingDirs.Left;
                     }

@@ -85,7 +85,7 @@ namespace WelveRex
 
 			THLanguageOption mLanguage = DalviLin.mGame.GetLanguage();
 			// These languages use the medium font for the small labels.
-			if (mLanguage == THLanguageOption.THAI || mLanguage == THLanguageOption.VIETNAMESE)
+			if (mLanguage == THLanguageOption.Chinese || mLanguage == THLanguageOption.Japanese)
 				mSmallFont = DalviLin.mGame.GetMediumFont();
 			else
 				mSmallFont = DalviLin.mGame.GetSmallFont();
@@ -464,7 +464,7 @@ namespace WelveRex
 
 							// Only an out-of-space failure keeps the window open. Any other error
 							// still closes it.
-							if (THSaveManager.GetSaveResult() != THSaveResult.NO_ERROR && THSaveManager.mSaveResultDirty)
+							if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty)
 							{
 								THSaveManager.mSaveResultDirty = false;
 
@@ -518,7 +518,7 @@ namespace WelveRex
 
 									// Same save-result handling as Back. On out-of-space, the
 									// window stays open and the invalid sound plays.
-									if (THSaveManager.GetSaveResult() != THSaveResult.NO_ERROR && THSaveManager.mSaveResultDirty)
+									if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty)
 									{
 										THSaveManager.mSaveResultDirty = false;
 
@@ -572,7 +572,7 @@ namespace WelveRex
 
 									var res = true;
 
-									if (THSaveManager.GetSaveResult() != THSaveResult.NO_ERROR && THSaveManager.mSaveResultDirty)
+									if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty)
 									{
 										THSaveManager.mSaveResultDirty = false;
 
@@ -599,9 +599,9 @@ namespace WelveRex
 								DalviLin.mGame.mAudio.mEnterTextSound.Play();
 
 								//determine selection
-								int selection = mCursorPos.X * KEY_ROWS + mCursorPos.Y;
+								int keySelection = mCursorPos.X * KEY_ROWS + mCursorPos.Y;
 
-								mCurrentAction = mActionOrder[selection];
+								mCurrentAction = mActionOrder[keySelection];
 
 								mHelpText.SetText(DalviLin.mGame.GetText().GetText("INPUT_HELP_MAP"));
 								mHelpText.SetVisible(true);

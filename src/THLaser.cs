@@ -59,7 +59,7 @@ namespace WelveRex
                 mIndices[temp++] = (short)(stemp + 3);
                 mIndices[temp++] = (short)(stemp + 2);
                 mVertexBuffer = new DynamicVertexBuffer(DalviLin.mGame.GraphicsDevice, THLaserVertex.VertexDeclaration, mVertices.Length, BufferUsage.WriteOnly);
-                mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short), mIndices.Length, BufferUsage.WriteOnly);
+                mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits, mIndices.Length, BufferUsage.WriteOnly);
             }
             if (impactAnimation != null)
             {

@@ -8,6 +8,14 @@ namespace WelveRex
 	}
 	internal class THLeaderboardManager
 	{
+		#region Type Declarations
+
+		internal enum THLeaderboardScope
+		{
+		}
+
+		#endregion
+
 		internal void Init()
 		{
 		}

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.Linq;
-using THEngCore;
 
 namespace WelveRex
 {
@@ -53,7 +52,7 @@ namespace WelveRex
         private float mZigZagScale = 1.0f;
         private float mDamageFrames = 0.0f;
 
-        public THLightningBolt(THWeapon weapon, ContentManager content, Texture2D texture, float width, THSpriteData spriteData, Texture2D spriteTexture, string impactAnimation)
+        public THLightningBolt(THWeapon weapon, ContentManager content, Texture2D texture, float width, THSpriteData spriteData, Texture2D spriteTexture, string impactAnimation = null)
         {
             mWeapon = weapon;
             mLightningTexture = texture;
@@ -85,7 +84,7 @@ namespace WelveRex
             }
 
             mVertexBuffer = new VertexBuffer(DalviLin.mGame.GraphicsDevice, THLaserVertex.VertexDeclaration, mVertices.Length, BufferUsage.WriteOnly);
-            mIndexBuffer = new IndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short), mIndices.Length, BufferUsage.WriteOnly);
+            mIndexBuffer = new IndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits, mIndices.Length, BufferUsage.WriteOnly);
 
             if (impactAnimation != null)
             {

@@ -11,6 +11,22 @@ namespace WelveRex
 	[THFactory(typeof(THLostMeridian))]
 	class THLostMeridian : THNPC
 	{
+		#region Type Declarations
+
+		internal enum THLostMeridianState
+		{
+			PAUSE1,
+			WAIT_FOR_SWARM,
+			SPRITE_FLASH_PLAYS,
+			FADE_FROM_WHITE,
+			PAUSE2,
+			PAUSE3,
+			DIALOGUE,
+			LEAVE,
+		}
+
+		#endregion
+
 		const float PAUSE1_TICKS = 150.0f;
 		const float PAUSE2_TICKS = 60.0f;
 		const float PAUSE3_TICKS = 30.0f;
@@ -50,7 +66,7 @@ namespace WelveRex
 		{
 			// Spawns only once the avatar state is past HUMAN and the key point is not yet saved.
 			// Returning null means no NPC is placed.
-			if (DalviLin.mGame.GetCurrentSave().GetAvatarState() > THAvatarState.HUMAN)
+			if (DalviLin.mGame.GetCurrentSave().GetAvatarState() > THAvatarState.NORMAL)
 			{
 				if (!DalviLin.mGame.GetCurrentSave().IsCompleted("LostMeridian"))
 				{

@@ -6,6 +6,16 @@ using System.Collections.Generic;
 namespace WelveRex {
     [THFactory(typeof(THMantaBoss))]
     class THMantaBoss : THBoss {
+        #region Type Declarations
+
+        enum THMantaBossState
+        {
+            HOVER,
+            BOMBING,
+        }
+
+        #endregion
+
         public float mElapsedFrames;
         THWeapon mAuxWeapon;
         THWeapon mBombWeapon;

@@ -32,7 +32,7 @@ namespace WelveRex
         public override bool Update(float elapsedFrames, float elapsedMusicFrames)
         {
             // are we done with the message box?
-            if (mMessageBox.UpdateLoop(elapsedFrames) == THMessageBox.THState.CLOSED)
+            if (mMessageBox.UpdateLoop(elapsedFrames) != THMessageboxResult.CONTINUE)
             {                
                 DalviLin.mGame.SetGameplayPaused(false);
                 return false;

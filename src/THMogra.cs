@@ -8,6 +8,17 @@ namespace WelveRex
     /// </summary>
     class THMogra : THNPC
     {
+        #region Type Declarations
+
+        enum THMograState
+        {
+            FALL,
+            WALK,
+            IDLE,
+        }
+
+        #endregion
+
         #region Constants
 
         private const float AGGRO_RANGE_X = 16.0f;

@@ -74,7 +74,7 @@ namespace WelveRex
         private List<THMSCollisionData> mCollisionData = null;
         private Dictionary<string, THMSCollisionData> mCollisionDictionary = null;
         private List<THMSMuzzleData> mMuzzleData = null;
-        private THCollidable mWorldCollisionBounds = null;
+        private THCollidable mWorldCollisionBounds = default;
 
         // Muzzle helpers.
         private List<THMSMuzzleData> mOutMuzzles = null;
@@ -460,7 +460,7 @@ namespace WelveRex
         }
 
         public float GetPreviousFrame() { return mCurrentAnimationState.mPreviousFrameCount; }
-        public float GetCurrentFrame() { return mCurrentAnimationState.mFrameCount; }
+        public new float GetCurrentFrame() { return mCurrentAnimationState.mFrameCount; }
         internal void SetPauseTransformAnimation(bool onoff) { mPauseTransformAnimation = onoff; }
         public bool GetPauseTransformAnimation() { return mPauseTransformAnimation; }
         internal void SetPauseProxyAnimation(bool onoff) { mPauseProxyAnimation = onoff; }

@@ -8,6 +8,21 @@ namespace WelveRex
     /// </summary>
     class THMutant : THNPC
     {
+        #region Type Declarations
+
+        enum THMutantState
+        {
+            SLEEP,
+            UNDERGROUND,
+            IDLE,
+            JUMP,
+            TONGUE,
+            DYING,
+            RUN,
+        }
+
+        #endregion
+
         #region Constants
 
         private const float WAKEUP_RANGE = 32.0f;

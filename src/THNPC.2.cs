@@ -11,7 +11,7 @@ namespace WelveRex
     // Variables
     protected THNPCData mNPCData;
     protected THNPCSaveData mNPCSaveData; // only used for persistent NPCs
-    protected THMapObject bh;
+    protected THMapObject mMapObject;
 
     protected THWeapon mMeleeWeapon;
     private THSkewerList mMeleeSkewerList;
@@ -53,7 +53,7 @@ namespace WelveRex
     {
       if (mapObject != null)
       {
-        bh = mapObject;
+        mMapObject = mapObject;
         if (npcData.mPersistent)
         {
           // Persistent NPCs reuse the save record keyed by the map object ID and create and

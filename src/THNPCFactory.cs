@@ -158,7 +158,7 @@ namespace WelveRex
 
         // Use the given map object data, but spawn the named NPC at the specified position
         public THNPC Create(ContentManager content, THMapObject mapObject, string name, Vector2 position,
-                            bool flipH, bool flipV)
+                            bool flipH = false, bool flipV = false)
         {
             if (mNPCData.ContainsKey(name))
             {

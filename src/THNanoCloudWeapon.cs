@@ -4,11 +4,9 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using Octodad.External.SimpleJSON;
 
 // expand
 // swarm
@@ -18,6 +16,18 @@ namespace WelveRex
     [THFactory(typeof(THNanoCloudWeapon))]
     class THNanoCloudWeapon : THWeapon
     {
+        #region Type Declarations
+
+        enum THNanoCloudState
+        {
+            EXPAND,
+            COALESCE,
+            NONE,
+            SWIRL,
+        }
+
+        #endregion
+
         private const float SWARM_EXPAND_FRAMES = 30.0f;
         private const float SWARM_RADIUS = 24.0f;
         private const float LAG_BUILD_FRAMES = 30.0f;
@@ -127,7 +137,7 @@ namespace WelveRex
             THRectanglePhysics.ComputeCharacterVersusRoomCollision(mHero, room, c, collider, Vector2.Zero, 1.0f, false, out results);
 
             // An early result if we do not have any collision.
-            if (results.mCollisionDirs != THDirection.NONE)
+            if (results.mCollisionDirs != THCollisionDirs.None)
             {
                 // A push-out longer than 8 units means the space is too tight, so coalescing is
                 // refused.
@@ -138,7 +148,7 @@ namespace WelveRex
                     // collision.
                     THRectanglePhysics.ComputeCharacterVersusRoomCollision(mHero, room, c, collider, Vector2.Zero, 1.0f, false, out results);
 
-                    if (results.mCollisionDirs == THDirection.NONE)
+                    if (results.mCollisionDirs == THCollisionDirs.None)
                     {
                         rtn = true;
                     }

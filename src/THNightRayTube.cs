@@ -141,7 +141,7 @@ namespace WelveRex
 							mSpawners[i].SetPosition(position);
 							mSpawners[i].SetEmissionScale(1.0f);
 							// Steam points straight up, opposite +Y, which is down on screen.
-							float angle = THUtil.GetAngleFromVector(0 - Vector2.UnitY);
+							float angle = THUtil.GetAngleFromVector(-Vector2.UnitY);
 							mSpawners[i].SetRotation(angle);
 						}
 

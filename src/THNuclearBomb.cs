@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Assets;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -11,6 +10,16 @@ namespace WelveRex
     [THFactory(typeof(THNuclearBomb))]
     class THNuclearBomb : THNPC
     {
+        #region Type Declarations
+
+        enum THNuclearBombState
+        {
+            COUNTDOWN,
+            NORMAL,
+        }
+
+        #endregion
+
         private THSprite[] mAlarms = new THSprite[4];
 
 

@@ -408,7 +408,7 @@ namespace WelveRex
                         if (result)
                         {
                             DalviLin.mGame.mAudio.mDialogCloseSound.Play();
-                            mNextState = new THTitleState(mDeviceManager, mContent);
+                            mNextState = new THTitleState(mDeviceManager, mContent, false);
                             mSubState = THOptionsSubState.FADE_OUT;
                         }
                     }
@@ -437,7 +437,7 @@ namespace WelveRex
                             else if (mCursorGroup.GetCurrentStop() == mControllerConfigurationText)
                             {
                                 // Open Controller configuration options
-                                mGenericConfigWindow = new THControllerConfigWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION));
+                                mGenericConfigWindow = new THControllerConfigWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION), false);
                                 mGenericConfigWindow.Initialize();
                                 mGenericConfigWindow.Open(true);
                                 mSubState = THOptionsSubState.CONFIG_WINDOW;
@@ -445,7 +445,7 @@ namespace WelveRex
                             else if (mCursorGroup.GetCurrentStop() == mKeyboardConfigurationText)
                             {
                                 // Open keyboard configuration options
-                                mGenericConfigWindow = new THKeyboardConfigWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION));
+                                mGenericConfigWindow = new THKeyboardConfigWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION), false);
                                 mGenericConfigWindow.Initialize();
                                 mGenericConfigWindow.Open(true);
                                 mSubState = THOptionsSubState.CONFIG_WINDOW;
@@ -453,7 +453,7 @@ namespace WelveRex
                             else if (mCursorGroup.GetCurrentStop() == mVideoText)
                             {
                                 // Open video options
-                                mGenericConfigWindow = new THVideoOptionsWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION));
+                                mGenericConfigWindow = new THVideoOptionsWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION), false);
                                 mGenericConfigWindow.Initialize();
                                 mGenericConfigWindow.Open(true);
                                 mSubState = THOptionsSubState.CONFIG_WINDOW;
@@ -461,7 +461,7 @@ namespace WelveRex
                             else if (mCursorGroup.GetCurrentStop() == mAudioText)
                             {
                                 // Open audio options
-                                mGenericConfigWindow = new THAudioOptionsWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION));
+                                mGenericConfigWindow = new THAudioOptionsWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION), false);
                                 mGenericConfigWindow.Initialize();
                                 mGenericConfigWindow.Open(true);
                                 mSubState = THOptionsSubState.CONFIG_WINDOW;
@@ -469,7 +469,7 @@ namespace WelveRex
                             else if (mCursorGroup.GetCurrentStop() == mAccessibilityText)
                             {
                                 // Open accessibility options
-                                mGenericConfigWindow = new THAccessibilityWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION));
+                                mGenericConfigWindow = new THAccessibilityWindow(mContent, new RectangleF(0, 0, THGraphics.HORZ_RESOLUTION, THGraphics.VERT_RESOLUTION), false);
                                 mGenericConfigWindow.Initialize();
                                 mGenericConfigWindow.Open(true);
                                 mSubState = THOptionsSubState.CONFIG_WINDOW;

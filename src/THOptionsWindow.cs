@@ -187,7 +187,7 @@ namespace WelveRex
                             // Only a failure flagged as new is reported, and the flag is cleared
                             // at once, so the dialog is not raised again on later frames. Failures
                             // other than a full disk are not shown.
-                            if (THSaveManager.GetSaveResult() != THSaveResult.Success && THSaveManager.mSaveResultDirty)
+                            if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty)
                             {
                                 THSaveManager.mSaveResultDirty = false;
                                 if (THSaveManager.GetSaveResult() == THSaveResult.OutOfDiskSpace)
@@ -202,7 +202,7 @@ namespace WelveRex
                         }
                         else if (DalviLin.mGame.mInput.OKDepressed())
                         {
-                            THCursorStop stop = mCursorGroup.GetCurrentStop();
+                            THUIComponent stop = mCursorGroup.GetCurrentStop();
 
                             if (stop == mControllerConfigurationText)
                             {

@@ -12,6 +12,17 @@ namespace WelveRex
     /// </summary>
     class THOraca : THNPC
     {
+        #region Type Declarations
+
+        enum THOracaState
+        {
+            WALK,
+            TURN,
+            IDLE,
+        }
+
+        #endregion
+
         private const float RUN_SPEED = 6;
         private const float ATTACK_PERIOD = 24;
         private THOracaState mState = THOracaState.WALK;

@@ -96,7 +96,7 @@ namespace WelveRex
             mVertexBuffer = new DynamicVertexBuffer(DalviLin.mGame.GraphicsDevice, typeof(THParticleVertexFormat),
                 mVertices.Length, BufferUsage.WriteOnly);
 
-            mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short),
+            mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits,
                 mIndices.Length, BufferUsage.WriteOnly);
         }
 

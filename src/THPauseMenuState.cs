@@ -65,7 +65,7 @@ namespace WelveRex
             mWindow = new THWindow(DalviLin.mGame.mContent,
                 PAUSE_BOUNDS, false, false);
             mWindow.SetStyle
-                (THWindow.THWindowStyle.NORMAL,
+                (1,
                 DalviLin.mGame.GetGameConstants().mMessageBoxBorderColor,
                 DalviLin.mGame.GetGameConstants().mMessageBoxBGColor,
                 THWindowOpenCloseStyle.VERTICAL_ROLLOUT, THWindowOpenCloseStyle.VERTICAL_ROLLOUT, 0f, 0f);

@@ -78,7 +78,7 @@ namespace WelveRex
             // typeMask and flags are checked. A passable, non-damaging tile never collides.
             if ((checkPassability && !tile.GetPassable()) || (checkFlags && tile.GetDamageableBy(typeMask))) // if we are checking only for damaging tiles and this tile isn't damaging, then it is not a collision, so continue and return false
             {
-                if (tile.CollisionShape == THTileCollisionShape.FULL)
+                if (tile.CollisionShape == THTileCollisionShape.SQUARE)
                 {
                     results.mTileIndex = index;
                     results.mCollisionPos = position;
@@ -100,7 +100,7 @@ namespace WelveRex
         }
 
         /// <summary>
-        /// Faster variant that handles only impassable FULL tiles and does no range check on the
+        /// Faster variant that handles only impassable SQUARE tiles and does no range check on the
         /// index, so the position must lie inside the map.
         /// </summary>
         public static bool ComputePointCollisionSimple(Vector2 position, THTileMapGroup tileMap, out THCollisionResults results)
@@ -115,7 +115,7 @@ namespace WelveRex
 
             THCollisionTile tile = collisionTiles[index];
 
-            if (!tile.GetPassable() && tile.CollisionShape == THTileCollisionShape.FULL)
+            if (!tile.GetPassable() && tile.CollisionShape == THTileCollisionShape.SQUARE)
             {
                 results.mTileIndex = index;
                 results.mCollisionPos = position;
@@ -131,7 +131,7 @@ namespace WelveRex
         /// the distance to the hit divided by speed, giving frames until contact.
         /// </summary>
         public static bool ComputeMovingPointCollision(Vector2 position, Vector2 velocity, float timeInFrames,
-            THTileMapGroup tileMap, bool checkBehind, bool checkPassability, bool checkFlags, uint typeMask, out THCollisionResults results, bool ignorePlatforms)
+            THTileMapGroup tileMap, bool checkBehind, bool checkPassability, bool checkFlags, uint typeMask, out THCollisionResults results, bool ignorePlatforms = false)
         {
             results = new THCollisionResults();
             // Starts at MaxValue so that any real hit distance found by the deepest-ray search is

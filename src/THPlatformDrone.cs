@@ -5,6 +5,16 @@ namespace WelveRex
     [THFactory(typeof(THPlatformDrone))]
     internal class THPlatformDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THPlatformDroneStates
+        {
+            MOVING,
+            IDLE,
+        }
+
+        #endregion
+
         private THMapObject mPathObject;
 
         private int mCurrentIndex;

@@ -7,6 +7,26 @@ namespace WelveRex
     [THFactory(typeof(THPollinatorDrone))]
     internal class THPollinatorDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THPollinatorFacing
+        {
+            BACK,
+            RIGHT,
+            LEFT,
+        }
+
+        enum THPollinatorDroneState
+        {
+            SWARM,
+            IDLE,
+            FLY_TO_TARGET,
+            STING,
+            RETURN,
+        }
+
+        #endregion
+
         /// <summary>
         /// Propeller time stretch at minimum speed; a larger stretch is a slower animation, so MIN
         /// is 4 and MAX is 1.

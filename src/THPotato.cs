@@ -11,6 +11,16 @@ namespace WelveRex
     [THFactory(typeof(THPotato))]
     class THPotato : THNPC
     {
+        #region Type Declarations
+
+        public enum PotatoMovingDirs
+        {
+            Right,
+            Left,
+        }
+
+        #endregion
+
         private enum PotatoState
         {
             WALK,

@@ -13,6 +13,16 @@ namespace WelveRex
     /// </summary>
     internal class THPrimordialSaveStation : THSaveStation
     {
+        #region Type Declarations
+
+        enum THPrimordialSaveStationGlowState
+        {
+            FADE_IN,
+            FADE_OUT,
+        }
+
+        #endregion
+
         private THMapObject mMapObject;
         private THCollidable mSaveStationBounds;
         private THSprite mShaftSprite;

@@ -2,9 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
-using xTile;
 using System.Diagnostics;
-using THEngCore;
 
 namespace WelveRex
 {
@@ -434,7 +432,7 @@ namespace WelveRex
             mSprite.Update(elapsedFrames);
         }
 
-        public virtual void Detonate(Vector2 position, THDamageResult damageResult, THCharacter damagedCharacter)
+        public virtual void Detonate(Vector2 position, THDamageResult damageResult, THCharacter damagedCharacter = null)
         {
             mWeapon.PlayImpact(position, damageResult, mCharacter, damagedCharacter);
         

@@ -23,7 +23,7 @@ namespace WelveRex
         }
 
         public THProjectileNPC(ContentManager content, THNPCData npcData, Vector2 position)
-            : base(content, npcData, position, (string)null)
+            : base(content, npcData, position, (THMapObject)null)
         {
         }
 
@@ -33,7 +33,7 @@ namespace WelveRex
         internal void SetProjectile(THProjectile projectile)
         {
             this.mProjectile = projectile;
-            this.mSprite = (THDrawable)projectile.GetSprite();
+            this.mSprite = projectile.GetSprite();
         }
 
         public override void Die()

@@ -13,6 +13,23 @@ namespace WelveRex
     [THFactory(typeof(THProtoXedur))]
     class THProtoXedur : THNPC
     {
+        #region Type Declarations
+
+        enum THProtoXedurWeaponState
+        {
+            BULLETS,
+            BOMBS,
+        }
+
+        enum THProtoXedurState
+        {
+            PATROL,
+            IDLE,
+            ATTRACT,
+        }
+
+        #endregion
+
         float mElapsedFrames;
         const float HOVER_HEIGHT = 64.0f;
         const float WAVE_AMPLITUDE_Y = 10.0f;
@@ -114,9 +131,9 @@ namespace WelveRex
 
         internal override string GetColorScheme()
         {
-            if (bh != null)
+            if (mMapObject != null)
             {
-                return bh.mName;
+                return mMapObject.mName;
             }
             else
             {
@@ -288,7 +305,7 @@ namespace WelveRex
                         {
                             if (toEnemy.Length() <= FIRING_RANGE)
                             {
-                                THGameplay gameplay = DalviLin.GetGameplay();
+                                THGameplayState gameplay = DalviLin.GetGameplay();
                                 float? distance = THAIComponent.HasLineOfSight(this.GetWorldCollisionBounds().mCenter, FIRING_RANGE,
                                   gameplay.GetCurrentTileMapGroup(), enemy.GetWorldCollisionBounds());
 

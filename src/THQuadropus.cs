@@ -9,6 +9,16 @@ namespace WelveRex {
     /// roughly overhead.
     /// </summary>
     class THQuadropus : THNPC {
+        #region Type Declarations
+
+        public enum QuadropusMovingDirs
+        {
+            Left,
+            Right,
+        }
+
+        #endregion
+
         private THQuadropus.QuadropusState mState;
 
         private const float AGGRO_RANGE_X = 128f;

@@ -869,7 +869,7 @@ namespace WelveRex
 
         public static bool ElevateToTerrain(THRoom room,
             ref Vector2 outPosition, RectangleF collisionOffsetF,
-            bool alreadyGrounded, bool alwaysSnapUpwards, out int groundTile, THHero hero)
+            bool alreadyGrounded, bool alwaysSnapUpwards, out int groundTile, THHero hero = null)
         {
             Vector2 pushBack = Vector2.Zero;
 

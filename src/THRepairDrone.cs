@@ -10,8 +10,27 @@ namespace WelveRex
     /// Small robot that can spawn as an egg, patrols back and forth, turns aggressive and zaps
     /// nearby enemies, and can run out through a door.
     /// </summary>
+    [THFactory(typeof(THRepairDrone))]
     class THRepairDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THRepairDroneState
+        {
+            NONEXISTENT,
+            IDLE,
+            EGG,
+            HATCH,
+            RUN,
+            SUCKINTODOOR,
+            JUMP,
+            DRILL,
+            EGGFALL,
+            DYING,
+        }
+
+        #endregion
+
         private THUdugDoor mDoor;
         private THWeapon mWeapon;
         private Vector2 mSpawnPosition;
@@ -51,6 +70,16 @@ namespace WelveRex
         private const float PATROL_TICKS = 120;
         private const float DRILL_TICKS = 12;
         private const float DOOR_SUCK_SPEED = 1.5f;
+
+        public static void AddToFactory()
+        {
+            THNPCFactory.AddDelegate("RepairDrone", new THNPCCreationDelegate(Create));
+        }
+
+        public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
+        {
+            return new THRepairDrone(content, npcData, position, mapObject);
+        }
 
         public THRepairDrone(ContentManager content, THNPCData npcData, Vector2 position, THMapObject mapObject):
             base(content, npcData, position, null)

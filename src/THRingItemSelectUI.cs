@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 
 #if DESKTOP_BUILD
-using System.Windows.Forms;
 #endif
 
 using System;

@@ -219,7 +219,7 @@ namespace WelveRex
                             THRectanglePhysics.ComputeCollision(
                                 DalviLin.GetGameplay().GetCurrentTileMapGroup(), mPosition,
                                 localBounds, mVelocity, elapsedFrames, mGrounded, ignorePlatforms: false,
-                                results: out results);
+                                out results);
                             mPosition = results.mNewPosition;
                             mVelocity = results.mNewVelocity;
 

@@ -9,6 +9,16 @@ namespace WelveRex
 {
 	class THRoom
 	{
+		#region Type Declarations
+
+		enum THCameraBoundsType
+		{
+			LockOnEnter,
+			BreakOnExit,
+		}
+
+		#endregion
+
 		private THMapObject mRoomObject;
 		private THRoomSaveData mRoomSaveData;
 		private RectangleF mBoundsPixels;

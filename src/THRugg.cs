@@ -8,6 +8,16 @@ namespace WelveRex {
     /// reaches an edge or a wall, then leaps and returns to walking.
     /// </summary>
     class THRugg : THNPC {
+        #region Type Declarations
+
+        public enum RuggMovingDirs
+        {
+            Left,
+            Right,
+        }
+
+        #endregion
+
         private THRugg.RuggState mState;
 
         private const float ATTACK_RANGE = 128f;

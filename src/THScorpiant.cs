@@ -15,6 +15,16 @@ namespace WelveRex
     [THFactory(typeof(THScorpiant))]
     class THScorpiant : THNPC
     {
+        #region Type Declarations
+
+        public enum ScorpiantMovingDirs
+        {
+            Right,
+            Left,
+        }
+
+        #endregion
+
 
     enum ScorpiantState
     {

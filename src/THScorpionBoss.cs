@@ -9,6 +9,17 @@ namespace WelveRex
     [THFactory(typeof(THScorpionBoss))]
     class THScorpionBoss : THBoss
     {
+        #region Type Declarations
+
+        [Flags]
+        enum THAttackFlags : uint
+        {
+            TAKES_DAMAGE = 1,
+            DAMAGES = 2,
+        }
+
+        #endregion
+
         private static float MAX_ADRENALINE_FACTOR = 1.25f;
         private const float MIN_ZOOM_RANGE = 192;
         private const float MAX_ZOOM_RANGE = 800;
@@ -34,8 +45,8 @@ namespace WelveRex
 
         public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
         {
-            THSave save = DalviLin.mGame.GetCurrentSave();
-            if (!save.IsCompleted("ScorpionBoss", null))
+            THSaveData save = DalviLin.mGame.GetCurrentSave();
+            if (!save.IsCompleted("ScorpionBoss"))
                 return new THScorpionBoss(content, npcData, position);
             else
                 return null;
@@ -482,7 +493,7 @@ namespace WelveRex
             DalviLin.mGame.GetCurrentSave().AddSpeedrunCheckpoint(mNPCData.mName);
 
             // The defeat dialogue plays only the first time it is completed on this save.
-            if (!DalviLin.mGame.GetCurrentSave().IsCompleted("DIALOGUE_ScorpionBossDefeat", null))
+            if (!DalviLin.mGame.GetCurrentSave().IsCompleted("DIALOGUE_ScorpionBossDefeat"))
             {
                 THCutsceneState cutsceneState = DalviLin.mGame.GetCutsceneFactory().CreateCutscene("DIALOGUE_ScorpionBossDefeat", DalviLin.GetGameplay().GetContent(), null);
                 DalviLin.mGame.AddUIState(cutsceneState);

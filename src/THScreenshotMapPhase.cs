@@ -9,6 +9,8 @@ namespace WelveRex
         /// Zero means no flags set, so HasFlag(Normal) is always true.
         /// </summary>
         Normal = 0,
+        // The same value as Normal, read as "no screenshot phase".
+        None = Normal,
         Parallax = 1,
         Foreground = 2
     }

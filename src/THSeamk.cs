@@ -9,6 +9,17 @@ namespace WelveRex {
     /// </summary>
     [THFactory(typeof(THSeamk))]
     class THSeamk : THNPC {
+        #region Type Declarations
+
+        enum THSeamkMovinDir
+        {
+            STRAIGHT,
+            LEFT,
+            RIGHT,
+        }
+
+        #endregion
+
         private THSeamkMovinDir mMovingDir = THSeamkMovinDir.STRAIGHT;
 
         private const float STROKE_SPEED = 1f;
@@ -73,7 +84,7 @@ namespace WelveRex {
         public override void Glitch(THGlitchType glitchType) {
             base.Glitch(glitchType);
             if (glitchType == THGlitchType.ADDRESS) {
-                THSprite tHSprite = this.mSprite;
+                THSprite tHSprite = (THSprite)this.mSprite;
                 Texture2D tileSetTexture = DalviLin.GetGameplay().GetTileSetTexture();
                 tHSprite.SetTexture(tileSetTexture);
                 // Once address-glitched it is invulnerable and acts as a solid surface, with the

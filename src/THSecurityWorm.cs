@@ -4,13 +4,22 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 
 namespace WelveRex
 {
     [THFactory(typeof(THSecurityWorm))]
     class THSecurityWorm : THBoss
     {
+        #region Type Declarations
+
+        enum THSecurityWormState
+        {
+            FIRING,
+            BOMBING,
+        }
+
+        #endregion
+
         private static float WAVE_AMPLITUDE_Y = 10.0f;
         private static float WAVE_PER_BEAT_Y = 1.0f;
         private static float WAVE_AMPLITUDE_X = 10.0f;

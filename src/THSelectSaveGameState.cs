@@ -310,7 +310,7 @@ namespace WelveRex
 			bool flag = true;
 			THSaveManager.ClearResults();
 			DalviLin.mGame.GetSaveManager().SaveGame(this.mSaveData[copyFromIndex], copyToIndex);
-			if (THSaveManager.GetSaveResult() != THSaveResult.Success)
+			if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
 			{
 				flag = false;
 				// Clearing the dirty flag here stops the failed save result from being picked up
@@ -490,7 +490,7 @@ namespace WelveRex
 										THSaveManager.ClearResults();
 										DalviLin.mGame.GetSaveManager().SaveGame(DalviLin.mGame.GetDefaultSave(), num);
 										bool flag = true;
-										if (THSaveManager.GetSaveResult() != THSaveResult.Success)
+										if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
 										{
 											flag = false;
 											THSaveManager.mSaveResultDirty = false;

@@ -4,13 +4,23 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 
 namespace WelveRex
 {
     [THFactory(typeof(THSentinel))]
     class THSentinel : THBoss
     {
+        #region Type Declarations
+
+        [Flags]
+        enum THMSCollisionFlags : uint
+        {
+            PLAYER = 1,
+            PLAYER_WEAPON = 2,
+        }
+
+        #endregion
+
         private const float DAMAGE_BEFORE_RETRACTING = 1500;
         private const float ANIMATION_BLEND_FRAMES = 15;
         private const float RETRACT_FRAMES = 5.0f * 60.0f;

@@ -10,6 +10,17 @@ namespace WelveRex
     [THFactory(typeof(THSerpentDrone))]
     internal class THSerpentDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THSerpentDroneStates
+        {
+            IDLE,
+            CHARGEUP,
+            ATTACK,
+        }
+
+        #endregion
+
         private THMapObject mCurrentPathObject;
         private THMapObject[] mPathObjects;
         private int mCurrentPathNum;

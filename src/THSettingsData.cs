@@ -52,6 +52,15 @@ namespace WelveRex
 	/// </summary>
 	public class THSettingsData
 	{
+		#region Type Declarations
+
+		public enum THItemSelectUIStyle
+		{
+			RING,
+		}
+
+		#endregion
+
 		public const string FILENAME = "Settings.xml";
 		public const float FLICKER_REDUCTION_AMOUNT = .2f;
 

@@ -60,7 +60,7 @@ namespace WelveRex
 
             mShadowVertexBuffer = new DynamicVertexBuffer(DalviLin.mGame.GraphicsDevice, typeof(ShadowVertex), mShadowVertices.Length, BufferUsage.WriteOnly);
 
-            mShadowIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short), mShadowIndices.Length, BufferUsage.WriteOnly);
+            mShadowIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits, mShadowIndices.Length, BufferUsage.WriteOnly);
 
             mShadowRenderTarget = THRenderTargetPool.Alloc(DalviLin.mGraphics.GetDrawWidth(), DalviLin.mGraphics.GetDrawHeight(), "ShadowRenderTarget", RenderTargetUsage.DiscardContents);
         }

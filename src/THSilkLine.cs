@@ -11,6 +11,18 @@ namespace WelveRex
   [THFactory( typeof( THSilkLine ) )]
   internal class THSilkLine : THWeapon
   {
+    #region Type Declarations
+
+    enum THSilkLineSubState
+    {
+        FIRE,
+        ZIP,
+        CHARGE,
+        BREAK,
+    }
+
+    #endregion
+
     // constants
     const float PUSHBACK_MULTIPLIER = 0.25f;
     const float TIP_MIDPOINT = 8.0f;

@@ -172,7 +172,7 @@ namespace WelveRex
         {
             mContent = content;
             mSprite.PlayAnimation("Head");
-            mSprite.SetPaused(paused: true);
+            mSprite.SetPaused(true);
             mCurrentDirection = Vector2.UnitX;
             mVelocity = Vector2.Zero;
             DalviLin.GetGameplay().GetCurrentRoom().GetNearestPathObject(position, out mCurrentPathObject, out mCurrentVertexIndex);
@@ -267,7 +267,7 @@ namespace WelveRex
                     segLength = 5f;
                     tHSprite2.PlayAnimation("SmallSegment");
                 }
-                tHSprite2.SetPaused(paused: true);
+                tHSprite2.SetPaused(true);
                 // Simulation steps scale with segment size, for example ceil(10 / 1.5) = 7 for
                 // large, ceil(8 / 1.5) = 6 for medium and ceil(6 / 1.5) = 4 for small segments.
                 int bodySegSimulationSize = (int)Math.Ceiling(num / 1.5f);
@@ -336,9 +336,9 @@ namespace WelveRex
             mCurrentPathObject.GetNearestVertex(mPosition, out int outVertexIndex, out float _);
             mCurrentVertexIndex = outVertexIndex;
             mSprite.PlayAnimation("Head");
-            mLeftTurbine.GetSprite().SetReverse(reverse: false);
+            mLeftTurbine.GetSprite().SetReverse(false);
             mLeftTurbine.GetSprite().PlayAnimation("TurbineIdle");
-            mRightTurbine.GetSprite().SetReverse(reverse: false);
+            mRightTurbine.GetSprite().SetReverse(false);
             mRightTurbine.GetSprite().PlayAnimation("TurbineIdle");
         }
 
@@ -351,9 +351,9 @@ namespace WelveRex
             mMaxSpeed = 2.5f;
             mAcceleration = 0.075f;
             mSprite.PlayAnimation("Head");
-            mLeftTurbine.GetSprite().SetReverse(reverse: false);
+            mLeftTurbine.GetSprite().SetReverse(false);
             mLeftTurbine.GetSprite().PlayAnimation("TurbineIdle");
-            mRightTurbine.GetSprite().SetReverse(reverse: false);
+            mRightTurbine.GetSprite().SetReverse(false);
             mRightTurbine.GetSprite().PlayAnimation("TurbineIdle");
         }
 
@@ -626,7 +626,7 @@ namespace WelveRex
                 flag = true;
                 // Once both turbines or both pods are gone, their base segment switches to the
                 // plain large segment art.
-                mBodySegs[2].GetSprite().PlayAnimation("LargeSegment", loop: false);
+                mBodySegs[2].GetSprite().PlayAnimation("LargeSegment", false);
                 mFlameThrowerSound.Stop();
                 mFlameThrowerSound.Dispose();
             }
@@ -634,7 +634,7 @@ namespace WelveRex
             if (mLeftMissilePod.IsDyingOrDead() && mRightMissilePod.IsDyingOrDead())
             {
                 flag2 = true;
-                mBodySegs[1].GetSprite().PlayAnimation("LargeSegment", loop: false);
+                mBodySegs[1].GetSprite().PlayAnimation("LargeSegment", false);
             }
             // Losing the last of the four parts starts the charge at once, whatever state the
             // drone was in.
@@ -906,7 +906,7 @@ namespace WelveRex
                     {
                         mVelocity = Vector2.Zero;
                     }
-                    THRectanglePhysics.ComputeCollision(DalviLin.GetGameplay().GetCurrentTileMapGroup(), mPosition, GetLocalCollisionBounds().CreateBoundingRect(), mVelocity, elapsedFrames, storeCornerTiles: false, useVelocityInDir: true, out THCollisionResults outResults);
+                    THRectanglePhysics.ComputeCollision(DalviLin.GetGameplay().GetCurrentTileMapGroup(), mPosition, GetLocalCollisionBounds().CreateBoundingRect(), mVelocity, elapsedFrames, false, true, out THCollisionResults outResults);
                     mPosition = outResults.mNewPosition;
                     mVelocity = outResults.mNewVelocity;
                 }

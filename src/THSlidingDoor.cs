@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Assets;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

@@ -4,9 +4,20 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace WelveRex
 {
+	[THFactory(typeof(THSlugBellyGun))]
 	class THSlugBellyGun : THNPC
 	{
 		THWeapon mWeapon;
+
+		public static void AddToFactory()
+		{
+			THNPCFactory.AddDelegate("SlugBellyGun", new THNPCCreationDelegate(Create));
+		}
+
+		public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
+		{
+			return new THSlugBellyGun(content, npcData, position);
+		}
 
 		public THSlugBellyGun(ContentManager content,
 		THNPCData			npcData,

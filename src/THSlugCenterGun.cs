@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace WelveRex
 {
+	[THFactory(typeof(THSlugCenterGun))]
 	class THSlugCenterGun : THSlugTopGun
 	{
 		/// <summary>
@@ -11,6 +12,16 @@ namespace WelveRex
 		/// class keeps its own weapon.
 		/// </summary>
 		THWeapon mWeapon;
+
+		public static new void AddToFactory()
+		{
+			THNPCFactory.AddDelegate("SlugCenterGun", new THNPCCreationDelegate(Create));
+		}
+
+		public static new THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
+		{
+			return new THSlugCenterGun(content, npcData, position);
+		}
 
 		public THSlugCenterGun(ContentManager content,
 		THNPCData			npcData,

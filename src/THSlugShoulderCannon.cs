@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace WelveRex
 {
+	[THFactory(typeof(THSlugShoulderCannon))]
 	class THSlugShoulderCannon : THNPC
 	{
 		public THLaser mTargetingLaser;
@@ -41,6 +42,16 @@ namespace WelveRex
 		private float mCoolDownTicks;
 		private float mReturnTicks;
 		private float mTargetingTicks;
+
+		public static void AddToFactory()
+		{
+			THNPCFactory.AddDelegate("SlugShoulderCannon", new THNPCCreationDelegate(Create));
+		}
+
+		public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
+		{
+			return new THSlugShoulderCannon(content, npcData, position);
+		}
 
 		public THSlugShoulderCannon(ContentManager content,
 		THNPCData			npcData,

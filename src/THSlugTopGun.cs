@@ -4,9 +4,20 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace WelveRex
 {
+	[THFactory(typeof(THSlugTopGun))]
 	class THSlugTopGun : THNPC
 	{
 		THWeapon mWeapon;
+
+		public static void AddToFactory()
+		{
+			THNPCFactory.AddDelegate("SlugTopGun", new THNPCCreationDelegate(Create));
+		}
+
+		public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
+		{
+			return new THSlugTopGun(content, npcData, position);
+		}
 
 		public THSlugTopGun(ContentManager content,
 		THNPCData			npcData,

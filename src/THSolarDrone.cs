@@ -1,4 +1,3 @@
-using IxleVan.Shared;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;

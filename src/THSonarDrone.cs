@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
@@ -13,6 +12,17 @@ namespace WelveRex
 	[THFactory(typeof(THSonarDrone))]
 	class THSonarDrone : THNPC
 	{
+        #region Type Declarations
+
+        enum THSonarDroneStates
+        {
+            IDLE,
+            CHARGEUP,
+            ATTACK,
+        }
+
+        #endregion
+
         THMapObject mPathObject;
         int mCurrentIndex;
 

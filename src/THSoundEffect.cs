@@ -40,7 +40,7 @@ namespace WelveRex
         {
         }
 
-        internal virtual void SetLooped(bool onoff)
+        internal virtual void SetLooped(bool onoff = true)
         {
             mIsLooped = onoff;
         }

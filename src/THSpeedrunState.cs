@@ -315,7 +315,7 @@ namespace WelveRex
 	                        // is cleared because the failure is handled here: an out-of-space
 	                        // dialog if relevant, otherwise just the invalid sound, and the player
 	                        // stays on this menu.
-	                        if (THSaveManager.GetSaveResult() != THSaveResult.Okay)
+	                        if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
 	                        {
 		                        doSave = false;
 		                        THSaveManager.mSaveResultDirty = false;
@@ -360,7 +360,7 @@ namespace WelveRex
                             // Continue does not rewrite slot 3. Only the settings are saved, so
                             // the loaded run, with its frame count, is resumed as it stands.
                             bool doSave = true;
-                            if (THSaveManager.GetSaveResult() != THSaveResult.Okay)
+                            if (THSaveManager.GetSaveResult() != THSaveResult.Ok)
                             {
                                 doSave = false;
                                 THSaveManager.mSaveResultDirty = false;
@@ -432,7 +432,7 @@ namespace WelveRex
 
         public override RenderTarget2D Draw(SpriteBatch spriteBatch)
         {
-            int unflippedBeatCount = DalviLin.mGame.mAudio.GetBeatCount();
+            int unflippedBeatCount = (int)DalviLin.mGame.mAudio.GetBeatCount();
 
             DalviLin.mGraphics.SetRenderTarget(mDrawBuffer);
 

@@ -20,6 +20,17 @@ namespace WelveRex
     [THFactory(typeof(THSpidler))]
     class THSpidler : THNPC
     {
+        #region Type Declarations
+
+        enum THSpidlerState
+        {
+            IDLE,
+            DESCEND,
+            RISE,
+        }
+
+        #endregion
+
         const float     DIVE_SPEED = 6.0f;
         const float     RISE_SPEED = 2.0f;
         /// <summary>

@@ -11,7 +11,7 @@ namespace WelveRex
     /// </summary>
     internal class THSpineCollisionEntry
     {
-        internal THCollidable mCollidable = null;
+        internal THCollidable mCollidable = default;
         internal THSpriteCollisionFlags mCollisionFlags;
         internal List<int> mCollisionIndices = new List<int>();
     }

@@ -330,7 +330,7 @@ namespace WelveRex
 			return this.mState.GetCurrent(0) == null || this.mState.GetCurrent(0).IsComplete;
 		}
 
-		internal override void QueueAnimation(string rootName, int frame)
+		internal override void QueueAnimation(string rootName, int frame = 0)
 		{
 			this.mQueuedAnimationName = rootName;
 			this.mQueuedAnimationFrame = frame;

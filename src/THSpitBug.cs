@@ -10,6 +10,16 @@ namespace WelveRex
     [THFactory(typeof(THSpitBug))]
     internal class THSpitBug : THNPC
     {
+        #region Type Declarations
+
+        enum THSpitBugState
+        {
+            IDLE,
+            FIRE,
+        }
+
+        #endregion
+
         static float RADIUS = 32.0f;
         static float WAVE_PER_BEAT = 1.0f;
         static float DISTANCE_FROM_START = 48.0f;

@@ -20,7 +20,7 @@ namespace WelveRex
 		/// </summary>
 		public static THNPC Create(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position, bool flipH, bool flipV)
 		{
-			THSave currentSave = DalviLin.mGame.GetCurrentSave();
+			THSaveData currentSave = DalviLin.mGame.GetCurrentSave();
 			if (!currentSave.IsCompleted("SpitBugBoss"))
 			{
 				return new THSpitBugBoss(content, npcData, position, flipH);
@@ -64,7 +64,7 @@ namespace WelveRex
 			// animation.
 			this.mHeadLayer.SetManualSpriteControl(true);
 			this.SwitchToIdleState(0f);
-			this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadIdle", true, 0f, 0f);
+			this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadIdle", true);
 		}
 
 		public override void OnRoomEnter(THRoom room)
@@ -78,11 +78,11 @@ namespace WelveRex
 			this.GetAdditionalSound("Roar2").Play();
 			if (withTongue)
 			{
-				this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadTongue", true, 0f, 0f);
+				this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadTongue", true);
 			}
 			else
 			{
-				this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadAttack", true, 0f, 0f);
+				this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadAttack", true);
 			}
 			// The mouth and the beak pieces swap collision flag values when the mouth opens, and
 			// CloseMouth swaps them back. Both methods must keep all four pieces in step.
@@ -95,7 +95,7 @@ namespace WelveRex
 
 		internal void CloseMouth()
 		{
-			this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadClose", true, 0f, 0f);
+			this.mHeadLayer.mSprite.PlayAnimation("SpitBugBossHeadClose", true);
 			this.mMouthCollision.mCollisionFlags = 2U;
 			this.mBeakClosedCollision.mCollisionFlags = 2U;
 			this.mOpenBeakCollision1.mCollisionFlags = 8U;
@@ -106,7 +106,7 @@ namespace WelveRex
 		internal void SwitchToIdleState(float blendFrames)
 		{
 			this.mState = THSpitBugBoss.THSpitBugBossState.IDLE;
-			this.mMultiSprite.PlayAnimation("SpitBugBossIdle", true, blendFrames, 0f);
+			this.mMultiSprite.PlayAnimation("SpitBugBossIdle", true, blendFrames);
 			this.mMultiSprite.SetLooping(true);
 			// Frames until the next spit, drawn from 120 to 239. The upper bound of Next is
 			// exclusive.
@@ -118,7 +118,7 @@ namespace WelveRex
 		internal void SwitchToFiringState()
 		{
 			this.mState = THSpitBugBoss.THSpitBugBossState.FIRE;
-			this.mMultiSprite.PlayAnimation("SpitBugBossSpit", true, 15f, 0f);
+			this.mMultiSprite.PlayAnimation("SpitBugBossSpit", true, 15f);
 			this.mMultiSprite.SetLooping(false);
 			this.mMeleeWeapon.mWeaponData.mDamage = 100f;
 			this.OpenMouth(false);
@@ -127,7 +127,7 @@ namespace WelveRex
 		internal void SwitchToLaunchFightersState()
 		{
 			this.mState = THSpitBugBoss.THSpitBugBossState.LAUNCH_FIGHTERS;
-			this.mMultiSprite.PlayAnimation("SpitBugBossLaunchFighters", true, 15f, 0f);
+			this.mMultiSprite.PlayAnimation("SpitBugBossLaunchFighters", true, 15f);
 			this.mMultiSprite.SetLooping(false);
 			this.mMeleeWeapon.mWeaponData.mDamage = 100f;
 			this.OpenMouth(true);
@@ -139,11 +139,11 @@ namespace WelveRex
 			this.mState = THSpitBugBoss.THSpitBugBossState.STING;
 			if (this.mRandom.Next(0, 2) == 1)
 			{
-				this.mMultiSprite.PlayAnimation("SpitBugBossClaw", true, 15f, 0f);
+				this.mMultiSprite.PlayAnimation("SpitBugBossClaw", true, 15f);
 			}
 			else
 			{
-				this.mMultiSprite.PlayAnimation("SpitBugBossSting", true, 15f, 0f);
+				this.mMultiSprite.PlayAnimation("SpitBugBossSting", true, 15f);
 			}
 			this.mMultiSprite.SetLooping(false);
 			// Only the sting or claw strike uses 500 damage. Every other state entry resets the
@@ -156,7 +156,7 @@ namespace WelveRex
 		{
 			this.mState = THSpitBugBoss.THSpitBugBossState.WOUND;
 			this.GetAdditionalSound("Roar4").Play();
-			this.mMultiSprite.PlayAnimation("SpitBugBossWound", true, 15f, 0f);
+			this.mMultiSprite.PlayAnimation("SpitBugBossWound", true, 15f);
 			this.mMultiSprite.SetLooping(false);
 			this.mMeleeWeapon.mWeaponData.mDamage = 100f;
 			this.OpenMouth(true);

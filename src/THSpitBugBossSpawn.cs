@@ -15,6 +15,17 @@ namespace WelveRex
     [THFactory(typeof(THSpitBugBossSpawn))]
     class THSpitBugBossSpawn : THNPC
     {
+        #region Type Declarations
+
+        enum THSpitBugBossSpawnState
+        {
+            DIVE,
+            RISE,
+            IDLE,
+        }
+
+        #endregion
+
         /// <summary>
         /// The wave values drive the hover bob that is added on top of mGeneralPosition.
         /// </summary>

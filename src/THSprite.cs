@@ -108,7 +108,7 @@ namespace WelveRex
             return (THSprite)MemberwiseClone();
         }
 
-        internal void AttachSprite(THBaseSprite sprite, int index)
+        internal override void AttachSprite(THBaseSprite sprite, int index)
         {
             THAttachedSprite newAttachedSprite;
 
@@ -149,7 +149,7 @@ namespace WelveRex
         /// <summary>
         /// Returns a read-only reference to the sprite's spriteData.
         /// </summary>
-        public THSpriteData GetSpriteData()
+        public override THSpriteData GetSpriteData()
         {
             return mSpriteData;
         }
@@ -213,7 +213,7 @@ namespace WelveRex
             return mPreviousFrameIndex;
         }
 
-        public THFrameData GetCurrentFrame()
+        public override THFrameData GetCurrentFrame()
         {
             return mCurrentFrame;
         }
@@ -638,7 +638,7 @@ namespace WelveRex
             return mRandomize;
         }
 
-        public THSpriteAnimation GetCurrentAnimation()
+        public override THSpriteAnimation GetCurrentAnimation()
         {
             return mCurrentAnimation;
         }
@@ -694,7 +694,7 @@ namespace WelveRex
             return mAnimationDictionary.ContainsKey(rootName);
         }
 
-        public override void PlayAnimation(string rootName, bool restart)
+        public override void PlayAnimation(string rootName, bool restart = false)
         {
             // An unknown name throws rather than leaving the current animation playing.
             if (mAnimationDictionary.ContainsKey(rootName))
@@ -710,7 +710,7 @@ namespace WelveRex
             }
         }
 
-        public virtual THSpriteAnimation GetAnimation(string rootName)
+        public override THSpriteAnimation GetAnimation(string rootName)
         {
             if (mAnimationDictionary.ContainsKey(rootName))
                 return mAnimationDictionary[rootName];

@@ -8,6 +8,16 @@ namespace WelveRex
 	[THFactory(typeof(THSpriteLight))]
 	internal class THSpriteLight : THNPC
 	{
+		#region Type Declarations
+
+		enum THSpriteLightShape
+		{
+			CONE,
+			RADIUS,
+		}
+
+		#endregion
+
 		internal const float LIGHT_FADE_TICKS = 60f;
 
 		public static void AddToFactory()
@@ -132,7 +142,7 @@ namespace WelveRex
 		/// </summary>
 		internal override void UpdatePowerState(bool doFade, string switchName)
 		{
-			string property = bh.GetProperty("LightSwitch");
+			string property = mMapObject.GetProperty("LightSwitch");
 			if (property != null)
 			{
 				// A change to another switch leaves this light alone; a null switchName re-reads
@@ -184,7 +194,7 @@ namespace WelveRex
 
 		public override RectangleF GetVisualBounds()
 		{
-			return this.bh.GetBounds();
+			return this.mMapObject.GetBounds();
 		}
 
 		protected override void UpdateInternal(float elapsedFrames)

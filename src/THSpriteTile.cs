@@ -42,7 +42,7 @@ namespace WelveRex
 		/// Settings are applied before the animation starts, so lock-to-beat, randomize and time
 		/// stretch are already set when PlayAnimation runs.
 		/// </summary>
-		static public THSpriteTile CreateSpriteTile(THSpriteTileData spriteTileData, ContentManager content, string spriteSheet, string colorScheme)
+		static public THSpriteTile CreateSpriteTile(THSpriteTileData spriteTileData, ContentManager content, string spriteSheet, string colorScheme = null)
 		{
 			THSpriteTile newTile = new THSpriteTile(content, spriteSheet, colorScheme);
 			newTile.SetPosition(spriteTileData.mPosition);

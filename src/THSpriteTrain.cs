@@ -16,7 +16,7 @@ namespace WelveRex
 
 		private bool mDirectionAligned; 
 
-		public THSpriteTrain(Vector2 rootPos, int numLinks, bool directionAligned)
+		public THSpriteTrain(Vector2 rootPos, int numLinks, bool directionAligned = false)
 		{
 			mPosition = rootPos;
 			// Every slot must be filled through SetSprite before Update, Draw or the bounds

@@ -8,6 +8,16 @@ namespace WelveRex
     [THFactory(typeof(THStackCrawler))]
     class THStackCrawler : THNPC
     {
+        #region Type Declarations
+
+        public enum StackCrawlerMovingDirs
+        {
+            Left,
+            Right,
+        }
+
+        #endregion
+
         protected THWeapon mWeapon;
 
         private const float ATTACK_RANGE = 192;
@@ -237,7 +247,7 @@ namespace WelveRex
 
                                 var worldBounds = GetWorldCollisionBounds().CreateBoundingRect();
 
-                                TileMapGroup tmg = DalviLin.GetGameplay().GetCurrentTileMapGroup();
+                                THTileMapGroup tmg = DalviLin.GetGameplay().GetCurrentTileMapGroup();
 
                                 if (mMovingDir == StackCrawlerMovingDirs.Right)
                                 {

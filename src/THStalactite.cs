@@ -6,6 +6,17 @@ namespace WelveRex
 	[THFactory(typeof(THStalactite))]
 	internal class THStalactite : THNPC, ITHShakeable
 	{
+		#region Type Declarations
+
+		enum THStalactiteState
+		{
+			FALL_DELAY,
+			IDLE,
+			FALL,
+		}
+
+		#endregion
+
 		protected RectangleF mStartingBounds;
 
 		protected Rectangle mTileBounds;

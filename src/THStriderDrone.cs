@@ -12,6 +12,19 @@ namespace WelveRex
     [THFactory(typeof(THStriderDrone))]
     class THStriderDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THStriderDroneState
+        {
+            IDLE,
+            TOJUMP,
+            JUMP,
+            RUN,
+            LAND,
+        }
+
+        #endregion
+
         public static void AddToFactory()
         {
             THNPCFactory.AddDelegate("THStriderDrone", new THNPCCreationDelegate(THStriderDrone.Create));
@@ -268,7 +281,7 @@ namespace WelveRex
                         mFacing == THFacingDirs.Left && enemyOffset.X < 0f)
                     {
                         // We see the enemy.
-                        int? hitSide = THAIComponent.HasLineOfSight(mSprite.GetAttachmentPoint("EyePos"), VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
+                        float? hitSide = THAIComponent.HasLineOfSight(mSprite.GetAttachmentPoint("EyePos"), VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
 
                         if (hitSide != null)
                         {
@@ -313,7 +326,7 @@ namespace WelveRex
                 if (enemyOffset.Length() < VISION_RANGE)
                 {
                     // Line of sight.
-                    int? hitSide = THAIComponent.HasLineOfSight(mSprite.GetAttachmentPoint("EyePos"), VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
+                    float? hitSide = THAIComponent.HasLineOfSight(mSprite.GetAttachmentPoint("EyePos"), VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
                     
                     if (hitSide != null)
                     {

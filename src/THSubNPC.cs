@@ -23,7 +23,7 @@ namespace WelveRex
         }
 
         internal THSubNPC(ContentManager content, THNPCData npcData, Vector2 position)
-            : base(content, npcData, position, (string)null)
+            : base(content, npcData, position, (THMapObject)null)
         {
         }
 
@@ -63,7 +63,7 @@ namespace WelveRex
             {
                 THAINPC thainpc = this.mParent as THAINPC;
                 if (thainpc != null)
-                    thainpc.GetAIComponent().RevealEnemy((DalviLinObject)attacker);
+                    thainpc.GetAIComponent().RevealEnemy(attacker);
             }
             return thDamageResult;
         }

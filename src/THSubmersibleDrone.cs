@@ -9,6 +9,20 @@ namespace WelveRex
     [THFactory(typeof(THSubmersibleDrone))]
     class THSubmersibleDrone : THNPC
     {
+        #region Type Declarations
+
+        enum THSubmersibleDroneState
+        {
+            IDLE,
+            PATROL,
+            AGGRO,
+            ATTACK,
+            TOSUBMERGED,
+            TOSURFACE,
+        }
+
+        #endregion
+
         const float AGGRO_RANGE_X = 224.0f;
         const float AGGRO_RANGE_Y = 120.0f;
 

@@ -18,6 +18,17 @@ namespace WelveRex
     [THFactory(typeof(THSwarmilyChild))]
     class THSwarmilyChild : THNPC
     {
+        #region Type Declarations
+
+        enum THSwarmilyChildState
+        {
+            DIVE,
+            RISE,
+            IDLE,
+        }
+
+        #endregion
+
         private static float WAVE_PER_BEAT_X = 1.0f;
         private static float WAVE_PER_BEAT_Y = 4.0f;
         private static float WAVE_AMPLITUDE_X = 10.0f;

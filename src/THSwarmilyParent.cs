@@ -16,6 +16,16 @@ namespace WelveRex
 {
     class THSwarmilyParent : THNPC
     {
+        #region Type Declarations
+
+        enum THSwarmilyParentState
+        {
+            FIRE,
+            IDLE,
+        }
+
+        #endregion
+
         private static float RADIUS = 24.0f;
         private static float WAVE_PER_BEAT = 1.0f;
         private static float MAX_SPEED = 2.0f;

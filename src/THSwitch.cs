@@ -156,11 +156,11 @@ namespace WelveRex
 			{
 				return THButtonPromptDetectionType.NONE;
 			}
-			if (this.bh.GetPropertyAsBool("OnOnly") && this.mSaveData.mOnOff)
+			if (this.mMapObject.GetPropertyAsBool("OnOnly") && this.mSaveData.mOnOff)
 			{
 				return THButtonPromptDetectionType.NONE;
 			}
-			if (this.bh.GetPropertyAsBool("OffOnly") && !this.mSaveData.mOnOff)
+			if (this.mMapObject.GetPropertyAsBool("OffOnly") && !this.mSaveData.mOnOff)
 			{
 				return THButtonPromptDetectionType.NONE;
 			}
@@ -193,11 +193,11 @@ namespace WelveRex
 			DalviLin.mGame.GetCurrentSave().SaveSwitchData(mSaveData);
 			if (onoff)
 			{
-				mSprite.PlayAnimation(bh.GetProperty("OnAnimation"), true);
+				mSprite.PlayAnimation(mMapObject.GetProperty("OnAnimation"), true);
 			}
 			else
 			{
-				mSprite.PlayAnimation(bh.GetProperty("OffAnimation"), true);
+				mSprite.PlayAnimation(mMapObject.GetProperty("OffAnimation"), true);
 			}
 			DalviLin.GetGameplay().GetCurrentRoom().OnSwitchChanged(mName);
 		}
@@ -212,11 +212,11 @@ namespace WelveRex
 			{
 				if (mSaveData.mOnOff)
 				{
-					mSprite.PlayAnimation(bh.GetProperty("OnAnimation"), true);
+					mSprite.PlayAnimation(mMapObject.GetProperty("OnAnimation"), true);
 				}
 				else
 				{
-					mSprite.PlayAnimation(bh.GetProperty("OffAnimation"), true);
+					mSprite.PlayAnimation(mMapObject.GetProperty("OffAnimation"), true);
 				}
 			}
 		}

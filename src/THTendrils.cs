@@ -10,6 +10,17 @@ namespace WelveRex
     /// </summary>
     internal class THTendrils
 	{
+        #region Type Declarations
+
+        enum THTendrilsState
+        {
+            EMERGED,
+            RETRACTING,
+            RETRACTED,
+        }
+
+        #endregion
+
 		private THTrace mTrace;	
 
 		private THAimingSprite mTopSprite;

@@ -50,7 +50,7 @@ namespace WelveRex
         /// </summary>
         protected float mScrollOffset;
 
-        public THTextBlock(THFont font, string text, Vector2 position, int wrapWidth, bool teletype, float spacing = 1f)
+        public THTextBlock(THFont font, string text, Vector2 position, int wrapWidth, bool teletype = false, float spacing = 1f)
             : base(position)
         {
             // SetFont runs before SetText because SetText wraps and measures with mFont.

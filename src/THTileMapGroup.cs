@@ -126,7 +126,7 @@ namespace WelveRex
 			}
 
 			mVertexBuffer = new DynamicVertexBuffer(DalviLin.mGame.GraphicsDevice, VertexPositionColorTexture.VertexDeclaration, mVertices.Length, BufferUsage.WriteOnly);
-			mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, typeof(short), (int)mIndices.Length, BufferUsage.WriteOnly);
+			mIndexBuffer = new DynamicIndexBuffer(DalviLin.mGame.GraphicsDevice, IndexElementSize.SixteenBits, (int)mIndices.Length, BufferUsage.WriteOnly);
 		}
 
 		//---------------------------------------------------------------------------

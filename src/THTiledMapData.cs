@@ -125,6 +125,22 @@ namespace WelveRex
 	[Serializable]
 	public class THTMXTileMapLayerDataValues
 	{
+		#region Type Declarations
+
+		public enum THTMXDataEncoding
+		{
+			csv,
+			base64,
+		}
+
+		public enum THTMXDataCompression
+		{
+			gzip,
+			zlib,
+		}
+
+		#endregion
+
 		[XmlAttribute("encoding")]
 		public THTMXDataEncoding mEncoding;
 

@@ -202,7 +202,7 @@ namespace WelveRex
             {
                 if (data2.mLanguage != current)
                 {
-                    DalviLin.mGame.InitializeLanguage(new THLanguageOption?(data2.mLanguage));
+                    DalviLin.mGame.InitializeLanguage(data2.mLanguage);
                 }
             }
             else
@@ -214,7 +214,7 @@ namespace WelveRex
                 THLanguageOption temp = DalviLin.GetSystemLanguage();
                 if (temp != current)
                 {
-                    DalviLin.mGame.InitializeLanguage(new THLanguageOption?(temp));
+                    DalviLin.mGame.InitializeLanguage(temp);
                 }
             }
 
@@ -222,7 +222,7 @@ namespace WelveRex
             THLanguageOption language = DalviLin.mGame.GetLanguage();
             // Chinese text gets a full outline instead of a shadow, presumably for legibility of
             // the glyphs; all menu text uses the same effect.
-            if (language == THLanguageOption.ZHSIMPLIFIED || language == THLanguageOption.ZHTRADITIONAL)
+            if (language == THLanguageOption.Chinese)
             {
                 textEffects = THTextEffectsEnum.FULL_OUTLINE;
             }
@@ -755,7 +755,7 @@ namespace WelveRex
             THLanguageOption temp = DalviLin.GetSystemLanguage();
             if (temp != current)
             {
-                DalviLin.mGame.InitializeLanguage(new THLanguageOption?(temp));
+                DalviLin.mGame.InitializeLanguage(temp);
             }
 
             UpdateLanguage(); 
@@ -788,7 +788,7 @@ namespace WelveRex
             {
                 if (data2.mLanguage != current)
                 {
-                    DalviLin.mGame.InitializeLanguage(new THLanguageOption?(data2.mLanguage));
+                    DalviLin.mGame.InitializeLanguage(data2.mLanguage);
                 }
             }
             else
@@ -800,7 +800,7 @@ namespace WelveRex
                 THLanguageOption temp = DalviLin.GetSystemLanguage();
                 if (temp != current)
                 {
-                    DalviLin.mGame.InitializeLanguage(new THLanguageOption?(temp));
+                    DalviLin.mGame.InitializeLanguage(temp);
                 }
             }
 

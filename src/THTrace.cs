@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using THEditor;
 
 namespace WelveRex
 {
@@ -16,6 +15,18 @@ namespace WelveRex
     /// </summary>
     internal class THTrace : THHero
     {
+        #region Type Declarations
+
+        enum THForceShieldState
+        {
+            FADEIN,
+            INACTIVE,
+            FADEOUT,
+            ACTIVE,
+        }
+
+        #endregion
+
         /// <summary>
         /// Settings for one glitch copy of the sprite. StaticMin and StaticMax go to the shader as
         /// a pair; OffsetChance is scaled by the visual percent before it is rolled.
@@ -1540,7 +1551,7 @@ namespace WelveRex
 
         public override void Draw(SpriteBatch spriteBatch, THCamera camera, Effect effect)
         {
-            if (!bi || mCurrentWorldName != DalviLin.GetGameplay().GetCurrentRoom().GetWorldLayer().GetName() || mCurrentRoomName != DalviLin.GetGameplay().GetCurrentRoom().GetName())
+            if (!mIsVisible || mCurrentWorldName != DalviLin.GetGameplay().GetCurrentRoom().GetWorldLayer().GetName() || mCurrentRoomName != DalviLin.GetGameplay().GetCurrentRoom().GetName())
             {
                 return;
             }

@@ -155,7 +155,7 @@ namespace WelveRex
             }
             // Horizontal input without LockPosition held hands over to the swing state, keeping
             // the current latch.
-            if (!mTrace.GetInput().ActionDown(THInputActions.LockPosition) && mTrace.mMovingDir != THMovingDirs.NONE)
+            if (!mTrace.GetInput().ActionDown(THInputActions.LockPosition) && mTrace.mMovingDir != THFacingDirs.None)
             {
                 return ((THTraceGrappleSwingState)mTrace.SetState(THHeroStates.GRAPPLE_SWING)).Init(mTrace, false);
             }

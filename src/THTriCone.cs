@@ -123,7 +123,7 @@ namespace WelveRex
                     // from the most recent UpdateLasers.
                     mShardWeapon.Fire(null, mLasers[i].mLaser.GetEndPos(), null, allegiance, angle);
 
-                    THSpriteExplosion explosion = DalviLin.GetGameplay().GetEffectsManager().StartExplosion(GetMuzzleFlashName(), Vector2.Zero, this, null, mTipSprites[i]);
+                    THSpriteExplosion explosion = DalviLin.GetGameplay().GetEffectsManager().StartExplosion(GetMuzzleFlashName(), Vector2.Zero, this, null, mTipSprites[i], null, allegiance);
                     if (explosion != null)
                     {
                         explosion.SetOverallScale(GetMuzzleFlashScale());

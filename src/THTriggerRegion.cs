@@ -13,6 +13,34 @@ namespace WelveRex
     /// </summary>
     class THTriggerRegion : THGenericRegion
     {
+        #region Type Declarations
+
+        enum THTriggerEvaluationTime
+        {
+            OnPartialIntersection,
+            OnFullIntersection,
+            EveryFrame,
+        }
+
+        enum THTriggerAction
+        {
+            CopyTiles,
+            Dialogue,
+            DemoEnd,
+            EnterApocalypseIndraBattle,
+            InstaDeath,
+            CheckPoint,
+            EndingTrigger,
+            HunterDroneTrigger,
+            KeyPoint,
+            Message,
+            PowerOn,
+            UndergroundExplosion,
+            GameState,
+        }
+
+        #endregion
+
 
         private THTriggerAction mAction;
         private string          mKeyPointName;

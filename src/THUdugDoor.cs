@@ -30,6 +30,26 @@ namespace WelveRex
 
         protected bool mIsVisible;
 
+        public THUdugDoor(THMapObject mapObject, ContentManager content, THSpriteData spriteData, Texture2D texture) : base(mapObject.GetBounds().Location)
+        {
+            mMapObject = mapObject;
+            RectangleF bounds = mapObject.GetBounds();
+            mDoorBounds = new THCollidable(bounds);
+            // A door taller than it is wide stands in a wall between a left and a right room.
+            mOrientation = bounds.Height > bounds.Width ? THDoorOrientation.VERTICAL : THDoorOrientation.HORIZONTAL;
+            mIsVisible = !mapObject.GetPropertyAsBool("Hidden");
+
+            // One sprite on each side of the door, the right/bottom one mirrored.
+            string animation = mapObject.GetProperty("IdleAnimation");
+            mLeftSprite = new THSprite(spriteData, texture);
+            mLeftSprite.SetPosition(GetLeftTopCoord());
+            mLeftSprite.PlayAnimation(animation, true);
+            mRightSprite = new THSprite(spriteData, texture);
+            mRightSprite.SetPosition(GetRightBottomCoord());
+            mRightSprite.SetFlip(mOrientation == THDoorOrientation.VERTICAL ? SpriteEffects.FlipHorizontally : SpriteEffects.FlipVertically);
+            mRightSprite.PlayAnimation(animation, true);
+        }
+
         public bool GetVisible()
         {
             return mIsVisible;
@@ -46,8 +66,8 @@ namespace WelveRex
         }
 
         /// <summary>
-        /// Only the two sprites change here; mIsVisible is never written, so GetVisible does not
-        /// follow this call.
+        /// Only the two sprites change here; mIsVisible is set only by the constructor, so
+        /// GetVisible does not follow this call.
         /// </summary>
         internal void SetVisible(bool onoff)
         {

@@ -109,7 +109,7 @@ namespace WelveRex
 
             // The direction of travel is away from the side the hero entered from. A hero left of
             // a side-to-side door moves right, and a hero above an up-and-down door moves down.
-            if( mSourceDoor.GetOrientation() == THUdugDoorOrientation.LEFT_RIGHT )
+            if( mSourceDoor.GetOrientation() == THDoorOrientation.VERTICAL )
             {
                 if( charBounds.X < mSourceDoor.GetPosition().X )
                 {

@@ -30,7 +30,7 @@ namespace WelveRex
         }
 
         public THUdugGir(ContentManager content, THMapObject mapObject, THNPCData npcData, Vector2 position)
-            : base(content, npcData, position, (string)null)
+            : base(content, npcData, position, (THMapObject)null)
         {
             // The stored position sits 16 units above the spawn point; sight checks below use a
             // point 8 units under that.

@@ -144,7 +144,7 @@ namespace WelveRex
             mWorldHurtBounds.SetChild(mTail.GetWorldHurtBounds(), 1);
             mWorldHurtBounds.SetChild(mPincer.GetWorldHurtBounds(), 2);
 
-            if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != WORLD_LAYER_TYPE.WORLD_LAYER_BACKGROUND)
+            if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.Inside)
             {
                 mSprite.SetAlpha(mAlpha);
                 mPincer.SetAlpha(mAlpha);
@@ -476,7 +476,7 @@ namespace WelveRex
 
                     // On the background layer the fade cycle does not run at all and alpha is left
                     // as it is.
-                    if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != WORLD_LAYER_TYPE.WORLD_LAYER_BACKGROUND)
+                    if (DalviLin.GetGameplay().GetCurrentWorldLayerType() != THWorldLayerType.Inside)
                     {
                         switch (mVisiblityState)
                         {

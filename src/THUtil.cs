@@ -2,13 +2,13 @@ using System;
 using Microsoft.Xna.Framework;
 using System.Linq;
 using System.IO;
-using System.Windows.Forms;
 
 namespace WelveRex
 {
 	internal class THUtil
 	{
 		internal const float mEpsilon = 0.001f;
+		internal const float DEGREES_TO_RADIANS = MathHelper.Pi / 180f;
 
 		/// <summary>
 		/// Returns true when inVector already lies inside the arc from minAngle to maxAngle and is
@@ -157,7 +157,7 @@ namespace WelveRex
 		    return false;
 		}
 		
-		internal static string FramesToString(long totalFrames, bool displayFrames)
+		internal static string FramesToString(long totalFrames, bool displayFrames = false)
 		{
 		    // Assumes 60 frames per second. For example, 223845 frames gives 3730 seconds and 45
 		    // frames, shown as "01:02:10:45". Hours above 99 print with more than two digits.

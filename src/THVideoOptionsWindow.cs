@@ -304,7 +304,7 @@ namespace WelveRex
                             // are marked as handled without one. The dirty flag is cleared so the
                             // same result is not reported twice. The page closes whether or not
                             // the save worked.
-                            if (THSaveManager.GetSaveResult() != THSaveResult.OK && THSaveManager.mSaveResultDirty)
+                            if (THSaveManager.GetSaveResult() != THSaveResult.Ok && THSaveManager.mSaveResultDirty)
                             {
                                 THSaveManager.mSaveResultDirty = false;
                                 if (THSaveManager.GetSaveResult() == THSaveResult.OutOfDiskSpace)

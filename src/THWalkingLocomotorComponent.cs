@@ -345,8 +345,8 @@ namespace WelveRex
 
                     bool hitSomething =
                         THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(),
-                            ref mPosition, boundingRectangle, elevateDown: true, useSnapGap: true,
-                            direction: out direction);
+                            ref mPosition, boundingRectangle, true, true,
+                            out direction);
 
                     if(!hitSomething)
                     {
@@ -383,8 +383,8 @@ namespace WelveRex
                     // Losing the ground while walking (walking off an edge) turns into a
                     // zero-speed fall.
                     if (!THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(),
-                        ref mPosition, selfRectangle, elevateDown: true, useSnapGap: true,
-                        direction: out direction))
+                        ref mPosition, selfRectangle, true, true,
+                        out direction))
                     {
                         EnterJump(0, 0, false);
                         UpdateInternal(elapsedFrames);
@@ -493,9 +493,9 @@ namespace WelveRex
 							cachedCollidable.CreateBoundingRect(),
 							oldVelocity,
 							elapsedFrames,
-							slopesAsGround: false,
-							fallingThroughPlatform: mFallingThroughPlatform,
-							collisionResults: out collisionResult);
+							false,
+							mFallingThroughPlatform,
+							out collisionResult);
 						
 					mPosition = collisionResult.mNewPosition;
 					mVelocity = collisionResult.mNewVelocity;
@@ -516,9 +516,9 @@ namespace WelveRex
 							DalviLin.GetGameplay().GetCurrentTileMapGroup(),
 							mPosition,
 							cachedCollidable.CreateBoundingRect(),
-								oldVelocity, elapsedFrames, slopesAsGround: false,
-							fallingThroughPlatform: mFallingThroughPlatform,
-							collisionResults: out collisionResult);						
+								oldVelocity, elapsedFrames, false,
+							mFallingThroughPlatform,
+							out collisionResult);						
 
 						mPosition = collisionResult.mNewPosition;
 						mVelocity = collisionResult.mNewVelocity;

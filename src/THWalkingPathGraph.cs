@@ -8,6 +8,18 @@ namespace WelveRex
     // this class is for managing character specific pathfinding information in relation to a specific room.
     class THWalkingPathGraph : THPathGraph
     {
+        #region Type Declarations
+
+        internal enum THWalkability
+        {
+            NOT_WALKABLE,
+            TILE_ABOVE_IS_SLOPE,
+            WALKABLE,
+            OPEN,
+        }
+
+        #endregion
+
         protected THWalkingPathParams mWalkingPathParams;
 
         // extents in which jumps can affect pathfinding

@@ -129,7 +129,7 @@ namespace WelveRex
             UpdateShowHide(elapsedFrames);
 
             // This beat count is read but not used here.
-            uint currentBeat = DalviLin.mGame.mAudio.GetBeatCount();
+            uint currentBeat = (uint)DalviLin.mGame.mAudio.GetBeatCount();
 
             switch (mState)
             {

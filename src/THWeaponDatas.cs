@@ -13,6 +13,18 @@ namespace WelveRex
 	/// </summary>
 	public class THWeaponData
 	{
+		#region Type Declarations
+
+		public enum THDamageType : uint
+		{
+			// Each value is the THTileFlags bit of the tiles it damages.
+			Damageable = 1u << 24,
+			Triggerable = 1u << 25,
+			Glitchable = 1u << 26,
+		}
+
+		#endregion
+
 		public THWeaponData()
 		{
 		}

@@ -1,4 +1,3 @@
-using BrawlerEngine;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -532,7 +531,7 @@ namespace WelveRex
             }
 
 
-            DalviLinPlayStateMachine gameState = DalviLin.GetGameplay();
+            THGameplayState gameState = DalviLin.GetGameplay();
 
             if( !DalviLin.mGame.GetGameplayPaused() )
             {
@@ -544,7 +543,7 @@ namespace WelveRex
                 // Indra is updated while it is the active hero or while the save reports
                 // CONNECTED, so the non-active body keeps running in that state. The drone is
                 // updated only when it is active.
-                if( indra.GetIsActiveHero() || DalviLin.mGame.GetCurrentSave().GetAvatarState() == THAvatarState.CONNECTED )
+                if( indra.GetIsActiveHero() || DalviLin.mGame.GetCurrentSave().GetAvatarState() == THAvatarState.NORMAL )
                 {
                     indra.Update( elapsedFrames );
                 }
@@ -757,7 +756,7 @@ namespace WelveRex
                 // pulled halfway toward 0.
                 parallaxBrightness = GetBackgroundBrightness();
 
-                if( mWorldType != THWorldLayerType.OVERWORLD )
+                if( mWorldType != THWorldLayerType.Outside )
                 {
                     float dialPlatformContrast = DalviLin.mGame.GetSettingsData().mPlatformContrast;
 
@@ -975,7 +974,7 @@ namespace WelveRex
             {
                 // The overworld renders back parallax into its own buffer and leaves drawBuffer
                 // transparent. Other worlds draw the parallax straight onto a black drawBuffer.
-                if( mWorldType == THWorldLayerType.OVERWORLD )
+                if( mWorldType == THWorldLayerType.Outside )
                 {
                     DalviLin.mGraphics.SetRenderTarget( parallaxBuffer );
                     deviceManager.GraphicsDevice.Clear( Color.Transparent );

@@ -1,0 +1,14 @@
+namespace WelveRex
+{
+    public enum THAINPCState
+    {
+        IDLE,
+        ACTION,
+        LOCOMOTION,
+        EMOTING,
+        JUMP,
+        WALK,
+        FLY,
+        KNOCKBACK,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THAIStateType
+    {
+        AGGRO,
+        PATROL,
+        INVESTIGATION,
+        HUNTING,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THActionState
+    {
+        BEGIN,
+        EXECUTE,
+        END,
+        FINISHED,
+    }
+}

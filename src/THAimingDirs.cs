@@ -1,0 +1,12 @@
+namespace WelveRex
+{
+    public enum THAimingDirs
+    {
+        NONE,
+        H,
+        U,
+        UH,
+        DH,
+        D,
+    }
+}

@@ -1,0 +1,11 @@
+namespace WelveRex
+{
+    public enum THAllegiance
+    {
+        NONE,
+        ALL,
+        FOE,
+        FRIEND,
+        NEUTRAL,
+    }
+}

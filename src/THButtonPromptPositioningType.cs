@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THButtonPromptPositioningType
+    {
+        ABOVE_OBJECT,
+        BELOW_OBJECT,
+    }
+}

@@ -1,0 +1,13 @@
+namespace WelveRex
+{
+    public enum THCollidableType
+    {
+        NONE,
+        POINT,
+        LINESEGMENT,
+        RECTANGLE,
+        CIRCLE,
+        MULTI,
+        ORIENTEDRECTANGLE,
+    }
+}

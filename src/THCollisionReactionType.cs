@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THCollisionReactionType
+    {
+        None,
+        Reflected,
+        Tangential,
+    }
+}

@@ -1,0 +1,12 @@
+namespace WelveRex
+{
+    public enum THConfigType
+    {
+        OPTIONS,
+        CONTROLLER,
+        KEYBOARD,
+        VIDEO,
+        AUDIO,
+        ACCESSIBILITY,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THConfigWindowResult
+    {
+        CANCEL,
+        CONTINUE,
+        DONE,
+    }
+}

@@ -1,0 +1,12 @@
+namespace WelveRex
+{
+    public enum THDoubleTapState
+    {
+        Idle,
+        SecondTap,
+        AwaitFirstTap,
+        FirstTap,
+        HeldTooLong,
+        Release,
+    }
+}

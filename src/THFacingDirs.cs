@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THFacingDirs
+    {
+        None,
+        Left,
+        Right,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THGlitchTeleportLevel
+    {
+        Overclock,
+        AirTeleport,
+        WallTeleport,
+    }
+}

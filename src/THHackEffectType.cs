@@ -1,0 +1,35 @@
+namespace WelveRex
+{
+    public enum THHackEffectType
+    {
+        ALLEGIANCE,
+        PLATFORM,
+        BLIND,
+        SEIZE,
+        SLOW,
+        SYMPATHY,
+        NEXT,
+        DISABLE,
+        OVERLOAD,
+        OVERHEAT,
+        SUBMERGE,
+        SURFACE,
+        DETONATE,
+        HASTE,
+        FOLLOW,
+        PLANT,
+        PERMISSIONS,
+        ACTIVATE,
+        SWARM,
+        VOLATILE,
+        DROPHEALTH,
+        RELEASE,
+        REVEAL,
+        BACKWARDS,
+        OPEN,
+        CLOSE,
+        TOGGLE,
+        INTERVAL,
+        SYNCHRONIZE,
+    }
+}

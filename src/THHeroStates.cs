@@ -1,0 +1,29 @@
+namespace WelveRex
+{
+    public enum THHeroStates
+    {
+        IDLE,
+        HATCH,
+        NONE,
+        NANOCLOUD,
+        FLY,
+        JUMP,
+        PARALYSIS,
+        WOUND,
+        PROJECTILE,
+        DEATH,
+        ZIP,
+        RUN,
+        ENERGYCAGE,
+        CROUCHWALK,
+        LEDGEGRAB,
+        CROUCH,
+        HACK,
+        WALLCLIMB,
+        SWIM,
+        GRAPPLE_REEL_IN,
+        GRAPPLE_SWING,
+        GRAPPLE_LATCH,
+        WALLTELEPORT,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THHeroType
+    {
+        Indra,
+        Drone,
+        ALL,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THHunterDroneGatlingState
+    {
+        FIRING,
+        POWER_UP,
+        COOLDOWN,
+        IDLE,
+    }
+}

@@ -1,0 +1,11 @@
+namespace WelveRex
+{
+    public enum THInventorySubScreen
+    {
+        SKILLS,
+        NOTES,
+        PASSWORD,
+        START,
+        INVENTORY,
+    }
+}

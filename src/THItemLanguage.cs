@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THItemLanguage
+    {
+        PrimordialCode,
+        PrimordialScript,
+        Vykhya,
+    }
+}

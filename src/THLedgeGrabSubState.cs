@@ -1,0 +1,13 @@
+namespace WelveRex
+{
+    public enum THLedgeGrabSubState
+    {
+        HANG,
+        REACH,
+        FROMCLIMB,
+        FROMCROUCH,
+        MANTLE,
+        GRAB,
+        DANGLE,
+    }
+}

@@ -1,0 +1,13 @@
+namespace WelveRex
+{
+    public enum THLocomotorSpeedCategory
+    {
+        SNEAK,
+        NONE,
+        MIN,
+        BASE,
+        MEDIUM,
+        CONSTANT,
+        MAX,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THLocomotorType
+    {
+        WALKING,
+        FLYING,
+        None,
+    }
+}

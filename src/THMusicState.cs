@@ -1,0 +1,11 @@
+namespace WelveRex
+{
+    public enum THMusicState
+    {
+        STOPPED,
+        LOADING,
+        PLAYING,
+        PAUSED,
+        FADING_OUT,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THNPCHackingWindowResults
+    {
+        APPLY_HACK,
+        INSUFFICIENT_NANOS,
+        CONTINUE,
+    }
+}

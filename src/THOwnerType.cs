@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THOwnerType
+    {
+        PLAYER,
+        NPC,
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THParallaxAnchor
+    {
+        TopRight,
+        BottomLeft,
+        BottomRight,
+    }
+}

@@ -1,0 +1,13 @@
+namespace WelveRex
+{
+    public enum THParallaxType
+    {
+        BREACH,
+        BITMAP,
+        FRACTAL,
+        GRADIENT,
+        PARTICLE,
+        SPRITE,
+        TUBE,
+    }
+}

@@ -1,0 +1,7 @@
+namespace WelveRex
+{
+    public enum THParticleParallaxBoundsType
+    {
+        USER_BOUNDS,
+    }
+}

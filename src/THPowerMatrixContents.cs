@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THPowerMatrixContents
+    {
+        NONE,
+        HEALTH,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THPrimordialSaveStationState
+    {
+        CLOSED,
+        CLOSING,
+        OPEN,
+        OPENING,
+    }
+}

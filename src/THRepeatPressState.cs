@@ -1,0 +1,11 @@
+namespace WelveRex
+{
+    public enum THRepeatPressState
+    {
+        Idle,
+        FirstPress,
+        RepeatPress,
+        AwaitFirstPress,
+        RepeatRelease,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THRoomSlideDir
+    {
+        RIGHT,
+        LEFT,
+        DOWN,
+        UP,
+    }
+}

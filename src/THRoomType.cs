@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THRoomType
+    {
+        Boss,
+        BossFoyer,
+        Generic,
+    }
+}

@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THSpawnShape
+    {
+        POINT,
+        RECTANGLE,
+    }
+}

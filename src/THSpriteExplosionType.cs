@@ -1,0 +1,7 @@
+namespace WelveRex
+{
+    public enum THSpriteExplosionType
+    {
+        REBIRTH,
+    }
+}

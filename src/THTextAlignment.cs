@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THTextAlignment
+    {
+        Center,
+        Left,
+        Right,
+    }
+}

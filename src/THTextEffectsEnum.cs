@@ -1,0 +1,9 @@
+namespace WelveRex
+{
+    public enum THTextEffectsEnum
+    {
+        FULL_OUTLINE,
+        SHADOWED,
+        OUTLINE,
+    }
+}

@@ -1,0 +1,35 @@
+namespace WelveRex
+{
+    public enum THTrophies
+    {
+        Accessible,
+        Map100,
+        Breach,
+        BullDrone,
+        Demolitionist,
+        BubbleBreaker,
+        WeedWhacker,
+        NONE,
+        Speedrunner,
+        Pacifist,
+        Overclocked,
+        LowPercent,
+        MostlyInvincible,
+        HunterDrone,
+        IndraApocalypse,
+        Amashilama,
+        Robopede,
+        Roborb,
+        Items100,
+        Arms100,
+        Weapons100,
+        Health100,
+        Skills100,
+        Notes100,
+        Hack,
+        Hacker,
+        SerpentDrone,
+        SkyDrone,
+        ButtonMasher,
+    }
+}

@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THUdugPolypSegmentType
+    {
+        CAP,
+        SPLIT,
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelveRex
+{
+    public enum THWeaponType
+    {
+        LASER,
+        MELEE,
+        HACK,
+        BEAM,
+    }
+}

@@ -1,0 +1,11 @@
+namespace WelveRex
+{
+    public enum THWindowFrameState
+    {
+        OPEN,
+        CLOSING,
+        CLOSED,
+        OPENING,
+        PAUSE1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace WelveRex
+{
+    public enum THWindowOpenCloseStyle
+    {
+        VERTICAL_ROLLOUT,
+        ALPHA_FADE,
+    }
+}

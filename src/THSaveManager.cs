@@ -78,7 +78,7 @@ namespace WelveRex
 				
 				// Code to write to the file system (e.g. BinaryWriter)
 
-				string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+				string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
 
 				path = Path.Combine(path, "SavedGames");
 				path = Path.Combine(path, "AxiomVerge2");
@@ -116,7 +116,7 @@ namespace WelveRex
 
 			bool success = true;
 
-			string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+			string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
 			path = Path.Combine(path, "SavedGames");
 			path = Path.Combine(path, "AxiomVerge2");
 			path = Path.Combine(path, "Saves");
@@ -231,7 +231,7 @@ namespace WelveRex
 
 			THDebug.Print(THLogPriority.INFO, "Attempting to delete " + fileName);
 
-			string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+			string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
 			path = Path.Combine(path, "SavedGames");
 			path = Path.Combine(path, "AxiomVerge2");
 			path = Path.Combine(path, "Saves");

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Xml.Serialization;
+using Microsoft.Xna.Framework.Input;
+
+namespace WelveRex.Tests
+{
+	/// <summary>
+	/// Small aids for the rule tests. Every method here must run on the game thread.
+	/// </summary>
+	internal static class RuleTestUtil
+	{
+		/// <summary>
+		/// Runs code with the given save as the game's current save, then puts the previous one back.
+		/// </summary>
+		public static T WithSave<T>(THSaveData save, Func<T> func)
+		{
+			THSaveData previous = DalviLin.mGame.GetCurrentSave();
+			DalviLin.mGame.SetCurrentSave(save);
+			try
+			{
+				return func();
+			}
+			finally
+			{
+				DalviLin.mGame.SetCurrentSave(previous);
+			}
+		}
+
+		/// <summary>
+		/// Holds keys in MonoGame's keyboard state (the list the SDL window fills) while func runs;
+		/// no game frame runs meanwhile, so the game itself never sees them.
+		/// </summary>
+		public static T WithKeys<T>(Keys[] keys, Func<T> func)
+		{
+			FieldInfo field = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
+			List<Keys> list = (List<Keys>)field.GetValue(null);
+			if (list == null)
+			{
+				list = new List<Keys>();
+				field.SetValue(null, list);
+			}
+			List<Keys> saved = new List<Keys>(list);
+			list.Clear();
+			list.AddRange(keys);
+			try
+			{
+				return func();
+			}
+			finally
+			{
+				list.Clear();
+				list.AddRange(saved);
+			}
+		}
+
+		/// <summary>
+		/// Makes THXMLDataLoader answer the given path with data parsed from the given XML, as if
+		/// the path were in the embedded content (its cache is consulted before the content).
+		/// </summary>
+		public static void ProvideXml(string path, Type type, string xml)
+		{
+			FieldInfo field = typeof(THXMLDataLoader).GetField("mXMLCache", BindingFlags.NonPublic | BindingFlags.Static);
+			Dictionary<string, object> cache = (Dictionary<string, object>)field.GetValue(null);
+			cache[path] = new XmlSerializer(type).Deserialize(new StringReader(xml));
+		}
+	}
+}

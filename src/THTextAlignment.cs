@@ -2,8 +2,8 @@ namespace WelveRex
 {
     public enum THTextAlignment
     {
-        Center,
         Left,
+        Center,
         Right,
     }
 }

@@ -1194,14 +1194,15 @@ namespace WelveRex
 				}
 			}
 			this.mTouchState = TouchPanel.GetState();
-			// Alt+Enter returns before the per-frame shift. mLastDown and the other actions stay
-			// as they were last frame, and ToggleFullScreen is ORed onto the existing
-			// mCurrentDown.
+			// Alt+Enter returns before the rest of the per-frame update: only the last-frame copy is
+			// made, and ToggleFullScreen is ORed onto the existing mCurrentDown, so holding the keys
+			// toggles once.
 			if (this.mKeyboardState.IsKeyDown(Keys.LeftAlt) || this.mKeyboardState.IsKeyDown(Keys.RightAlt))
 			{
 				if (this.mKeyboardState.IsKeyDown(Keys.Enter))
 				{
 					THInput.mLastInputDevice = THInputDeviceType.KEYBOARD;
+					this.mLastDown = this.mCurrentDown;
 					this.mCurrentDown |= THInputActions.ToggleFullScreen;
 					return;
 				}

@@ -88,23 +88,34 @@ namespace WelveRex.Tests
 			});
 		}
 
-		public void Hold(Keys key, int frames)
+		/// <summary>Runs frames for the given seconds of the clock.</summary>
+		public void Run(double seconds)
+		{
+			System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+			Until(() => clock.Elapsed.TotalSeconds >= seconds, seconds + 5);
+		}
+
+		/// <summary>
+		/// Holds a key for the given number of game updates. The game updates at most 60 times a
+		/// second whatever the frame rate, so the key is held for that long on the clock.
+		/// </summary>
+		public void Hold(Keys key, int updates)
 		{
 			Invoke(() => { if (!GetKeyList().Contains(key)) GetKeyList().Add(key); });
-			Frames(frames);
+			Run(updates / 60.0);
 			Invoke(() => GetKeyList().Remove(key));
 		}
 
-		/// <summary>Presses and releases a key, then lets a few frames pass.</summary>
+		/// <summary>Presses and releases a key, then lets a few updates pass.</summary>
 		public void Press(Keys key)
 		{
-			Hold(key, 2);
-			Frames(4);
+			Hold(key, 3);
+			Run(3 / 60.0);
 		}
 
 		// MonoGame's SDL keyboard reads the keys held from this list, which the window's key events fill
 		// (the platform hands its list over when the game is made).
-		private static List<Keys> GetKeyList()
+		internal static List<Keys> GetKeyList()
 		{
 			FieldInfo field = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
 			List<Keys> keys = (List<Keys>)field.GetValue(null);

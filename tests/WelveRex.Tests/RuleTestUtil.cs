@@ -35,13 +35,7 @@ namespace WelveRex.Tests
 		/// </summary>
 		public static T WithKeys<T>(Keys[] keys, Func<T> func)
 		{
-			FieldInfo field = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
-			List<Keys> list = (List<Keys>)field.GetValue(null);
-			if (list == null)
-			{
-				list = new List<Keys>();
-				field.SetValue(null, list);
-			}
+			List<Keys> list = GameHost.GetKeyList();
 			List<Keys> saved = new List<Keys>(list);
 			list.Clear();
 			list.AddRange(keys);

@@ -1,0 +1,325 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace WelveRex.Tests
+{
+	/// <summary>
+	/// The gameplay jobs, played in the small world of tools/world.json with the default keys
+	/// (THSettingsData.InitializeKeyMappings: arrows move, Space jumps and is OK, F is Item1 (the
+	/// Blaster, and takes what a prompt offers), Up answers door and save prompts, Enter is Menu,
+	/// Tab is Map, PageUp/PageDown page the map screen, Escape is Cancel). Each test gets the game
+	/// into the state it needs (a new game where the world must be untouched) and leaves it in play.
+	/// </summary>
+	[Collection("Game")]
+	public class GameplayTests
+	{
+		private readonly GameHost mHost;
+
+		public GameplayTests(GameHost host)
+		{
+			mHost = host;
+		}
+
+		private string Describe()
+		{
+			return mHost.Invoke(() => GameplayUtil.Describe());
+		}
+
+		// Job 8: a new game runs the helicopter intro and the landing dialogue, then the hero
+		// stands in the first room and takes input.
+		[Fact]
+		public void NewGameLandsHeroInFirstRoom()
+		{
+			FrontEndUtil.ToTitle(mHost);
+			mHost.Invoke(() => { for (int i = 0; i < THSaveManager.NUM_NORMAL_SAVES; i++) DalviLin.mGame.GetSaveManager().DeleteGame(i); });
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			FrontEndUtil.WaitFor<THSelectSaveGameState>(mHost, "SELECT_LOAD_FILE");
+			FrontEndUtil.Tap(mHost, Keys.Space);
+
+			Assert.True(mHost.Until(() => DalviLin.IsGameplay() && GameplayUtil.HasUIState<THIntroLoadState>(), 20), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 20), Describe());
+			GameplayUtil.DismissUI(mHost);
+
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("Room1", GameplayUtil.Room().GetName());
+				Assert.Equal(THWorldLayerType.Outside, DalviLin.GetGameplay().GetCurrentWorldLayerType());
+				THHero hero = GameplayUtil.Hero();
+				Assert.IsType<THIndra>(hero);
+				Assert.True(GameplayUtil.Room().GetPixelBoundsF().Contains(hero.GetPosition().X, hero.GetPosition().Y - 1), GameplayUtil.Describe());
+				Assert.Equal(THHeroStates.IDLE, hero.GetStateType());
+			});
+		}
+
+		// Job 9: holding a direction runs, Space jumps and lands again, Down crouches.
+		[Fact]
+		public void HeroRunsJumpsAndCrouches()
+		{
+			GameplayUtil.Playing(mHost);
+			// run toward the room's middle, away from any wall
+			Vector2 start = mHost.Invoke(() => GameplayUtil.Hero().GetPosition());
+			Keys way = mHost.Invoke(() => start.X < GameplayUtil.Room().GetPixelBoundsF().Center.X) ? Keys.Right : Keys.Left;
+			bool ran = false;
+			GameplayUtil.Down(mHost, way);
+			FrontEndUtil.RunFor(mHost, 400, () => ran |= GameplayUtil.Hero().GetStateType() == THHeroStates.RUN);
+			GameplayUtil.Up(mHost, way);
+			FrontEndUtil.RunFor(mHost, 400);
+			float moved = mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X) - start.X;
+			Assert.True(ran, Describe());
+			Assert.True(way == Keys.Right ? moved > 16 : moved < -16, "moved " + moved);
+
+			float floor = mHost.Invoke(() => GameplayUtil.Hero().GetPosition().Y);
+			float top = floor;
+			bool jumped = false;
+			FrontEndUtil.Tap(mHost, () => { top = Math.Min(top, GameplayUtil.Hero().GetPosition().Y); jumped |= GameplayUtil.Hero().GetStateType() == THHeroStates.JUMP; }, Keys.Space);
+			Assert.True(jumped && top < floor - 8, "jump top " + top + " floor " + floor);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 5), Describe());
+			Assert.Equal(floor, mHost.Invoke(() => GameplayUtil.Hero().GetPosition().Y), 1);
+
+			GameplayUtil.Down(mHost, Keys.Down);
+			FrontEndUtil.RunFor(mHost, 300);
+			Assert.Equal(THHeroStates.CROUCH, mHost.Invoke(() => GameplayUtil.Hero().GetStateType()));
+			GameplayUtil.Up(mHost, Keys.Down);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 5), Describe());
+		}
+
+		// Job 11: Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
+		[Fact]
+		public void BlasterShotsKillThePotato()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, false);
+			THNPC potato = mHost.Invoke(() => GameplayUtil.Enemies().OfType<THPotato>().Single());
+			int hitPoints = mHost.Invoke(() => potato.GetHitPoints());
+
+			int shots = 0;
+			FrontEndUtil.Tap(mHost, () => shots = Math.Max(shots, GameplayUtil.Projectiles()), Keys.F);
+			Assert.True(shots > 0, "no projectile: " + Describe());
+
+			// one shot per press
+			bool hit = false;
+			for (int i = 0; i < 60 && mHost.Invoke(() => GameplayUtil.Room().GetNPCs().Contains(potato)); i++)
+			{
+				FrontEndUtil.Tap(mHost, Keys.F);
+				hit |= mHost.Invoke(() => potato.GetHitPoints() < hitPoints);
+			}
+			Assert.True(hit, "potato not hit: " + Describe());
+			Assert.False(mHost.Invoke(() => GameplayUtil.Room().GetNPCs().Contains(potato)), "potato alive, hp " + mHost.Invoke(() => potato.GetHitPoints()));
+		}
+
+		// Job 14: the enemies in Room2 move on their own.
+		[Fact]
+		public void EnemiesMove()
+		{
+			if (!mHost.Invoke(() => GameplayUtil.IsFree() && GameplayUtil.Room().GetName() == "Room2" && GameplayUtil.Enemies().Count > 0))
+			{
+				GameplayUtil.NewGameInRoom2(mHost, false);
+			}
+			var before = mHost.Invoke(() => GameplayUtil.Enemies().Select(n => (n, n.GetPosition())).ToList());
+			FrontEndUtil.RunFor(mHost, 1000);
+			foreach (var (npc, position) in before)
+			{
+				float distance = mHost.Invoke(() => Vector2.Distance(position, npc.GetPosition()));
+				Assert.True(distance > 8, npc.GetType().Name + " moved " + distance);
+			}
+		}
+
+		// Job 15: walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
+		// Inside and Up again comes back Outside.
+		[Fact]
+		public void EdgeLeadsToNextRoomAndDoorLinksOutsideAndInside()
+		{
+			GameplayUtil.NewGame(mHost);
+			bool transition = false;
+			GameplayUtil.Down(mHost, Keys.Right);
+			mHost.Until(() => { transition |= GameplayUtil.HasUIState<THRoomTransition>(); return GameplayUtil.HasUIState<THCutsceneState>(); }, 5);
+			GameplayUtil.Up(mHost, Keys.Right);
+			GameplayUtil.DismissUI(mHost);
+			GameplayUtil.Down(mHost, Keys.Right);
+			mHost.Until(() => { transition |= GameplayUtil.HasUIState<THRoomTransition>(); return GameplayUtil.Hero().GetPosition().X > GameplayUtil.ROOM2_X; }, 10);
+			GameplayUtil.Up(mHost, Keys.Right);
+			Assert.True(transition, Describe());
+			Assert.Equal("Room2", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+
+			GameplayUtil.WalkTo(mHost, GameplayUtil.DOOR_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Door1"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Inside && GameplayUtil.IsFree(), 10), Describe());
+			Assert.Equal("InsideRoom1", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Door1Inside"), 5), Describe());
+			// the door takes no new press for a few frames after the last one closed it
+			FrontEndUtil.RunFor(mHost, 500);
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 10), Describe());
+			Assert.Equal("Room2", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+		}
+
+		// Job 16: Item1 at the arm's prompt takes it: the pickup plays, the arm leaves the room and
+		// the save holds it.
+		[Fact]
+		public void ItemIsTakenAtItsPrompt()
+		{
+			GameplayUtil.NewGame(mHost);
+			Assert.False(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired("ArmAmashilama")));
+			GameplayUtil.WalkTo(mHost, GameplayUtil.ITEM_X - 4);
+			FrontEndUtil.Tap(mHost, Keys.F);
+			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), Describe());
+			GameplayUtil.DismissUI(mHost);
+			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired("ArmAmashilama")));
+			Assert.Empty(mHost.Invoke(() => GameplayUtil.Room().GetItems()));
+		}
+
+		// Job 17: with the arm, Up at the save station saves there; loading the slot afresh from
+		// the title puts the hero back at the station.
+		[Fact]
+		public void SaveStationSavesAndSlotLoadsThere()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, true);
+			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			// the result box ("SAVE_COMPLETED") closes with OK
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
+				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+
+			THSaveData saved = mHost.Invoke(() => DalviLin.mGame.GetSaveManager().LoadGame(0));
+			Assert.Equal("SaveStation1", saved.GetSavePoint(THWorldLayerType.Outside));
+			Assert.Equal("Room2", saved.GetSaveRoom(THWorldLayerType.Outside));
+
+			FrontEndUtil.ToTitle(mHost);
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			FrontEndUtil.WaitFor<THSelectSaveGameState>(mHost, "SELECT_LOAD_FILE");
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => DalviLin.IsGameplay() && GameplayUtil.HasUIState<THApocalypseSaveStationLoadState>(), 20), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 20), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("Room2", GameplayUtil.Room().GetName());
+				Assert.Equal(GameplayUtil.SAVE_STATION_X, GameplayUtil.Hero().GetPosition().X, 1);
+				Assert.True(DalviLin.mGame.GetCurrentSave().IsItemAcquired("ArmAmashilama"));
+			});
+		}
+
+		// Job 18: Menu (Enter) opens the pause menu and pauses play; Cancel closes it and play goes on.
+		[Fact]
+		public void PauseMenuOpensAndCloses()
+		{
+			GameplayUtil.Playing(mHost);
+			FrontEndUtil.Tap(mHost, Keys.Enter);
+			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THPauseMenuState>() && DalviLin.mGame.GetGameplayPaused()), Describe());
+			FrontEndUtil.RunFor(mHost, 500);
+			FrontEndUtil.Tap(mHost, Keys.Escape);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+		}
+
+		// Opens the map screen with Map (Tab), pages with InventoryRight (PageDown) to the given
+		// page and returns the window shown there.
+		private THWindow OpenScreenPage(THInventorySubScreen page)
+		{
+			FrontEndUtil.Tap(mHost, Keys.Tab);
+			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THInventoryScreenState>()), Describe());
+			FrontEndUtil.RunFor(mHost, 500);
+			for (int i = 0; i < 6 && mHost.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mSubScreen")) != page; i++)
+			{
+				FrontEndUtil.Tap(mHost, Keys.PageDown);
+				FrontEndUtil.RunFor(mHost, 500);
+			}
+			Assert.Equal(page, mHost.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mSubScreen")));
+			return mHost.Invoke(() => (THWindow)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mCurrentWindow"));
+		}
+
+		private void CloseScreen()
+		{
+			FrontEndUtil.Tap(mHost, Keys.Escape);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+		}
+
+		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in.
+		[Fact]
+		public void MapScreenOpens()
+		{
+			GameplayUtil.Playing(mHost);
+			THWindow window = OpenScreenPage(THInventorySubScreen.START);
+			Assert.IsType<THMapWindow>(window);
+			CloseScreen();
+		}
+
+		// Job 22: the map screen's Inventory page.
+		[Fact]
+		public void InventoryPageOpens()
+		{
+			GameplayUtil.Playing(mHost);
+			Assert.IsType<THInventoryWindow>(OpenScreenPage(THInventorySubScreen.INVENTORY));
+			CloseScreen();
+		}
+
+		// Job 23: the Skills page appears once the hero holds the Amashilama arm.
+		[Fact]
+		public void SkillsPageOpensWithTheArm()
+		{
+			if (!mHost.Invoke(() => GameplayUtil.IsFree() && DalviLin.mGame.GetCurrentSave().IsItemAcquired("ArmAmashilama")))
+			{
+				GameplayUtil.NewGame(mHost);
+				GameplayUtil.TakeItem(mHost);
+			}
+			Assert.IsType<THSkillWindow>(OpenScreenPage(THInventorySubScreen.SKILLS));
+			CloseScreen();
+		}
+
+		// Job 24: the map screen's Notes page.
+		[Fact]
+		public void NotesPageOpens()
+		{
+			GameplayUtil.Playing(mHost);
+			Assert.IsType<THNotesWindow>(OpenScreenPage(THInventorySubScreen.NOTES));
+			CloseScreen();
+		}
+
+		// Jobs 26/27: walking into the Dialogue trigger region plays its cutscene: a dialogue
+		// window with the line from Dialogue.csv, which OK closes.
+		[Fact]
+		public void TriggerRegionPlaysDialogue()
+		{
+			GameplayUtil.NewGame(mHost);
+			GameplayUtil.Down(mHost, Keys.Right);
+			bool started = mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 5);
+			GameplayUtil.Up(mHost, Keys.Right);
+			Assert.True(started, Describe());
+			FrontEndUtil.RunFor(mHost, 1000);
+			string text = mHost.Invoke(() =>
+			{
+				object dialogueEvent = FrontEndUtil.Field(GameplayUtil.UIState<THCutsceneState>(), "mCurrentEvent");
+				object window = FrontEndUtil.Field(dialogueEvent, "mDialogueWindow");
+				return ((THTextBlock)FrontEndUtil.Field(window, "mTextBlock")).GetText();
+			});
+			Assert.Equal("Something lies ahead.", text);
+			Assert.True(mHost.Invoke(() => GameplayUtil.Hero().GetInputPaused()));
+			GameplayUtil.DismissUI(mHost);
+		}
+
+		// Job 31: the HUD draws the hero's health bar (top left of the UI buffer, in the health
+		// colour).
+		[Fact]
+		public void HudShowsHealthBar()
+		{
+			GameplayUtil.Playing(mHost);
+			FrontEndUtil.RunFor(mHost, 200);
+			Color pixel = mHost.Invoke(() =>
+			{
+				RenderTarget2D ui = DalviLin.mGraphics.GetUIBuffer();
+				Color[] data = new Color[ui.Width * ui.Height];
+				ui.GetData(data);
+				Vector2 bar = THHUD.INDRA_HEALTH_BAR_POS;
+				return data[((int)bar.Y + 1) * ui.Width + (int)bar.X + 1];
+			});
+			Color expected = mHost.Invoke(() => (Color)FrontEndUtil.Field(FrontEndUtil.Field(DalviLin.GetGameplay().GetHUD(), "mIndraHealthBarUI"), "mColor"));
+			Assert.True(Math.Abs(pixel.R - expected.R) < 8 && Math.Abs(pixel.G - expected.G) < 8 && Math.Abs(pixel.B - expected.B) < 8 && pixel.A > 200, "pixel " + pixel + " expected " + expected);
+		}
+	}
+}

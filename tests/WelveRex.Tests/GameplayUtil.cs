@@ -1,0 +1,238 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace WelveRex.Tests
+{
+	/// <summary>
+	/// Aids for the gameplay tests: start a new game from wherever the shared game is, walk the
+	/// hero with held keys, and read what the running game shows. The small world
+	/// (tools/world.json) lies one screen in from the map's top-left corner, so Room1 spans
+	/// x 432-864 and Room2 x 864-1296 (pixels); the floor is at y 448.
+	/// </summary>
+	internal static class GameplayUtil
+	{
+		// World x positions (pixels) of the objects in tools/world.json.
+		public const float ITEM_X = 816;            // ArmAmashilama, in Room1
+		public const float ROOM2_X = 880;           // just past Room1's right edge
+		public const float SAVE_STATION_X = 928;    // SaveStation1's centre, in Room2
+		public const float DOOR_X = 1000;           // Door1's centre, in Room2
+
+		/// <summary>
+		/// Starts a new game as a player does: title, Start, empty slot 0 (the slots are cleared
+		/// first), the helicopter intro, then dismisses the landing dialogue with OK. Returns
+		/// when the hero takes input.
+		/// </summary>
+		public static void NewGame(GameHost host)
+		{
+			// Close what a failed test may have left open (a pause menu keeps gameplay paused
+			// past the title), as Cancel does.
+			for (int i = 0; i < 10 && host.Invoke(() => DalviLin.IsGameplay() && DalviLin.mGame.GetUIStateManager().GetStateCount() > 0); i++)
+			{
+				FrontEndUtil.Tap(host, Keys.Escape);
+				FrontEndUtil.RunFor(host, 300);
+			}
+			FrontEndUtil.ToTitle(host);
+			host.Invoke(() =>
+			{
+				for (int i = 0; i < THSaveManager.NUM_NORMAL_SAVES; i++)
+				{
+					DalviLin.mGame.GetSaveManager().DeleteGame(i);
+				}
+			});
+			FrontEndUtil.Tap(host, Keys.Space);
+			FrontEndUtil.WaitFor<THSelectSaveGameState>(host, "SELECT_LOAD_FILE");
+			FrontEndUtil.Tap(host, Keys.Space);
+			Assert.True(host.Until(() => DalviLin.IsGameplay() && HasUIState<THCutsceneState>(), 30), "no landing dialogue: " + host.Invoke(() => Describe()));
+			DismissUI(host);
+		}
+
+		/// <summary>Leaves the game in play (a new game if it is not), with the hero free.</summary>
+		public static void Playing(GameHost host)
+		{
+			if (!host.Invoke(() => IsFree()))
+			{
+				NewGame(host);
+			}
+		}
+
+		/// <summary>A new game whose hero has walked into Room2 and picked up the arm on the way (if wanted).</summary>
+		public static void NewGameInRoom2(GameHost host, bool takeItem)
+		{
+			NewGame(host);
+			if (takeItem)
+			{
+				TakeItem(host);
+			}
+			WalkTo(host, ROOM2_X);
+		}
+
+		/// <summary>Walks to the arm in Room1 and takes it with Item1 (F) at its prompt.</summary>
+		public static void TakeItem(GameHost host)
+		{
+			WalkTo(host, ITEM_X - 4);
+			FrontEndUtil.Tap(host, Keys.F);
+			Assert.True(host.Invoke(() => HasUIState<THAcquireItemState>()), "no pickup: " + host.Invoke(() => Describe()));
+			DismissUI(host);
+		}
+
+		/// <summary>
+		/// Taps Cancel (Escape), which closes dialogues and pop-ups as OK does, until no UI state
+		/// is left; OK (Space) is also Jump, and the hero would jump once freed.
+		/// </summary>
+		public static void DismissUI(GameHost host)
+		{
+			for (int i = 0; i < 20 && !host.Invoke(() => IsFree()); i++)
+			{
+				FrontEndUtil.RunFor(host, 300);
+				FrontEndUtil.Tap(host, Keys.Escape);
+			}
+			Assert.True(host.Invoke(() => IsFree()), "still busy: " + host.Invoke(() => Describe()));
+		}
+
+		/// <summary>
+		/// Holds Right or Left until the hero reaches x; room transitions are walked through, and
+		/// a dialogue on the way is dismissed with OK.
+		/// </summary>
+		public static void WalkTo(GameHost host, float x, double seconds = 15)
+		{
+			System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+			while (true)
+			{
+				Keys key = host.Invoke(() => Hero().GetPosition().X) < x ? Keys.Right : Keys.Left;
+				Func<bool> reached = () => key == Keys.Right ? Hero().GetPosition().X >= x : Hero().GetPosition().X <= x;
+				Down(host, key);
+				try
+				{
+					host.Until(() => reached() || (HasUIState<DalviLinState>() && !HasUIState<THRoomTransition>()), Math.Max(0.1, seconds - clock.Elapsed.TotalSeconds));
+				}
+				finally
+				{
+					Up(host, key);
+				}
+				if (host.Invoke(() => reached()))
+				{
+					// let the run stop
+					FrontEndUtil.RunFor(host, 300);
+					return;
+				}
+				Assert.True(clock.Elapsed.TotalSeconds < seconds, "hero did not reach x " + x + ": " + host.Invoke(() => Describe()));
+				Assert.True(host.Invoke(() => HasUIState<THCutsceneState>()), "walk stopped: " + host.Invoke(() => Describe()));
+				DismissUI(host);
+			}
+		}
+
+		public static THHero Hero()
+		{
+			return DalviLin.GetGameplay().GetHero();
+		}
+
+		public static THRoom Room()
+		{
+			return DalviLin.GetGameplay().GetCurrentRoom();
+		}
+
+		/// <summary>In gameplay, with no UI state up and the hero taking input.</summary>
+		public static bool IsFree()
+		{
+			return DalviLin.IsGameplay() && DalviLin.mGame.GetUIStateManager().GetStateCount() == 0
+				&& Hero() != null && !Hero().GetPaused() && !Hero().GetInputPaused() && !DalviLin.mGame.GetGameplayPaused();
+		}
+
+		public static bool HasUIState<T>()
+		{
+			return UIState<T>() != null;
+		}
+
+		public static T UIState<T>()
+		{
+			DalviLinStateManager ui = DalviLin.mGame.GetUIStateManager();
+			for (int i = 0; i < ui.GetStateCount(); i++)
+			{
+				if (ui.GetState(i) is T state)
+				{
+					return state;
+				}
+			}
+			return default(T);
+		}
+
+		/// <summary>The live projectiles in every render layer.</summary>
+		public static int Projectiles()
+		{
+			int count = 0;
+			THEffectsManager effects = DalviLin.GetGameplay().GetEffectsManager();
+			foreach (THRenderLayer layer in Enum.GetValues(typeof(THRenderLayer)))
+			{
+				if (layer == THRenderLayer.COUNT)
+				{
+					continue;
+				}
+				for (int type = 0; type < (int)THRenderType.COUNT; type++)
+				{
+					List<THProjectile> list = effects.GetProjectiles(layer, (THRenderType)type);
+					if (list != null)
+					{
+						count += list.Count(p => !p.IsDestroyed());
+					}
+				}
+			}
+			return count;
+		}
+
+		public static List<THNPC> Enemies()
+		{
+			return Room().GetNPCs().OfType<THNPC>().Where(n => n is THDaraga || n is THPotato).ToList();
+		}
+
+		public static void Down(GameHost host, Keys key)
+		{
+			host.Invoke(() => { if (!KeyList().Contains(key)) KeyList().Add(key); });
+		}
+
+		public static void Up(GameHost host, Keys key)
+		{
+			host.Invoke(() => { KeyList().Remove(key); });
+		}
+
+		// The list MonoGame's SDL keyboard reads held keys from (GameHost fills the same list).
+		private static List<Keys> KeyList()
+		{
+			FieldInfo field = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
+			List<Keys> keys = (List<Keys>)field.GetValue(null);
+			if (keys == null)
+			{
+				keys = new List<Keys>();
+				field.SetValue(null, keys);
+			}
+			return keys;
+		}
+
+		/// <summary>Whether the button prompt offers the named object (a door, the save station).</summary>
+		public static bool PromptFor(string name)
+		{
+			DalviLinObject offered = (DalviLinObject)FrontEndUtil.Field(DalviLin.GetGameplay().GetButtonPrompt(), "mCurrentButtonPromptObject");
+			return offered != null && offered.GetName() == name;
+		}
+
+		public static string Describe()
+		{
+			if (!DalviLin.IsGameplay())
+			{
+				return FrontEndUtil.DescribeState();
+			}
+			DalviLinStateManager ui = DalviLin.mGame.GetUIStateManager();
+			List<string> names = new List<string>();
+			for (int i = 0; i < ui.GetStateCount(); i++)
+			{
+				names.Add(ui.GetState(i).GetType().Name);
+			}
+			THHero hero = Hero();
+			return "UI [" + string.Join(",", names) + "] room " + Room().GetName() + " hero " + (hero == null ? "none" : hero.GetPosition() + " " + hero.GetStateType());
+		}
+	}
+}

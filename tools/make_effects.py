@@ -75,6 +75,9 @@ void main()
 # parameters of the world vertex shader: (name, byte offset in vs_uniforms_vec4)
 VS_PARAMS = [("ViewportPos", 0), ("ViewportSize", 16), ("RenderTargetSize", 32)]
 
+# float4 parameters, in no constant buffer, that the code reads back (GetValueVector4) from an effect
+VECTOR4_PARAMS = {"THNPCShader": ["Static_Heat_Glitch_W", "PulseColor"]}
+
 
 def s(text):  # BinaryWriter string: 7-bit length + UTF-8
     b = text.encode("utf-8")
@@ -110,12 +113,15 @@ def effect(name, world):
         b += i32(2)
         b += shader(False, PS, [], [])
         b += shader(True, VS, [0], [("vs_v0", 0), ("vs_v1", 1), ("vs_v2", 2)])
-        b += i32(len(VS_PARAMS))
+        b += i32(len(VS_PARAMS) + len(VECTOR4_PARAMS.get(name, [])))
         for pname, _ in VS_PARAMS:  # class Vector(1), type Single(3), 1 row, 2 columns
             b += bytes([1, 3]) + s(pname) + s("") + i32(0) + bytes([1, 2]) + i32(0) + i32(0)
             b += struct.pack("<2f", 0.0, 0.0)
     else:
-        b += i32(0) + i32(1) + shader(False, PS, [], []) + i32(0)
+        b += i32(0) + i32(1) + shader(False, PS, [], []) + i32(len(VECTOR4_PARAMS.get(name, [])))
+    for pname in VECTOR4_PARAMS.get(name, []):  # class Vector(1), type Single(3), 1 row, 4 columns
+        b += bytes([1, 3]) + s(pname) + s("") + i32(0) + bytes([1, 4]) + i32(0) + i32(0)
+        b += struct.pack("<4f", 0.0, 0.0, 0.0, 0.0)
     b += i32(len(TECHNIQUES))
     for t in TECHNIQUES:
         vs = 1 if world and t not in SCREEN_TECHNIQUES else -1

@@ -46,6 +46,7 @@ TEXTURES = [
     ("Art/Sprites/Packed/UISprites", 64, 32, WHITE),
     ("Art/Sprites/Packed/Items", 8, 8, WHITE),
     ("Art/Sprites/Packed/SpriteEffects", 8, 8, CLEAR),
+    ("Art/Sprites/Packed/TitleScroll", 96, 64, GREY),   # story scroll pictures (96x64 frames at 0,0)
     # audio volume and accessibility bars (THHealthBarUI)
     ("Art/Textures/UI/HUD/HealthFG", 8, 8, WHITE),
     ("Art/Textures/UI/HUD/HealthBG", 8, 8, GREY),

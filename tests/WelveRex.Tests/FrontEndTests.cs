@@ -49,6 +49,32 @@ namespace WelveRex.Tests
 			FrontEndUtil.ToTitle(mHost);
 		}
 
+		// Job 3: while the title menu sits idle, the title song's timeline marker (Music.bank:
+		// at the song's start, so the song is started over here) pans into the story scroll;
+		// Cancel fades the scroll out and the title menu comes back, the song still playing.
+		[Fact]
+		public void SongMarkerOnIdleTitleStartsStoryScrollAndCancelReturns()
+		{
+			FrontEndUtil.ToTitle(mHost);
+			mHost.Invoke(() =>
+			{
+				DalviLin.mGame.mAudio.StopSong();
+				DalviLin.mGame.mAudio.PlaySong("AV2_8AggressiveLooped", true);
+			});
+
+			FrontEndUtil.WaitFor<THTitleState>(mHost, "TRANSITION_TO_CUTSCENE", 5);
+			FrontEndUtil.WaitFor<THTitleScrollState>(mHost, "SCROLL_CREDITS", 10);
+			// The story rises up the screen.
+			float before = mHost.Invoke(() => ((Microsoft.Xna.Framework.Vector2)FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mTitleScrollScrollPos")).Y);
+			FrontEndUtil.RunFor(mHost, 300);
+			float after = mHost.Invoke(() => ((Microsoft.Xna.Framework.Vector2)FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mTitleScrollScrollPos")).Y);
+			Assert.True(after < before, "scroll " + before + " -> " + after);
+
+			FrontEndUtil.Tap(mHost, Keys.Escape);
+			FrontEndUtil.WaitFor<THTitleState>(mHost, "IDLE", 5);
+			Assert.True(mHost.Invoke(() => DalviLin.mGame.mAudio.IsMusicPlaying()));
+		}
+
 		// Job 4: Up Up Down Down Left Right Left Right on the title plays the code: the
 		// ButtonMasher trophy unlocks and the save screen is told, so a new game gets the
 		// password tool.

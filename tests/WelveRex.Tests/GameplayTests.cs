@@ -281,6 +281,57 @@ namespace WelveRex.Tests
 			CloseScreen();
 		}
 
+		// Job 25: the secret code on the title (Up Up Down Down Left Right Left Right) gives a new
+		// game the PasswordTool; its Password page takes a 12-character cheat code into slot 1,
+		// and the password manager applies it (MaxHitPoints 6: 300 hit points).
+		[Fact]
+		public void SecretCodeGivesPasswordPageThatTakesACheat()
+		{
+			FrontEndUtil.ToTitle(mHost);
+			mHost.Invoke(() =>
+			{
+				for (int i = 0; i < THSaveManager.NUM_NORMAL_SAVES; i++)
+				{
+					DalviLin.mGame.GetSaveManager().DeleteGame(i);
+				}
+			});
+			foreach (Keys key in new[] { Keys.Up, Keys.Up, Keys.Down, Keys.Down, Keys.Left, Keys.Right, Keys.Left, Keys.Right })
+			{
+				FrontEndUtil.Tap(mHost, key);
+			}
+			for (int i = 0; i < 5 && mHost.Invoke(() => FrontEndUtil.TitleCursorIndex()) != 0; i++)
+			{
+				FrontEndUtil.Tap(mHost, Keys.Up);
+			}
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			FrontEndUtil.WaitFor<THSelectSaveGameState>(mHost, "SELECT_LOAD_FILE");
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => DalviLin.IsGameplay() && GameplayUtil.HasUIState<THCutsceneState>(), 30), Describe());
+			GameplayUtil.DismissUI(mHost);
+			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired("PasswordTool")));
+
+			Assert.IsType<THPasswordWindow>(OpenScreenPage(THInventorySubScreen.PASSWORD));
+			const string CHARACTERS = "-0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+			string code = "AXIO" + THPasswordManager.LongToPassword8((2954754766UL << 9) | 6);
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			foreach (char c in code)
+			{
+				int index = CHARACTERS.IndexOf(c);
+				FrontEndUtil.Tap(mHost, index <= CHARACTERS.Length / 2 ? Keys.Up : Keys.Down, index <= CHARACTERS.Length / 2 ? index : CHARACTERS.Length - index);
+				FrontEndUtil.Tap(mHost, Keys.Right);
+			}
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			mHost.Invoke(() =>
+			{
+				THSaveData save = DalviLin.mGame.GetCurrentSave();
+				Assert.Equal(code, save.GetPassword(0).mPassword);
+				Assert.True(save.GetPassword(0).mEnabled);
+				Assert.True(save.mCheatsUsed);
+				Assert.Equal(300, save.GetCheatValues().mMaxHitPoints);
+			});
+			CloseScreen();
+		}
+
 		// Jobs 26/27: walking into the Dialogue trigger region plays its cutscene: a dialogue
 		// window with the line from Dialogue.csv, which OK closes.
 		[Fact]

@@ -191,25 +191,12 @@ namespace WelveRex.Tests
 
 		public static void Down(GameHost host, Keys key)
 		{
-			host.Invoke(() => { if (!KeyList().Contains(key)) KeyList().Add(key); });
+			host.Invoke(() => { if (!GameHost.GetKeyList().Contains(key)) GameHost.GetKeyList().Add(key); });
 		}
 
 		public static void Up(GameHost host, Keys key)
 		{
-			host.Invoke(() => { KeyList().Remove(key); });
-		}
-
-		// The list MonoGame's SDL keyboard reads held keys from (GameHost fills the same list).
-		private static List<Keys> KeyList()
-		{
-			FieldInfo field = typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static);
-			List<Keys> keys = (List<Keys>)field.GetValue(null);
-			if (keys == null)
-			{
-				keys = new List<Keys>();
-				field.SetValue(null, keys);
-			}
-			return keys;
+			host.Invoke(() => { GameHost.GetKeyList().Remove(key); });
 		}
 
 		/// <summary>Whether the button prompt offers the named object (a door, the save station).</summary>

@@ -508,8 +508,11 @@ namespace WelveRex
                             DalviLin.mGame.GetCurrentSave().RestoreHitPoints();
                             // The load state takes over the respawn. The character stays paused
                             // until that state releases it.
-                            DalviLin.mGame.AddUIState(new THApocalypseSaveStationLoadState(mCharacter, savePoint, null, !mFastTraveling,
-                                mRoomChangeAction == THRoomChangeAction.STAY_IN_ROOM));
+                            // A trigger-region save point (a checkpoint) has no station to load at.
+                            DalviLin.mGame.AddUIState(saveStation != null
+                                ? (DalviLinState)new THApocalypseSaveStationLoadState(mCharacter, savePoint, null, !mFastTraveling,
+                                    mRoomChangeAction == THRoomChangeAction.STAY_IN_ROOM)
+                                : new THCheckPointLoadState(mCharacter, savePoint, null, !mFastTraveling));
                             mCharacter.SetPaused(true);
                             mCharacter.SetInputPaused(true);
 

@@ -240,6 +240,57 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
+		// Job 19: after a save at the station, the InstaDeath region at Room1's left wall kills
+		// the hero; the death sequence runs and the hero re-forms at the station with full health.
+		[Fact]
+		public void HeroDiesAndRespawnsAtSaveStation()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, true);
+			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
+				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+
+			Func<bool> dying = () =>
+			{
+				DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
+				return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
+			};
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, dying, 20), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 40), Describe());
+			mHost.Invoke(() =>
+			{
+				THHero hero = GameplayUtil.Hero();
+				Assert.Equal("Room2", GameplayUtil.Room().GetName());
+				Assert.Equal(GameplayUtil.SAVE_STATION_X, hero.GetPosition().X, 1);
+				Assert.Equal(hero.GetMaxHitPoints(), hero.GetHitPoints());
+				Assert.Equal(1, DalviLin.mGame.GetCurrentSave().mNumDeaths);
+			});
+		}
+
+		// Job 19, before any station save: the new game's save point is a checkpoint region, and the
+		// hero respawns there.
+		[Fact]
+		public void HeroDyingBeforeAnySaveRespawnsAtTheCheckpoint()
+		{
+			GameplayUtil.NewGame(mHost);
+			Func<bool> dying = () =>
+			{
+				DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
+				return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
+			};
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, dying, 20), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 40), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("Room1", GameplayUtil.Room().GetName());
+				Assert.Equal(GameplayUtil.Hero().GetMaxHitPoints(), GameplayUtil.Hero().GetHitPoints());
+			});
+		}
+
 		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in.
 		[Fact]
 		public void MapScreenOpens()

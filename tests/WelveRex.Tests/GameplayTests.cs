@@ -178,15 +178,7 @@ namespace WelveRex.Tests
 		[Fact]
 		public void SaveStationSavesAndSlotLoadsThere()
 		{
-			GameplayUtil.NewGameInRoom2(mHost, true);
-			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
-			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Up);
-			// the result box ("SAVE_COMPLETED") closes with OK
-			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
-				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Space);
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			GameplayUtil.NewGameSavedAtStation(mHost);
 
 			THSaveData saved = mHost.Invoke(() => DalviLin.mGame.GetSaveManager().LoadGame(0));
 			Assert.Equal("SaveStation1", saved.GetSavePoint(THWorldLayerType.Outside));
@@ -245,21 +237,9 @@ namespace WelveRex.Tests
 		[Fact]
 		public void HeroDiesAndRespawnsAtSaveStation()
 		{
-			GameplayUtil.NewGameInRoom2(mHost, true);
-			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
-			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Up);
-			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
-				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Space);
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			GameplayUtil.NewGameSavedAtStation(mHost);
 
-			Func<bool> dying = () =>
-			{
-				DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
-				return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
-			};
-			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, dying, 20), Describe());
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, GameplayUtil.Dying, 20), Describe());
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 40), Describe());
 			mHost.Invoke(() =>
 			{
@@ -277,12 +257,7 @@ namespace WelveRex.Tests
 		public void HeroDyingBeforeAnySaveRespawnsAtTheCheckpoint()
 		{
 			GameplayUtil.NewGame(mHost);
-			Func<bool> dying = () =>
-			{
-				DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
-				return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
-			};
-			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, dying, 20), Describe());
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, GameplayUtil.Dying, 20), Describe());
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 40), Describe());
 			mHost.Invoke(() =>
 			{

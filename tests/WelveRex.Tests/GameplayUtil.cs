@@ -72,6 +72,26 @@ namespace WelveRex.Tests
 		}
 
 		/// <summary>Walks to the arm in Room1 and takes it with Item1 (F) at its prompt.</summary>
+		/// <summary>A new game that takes the arm and saves at the station; the result box is closed with OK.</summary>
+		public static void NewGameSavedAtStation(GameHost host)
+		{
+			NewGameInRoom2(host, true);
+			WalkTo(host, SAVE_STATION_X);
+			Assert.True(host.Until(() => PromptFor("SaveStation1"), 5), Describe());
+			FrontEndUtil.Tap(host, Keys.Up);
+			Assert.True(host.Until(() => HasUIState<THApocalypseSaveStationSaveState>()
+				&& FrontEndUtil.Field(UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
+			FrontEndUtil.Tap(host, Keys.Space);
+			Assert.True(host.Until(() => IsFree(), 5), Describe());
+		}
+
+		/// <summary>Whether the gameplay runs a death state.</summary>
+		public static bool Dying()
+		{
+			DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
+			return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
+		}
+
 		public static void TakeItem(GameHost host)
 		{
 			WalkTo(host, ITEM_X - 4);

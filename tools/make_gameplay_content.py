@@ -44,6 +44,9 @@ LOOP, ONCE = True, False
 SHEETS = {
     "Indra": ("Indra", 12, 30, (80, 200, 255, 255), 1, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
               [("Muzzle0", 8, -12), ("Flashlight", 4, -22), ("EyePos", 2, -24)]),
+    # the heroine's sprite set once she holds ArmAnuman (THIndra.RebuildInventory)
+    "IndraNano": ("Indra", 12, 30, (80, 200, 255, 255), 1, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
+                  [("Muzzle0", 8, -12), ("Flashlight", 4, -22), ("EyePos", 2, -24)]),
     "Drone": ("Drone", 10, 10, (220, 220, 80, 255), 0, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
               [("Muzzle0", 6, -5), ("Flashlight", 4, -6), ("EyePos", 2, -6)]),
     "BodyGuard": ("BodyGuard", 14, 32, (60, 200, 60, 255), 1, [("Idle", LOOP)], []),

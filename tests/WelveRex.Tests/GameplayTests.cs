@@ -87,6 +87,32 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 5), Describe());
 		}
 
+		// Job 10: Item2 (S) fires the swap arm (ArmAnuman): a swarm swaps control in place to the
+		// drone, which runs under the arrows while the heroine stays; the drone's Item1 (F,
+		// ExitDroneNano) swaps control back to the heroine where the drone stands.
+		[Fact]
+		public void DroneSwapsInMovesAndSwapsBack()
+		{
+			GameplayUtil.NewGame(mHost);
+			Vector2 indraAt = mHost.Invoke(() => GameplayUtil.Hero().GetPosition());
+			FrontEndUtil.Tap(mHost, Keys.S);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THDrone && GameplayUtil.IsFree(), 10), Describe());
+
+			float droneX = mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X);
+			Keys way = mHost.Invoke(() => droneX < GameplayUtil.Room().GetPixelBoundsF().Center.X) ? Keys.Right : Keys.Left;
+			GameplayUtil.Down(mHost, way);
+			FrontEndUtil.RunFor(mHost, 400);
+			GameplayUtil.Up(mHost, way);
+			FrontEndUtil.RunFor(mHost, 300);
+			float droneTo = mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X);
+			Assert.True(way == Keys.Right ? droneTo - droneX > 16 : droneTo - droneX < -16, "drone moved " + (droneTo - droneX));
+
+			FrontEndUtil.Tap(mHost, Keys.F);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THIndra && GameplayUtil.IsFree(), 10), Describe());
+			Assert.Equal(droneTo, mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X), 1);
+			Assert.False(mHost.Invoke(() => DalviLin.GetGameplay().GetDrone().GetIsActiveHero()));
+		}
+
 		// Job 11: Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
 		[Fact]
 		public void BlasterShotsKillThePotato()
@@ -108,6 +134,32 @@ namespace WelveRex.Tests
 			}
 			Assert.True(hit, "potato not hit: " + Describe());
 			Assert.False(mHost.Invoke(() => GameplayUtil.Room().GetNPCs().Contains(potato)), "potato alive, hp " + mHost.Invoke(() => potato.GetHitPoints()));
+		}
+
+		// Job 13: holding ItemSelect (R) with a usable item (the Flare of DefaultSaveData) opens
+		// the item select, which pauses play and selects the item; letting go closes it, and
+		// UseSelected (T) fires the selected item.
+		[Fact]
+		public void ItemSelectChoosesTheUsedItem()
+		{
+			GameplayUtil.NewGame(mHost);
+			Assert.Null(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(THHeroType.Indra)));
+			GameplayUtil.Down(mHost, Keys.R);
+			try
+			{
+				Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THItemSelectState>() && DalviLin.mGame.GetGameplayPaused(), 5), Describe());
+				FrontEndUtil.RunFor(mHost, 300);
+				Assert.Equal("Flare", mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(THHeroType.Indra)));
+			}
+			finally
+			{
+				GameplayUtil.Up(mHost, Keys.R);
+			}
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+
+			int shots = 0;
+			FrontEndUtil.Tap(mHost, () => shots = Math.Max(shots, GameplayUtil.Projectiles()), Keys.T);
+			Assert.True(shots > 0, "no projectile: " + Describe());
 		}
 
 		// Job 14: the enemies in Room2 move on their own.

@@ -328,6 +328,41 @@ namespace WelveRex.Tests
 			CloseScreen();
 		}
 
+		// Job 21: with ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
+		// the hero from SaveStation1 in Room2 to SaveStation2 in Room1.
+		[Fact]
+		public void FastTravelLeadsToTheOtherStation()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, false);
+			GameplayUtil.WalkTo(mHost, GameplayUtil.DOOR_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Door1"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Inside && GameplayUtil.IsFree(), 10), Describe());
+			GameplayUtil.WalkTo(mHost, GameplayUtil.FAST_TRAVEL_ITEM_X - 4);
+			FrontEndUtil.Tap(mHost, Keys.F);
+			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), Describe());
+			GameplayUtil.DismissUI(mHost);
+			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetHasFastTravel()));
+			GameplayUtil.WalkTo(mHost, GameplayUtil.DOOR_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Door1Inside"), 5), Describe());
+			FrontEndUtil.RunFor(mHost, 500);
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 10), Describe());
+			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
+
+			OpenScreenPage(THInventorySubScreen.START);
+			FrontEndUtil.Tap(mHost, Keys.Left);
+			FrontEndUtil.RunFor(mHost, 300);
+			FrontEndUtil.Tap(mHost, Keys.S);
+			Assert.True(mHost.Until(() => Enumerable.Range(0, DalviLin.GetGameplay().GetStateManager().GetStateCount()).Any(i => DalviLin.GetGameplay().GetStateManager().GetState(i) is THFastTravelState), 5), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 30), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("Room1", GameplayUtil.Room().GetName());
+				Assert.Equal(GameplayUtil.SAVE_STATION2_X, GameplayUtil.Hero().GetPosition().X, 1);
+			});
+		}
+
 		// Job 22: the map screen's Inventory page.
 		[Fact]
 		public void InventoryPageOpens()

@@ -18,6 +18,8 @@ namespace WelveRex.Tests
 	{
 		// World x positions (pixels) of the objects in tools/world.json.
 		public const float ITEM_X = 816;            // ArmAmashilama, in Room1
+		public const float FAST_TRAVEL_ITEM_X = 1120;   // ArmDun's centre, in InsideRoom1
+		public const float SAVE_STATION2_X = 608;   // SaveStation2's centre, in Room1
 		public const float ROOM2_X = 880;           // just past Room1's right edge
 		public const float SAVE_STATION_X = 928;    // SaveStation1's centre, in Room2
 		public const float DOOR_X = 1000;           // Door1's centre, in Room2

@@ -84,7 +84,7 @@ namespace WelveRex
             // when the pan ends.
             DalviLin.GetGameplay().mCamera.Detach();
 
-            DalviLin.GetGameplay().GetHero().SetState((int)THHeroStates.IDLE);
+            DalviLin.GetGameplay().GetHero().SetState(THHeroStates.IDLE);
             mCharacter.PlayIdleAnim(true);
             mCharacter.SetPaused(true);
             DalviLin.GetGameplay().GetButtonPrompt().SetVisible(false);

@@ -20,9 +20,9 @@ namespace WelveRex
 
         enum THNanoCloudState
         {
+            NONE,
             EXPAND,
             COALESCE,
-            NONE,
             SWIRL,
         }
 

@@ -5,7 +5,8 @@ description, tools/world.json by default.
 Description: tile set name and size in tiles; per group (Outside, Inside, Breach: THWorldLayerType
 names) its size in tiles, the tile rectangles that are solid, the rooms (tile rectangles, group
 'Rooms') and the objects (pixel rectangles, group 'Objects') with their THMapObjectType name and
-string properties. All coordinates are relative to the top-left room screen: the map gets a solid
+string properties, and any further object groups the map reads ('objectGroups': group name ->
+objects, e.g. Doors, Parallax). All coordinates are relative to the top-left room screen: the map gets a solid
 margin of 'marginScreens' screens (27 x 15 tiles each) on every side, since the automap probes the
 tiles just outside each room and room seeds assume rooms on the 432 x 240 screen grid. Solid cells get square collision (FLAG_COLLISION) and tile 'tile' on the FG
 render layer; all other cells are empty. Object ids are numbered from 1 in file order.
@@ -87,18 +88,19 @@ def group(g, ts_w, ts_h, next_id, margin):
     out += i32(1) + u32(RENDER_LAYER_FG) + u32(RENDER_TYPE_ALPHA) + i32(w * h)
     out += b"".join(u32(t) for t in tiles)
     rooms = g.get("rooms", [])
-    objects = g.get("objects", [])
-    out += i32(2)
+    groups = [("Objects", g.get("objects", []))] + sorted(g.get("objectGroups", {}).items())
+    out += i32(1 + len(groups))
     out += s("Rooms") + i32(len(rooms))
     for r in rooms:
         tx, ty, tw, th = r["tiles"]
         out += map_object(r["name"], next_id, [(mx + tx) * TILE, (my + ty) * TILE, tw * TILE, th * TILE], r.get("type", "Generic"), r.get("props", {}))
         next_id += 1
-    out += s("Objects") + i32(len(objects))
-    for o in objects:
-        x, y, ow, oh = o["rect"]
-        out += map_object(o["name"], next_id, [mx * TILE + x, my * TILE + y, ow, oh], o["type"], o.get("props", {}))
-        next_id += 1
+    for group_name, objects in groups:
+        out += s(group_name) + i32(len(objects))
+        for o in objects:
+            x, y, ow, oh = o["rect"]
+            out += map_object(o["name"], next_id, [mx * TILE + x, my * TILE + y, ow, oh], o["type"], o.get("props", {}))
+            next_id += 1
     out += i32(0) + i32(0) + i32(0) + i32(0)        # property sets, tiles with properties, line segments, tiles with lines
     return out, next_id
 

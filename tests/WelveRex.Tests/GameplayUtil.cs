@@ -31,8 +31,37 @@ namespace WelveRex.Tests
 		/// </summary>
 		public static void NewGame(GameHost host)
 		{
-			// Close what a failed test may have left open (a pause menu keeps gameplay paused
-			// past the title), as Cancel does.
+			ToTitleWithSlot(host, null);
+			Assert.True(host.Until(() => DalviLin.IsGameplay() && HasUIState<THCutsceneState>(), 30), "no landing dialogue: " + host.Invoke(() => Describe()));
+			DismissUI(host);
+		}
+
+		/// <summary>
+		/// Loads a player's save from slot 0 as a player does (title, Start, the slot): the default
+		/// save standing at the named save station of the Outside layer, changed first by edit
+		/// (items, avatar state). Returns when the hero has re-formed at the station and takes input.
+		/// </summary>
+		public static void LoadGameAt(GameHost host, string room, string station, Action<THSaveData> edit = null)
+		{
+			ToTitleWithSlot(host, () =>
+			{
+				THSaveData save = new THSaveData();
+				save.CopySaveData(DalviLin.mGame.GetDefaultSave());
+				save.mSaveRoom = room;
+				save.mSavePoint = station;
+				edit?.Invoke(save);
+				return save;
+			});
+			Assert.True(host.Until(() => IsFree(), 30), "not at " + station + ": " + host.Invoke(() => Describe()));
+		}
+
+		/// <summary>
+		/// Goes to the title (closing, as Cancel does, what a failed test may have left open: a pause
+		/// menu keeps gameplay paused past the title), clears the slots, writes the save that
+		/// makeSave gives (if any) to slot 0, and opens slot 0 from the slot screen.
+		/// </summary>
+		private static void ToTitleWithSlot(GameHost host, Func<THSaveData> makeSave)
+		{
 			for (int i = 0; i < 10 && host.Invoke(() => DalviLin.IsGameplay() && DalviLin.mGame.GetUIStateManager().GetStateCount() > 0); i++)
 			{
 				FrontEndUtil.Tap(host, Keys.Escape);
@@ -45,12 +74,14 @@ namespace WelveRex.Tests
 				{
 					DalviLin.mGame.GetSaveManager().DeleteGame(i);
 				}
+				if (makeSave != null)
+				{
+					DalviLin.mGame.GetSaveManager().SaveGame(makeSave(), 0);
+				}
 			});
 			FrontEndUtil.Tap(host, Keys.Space);
 			FrontEndUtil.WaitFor<THSelectSaveGameState>(host, "SELECT_LOAD_FILE");
 			FrontEndUtil.Tap(host, Keys.Space);
-			Assert.True(host.Until(() => DalviLin.IsGameplay() && HasUIState<THCutsceneState>(), 30), "no landing dialogue: " + host.Invoke(() => Describe()));
-			DismissUI(host);
 		}
 
 		/// <summary>Leaves the game in play (a new game if it is not), with the hero free.</summary>

@@ -98,10 +98,6 @@ namespace WelveRex
 
 				binw.Close();
 			}
-
-			// The file was written, so the save is recorded as a success.
-			mSaveResult = THSaveResult.Ok;
-			mSaveResultDirty = true;
 		}
 
 		/// <summary>

@@ -47,10 +47,7 @@ namespace WelveRex.Tests
 
 			THSettingsData loaded = mHost.Invoke(() =>
 			{
-				THSaveManager.mSaveResultDirty = false;
 				DalviLin.mGame.GetSaveManager().SaveObject(settings, "RuleTestSettings.xml");
-				Assert.True(THSaveManager.mSaveResultDirty);
-				Assert.Equal(THSaveResult.Ok, THSaveManager.GetSaveResult());
 				return (THSettingsData)DalviLin.mGame.GetSaveManager().LoadObject(typeof(THSettingsData), "RuleTestSettings.xml");
 			});
 

@@ -314,6 +314,7 @@ namespace WelveRex
 
             mCutsceneData.mEvents.Insert(index, newEvent);
             mSelectedEvent = newEvent;
+            mSelectedPage = null;
             RequestRebuildEventRows();
             UpdateDialoguePanel();
             PreviewSelectedEvent();

@@ -462,35 +462,22 @@ namespace WelveRex
             if ((bounds.mCollisionFlags & THSpriteCollisionFlags.DISABLED) != 0)
                 return THDamageResult.NONE;
 
-            mCollisionResultsScratch.Clear();
-            List<DalviLinObject> npcs = DalviLin.GetGameplay().GetCurrentRoom().GetNPCs();
-            for (int i = 0; i < npcs.Count; i++)
-            {
-                THNPC npc = npcs[i] as THNPC;
-                if (npc != null && npc != wielder && !npc.IsDyingOrDead())
-                {
-                    npc.ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch);
-                }
-            }
-            if (wielderAllegiance == THAllegiance.FOE || wielderAllegiance == THAllegiance.NEUTRAL)
-            {
-                List<THHero> heroes = DalviLin.GetGameplay().GetCurrentRoom().GetHeroes();
-                for (int i = 0; i < heroes.Count; i++)
-                {
-                    if (heroes[i] != wielder && !heroes[i].IsDyingOrDead())
-                    {
-                        heroes[i].ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch);
-                    }
-                }
-            }
-
-            return DamageOrRepelScratch(wielder);
+            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance,
+                character => character.ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch));
         }
 
         /// <summary>
         /// Damages every enemy the ray passes through, once per damage period each.
         /// </summary>
         internal THDamageResult ComputeAOERayCharacterCollisionAndDamage(THCharacter wielder, THAllegiance wielderAllegiance, THRay ray)
+        {
+            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance,
+                character => character.ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch));
+        }
+
+        // Runs collide on every living character but the wielder (on the heroes only for a foe or
+        // neutral wielder), then damages or repels every character it added to the scratch list.
+        private THDamageResult ComputeAOECollisionAndDamage(THCharacter wielder, THAllegiance wielderAllegiance, Action<THCharacter> collide)
         {
             mCollisionResultsScratch.Clear();
             List<DalviLinObject> npcs = DalviLin.GetGameplay().GetCurrentRoom().GetNPCs();
@@ -499,7 +486,7 @@ namespace WelveRex
                 THNPC npc = npcs[i] as THNPC;
                 if (npc != null && npc != wielder && !npc.IsDyingOrDead())
                 {
-                    npc.ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch);
+                    collide(npc);
                 }
             }
             if (wielderAllegiance == THAllegiance.FOE || wielderAllegiance == THAllegiance.NEUTRAL)
@@ -509,7 +496,7 @@ namespace WelveRex
                 {
                     if (heroes[i] != wielder && !heroes[i].IsDyingOrDead())
                     {
-                        heroes[i].ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch);
+                        collide(heroes[i]);
                     }
                 }
             }
@@ -600,21 +587,9 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult SkewerTilesInBounds(THCollidable bounds)
         {
-            THDamageResult damageResult = THDamageResult.NONE;
-            THTileMapGroup tileMapGroup = DalviLin.GetGameplay().GetCurrentTileMapGroup();
-            mHitTileList.Clear();
-            if (THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList))
-            {
-                for (int i = 0; i < mHitTileList.Count; i++)
-                {
-                    if (!tileMapGroup.GetHandlesDamageAsNPC(mHitTileList[i]))
-                    {
-                        damageResult |= SkewerTile(mHitTileList[i]);
-                    }
-                }
-            }
-            mHitTileList.Clear();
-            return damageResult;
+            return DamageHitTiles(
+                tileMapGroup => THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList),
+                SkewerTile);
         }
 
         /// <summary>
@@ -622,21 +597,9 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult SkewerTilesInRay(THRay ray)
         {
-            THDamageResult damageResult = THDamageResult.NONE;
-            THTileMapGroup tileMapGroup = DalviLin.GetGameplay().GetCurrentTileMapGroup();
-            mHitTileList.Clear();
-            if (THRectanglePhysics.ComputeAOERayIntersection(ref ray, tileMapGroup, false, mDamageTypes, mHitTileList))
-            {
-                for (int i = 0; i < mHitTileList.Count; i++)
-                {
-                    if (!tileMapGroup.GetHandlesDamageAsNPC(mHitTileList[i]))
-                    {
-                        damageResult |= SkewerTile(mHitTileList[i]);
-                    }
-                }
-            }
-            mHitTileList.Clear();
-            return damageResult;
+            return DamageHitTiles(
+                tileMapGroup => THRectanglePhysics.ComputeAOERayIntersection(ref ray, tileMapGroup, false, mDamageTypes, mHitTileList),
+                SkewerTile);
         }
 
         /// <summary>
@@ -644,16 +607,25 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult DamageTilesInBounds(THCollidable bounds)
         {
+            return DamageHitTiles(
+                tileMapGroup => THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList),
+                tileIndex => DalviLin.GetGameplay().GetCurrentRoom().DamageTile(tileIndex, this));
+        }
+
+        // Lets query fill mHitTileList from the current tile map group, then hands every hit tile
+        // that does not handle damage as an NPC to damage.
+        private THDamageResult DamageHitTiles(Func<THTileMapGroup, bool> query, Func<int, THDamageResult> damage)
+        {
             THDamageResult damageResult = THDamageResult.NONE;
             THTileMapGroup tileMapGroup = DalviLin.GetGameplay().GetCurrentTileMapGroup();
             mHitTileList.Clear();
-            if (THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList))
+            if (query(tileMapGroup))
             {
                 for (int i = 0; i < mHitTileList.Count; i++)
                 {
                     if (!tileMapGroup.GetHandlesDamageAsNPC(mHitTileList[i]))
                     {
-                        damageResult |= DalviLin.GetGameplay().GetCurrentRoom().DamageTile(mHitTileList[i], this);
+                        damageResult |= damage(mHitTileList[i]);
                     }
                 }
             }

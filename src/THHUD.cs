@@ -377,7 +377,7 @@ namespace WelveRex {
       Vector2 nanoBarPos = NANO_BAR_POS;
       Vector2 staminaBarPos = STAMINA_BAR_POS;
 
-      // From IndraInBody on, one bar shows the active hero in drone colours, and the separate
+      // From TRAPPED_AS_DRONE on, one bar shows the active hero in drone colours, and the separate
       // drone bar is not updated.
       if(mSaveData.GetAvatarState() >= THAvatarState.TRAPPED_AS_DRONE) {
         mIndraHealthBarUI.SetColor(DRONE_HEALTH_COLOR);

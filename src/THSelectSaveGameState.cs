@@ -302,7 +302,7 @@ namespace WelveRex
 
 		/// <summary>
 		/// The disk write comes first. The in-memory slot and its window are only replaced when
-		/// SaveGame reports Success, so a failed copy leaves the target slot showing its old
+		/// SaveGame reports Ok, so a failed copy leaves the target slot showing its old
 		/// contents.
 		/// </summary>
 		internal void DoCopy(int copyFromIndex, int copyToIndex)

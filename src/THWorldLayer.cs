@@ -541,7 +541,7 @@ namespace WelveRex
                 THDrone drone = gameState.GetDrone();
 
                 // Indra is updated while it is the active hero or while the save reports
-                // CONNECTED, so the non-active body keeps running in that state. The drone is
+                // NORMAL, so the non-active body keeps running in that state. The drone is
                 // updated only when it is active.
                 if( indra.GetIsActiveHero() || DalviLin.mGame.GetCurrentSave().GetAvatarState() == THAvatarState.NORMAL )
                 {

@@ -64,7 +64,7 @@ namespace WelveRex.Tests
 		[Fact]
 		public void LethalHitWithDeathDurationLeavesNPCDyingUntilItEnds()
 		{
-			mHost.Invoke(() =>
+			mHost.Invoke(() => RuleTestUtil.WithSave(new THSaveData(), () =>
 			{
 				THNPC npc = MakeNPC(5, deathDuration: 30f);
 
@@ -72,7 +72,16 @@ namespace WelveRex.Tests
 				Assert.True(npc.IsDying());
 				Assert.True(npc.IsAlive());
 				Assert.False(npc.IsTargetable());
-			});
+
+				for (int i = 0; i < 29; i++)
+				{
+					npc.Update(1f);
+				}
+				Assert.True(npc.IsAlive());
+				npc.Update(1f);
+				Assert.False(npc.IsAlive());
+				return 0;
+			}));
 		}
 
 		[Fact]

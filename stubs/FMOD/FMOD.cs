@@ -46,8 +46,8 @@ namespace FMOD
     }
 
     /// <summary>
-    /// The core system handed out by Studio.System.getCoreSystem. It only keeps the software
-    /// mixer settings it is given, as there is no mixer.
+    /// The core system handed out by Studio.System.getCoreSystem. It accepts the software mixer
+    /// settings and keeps none, as there is no mixer.
     /// </summary>
     public struct System
     {
@@ -59,7 +59,6 @@ namespace FMOD
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mSoftwareChannels = numSoftwareChannels;
             return RESULT.OK;
         }
 
@@ -69,8 +68,6 @@ namespace FMOD
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mSampleRate = sampleRate;
-            mState.mSpeakerMode = speakerMode;
             return RESULT.OK;
         }
 
@@ -87,9 +84,6 @@ namespace FMOD
 
     internal class CoreSystemState
     {
-        internal int mSoftwareChannels = 64;
-        internal int mSampleRate;
-        internal SPEAKERMODE mSpeakerMode = SPEAKERMODE.DEFAULT;
         internal bool mReleased;
     }
 }

@@ -124,7 +124,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mMaxChannels = maxChannels;
             mState.mClock.Restart();
             return RESULT.OK;
         }
@@ -178,7 +177,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mListenerAttributes = attributes;
             return RESULT.OK;
         }
 
@@ -399,7 +397,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mAttributes = attributes;
             return RESULT.OK;
         }
     }
@@ -411,12 +408,10 @@ namespace FMOD.Studio
     internal class StudioSystemState
     {
         internal FMOD.CoreSystemState mCoreSystem = new FMOD.CoreSystemState();
-        internal int mMaxChannels;
         internal Dictionary<string, EventDescriptionState> mEvents = new Dictionary<string, EventDescriptionState>();
         internal Dictionary<string, BusState> mBuses = new Dictionary<string, BusState>();
         internal List<EventInstanceState> mInstances = new List<EventInstanceState>();
         internal List<string> mParameterNames = new List<string>();
-        internal FMOD.ATTRIBUTES_3D mListenerAttributes;
         internal Stopwatch mClock = new Stopwatch();
         private double mLastUpdateSeconds;
 
@@ -566,7 +561,6 @@ namespace FMOD.Studio
         internal Dictionary<string, float> mParameterValues = new Dictionary<string, float>();
         internal EVENT_CALLBACK mCallback;
         internal EVENT_CALLBACK_TYPE mCallbackMask;
-        internal FMOD.ATTRIBUTES_3D mAttributes;
 
         internal EventInstanceState(EventDescriptionState description)
         {

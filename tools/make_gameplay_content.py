@@ -49,6 +49,9 @@ SHEETS = {
                   [("Muzzle0", 8, -12), ("Flashlight", 4, -22), ("EyePos", 2, -24)]),
     "Drone": ("Drone", 10, 10, (220, 220, 80, 255), 0, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
               [("Muzzle0", 6, -5), ("Flashlight", 4, -6), ("EyePos", 2, -6)]),
+    # the drone's sprite set in the Breach (THDrone.OnBreachEnter)
+    "DroneBreach": ("Drone", 10, 10, (220, 220, 80, 255), 0, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
+                    [("Muzzle0", 6, -5), ("Flashlight", 4, -6), ("EyePos", 2, -6)]),
     "BodyGuard": ("BodyGuard", 14, 32, (60, 200, 60, 255), 1, [("Idle", LOOP)], []),
     "Enemies": ("Enemies", 16, 16, (230, 60, 60, 255), 0,
                 [("DaragaMouthOpenIdle", LOOP), ("Crawl", LOOP), ("Roll", LOOP), ("Morph", ONCE), ("Unmorph", ONCE)],

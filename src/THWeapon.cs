@@ -381,6 +381,7 @@ namespace WelveRex
 
         internal virtual void OnHackingSuccess(THNPC npc)
         {
+            npc.Glitch(mWeaponData.mGlitchType);
         }
         #endregion
 

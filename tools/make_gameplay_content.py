@@ -58,6 +58,9 @@ SHEETS = {
     "Projectiles": ("Projectiles", 6, 4, (255, 255, 0, 255), 0,
                     [("BlasterShot", LOOP), ("TetheredChargeCenter", LOOP), ("TetheredChargeOuter", LOOP),
                      ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP)], []),
+    # the hack and glitch tools' enemies (THSnareGrass), the glitch ray's muzzle flash and its beam particles
+    "ToolEnemies": ("ToolEnemies", 16, 16, (200, 80, 230, 255), 0, [("Idle", LOOP), ("Attack", ONCE)], []),
+    "Tools": ("Tools", 6, 4, (120, 255, 200, 255), 0, [("GlitchRayFlash", LOOP), ("GlitchGunWave", ONCE)], []),
 }
 
 TEXTURES = [

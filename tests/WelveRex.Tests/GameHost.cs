@@ -24,6 +24,13 @@ namespace WelveRex.Tests
 
 		internal DalviLin Game { get; private set; }
 
+		/// <summary>
+		/// The primary states the game has shown since it started, in order (a state's type is
+		/// added each time the primary state changes), so the start can be checked whatever test
+		/// ran first.
+		/// </summary>
+		internal List<Type> PrimaryStates { get; } = new List<Type>();
+
 		public GameHost()
 		{
 			Home = Path.Combine(Path.GetTempPath(), "welverex-tests-" + Guid.NewGuid().ToString("N"));
@@ -34,7 +41,7 @@ namespace WelveRex.Tests
 			mThread = new Thread(() => { foreach (Action action in mWork.GetConsumingEnumerable()) action(); });
 			mThread.IsBackground = true;
 			mThread.Start();
-			Invoke(() => { Game = new DalviLin(); Game.RunOneFrame(); });
+			Invoke(() => { Game = new DalviLin(); RunOneFrame(); });
 		}
 
 		/// <summary>Runs code on the game's thread and waits for it; an exception is thrown again here.</summary>
@@ -66,7 +73,7 @@ namespace WelveRex.Tests
 
 		public void Frames(int count)
 		{
-			Invoke(() => { for (int i = 0; i < count; i++) Game.RunOneFrame(); });
+			Invoke(() => { for (int i = 0; i < count; i++) RunOneFrame(); });
 		}
 
 		/// <summary>
@@ -81,11 +88,21 @@ namespace WelveRex.Tests
 				while (!condition())
 				{
 					if (clock.Elapsed.TotalSeconds > seconds) return false;
-					Game.RunOneFrame();
+					RunOneFrame();
 					Thread.Sleep(1);
 				}
 				return true;
 			});
+		}
+
+		private void RunOneFrame()
+		{
+			Game.RunOneFrame();
+			Type state = DalviLin.GetPrimaryState()?.GetType();
+			if (state != null && (PrimaryStates.Count == 0 || PrimaryStates[PrimaryStates.Count - 1] != state))
+			{
+				PrimaryStates.Add(state);
+			}
 		}
 
 		/// <summary>Runs frames for the given seconds of the clock.</summary>

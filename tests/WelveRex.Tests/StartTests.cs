@@ -16,7 +16,9 @@ namespace WelveRex.Tests
 		[Fact]
 		public void StartShowsLogoThenTitle()
 		{
-			Assert.True(mHost.Until(() => DalviLin.GetPrimaryState() is THTitleState, 30), "state: " + DalviLin.GetPrimaryState());
+			Assert.True(mHost.Until(() => mHost.PrimaryStates.Contains(typeof(THTitleState)), 30), "state: " + DalviLin.GetPrimaryState());
+			Assert.Equal(typeof(THCompanyLogoState), mHost.PrimaryStates[0]);
+			Assert.Equal(typeof(THTitleState), mHost.PrimaryStates[1]);
 		}
 	}
 }

@@ -4,7 +4,8 @@
 (Content/Art/Sprites/Packed/*.xml) of the heroes, NPCs, doors, save station and projectiles.
 
 Every sheet declares each animation the code plays on what it draws (PlayAnimation throws on an
-unknown name), one frame each covering the whole texture. A frame's origin is its bottom centre,
+unknown name), one frame each covering the whole texture (an animation's options may give
+more key frames or another frame size). A frame's origin is its bottom centre,
 so the sprite stands on its position (doors: top-left, as a door's position is its map object's
 top-left corner); the collision box (animation mCollisionList) is the frame.
 The hero sheets hold every animation name the hero states play (src/THHero*State.cs, THIndra*,
@@ -55,10 +56,21 @@ SHEETS = {
                 [("Muzzle0", 8, -8)]),
     "Doors": ("Doors", 16, 32, (160, 110, 60, 255), 0, [("DoorIdle", LOOP), ("DoorOpen", ONCE), ("DoorClose", ONCE)], []),
     "SaveStations": ("SaveStations", 32, 32, (255, 255, 255, 255), 0, [("Glow", LOOP)], []),
+    # the boss of BossRoom (THDeformedIndra)
+    "DeformedIndra": ("DeformedIndra", 24, 40, (170, 60, 200, 255), 1, [("DeformedIndraIdle", LOOP)], []),
     "Projectiles": ("Projectiles", 6, 4, (255, 255, 0, 255), 0,
                     [("BlasterShot", LOOP), ("TetheredChargeCenter", LOOP), ("TetheredChargeOuter", LOOP),
                      ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP)], []),
 }
+
+# The boss door's idle look (THUdugDoor, both sides). The freight elevator is as large as its map
+# object (its frames reach past the door texture's edge, which repeats the one colour); its panel moves a pixel each time the open animation's key frame changes
+# (src/THExteriorDoor.cs:388), so that animation loops over two frames: closing plays it reversed
+# from where the idle animation left the frame index (src/THExteriorDoor.cs:293-298).
+SHEETS["Doors"][5].extend([("BossDoorIdle", LOOP, {"size": (16, 24)}), ("ElevatorIdle", LOOP, {"size": (32, 48)}),
+                           ("ElevatorOpen", LOOP, {"frames": 2, "size": (32, 48)})])
+# The linked ports (THUpstreamPort, Animation=UpstreamPort): the pod and its shaft.
+SHEETS["SaveStations"][5].extend([("UpstreamPort", LOOP), ("UpstreamPortShaft", LOOP, {"size": (16, 64)})])
 
 TEXTURES = [
     # THGameplayState.Initialize / LoadWorlds
@@ -99,9 +111,12 @@ TEXTURES = [
 def sheet_xml(texture, full_w, full_h, inset, animations, points):
     lines = ["<THSpriteSheetData>", "  <mSpriteData mTextureName=%s>" % quoteattr(texture)]
     pts = "".join('<THAttachmentPointData mName="%s" mX="%d" mY="%d"/>' % p for p in points)
-    for name, looping in animations:
+    for name, looping, *extra in animations:
+        # an animation may carry options: {"frames": key frame count, "size": (w, h) of its frames}
+        opts = extra[0] if extra else {}
         # crouching hero animations use the lower two thirds of the frame, so crouching shows
         w, h = full_w, (full_h * 2 // 3 if texture in ("Indra", "Drone") and "Crouch" in name else full_h)
+        w, h = opts.get("size", (w, h))
         box = '<mCollisionList><THSpriteCollisionData mX="%d" mY="%d" mWidth="%d" mHeight="%d"/></mCollisionList>' % (
             -(w // 2) + inset, -h + inset, w - 2 * inset, h - inset)
         ox, oy = (0, 0) if texture == "Doors" else (w // 2, h)
@@ -109,8 +124,8 @@ def sheet_xml(texture, full_w, full_h, inset, animations, points):
         render = ' mRenderType="Additive"' if texture == "Projectiles" else ""
         lines.append('    <THSpriteAnimationData mName="%s" mIsLooping="%s"%s>' % (name, "true" if looping else "false", render))
         lines.append("      " + box)
-        lines.append('      <THFrameData mWidth="%d" mHeight="%d" mUVWidth="%d" mUVHeight="%d" mOriginX="%d" mOriginY="%d">%s</THFrameData>'
-                     % (w, h, w, h, ox, oy, pts))
+        lines += ['      <THFrameData mWidth="%d" mHeight="%d" mUVWidth="%d" mUVHeight="%d" mOriginX="%d" mOriginY="%d">%s</THFrameData>'
+                  % (w, h, w, h, ox, oy, pts)] * opts.get("frames", 1)
         lines.append("    </THSpriteAnimationData>")
     lines += ["  </mSpriteData>", "</THSpriteSheetData>", ""]
     return "\n".join(lines)

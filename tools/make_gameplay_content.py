@@ -58,6 +58,13 @@ SHEETS = {
     "Projectiles": ("Projectiles", 6, 4, (255, 255, 0, 255), 0,
                     [("BlasterShot", LOOP), ("TetheredChargeCenter", LOOP), ("TetheredChargeOuter", LOOP),
                      ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP)], []),
+    # talking, the terminal and the ending's NPCs (THTownsPerson, THAnsible, THNuclearBomb, THIndraSleeping)
+    "TownsPerson": ("TownsPerson", 14, 30, (200, 160, 120, 255), 1, [("Idle", LOOP)], []),
+    "Ansible": ("Ansible", 16, 24, (80, 120, 200, 255), 0, [("AnsibleOn", LOOP), ("AnsibleOff", LOOP)], []),
+    "Nuke": ("Nuke", 32, 32, (200, 200, 200, 255), 0,
+             [("Idle", LOOP), ("Fluid", LOOP), ("Background", LOOP), ("Chargeup", LOOP), ("Alarm1", LOOP)],
+             [("Fuel", 0, -16), ("Center", 0, -16), ("Alarm0", -12, -28), ("Alarm1", -4, -28), ("Alarm2", 4, -28), ("Alarm3", 12, -28)]),
+    "IndraSleeping": ("Indra", 12, 30, (80, 200, 255, 255), 1, [("Dead", LOOP), ("Idle", LOOP)], []),
 }
 
 TEXTURES = [
@@ -93,7 +100,9 @@ TEXTURES = [
 ] + [("Art/Textures/UI/Map/%s1_%d" % (layer, size), 8, 8, GREY)
      for layer in ("Outside", "Inside", "Breach") for size in (24, 48)] \
   + [("Art/Textures/UI/Input/QuickSelect%d" % i, 16, 16, WHITE) for i in range(1, 11)] \
-  + [("Art/Sprites/Packed/" + tex, w, h, colour) for tex, w, h, colour, _, _, _ in SHEETS.values()]
+  + [("Art/Sprites/Packed/" + tex, w, h, colour) for tex, w, h, colour, _, _, _ in SHEETS.values()] \
+  + [("Art/Textures/UI/Credits/" + name, 64, 48, GREY)     # THCreditsState.THCreditsImages
+     for name in ("SaveChalice", "DamuUrn", "BreachAltar", "DroneFull", "Damu", "IndraFull")]
 
 
 def sheet_xml(texture, full_w, full_h, inset, animations, points):

@@ -2,7 +2,7 @@
 """Writes placeholder effects as MonoGame DesktopGL .xnb files (MGFX version 10, GLSL).
 
 Every effect exposes every technique name the code asks for; each technique has one pass
-that draws texture x vertex colour. World-space effects get a vertex shader that places
+that draws texture x vertex colour (the deferred lighting pass adds its ambient colour). World-space effects get a vertex shader that places
 pixel positions with ViewportPos / ViewportSize (the code's camera parameters); the others
 are pixel-shader-only, so SpriteBatch's own vertex shader stays in place.
 No sampler is listed in the MGFX data, so the texture the code binds to slot 0
@@ -72,6 +72,13 @@ void main()
 }
 """
 
+# The deferred lighting pass (THWorldLayer.DrawLightingQuad) adds its AmbientLightColor (the
+# emergency lighting of the escape, a lit room's ambient colour; black otherwise) to the light
+# drawn into the shadow target.
+PS_AMBIENT = PS.replace("uniform sampler2D ps_s0;", "uniform vec4 ps_uniforms_vec4[1];\nuniform sampler2D ps_s0;").replace(
+    "* vFrontColor;", "* vFrontColor + vec4(ps_uniforms_vec4[0].xyz, 0.0);")
+AMBIENT = {"THDeferredLightingShader"}
+
 # parameters of the world vertex shader: (name, byte offset in vs_uniforms_vec4)
 VS_PARAMS = [("ViewportPos", 0), ("ViewportSize", 16), ("RenderTargetSize", 32)]
 
@@ -117,6 +124,11 @@ def effect(name, world):
         for pname, _ in VS_PARAMS:  # class Vector(1), type Single(3), 1 row, 2 columns
             b += bytes([1, 3]) + s(pname) + s("") + i32(0) + bytes([1, 2]) + i32(0) + i32(0)
             b += struct.pack("<2f", 0.0, 0.0)
+    elif name in AMBIENT:  # one float3 parameter in the pixel shader's constant buffer
+        b += i32(1) + s("ps_uniforms_vec4") + struct.pack("<h", 16) + i32(1) + i32(0) + struct.pack("<H", 0)
+        b += i32(1) + shader(False, PS_AMBIENT, [0], []) + i32(1)
+        b += bytes([1, 3]) + s("AmbientLightColor") + s("") + i32(0) + bytes([1, 3]) + i32(0) + i32(0)
+        b += struct.pack("<3f", 0.0, 0.0, 0.0)
     else:
         b += i32(0) + i32(1) + shader(False, PS, [], []) + i32(len(VECTOR4_PARAMS.get(name, [])))
     for pname in VECTOR4_PARAMS.get(name, []):  # class Vector(1), type Single(3), 1 row, 4 columns

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -134,6 +135,195 @@ namespace WelveRex.Tests
 			Assert.Equal("Thank you for playing.", mHost.Invoke(() => text.GetText()));
 			FrontEndUtil.Tap(mHost, Keys.Space);
 			Assert.True(mHost.Until(() => FrontEndUtil.IsTitleIdle(), 15), mHost.Invoke(() => FrontEndUtil.DescribeState()));
+		}
+
+		// Through TalkRoom's door into MeridianPortal (the inside door has no power: the way in is
+		// one way), then left into the ending region: THEndingState's blast passes and, Safety not
+		// reached, the escape starts at the Nuke. Returns when the hero is free in the escape.
+		private void StartEscape(Action<THSaveData> edit = null)
+		{
+			LoadAtTalkRoom(edit);
+			GameplayUtil.WalkTo(mHost, DOOR_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("TalkRoomDoor"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => GameplayUtil.Room().GetName() == "MeridianPortal" && GameplayUtil.IsFree(), 10), Describe());
+			Assert.False(mHost.Invoke(() => GameplayUtil.PromptFor("TalkRoomDoorInside")), Describe());
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, () => GameplayUtil.HasUIState<THEndingState>(), 10), Describe());
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().IsEscapeSequence() && GameplayUtil.IsFree(), 20), Describe());
+		}
+
+		// Job 28: the ending region starts the escape at the Nuke: the countdown runs from 3600
+		// frames with the alarm and the emergency lighting, and saving from the pause menu is
+		// refused (the game stays in play, slot 0 keeps the save it was loaded from).
+		[Fact]
+		public void EndingRegionStartsTheEscapeCountdown()
+		{
+			StartEscape();
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("MeridianPortal", GameplayUtil.Room().GetName());
+				Assert.Equal(NUKE_X, GameplayUtil.Hero().GetPosition().X, 1);
+				Assert.True(DalviLin.GetGameplay().UseEmergencyLighting());
+				Assert.True(DalviLin.GetGameplay().GetCountDownFrames() > 3400, "countdown " + DalviLin.GetGameplay().GetCountDownFrames());
+			});
+			THSoundEffect alarm = mHost.Invoke(() => (THSoundEffect)FrontEndUtil.Field(DalviLin.GetGameplay(), "mAlarm"));
+			float before = mHost.Invoke(() => DalviLin.GetGameplay().GetCountDownFrames());
+			int beeps = 0;
+			float lastBeep = mHost.Invoke(() => (float)FrontEndUtil.Field(alarm, "mLastFramePlayed"));
+			FrontEndUtil.RunFor(mHost, 2500, () =>
+			{
+				float played = (float)FrontEndUtil.Field(alarm, "mLastFramePlayed");
+				if (played != lastBeep)
+				{
+					beeps++;
+					lastBeep = played;
+				}
+			});
+			float after = mHost.Invoke(() => DalviLin.GetGameplay().GetCountDownFrames());
+			Assert.InRange(before - after, 120, 180);
+			Assert.InRange(beeps, 2, 3);
+
+			THSaveData slot = mHost.Invoke(() => DalviLin.mGame.GetSaveManager().LoadGame(0));
+			FrontEndUtil.Tap(mHost, Keys.Enter);
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THPauseMenuState>(), 5), Describe());
+			FrontEndUtil.RunFor(mHost, 500);
+			for (int i = 0; i < 8 && mHost.Invoke(() => ((THSequentialCursorGroup)FrontEndUtil.Field(GameplayUtil.UIState<THPauseMenuState>(), "mCursorGroup")).GetCurrentStop() != FrontEndUtil.Field(GameplayUtil.UIState<THPauseMenuState>(), "mBackToTitle")); i++)
+			{
+				FrontEndUtil.Tap(mHost, Keys.Down);
+			}
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => FrontEndUtil.Field(GameplayUtil.UIState<THPauseMenuState>(), "mSubState").ToString() == "SAVE_EXIT", 5), Describe());
+			FrontEndUtil.RunFor(mHost, 500);
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 10), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.True(DalviLin.GetGameplay().IsEscapeSequence());
+				Assert.Equal(slot.mSaveRoom, DalviLin.mGame.GetSaveManager().LoadGame(0).mSaveRoom);
+				Assert.Equal(slot.mEffectiveFrames, DalviLin.mGame.GetSaveManager().LoadGame(0).mEffectiveFrames);
+			});
+		}
+
+		// Runs the escape clock out. The test sets the frames left to one second's worth (60) rather
+		// than waiting the minute the countdown runs from its start (3600 frames at 60 updates a
+		// second); the countdown then runs down and expires as it does from any other value.
+		private void RunCountdownOut()
+		{
+			mHost.Invoke(() => DalviLin.GetGameplay().SetCountDownFrames(60));
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THEndingState>(), 5), Describe());
+		}
+
+		// The final score screen types its lines (time, items, map, deaths) and returns them as
+		// label + value; OK then fades it out and the title follows.
+		private string[] ReadFinalScoreThenLeave()
+		{
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THFinalScoreState>(), 40), Describe());
+			THFinalScoreState score = mHost.Invoke(() => GameplayUtil.UIState<THFinalScoreState>());
+			Assert.True(mHost.Until(() => (int)FrontEndUtil.Field(score, "mCurrentLabel") == 4, 40), Describe());
+			string[] lines = mHost.Invoke(() => new[] { "mElapsedTime", "mItemPercent", "mMapPercent", "mDeathCount" }
+				.Select(name => ((THTextBlock)FrontEndUtil.Field(score, name + "Label")).GetText() + ((THTextBlock)FrontEndUtil.Field(score, name + "Text")).GetText())
+				.ToArray());
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => FrontEndUtil.IsTitleIdle(), 15), mHost.Invoke(() => FrontEndUtil.DescribeState()));
+			return lines;
+		}
+
+		// Jobs 28/29: when the countdown runs out before Safety is reached, the ending's blast
+		// passes and the escape starts again at the Nuke with a full countdown.
+		[Fact]
+		public void EscapeRunningOutBeforeSafetyRestartsAtTheNuke()
+		{
+			StartEscape();
+			GameplayUtil.WalkTo(mHost, NUKE_X + 48);
+			RunCountdownOut();
+			Assert.True(mHost.Until(() => !GameplayUtil.HasUIState<THEndingState>() && GameplayUtil.IsFree(), 20), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.True(DalviLin.GetGameplay().IsEscapeSequence());
+				Assert.True(DalviLin.GetGameplay().GetCountDownFrames() > 3400, "countdown " + DalviLin.GetGameplay().GetCountDownFrames());
+				Assert.Equal("MeridianPortal", GameplayUtil.Room().GetName());
+				Assert.Equal(NUKE_X, GameplayUtil.Hero().GetPosition().X, 1);
+				Assert.False(DalviLin.mGame.GetCurrentSave().IsCompleted("Safety"));
+			});
+		}
+
+		// Job 29: the Safety region on the way out (DamagedEscapeShaft) gives the key point; when the
+		// countdown then runs out, the default save (its avatar NANO: it holds ArmAnuman) goes to the
+		// final score with the time, items, map and deaths, and from there to the title.
+		[Fact]
+		public void EscapeRunningOutAfterSafetyShowsTheFinalScore()
+		{
+			StartEscape();
+			GameplayUtil.WalkTo(mHost, SAFETY_X - 8);
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("DamagedEscapeShaft", GameplayUtil.Room().GetName());
+				Assert.True(DalviLin.mGame.GetCurrentSave().IsCompleted("Safety"));
+				Assert.Equal(THAvatarState.NANO, DalviLin.mGame.GetCurrentSave().GetAvatarState());
+			});
+			RunCountdownOut();
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THFinalScoreState>(), 20), Describe());
+			Assert.False(mHost.Invoke(() => GameplayUtil.HasUIState<THCreditsState>()));
+			string time = mHost.Invoke(() => THUtil.FramesToString((long)Math.Round(DalviLin.mGame.GetSettingsData().mLastEffectiveTimeFrames), true));
+			string[] lines = ReadFinalScoreThenLeave();
+			Assert.Equal("TIME:" + time, lines[0]);
+			Assert.Equal("ITEMS: 00%", lines[1]);
+			Assert.Matches(@"^MAP: \d\d%$", lines[2]);
+			Assert.Equal("DEATHS: 0", lines[3]);
+		}
+
+		// Job 29: a player's save past the GateBreaker without ArmAnuman (avatar TRAPPED_AS_DRONE,
+		// not NANO) and holding every counted item escapes the same way, then wakes in
+		// DamagedEscapeShaft where IndraSleeping lay, sees the Damu cutscenes, the Drushka cutscene
+		// in DrushkaRoomEnding, the credits (skipped with OK), the post-credits scene in Afterworld
+		// (80 % of the items or more) and the final score.
+		[Fact]
+		public void SaveNotNanoWakesUpAndRollsTheCreditsBeforeTheFinalScore()
+		{
+			StartEscape(save =>
+			{
+				save.mItems.RemoveAll(item => item.mName == "ArmAnuman" || item.mName == "ExitDroneNano");
+				save.mEquippedItems = save.mEquippedItems.Select(name => name == "ArmAnuman" ? null : name).ToArray();
+				save.mDroneEquippedItems = new string[save.mDroneEquippedItems.Length];
+				foreach (string name in DalviLin.mGame.GetItemFactory().GetNonConsumableItemNames())
+				{
+					save.mItems.Add(new THItemRecord { mName = name });
+				}
+				save.AddKeyPoint("GateBreaker");
+			});
+			Assert.Equal(THAvatarState.TRAPPED_AS_DRONE, mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetAvatarState()));
+			GameplayUtil.WalkTo(mHost, SAFETY_X - 8);
+			Vector2 sleeping = mHost.Invoke(() => GameplayUtil.Room().GetNPC("IndraSleeping").GetPosition());
+			RunCountdownOut();
+
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 30), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("DamagedEscapeShaft", GameplayUtil.Room().GetName());
+				Assert.Equal(sleeping, GameplayUtil.Hero().GetPosition());
+			});
+			foreach (string line in new[] { "You made it out.", "Rest now. It is over.", "Welcome back." })
+			{
+				Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 20), Describe());
+				FrontEndUtil.RunFor(mHost, 1000);
+				Assert.Equal(line, CutsceneText());
+				FrontEndUtil.Tap(mHost, Keys.Escape);
+				Assert.True(mHost.Until(() => !GameplayUtil.HasUIState<THCutsceneState>(), 5), Describe());
+			}
+			Assert.Equal("DrushkaRoomEnding", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCreditsState>()
+				&& FrontEndUtil.Field(GameplayUtil.UIState<THCreditsState>(), "mSubState").ToString() == "SCROLL_CREDITS", 30), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THPostCreditsState>(), 10), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 10), Describe());
+			FrontEndUtil.RunFor(mHost, 1000);
+			Assert.Equal("Afterworld", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+			Assert.Equal("This is not the end.", CutsceneText());
+			FrontEndUtil.Tap(mHost, Keys.Escape);
+
+			string[] lines = ReadFinalScoreThenLeave();
+			Assert.Equal("ITEMS: 100%", lines[1]);
 		}
 	}
 }

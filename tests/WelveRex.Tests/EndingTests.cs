@@ -16,12 +16,9 @@ namespace WelveRex.Tests
 	public class EndingTests
 	{
 		// World x positions (pixels; json x + 432) of the objects in TalkRoom and the Inside rooms.
-		private const float MESSAGE_X = 2612;       // TalkRoomMessage region (x 2608-2624)
 		private const float PERSON_X = 2744;        // TalkRoomPerson's centre
 		private const float ANSIBLE_X = 2808;       // the Ansible terminal's centre
 		private const float DOOR_X = 2904;          // TalkRoomDoor / TalkRoomDoorInside centre
-		private const float DEMO_END_X = 2984;      // DemoEndTrigger region (x 2976-2992)
-		private const float ENDING_X = 2824;        // EndingTrigger region in MeridianPortal (x 2816-2832)
 		private const float NUKE_X = 2688;          // the Nuke's position (bottom centre) in MeridianPortal
 		private const float SAFETY_X = 2488;        // SafetyTrigger region in DamagedEscapeShaft (x 2480-2496)
 
@@ -51,12 +48,6 @@ namespace WelveRex.Tests
 				object window = FrontEndUtil.Field(dialogueEvent, "mDialogueWindow");
 				return ((THTextBlock)FrontEndUtil.Field(window, "mTextBlock")).GetText();
 			});
-		}
-
-		private bool GameplayStateRuns<T>()
-		{
-			DalviLinStateManager states = DalviLin.GetGameplay().GetStateManager();
-			return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is T);
 		}
 
 		// Up at the person's prompt plays a cutscene; returns its line and closes it with Cancel.
@@ -103,8 +94,8 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => GameplayUtil.HasUIState<THCutsceneState>()), Describe());
 		}
 
-		// Job 26: the Message region at TalkRoom's left side opens a message box with its text
-		// (Messages.csv), which pauses play; Cancel leaves it open, OK closes it.
+		// Job 26: the Message region at TalkRoom's left side (x 2608-2624) opens a message box with
+		// its text (Messages.csv), which pauses play; Cancel leaves it open, OK closes it.
 		[Fact]
 		public void MessageRegionShowsItsText()
 		{
@@ -122,8 +113,8 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
-		// Job 30: once the person has spoken, the DemoEnd region at TalkRoom's right side fades
-		// out, types the THANK_YOU box and, on OK, returns to the title.
+		// Job 30: once the person has spoken, the DemoEnd region at TalkRoom's right side
+		// (x 2976-2992) fades out, types the THANK_YOU box and, on OK, returns to the title.
 		[Fact]
 		public void DemoEndRegionThanksThePlayerAndReturnsToTitle()
 		{
@@ -138,8 +129,9 @@ namespace WelveRex.Tests
 		}
 
 		// Through TalkRoom's door into MeridianPortal (the inside door has no power: the way in is
-		// one way), then left into the ending region: THEndingState's blast passes and, Safety not
-		// reached, the escape starts at the Nuke. Returns when the hero is free in the escape.
+		// one way), then left into the ending region (x 2816-2832): THEndingState's blast passes
+		// and, Safety not reached, the escape starts at the Nuke. Returns when the hero is free in
+		// the escape.
 		private void StartEscape(Action<THSaveData> edit = null)
 		{
 			LoadAtTalkRoom(edit);

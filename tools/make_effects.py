@@ -112,7 +112,9 @@ def effect(name, world):
             b += i32(i) + struct.pack("<H", off)
         b += i32(2)
         b += shader(False, PS, [], [])
-        b += shader(True, VS, [0], [("vs_v0", 0), ("vs_v1", 1), ("vs_v2", 2)])
+        # the name makes each vertex shader unique: MonoGame links one program per distinct shader pair
+        # and looks up the attribute locations only for the shader objects it linked first
+        b += shader(True, "// " + name + "\n" + VS, [0], [("vs_v0", 0), ("vs_v1", 1), ("vs_v2", 2)])
         b += i32(len(VS_PARAMS) + len(VECTOR4_PARAMS.get(name, [])))
         for pname, _ in VS_PARAMS:  # class Vector(1), type Single(3), 1 row, 2 columns
             b += bytes([1, 3]) + s(pname) + s("") + i32(0) + bytes([1, 2]) + i32(0) + i32(0)

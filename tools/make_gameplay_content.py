@@ -57,7 +57,9 @@ SHEETS = {
     "SaveStations": ("SaveStations", 32, 32, (255, 255, 255, 255), 0, [("Glow", LOOP)], []),
     "Projectiles": ("Projectiles", 6, 4, (255, 255, 0, 255), 0,
                     [("BlasterShot", LOOP), ("TetheredChargeCenter", LOOP), ("TetheredChargeOuter", LOOP),
-                     ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP)], []),
+                     ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP),
+                     # the tip of the drone's silk line (THSilkLine, weapon ArmEskiri)
+                     ("SilkLineOpen", ONCE), ("SilkLineClose", ONCE), ("SilkLineOpenBreach", ONCE), ("SilkLineCloseBreach", ONCE)], []),
 }
 
 TEXTURES = [

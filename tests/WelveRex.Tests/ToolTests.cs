@@ -10,10 +10,11 @@ namespace WelveRex.Tests
 	/// the nano cloud (ArmTilhar), the drone's silk line (ArmEskiri) and the flashlight, each
 	/// picked up from the floor with F at its prompt (THHero.AcquireItem equips the two arms, on
 	/// Indra's Item4 (E) and the drone's Item3 (D); the flashlight is a usable item, chosen with
-	/// ItemSelect (R) and used with UseSelected (T)). Each test loads a save at SaveStation7.
+	/// ItemSelect (R) and used with UseSelected (T)). Each test loads a save at SaveStation7 and
+	/// ends at the title (StartTests waits for the title from wherever the game is).
 	/// </summary>
 	[Collection("Game")]
-	public class ToolTests
+	public class ToolTests : IDisposable
 	{
 		// World x positions (pixels) of the DarkRoom objects.
 		private const float NANO_CLOUD_ITEM_X = 2312;   // ArmTilhar's centre
@@ -30,6 +31,11 @@ namespace WelveRex.Tests
 			mHost = host;
 		}
 
+		public void Dispose()
+		{
+			FrontEndUtil.ToTitle(mHost);
+		}
+
 		private string Describe()
 		{
 			return mHost.Invoke(() => GameplayUtil.Describe());
@@ -43,7 +49,7 @@ namespace WelveRex.Tests
 			GameplayUtil.DismissUI(mHost);
 		}
 
-		// ArmTilhar, taken, sits on E; E turns the heroine into the nano cloud (hidden, in the
+		// ArmTilhar, taken, sits on E; E turns the heroine into the nano cloud (body set hidden,
 		// NANOCLOUD state), the arrows drift it, and E once it swirls forms her back while nano
 		// points remain (a NanoPoints skill gives the pool).
 		[Fact]

@@ -63,7 +63,9 @@ SHEETS = {
     "DeformedIndra": ("DeformedIndra", 24, 40, (170, 60, 200, 255), 1, [("DeformedIndraIdle", LOOP)], []),
     "Projectiles": ("Projectiles", 6, 4, (255, 255, 0, 255), 0,
                     [("BlasterShot", LOOP), ("TetheredChargeCenter", LOOP), ("TetheredChargeOuter", LOOP),
-                     ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP)], []),
+                     ("TetheredChargeCenterBreach", LOOP), ("TetheredChargeOuterBreach", LOOP),
+                     # the tip of the drone's silk line (THSilkLine, weapon ArmEskiri)
+                     ("SilkLineOpen", ONCE), ("SilkLineClose", ONCE), ("SilkLineOpenBreach", ONCE), ("SilkLineCloseBreach", ONCE)], []),
     # the hack and glitch tools' enemies (THSnareGrass), the glitch ray's muzzle flash and its beam particles
     "ToolEnemies": ("ToolEnemies", 16, 16, (200, 80, 230, 255), 0, [("Idle", LOOP), ("Attack", ONCE)], []),
     "Tools": ("Tools", 6, 4, (120, 255, 200, 255), 0, [("GlitchRayFlash", LOOP), ("GlitchGunWave", ONCE)], []),

@@ -42,24 +42,6 @@ namespace WelveRex.Tests
 			return GameplayUtil.Room().GetGameObjects().OfType<THBreachPortal>().Single(p => p.GetName() == name);
 		}
 
-		// Loads the default save at SaveStation4 and waits until the heroine has woken there
-		// (THIndraState takes no item use) and stands idle.
-		private void LoadAtStation4()
-		{
-			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree() && GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 10), Describe());
-		}
-
-		// Walks to the item at x and takes it with Item1 (F) at its prompt.
-		private void TakeItem(string name, float x)
-		{
-			GameplayUtil.WalkTo(mHost, x - 4);
-			FrontEndUtil.Tap(mHost, Keys.F);
-			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), "no pickup: " + Describe());
-			GameplayUtil.DismissUI(mHost);
-			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired(name)));
-		}
-
 		// Holds ItemSelect (R) and steps Right until the named item is selected, lets go, and
 		// uses it with UseSelected (T).
 		private void SelectAndUse(string name)
@@ -91,7 +73,7 @@ namespace WelveRex.Tests
 		[Fact]
 		public void DroneTakesThePortalIntoTheBreachAndBack()
 		{
-			LoadAtStation4();
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
 			mHost.Invoke(() => DalviLin.mGame.GetTrophyManager().UpdateTrophyStatus(THTrophies.Breach, false));
 			FrontEndUtil.Tap(mHost, Keys.S);
 			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THDrone && GameplayUtil.IsFree(), 10), Describe());
@@ -128,8 +110,8 @@ namespace WelveRex.Tests
 		[Fact]
 		public void ArmKiRevealsTheHiddenPortal()
 		{
-			LoadAtStation4();
-			TakeItem("ArmKi", ARM_KI_X);
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
+			GameplayUtil.TakeItemAt(mHost, ARM_KI_X, "ArmKi");
 			Assert.False(mHost.Invoke(() => Portal("BreachPortalHidden").GetVisible()));
 
 			SelectAndUse("ArmKi");
@@ -143,8 +125,8 @@ namespace WelveRex.Tests
 		[Fact]
 		public void AttractorPullsThePortalDown()
 		{
-			LoadAtStation4();
-			TakeItem("BreachAttractor", ATTRACTOR_X);
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
+			GameplayUtil.TakeItemAt(mHost, ATTRACTOR_X, "BreachAttractor");
 			GameplayUtil.WalkTo(mHost, HIDDEN_PORTAL_X);
 			float startY = mHost.Invoke(() => Portal("BreachPortalHidden").GetBoundingRect().Bottom);
 
@@ -164,8 +146,8 @@ namespace WelveRex.Tests
 		[Fact]
 		public void ArmHalamRiftTakesTheHeroIntoTheBreach()
 		{
-			LoadAtStation4();
-			TakeItem("ArmHalam", ARM_HALAM_X);
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
+			GameplayUtil.TakeItemAt(mHost, ARM_HALAM_X, "ArmHalam");
 
 			SelectAndUse("ArmHalam");
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THBreachPortalTransition>(), 5), Describe());

@@ -39,7 +39,8 @@ namespace WelveRex.Tests
 		/// <summary>
 		/// Loads a player's save from slot 0 as a player does (title, Start, the slot): the default
 		/// save standing at the named save station of the Outside layer, changed first by edit
-		/// (items, avatar state). Returns when the hero has re-formed at the station and takes input.
+		/// (items, avatar state). Returns when the hero has re-formed and woken at the station (the
+		/// waking heroine takes no item use) and stands idle.
 		/// </summary>
 		public static void LoadGameAt(GameHost host, string room, string station, Action<THSaveData> edit = null)
 		{
@@ -52,7 +53,7 @@ namespace WelveRex.Tests
 				edit?.Invoke(save);
 				return save;
 			});
-			Assert.True(host.Until(() => IsFree(), 30), "not at " + station + ": " + host.Invoke(() => Describe()));
+			Assert.True(host.Until(() => IsFree() && Hero().GetStateType() == THHeroStates.IDLE, 30), "not at " + station + ": " + host.Invoke(() => Describe()));
 		}
 
 		/// <summary>
@@ -104,7 +105,6 @@ namespace WelveRex.Tests
 			WalkTo(host, ROOM2_X);
 		}
 
-		/// <summary>Walks to the arm in Room1 and takes it with Item1 (F) at its prompt.</summary>
 		/// <summary>A new game that takes the arm and saves at the station; the result box is closed with OK.</summary>
 		public static void NewGameSavedAtStation(GameHost host)
 		{
@@ -125,12 +125,20 @@ namespace WelveRex.Tests
 			return Enumerable.Range(0, states.GetStateCount()).Any(i => states.GetState(i) is THDeathState);
 		}
 
+		/// <summary>Walks to the arm in Room1 and takes it with Item1 (F) at its prompt.</summary>
 		public static void TakeItem(GameHost host)
 		{
-			WalkTo(host, ITEM_X - 4);
+			TakeItemAt(host, ITEM_X, "ArmAmashilama");
+		}
+
+		/// <summary>Walks to the named item, whose centre is at x, and takes it with Item1 (F) at its prompt.</summary>
+		public static void TakeItemAt(GameHost host, float x, string item)
+		{
+			WalkTo(host, x - 4);
 			FrontEndUtil.Tap(host, Keys.F);
 			Assert.True(host.Invoke(() => HasUIState<THAcquireItemState>()), "no pickup: " + host.Invoke(() => Describe()));
 			DismissUI(host);
+			Assert.True(host.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired(item)), item);
 		}
 
 		/// <summary>

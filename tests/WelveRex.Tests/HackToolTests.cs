@@ -36,16 +36,6 @@ namespace WelveRex.Tests
 			return GameplayUtil.Room().GetNPCs().OfType<THNPC>().FirstOrDefault(n => n.GetNPCData().mName == name);
 		}
 
-		// Walks to the item at x and takes it with Item1 (F) at its prompt.
-		private void Take(float x, string item)
-		{
-			GameplayUtil.WalkTo(mHost, x - 4);
-			FrontEndUtil.Tap(mHost, Keys.F);
-			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), "no pickup: " + Describe());
-			GameplayUtil.DismissUI(mHost);
-			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired(item)), item);
-		}
-
 		// Hack: the hack arm taken in ToolRoom1 goes on Item5 (Q) by itself. Holding Q marks the
 		// Snare in reach; letting go opens the targeting state (play paused) with the Snare's
 		// hacking window; OK applies its hack (SLOW), which takes its nano points and slows the
@@ -54,7 +44,7 @@ namespace WelveRex.Tests
 		public void HackArmSlowsTheSnare()
 		{
 			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3");
-			Take(HACK_ARM_X, "ArmMushhus");
+			GameplayUtil.TakeItemAt(mHost, HACK_ARM_X, "ArmMushhus");
 			THHackingTool tool = mHost.Invoke(() => GameplayUtil.Hero().GetEquippedItem(4) as THHackingTool);
 			Assert.NotNull(tool);
 			THNPC snare = mHost.Invoke(() => Npc("HackSnare"));
@@ -86,7 +76,7 @@ namespace WelveRex.Tests
 		public void GlitchRayCorruptsWhatItIsHeldOn()
 		{
 			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3", save => save.mItems.RemoveAll(i => i.mName == "Flare"));
-			Take(DISRUPTOR_X, "AddressDisruptor1");
+			GameplayUtil.TakeItemAt(mHost, DISRUPTOR_X, "AddressDisruptor1");
 
 			FrontEndUtil.Tap(mHost, Keys.Tab);
 			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THInventoryScreenState>()), Describe());

@@ -14,7 +14,7 @@ namespace WelveRex.Tests
 	/// ends at the title (StartTests waits for the title from wherever the game is).
 	/// </summary>
 	[Collection("Game")]
-	public class ToolTests : IDisposable
+	public class ToolTests
 	{
 		// World x positions (pixels) of the DarkRoom objects.
 		private const float NANO_CLOUD_ITEM_X = 2312;   // ArmTilhar's centre
@@ -31,22 +31,9 @@ namespace WelveRex.Tests
 			mHost = host;
 		}
 
-		public void Dispose()
-		{
-			FrontEndUtil.ToTitle(mHost);
-		}
-
 		private string Describe()
 		{
 			return mHost.Invoke(() => GameplayUtil.Describe());
-		}
-
-		private void TakeItemAt(float x)
-		{
-			GameplayUtil.WalkTo(mHost, x - 4);
-			FrontEndUtil.Tap(mHost, Keys.F);
-			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), "no pickup: " + Describe());
-			GameplayUtil.DismissUI(mHost);
 		}
 
 		// ArmTilhar, taken, sits on E; E turns the heroine into the nano cloud (body set hidden,
@@ -56,7 +43,7 @@ namespace WelveRex.Tests
 		public void NanoCloudFormsDriftsAndFormsBack()
 		{
 			GameplayUtil.LoadGameAt(mHost, "DarkRoom", "SaveStation7", save => save.mSkills.Add("NanoPoints1"));
-			TakeItemAt(NANO_CLOUD_ITEM_X);
+			GameplayUtil.TakeItemAt(mHost, NANO_CLOUD_ITEM_X, "ArmTilhar");
 			Assert.Equal("ArmTilhar", mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetEquippedItems(THHeroType.Indra)[3]));
 
 			THWeapon cloud = mHost.Invoke(() => GameplayUtil.Hero().GetItem("ArmTilhar"));
@@ -83,7 +70,7 @@ namespace WelveRex.Tests
 		public void SilkLineOpensAndDroneZips()
 		{
 			GameplayUtil.LoadGameAt(mHost, "DarkRoom", "SaveStation7");
-			TakeItemAt(SILK_LINE_ITEM_X);
+			GameplayUtil.TakeItemAt(mHost, SILK_LINE_ITEM_X, "ArmEskiri");
 			Assert.Equal("ArmEskiri", mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetEquippedItems(THHeroType.Drone)[2]));
 			GameplayUtil.WalkTo(mHost, ZIP_FROM_X);
 			FrontEndUtil.Tap(mHost, Keys.S);
@@ -114,7 +101,7 @@ namespace WelveRex.Tests
 		{
 			GameplayUtil.LoadGameAt(mHost, "DarkRoom", "SaveStation7");
 			Assert.False(mHost.Invoke(() => GameplayUtil.Room().GetLit()));
-			TakeItemAt(FLASHLIGHT_ITEM_X);
+			GameplayUtil.TakeItemAt(mHost, FLASHLIGHT_ITEM_X, "Flashlight");
 			Assert.True(mHost.Invoke(() => GameplayUtil.Hero().GetFlashlight().GetOnOff()));
 
 			GameplayUtil.Down(mHost, Keys.R);

@@ -45,14 +45,8 @@ LOOP, ONCE = True, False
 SHEETS = {
     "Indra": ("Indra", 12, 30, (80, 200, 255, 255), 1, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
               [("Muzzle0", 8, -12), ("Flashlight", 4, -22), ("EyePos", 2, -24)]),
-    # the heroine's sprite set once she holds ArmAnuman (THIndra.RebuildInventory)
-    "IndraNano": ("Indra", 12, 30, (80, 200, 255, 255), 1, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
-                  [("Muzzle0", 8, -12), ("Flashlight", 4, -22), ("EyePos", 2, -24)]),
     "Drone": ("Drone", 10, 10, (220, 220, 80, 255), 0, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
               [("Muzzle0", 6, -5), ("Flashlight", 4, -6), ("EyePos", 2, -6)]),
-    # the drone's sprite set in the Breach (THDrone.OnBreachEnter)
-    "DroneBreach": ("Drone", 10, 10, (220, 220, 80, 255), 0, [(a, hero_looping(a)) for a in HERO_ANIMATIONS],
-                    [("Muzzle0", 6, -5), ("Flashlight", 4, -6), ("EyePos", 2, -6)]),
     "BodyGuard": ("BodyGuard", 14, 32, (60, 200, 60, 255), 1, [("Idle", LOOP)], []),
     "Enemies": ("Enemies", 16, 16, (230, 60, 60, 255), 0,
                 [("DaragaMouthOpenIdle", LOOP), ("Crawl", LOOP), ("Roll", LOOP), ("Morph", ONCE), ("Unmorph", ONCE)],
@@ -77,6 +71,10 @@ SHEETS = {
              [("Fuel", 0, -16), ("Center", 0, -16), ("Alarm0", -12, -28), ("Alarm1", -4, -28), ("Alarm2", 4, -28), ("Alarm3", 12, -28)]),
     "IndraSleeping": ("Indra", 12, 30, (80, 200, 255, 255), 1, [("Dead", LOOP), ("Idle", LOOP)], []),
 }
+# the heroine's sprite set once she holds ArmAnuman (THIndra.RebuildInventory), and the drone's in
+# the Breach (THDrone.OnBreachEnter): the same sheets
+SHEETS["IndraNano"] = SHEETS["Indra"]
+SHEETS["DroneBreach"] = SHEETS["Drone"]
 
 # The boss door's idle look (THUdugDoor, both sides). The freight elevator is as large as its map
 # object (its frames reach past the door texture's edge, which repeats the one colour); its panel moves a pixel each time the open animation's key frame changes

@@ -262,22 +262,6 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
-		// Opens the map screen with Map (Tab), pages with InventoryRight (PageDown) to the given
-		// page and returns the window shown there.
-		private THWindow OpenScreenPage(THInventorySubScreen page)
-		{
-			FrontEndUtil.Tap(mHost, Keys.Tab);
-			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THInventoryScreenState>()), Describe());
-			FrontEndUtil.RunFor(mHost, 500);
-			for (int i = 0; i < 6 && mHost.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mSubScreen")) != page; i++)
-			{
-				FrontEndUtil.Tap(mHost, Keys.PageDown);
-				FrontEndUtil.RunFor(mHost, 500);
-			}
-			Assert.Equal(page, mHost.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mSubScreen")));
-			return mHost.Invoke(() => (THWindow)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mCurrentWindow"));
-		}
-
 		private void CloseScreen()
 		{
 			FrontEndUtil.Tap(mHost, Keys.Escape);
@@ -323,7 +307,7 @@ namespace WelveRex.Tests
 		public void MapScreenOpens()
 		{
 			GameplayUtil.Playing(mHost);
-			THWindow window = OpenScreenPage(THInventorySubScreen.START);
+			THWindow window = GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.START);
 			Assert.IsType<THMapWindow>(window);
 			CloseScreen();
 		}
@@ -350,7 +334,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 10), Describe());
 			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
 
-			OpenScreenPage(THInventorySubScreen.START);
+			GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.START);
 			FrontEndUtil.Tap(mHost, Keys.Left);
 			FrontEndUtil.RunFor(mHost, 300);
 			FrontEndUtil.Tap(mHost, Keys.S);
@@ -368,7 +352,7 @@ namespace WelveRex.Tests
 		public void InventoryPageOpens()
 		{
 			GameplayUtil.Playing(mHost);
-			Assert.IsType<THInventoryWindow>(OpenScreenPage(THInventorySubScreen.INVENTORY));
+			Assert.IsType<THInventoryWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.INVENTORY));
 			CloseScreen();
 		}
 
@@ -381,7 +365,7 @@ namespace WelveRex.Tests
 				GameplayUtil.NewGame(mHost);
 				GameplayUtil.TakeItem(mHost);
 			}
-			Assert.IsType<THSkillWindow>(OpenScreenPage(THInventorySubScreen.SKILLS));
+			Assert.IsType<THSkillWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.SKILLS));
 			CloseScreen();
 		}
 
@@ -390,7 +374,7 @@ namespace WelveRex.Tests
 		public void NotesPageOpens()
 		{
 			GameplayUtil.Playing(mHost);
-			Assert.IsType<THNotesWindow>(OpenScreenPage(THInventorySubScreen.NOTES));
+			Assert.IsType<THNotesWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.NOTES));
 			CloseScreen();
 		}
 
@@ -423,7 +407,7 @@ namespace WelveRex.Tests
 			GameplayUtil.DismissUI(mHost);
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsItemAcquired("PasswordTool")));
 
-			Assert.IsType<THPasswordWindow>(OpenScreenPage(THInventorySubScreen.PASSWORD));
+			Assert.IsType<THPasswordWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.PASSWORD));
 			const string CHARACTERS = "-0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 			string code = "AXIO" + THPasswordManager.LongToPassword8((2954754766UL << 9) | 6);
 			FrontEndUtil.Tap(mHost, Keys.Space);

@@ -187,6 +187,22 @@ namespace WelveRex.Tests
 			}
 		}
 
+		// Opens the map screen with Map (Tab), pages with InventoryRight (PageDown) to the given
+		// page and returns the window shown there.
+		public static THWindow OpenScreenPage(GameHost host, THInventorySubScreen page)
+		{
+			FrontEndUtil.Tap(host, Keys.Tab);
+			Assert.True(host.Invoke(() => HasUIState<THInventoryScreenState>()), host.Invoke(() => Describe()));
+			FrontEndUtil.RunFor(host, 500);
+			for (int i = 0; i < 6 && host.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(UIState<THInventoryScreenState>(), "mSubScreen")) != page; i++)
+			{
+				FrontEndUtil.Tap(host, Keys.PageDown);
+				FrontEndUtil.RunFor(host, 500);
+			}
+			Assert.Equal(page, host.Invoke(() => (THInventorySubScreen)FrontEndUtil.Field(UIState<THInventoryScreenState>(), "mSubScreen")));
+			return host.Invoke(() => (THWindow)FrontEndUtil.Field(UIState<THInventoryScreenState>(), "mCurrentWindow"));
+		}
+
 		public static THHero Hero()
 		{
 			return DalviLin.GetGameplay().GetHero();

@@ -78,16 +78,7 @@ namespace WelveRex.Tests
 			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3", save => save.mItems.RemoveAll(i => i.mName == "Flare"));
 			GameplayUtil.TakeItemAt(mHost, DISRUPTOR_X, "AddressDisruptor1");
 
-			FrontEndUtil.Tap(mHost, Keys.Tab);
-			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THInventoryScreenState>()), Describe());
-			FrontEndUtil.RunFor(mHost, 500);
-			Func<THInventorySubScreen> page = () => (THInventorySubScreen)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mSubScreen");
-			for (int i = 0; i < 6 && mHost.Invoke(page) != THInventorySubScreen.INVENTORY; i++)
-			{
-				FrontEndUtil.Tap(mHost, Keys.PageDown);
-				FrontEndUtil.RunFor(mHost, 500);
-			}
-			THInventoryWindow window = mHost.Invoke(() => (THInventoryWindow)FrontEndUtil.Field(GameplayUtil.UIState<THInventoryScreenState>(), "mCurrentWindow"));
+			THInventoryWindow window = (THInventoryWindow)GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.INVENTORY);
 			for (int i = 0; i < 8 && mHost.Invoke(() => (string)FrontEndUtil.Field(window, "mHighlightedItem")) != "AddressDisruptor1"; i++)
 			{
 				FrontEndUtil.Tap(mHost, Keys.Right);

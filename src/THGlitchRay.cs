@@ -98,7 +98,7 @@ namespace WelveRex
       {
         // Assumes the holder is a THIndra; any other character makes indra null and this line
         // throws when the weapon is equipped and allowed to fire.
-        mIsFiring = indra.mInput.ActionDown(THInputActions.ItemSelect);
+        mIsFiring = indra.mInput.ActionDown(GetAction());
       }
 
       //While the action is held GlitchLerp is raised towards '1' to power the weapon up, when it is released it is 

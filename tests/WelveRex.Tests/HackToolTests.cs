@@ -68,14 +68,13 @@ namespace WelveRex.Tests
 		}
 
 		// Glitch ray: AddressDisruptor1, taken in ToolRoom1, is put on Item3 (D) in the equipment
-		// screen (Map, the Inventory page, OK on it, then D). Holding ItemSelect (R) powers its
+		// screen (Map, the Inventory page, OK on it, then D). Holding its slot's key (D) powers its
 		// beam; held to the right it turns GlitchSnare into its corrupted variant, gives VisualSnare
-		// its glitch visual and glitches the block, which opens. The save holds no usable item:
-		// with one, ItemSelect opens the item select, which pauses play, before the ray fires.
+		// its glitch visual and glitches the block, which opens.
 		[Fact]
 		public void GlitchRayCorruptsWhatItIsHeldOn()
 		{
-			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3", save => save.mItems.RemoveAll(i => i.mName == "Flare"));
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3");
 			GameplayUtil.TakeItemAt(mHost, DISRUPTOR_X, "AddressDisruptor1");
 
 			THInventoryWindow window = (THInventoryWindow)GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.INVENTORY);
@@ -100,7 +99,7 @@ namespace WelveRex.Tests
 
 			Func<bool> done = () => Npc("THSnareGrass") != null && FrontEndUtil.Field(visualSnare, "mGlitchVisual") != null
 				&& DalviLin.GetGameplay().GetCurrentTileMapGroup().GetPassable(blockIndex);
-			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.R, done, 10), Describe());
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.D, done, 10), Describe());
 			mHost.Invoke(() =>
 			{
 				Assert.False(GameplayUtil.Room().GetNPCs().Contains(glitchSnare) && glitchSnare.IsAlive());

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -7,13 +6,13 @@ using Xunit;
 namespace WelveRex.Tests
 {
 	/// <summary>
-	/// The Breach jobs, played in ToolRoom2 of tools/world.json (Outside, tiles 81-108) and the
+	/// The Breach jobs, played in ToolRoom2 of tools/world.json (Outside, tiles 81-107) and the
 	/// Breach room at the same place (BreachToolRoom2): the drone's portal there and back, the
 	/// reveal pulse (ArmKi) on the hidden portal high in the room, the attractor pulling that
-	/// portal down to the heroine, and the rift (ArmHalam) into the Breach. Each test loads the
-	/// default save at SaveStation4 and takes the tool it needs from the floor with Item1 (F) at
-	/// its prompt; a usable tool is picked with ItemSelect (R held, Right) and used with
-	/// UseSelected (T).
+	/// portal down to the heroine, and the drone's rift (ArmHalam) into the Breach. Each test
+	/// loads the default save at SaveStation4 and takes the tool it needs from the floor with
+	/// Item1 (F) at its prompt; a usable tool is picked with ItemSelect (R held, Right) and used
+	/// with UseSelected (T).
 	/// </summary>
 	[Collection("Game")]
 	public class BreachTests
@@ -42,31 +41,7 @@ namespace WelveRex.Tests
 			return GameplayUtil.Room().GetGameObjects().OfType<THBreachPortal>().Single(p => p.GetName() == name);
 		}
 
-		// Holds ItemSelect (R) and steps Right until the named item is selected, lets go, and
-		// uses it with UseSelected (T).
-		private void SelectAndUse(string name)
-		{
-			GameplayUtil.Down(mHost, Keys.R);
-			try
-			{
-				Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THItemSelectState>(), 5), Describe());
-				FrontEndUtil.RunFor(mHost, 300);
-				for (int i = 0; i < 8 && mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(GameplayUtil.Hero().GetHeroType())) != name; i++)
-				{
-					FrontEndUtil.Tap(mHost, Keys.Right);
-					FrontEndUtil.RunFor(mHost, 200);
-				}
-				Assert.Equal(name, mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(GameplayUtil.Hero().GetHeroType())));
-			}
-			finally
-			{
-				GameplayUtil.Up(mHost, Keys.R);
-			}
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.T);
-		}
-
-		// Issue 15: the drone (Item2, S, swaps to it in place) takes the portal in ToolRoom2 with
+		// Job 15: the drone (Item2, S, swaps to it in place) takes the portal in ToolRoom2 with
 		// Up: it glitches into the Breach room at the same place, which is drawn through the Breach
 		// composite with the technique of the room's parallax set, and the Breach trophy unlocks;
 		// Up at the portal there brings it back out to ToolRoom2.
@@ -105,7 +80,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Issue 14: ArmKi, taken from the floor and used, sends out the reveal pulse, which shows
+		// Job 12: ArmKi, taken from the floor and used, sends out the reveal pulse, which shows
 		// the hidden portal high in the room.
 		[Fact]
 		public void ArmKiRevealsTheHiddenPortal()
@@ -114,13 +89,14 @@ namespace WelveRex.Tests
 			GameplayUtil.TakeItemAt(mHost, ARM_KI_X, "ArmKi");
 			Assert.False(mHost.Invoke(() => Portal("BreachPortalHidden").GetVisible()));
 
-			SelectAndUse("ArmKi");
+			GameplayUtil.SelectItem(mHost, "ArmKi");
+			FrontEndUtil.Tap(mHost, Keys.T);
 			Assert.True(mHost.Until(() => Portal("BreachPortalHidden").GetVisible(), 5), Describe());
 			// the pulse fades and ends
 			Assert.True(mHost.Until(() => !(bool)FrontEndUtil.Field(DalviLin.GetGameplay(), "mVisionEffectEnabled"), 10), Describe());
 		}
 
-		// Issue 14: the BreachAttractor, taken from the floor and used below the hidden portal,
+		// Job 12: the BreachAttractor, taken from the floor and used below the hidden portal,
 		// pulls that portal (the nearest) down to the heroine until it arrives.
 		[Fact]
 		public void AttractorPullsThePortalDown()
@@ -130,7 +106,8 @@ namespace WelveRex.Tests
 			GameplayUtil.WalkTo(mHost, HIDDEN_PORTAL_X);
 			float startY = mHost.Invoke(() => Portal("BreachPortalHidden").GetBoundingRect().Bottom);
 
-			SelectAndUse("BreachAttractor");
+			GameplayUtil.SelectItem(mHost, "BreachAttractor");
+			FrontEndUtil.Tap(mHost, Keys.T);
 			Assert.True(mHost.Until(() => Portal("BreachPortalHidden").GetBoundingRect().Bottom > startY + 8, 5), "portal did not move: " + Describe());
 			Assert.True(mHost.Until(() => !GameplayUtil.Hero().GetItem("BreachAttractor").RequiresUpdate(), 10), "pull did not end: " + Describe());
 			mHost.Invoke(() =>
@@ -141,21 +118,35 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Issue 14: ArmHalam, taken from the floor and used, opens a rift that takes the heroine
-		// into the Breach room at the same place.
+		// Jobs 12/15: ArmHalam, taken from the floor by the heroine, is the drone's usable item:
+		// the drone (swapped in with S) uses it to open a rift that takes it into the Breach room
+		// at the same place, and Up at the portal there brings it back out to ToolRoom2.
 		[Fact]
-		public void ArmHalamRiftTakesTheHeroIntoTheBreach()
+		public void DroneRiftsIntoTheBreachAndTakesThePortalBack()
 		{
 			GameplayUtil.LoadGameAt(mHost, "ToolRoom2", "SaveStation4");
 			GameplayUtil.TakeItemAt(mHost, ARM_HALAM_X, "ArmHalam");
+			FrontEndUtil.Tap(mHost, Keys.S);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THDrone && GameplayUtil.IsFree(), 10), Describe());
 
-			SelectAndUse("ArmHalam");
+			GameplayUtil.SelectItem(mHost, "ArmHalam");
+			FrontEndUtil.Tap(mHost, Keys.T);
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THBreachPortalTransition>(), 5), Describe());
 			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Breach && GameplayUtil.IsFree(), 15), Describe());
 			mHost.Invoke(() =>
 			{
 				Assert.Equal("BreachToolRoom2", GameplayUtil.Room().GetName());
-				Assert.IsType<THIndra>(GameplayUtil.Hero());
+				Assert.IsType<THDrone>(GameplayUtil.Hero());
+			});
+
+			GameplayUtil.WalkTo(mHost, PORTAL_X - 2);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("BreachPortal1Breach"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 15), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("ToolRoom2", GameplayUtil.Room().GetName());
+				Assert.IsType<THDrone>(GameplayUtil.Hero());
 			});
 		}
 	}

@@ -142,6 +142,29 @@ namespace WelveRex.Tests
 		}
 
 		/// <summary>
+		/// Holds ItemSelect (R) and taps Right until the named item is the hero's selected usable
+		/// item, lets go, and returns when the hero is free; UseSelected (T) then uses it.
+		/// </summary>
+		public static void SelectItem(GameHost host, string item)
+		{
+			Down(host, Keys.R);
+			try
+			{
+				Assert.True(host.Until(() => HasUIState<THItemSelectState>(), 5), "no item select: " + host.Invoke(() => Describe()));
+				for (int i = 0; i < 8 && host.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(Hero().GetHeroType())) != item; i++)
+				{
+					FrontEndUtil.Tap(host, Keys.Right);
+				}
+				Assert.Equal(item, host.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(Hero().GetHeroType())));
+			}
+			finally
+			{
+				Up(host, Keys.R);
+			}
+			Assert.True(host.Until(() => IsFree(), 5), host.Invoke(() => Describe()));
+		}
+
+		/// <summary>
 		/// Taps Cancel (Escape), which closes dialogues and pop-ups as OK does, until no UI state
 		/// is left; OK (Space) is also Jump, and the hero would jump once freed.
 		/// </summary>

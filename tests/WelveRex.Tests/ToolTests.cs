@@ -10,8 +10,7 @@ namespace WelveRex.Tests
 	/// the nano cloud (ArmTilhar), the drone's silk line (ArmEskiri) and the flashlight, each
 	/// picked up from the floor with F at its prompt (THHero.AcquireItem equips the two arms, on
 	/// Indra's Item4 (E) and the drone's Item3 (D); the flashlight is a usable item, chosen with
-	/// ItemSelect (R) and used with UseSelected (T)). Each test loads a save at SaveStation7 and
-	/// ends at the title (StartTests waits for the title from wherever the game is).
+	/// ItemSelect (R) and used with UseSelected (T)). Each test loads a save at SaveStation7.
 	/// </summary>
 	[Collection("Game")]
 	public class ToolTests
@@ -104,21 +103,7 @@ namespace WelveRex.Tests
 			GameplayUtil.TakeItemAt(mHost, FLASHLIGHT_ITEM_X, "Flashlight");
 			Assert.True(mHost.Invoke(() => GameplayUtil.Hero().GetFlashlight().GetOnOff()));
 
-			GameplayUtil.Down(mHost, Keys.R);
-			try
-			{
-				Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THItemSelectState>(), 5), Describe());
-				for (int i = 0; i < 5 && mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(THHeroType.Indra)) != "Flashlight"; i++)
-				{
-					FrontEndUtil.Tap(mHost, Keys.Right);
-				}
-				Assert.Equal("Flashlight", mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetLastSelectedItem(THHeroType.Indra)));
-			}
-			finally
-			{
-				GameplayUtil.Up(mHost, Keys.R);
-			}
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			GameplayUtil.SelectItem(mHost, "Flashlight");
 
 			FrontEndUtil.Tap(mHost, Keys.T);
 			Assert.False(mHost.Invoke(() => GameplayUtil.Hero().GetFlashlight().GetOnOff()));

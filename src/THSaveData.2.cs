@@ -1928,7 +1928,7 @@ namespace WelveRex
         internal void AddSpeedrunCheckpoint(string name)
         {
             name = "NAME_" + name;
-            if (DalviLin.mGame.GetText().ContainsKey(name))
+            if (!DalviLin.mGame.GetText().ContainsKey(name))
                 return;
             name = DalviLin.mGame.GetText().GetText(name);
             mSpeedrunCheckpoints.Add(new THSpeedrunCheckpoint(name, (long)Math.Round(mEffectiveFrames)));

@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
@@ -23,6 +20,7 @@ namespace WelveRex.Tests
 		private const float PORT1_X = 3304;         // Port1's centre, in PortRoom1
 		private const float PORT2_X = 3688;         // Port2's centre, in PortRoom2
 		private const string BOSS = "DeformedIndra";
+		private const string AREA_TRACK = "AV2_8AggressiveLooped"; // Area1's track (Content/Areas/World.xml)
 
 		private readonly GameHost mHost;
 
@@ -45,9 +43,10 @@ namespace WelveRex.Tests
 
 		// From SaveStation6 the hero walks right into the boss door; the door transition takes her
 		// into BossRoom, where the boss's reveal cutscene plays. Returns with the reveal dismissed.
-		private void EnterBossRoom()
+		// The save loaded is a speedrun's if asked.
+		private void EnterBossRoom(bool speedrun = false)
 		{
-			GameplayUtil.LoadGameAt(mHost, "TransitRoom", "SaveStation6");
+			GameplayUtil.LoadGameAt(mHost, "TransitRoom", "SaveStation6", save => save.mIsSpeedRun = speedrun);
 			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Right, () => GameplayUtil.HasUIState<THUdugDoorRoomTransition>(), 10), Describe());
 			Assert.True(mHost.Until(() => Cutscene() == "DIALOGUE_DeformedIndraReveal", 20), Describe());
 			Assert.Equal("BossRoom", mHost.Invoke(() => GameplayUtil.Room().GetName()));
@@ -70,12 +69,13 @@ namespace WelveRex.Tests
 		}
 
 		// Job 14: once revealed, the boss takes the Blaster's shots (Item1) until it dies; its defeat
-		// cutscene plays and the save records it beaten, after which the drone (Item2) may go
-		// through the boss door into the boss room.
+		// cutscene plays and the save records it beaten (job 7: in a speedrun, with a split under
+		// the boss's display name), after which the drone (Item2) may go through the boss door out
+		// of the boss room, where the area's track plays again, and back in.
 		[Fact]
 		public void BlasterBeatsTheBoss()
 		{
-			EnterBossRoom();
+			EnterBossRoom(true);
 			THNPC boss = mHost.Invoke(() => GameplayUtil.Room().GetNPC(BOSS));
 			int hitPoints = mHost.Invoke(() => boss.GetHitPoints());
 			for (int i = 0; i < 60 && mHost.Invoke(() => boss.IsAlive() && !GameplayUtil.HasUIState<THCutsceneState>()); i++)
@@ -86,12 +86,14 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => boss.IsAlive()));
 			GameplayUtil.DismissUI(mHost);
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsCompleted(BOSS)));
+			Assert.Contains(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().mSpeedrunCheckpoints), c => c.mName == "DEFORMED INDRA");
 
 			// the Blaster's cool-down, stopped by the cutscene, runs out before another item fires
 			FrontEndUtil.RunFor(mHost, 500);
 			FrontEndUtil.Tap(mHost, Keys.S);
 			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THDrone && GameplayUtil.IsFree(), 10), Describe());
 			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, () => GameplayUtil.Room().GetName() == "TransitRoom" && GameplayUtil.IsFree(), 15), Describe());
+			Assert.True(mHost.Until(() => DalviLin.mGame.mAudio.GetCurrentTrack().mName == AREA_TRACK && DalviLin.mGame.mAudio.IsMusicPlaying() && DalviLin.mGame.mAudio.GetMusicVolume() == 1, 10), mHost.Invoke(() => DalviLin.mGame.mAudio.GetCurrentTrack().mName + " at volume " + DalviLin.mGame.mAudio.GetMusicVolume()));
 			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Right, () => GameplayUtil.Room().GetName() == "BossRoom" && GameplayUtil.IsFree(), 15), Describe());
 			Assert.True(mHost.Invoke(() => GameplayUtil.Hero() is THDrone));
 		}
@@ -108,7 +110,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THFreightElevatorTransition>()), Describe());
 			Assert.True(mHost.Until(() => GameplayUtil.Room().GetName() == "BossRoom" && GameplayUtil.IsFree(), 40), Describe());
 			Assert.Equal(ELEVATOR2_X, mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X), 1);
-			mHost.Until(() => Cutscene() == "DIALOGUE_DeformedIndraReveal", 5);
+			Assert.True(mHost.Until(() => Cutscene() == "DIALOGUE_DeformedIndraReveal", 5), Describe());
 			GameplayUtil.DismissUI(mHost);
 
 			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Elevator2"), 5), Describe());

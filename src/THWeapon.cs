@@ -463,8 +463,7 @@ namespace WelveRex
             if ((bounds.mCollisionFlags & THSpriteCollisionFlags.DISABLED) != 0)
                 return THDamageResult.NONE;
 
-            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance,
-                character => character.ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch));
+            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance, bounds, default(THRay), false);
         }
 
         /// <summary>
@@ -472,13 +471,13 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult ComputeAOERayCharacterCollisionAndDamage(THCharacter wielder, THAllegiance wielderAllegiance, THRay ray)
         {
-            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance,
-                character => character.ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch));
+            return ComputeAOECollisionAndDamage(wielder, wielderAllegiance, default(THCollidable), ray, true);
         }
 
-        // Runs collide on every living character but the wielder (on the heroes only for a foe or
-        // neutral wielder), then damages or repels every character it added to the scratch list.
-        private THDamageResult ComputeAOECollisionAndDamage(THCharacter wielder, THAllegiance wielderAllegiance, Action<THCharacter> collide)
+        // Collides the bounds, or the ray when useRay, with every living character but the wielder
+        // (with the heroes only for a foe or neutral wielder), then damages or repels every
+        // character added to the scratch list.
+        private THDamageResult ComputeAOECollisionAndDamage(THCharacter wielder, THAllegiance wielderAllegiance, THCollidable bounds, THRay ray, bool useRay)
         {
             mCollisionResultsScratch.Clear();
             List<DalviLinObject> npcs = DalviLin.GetGameplay().GetCurrentRoom().GetNPCs();
@@ -487,7 +486,10 @@ namespace WelveRex
                 THNPC npc = npcs[i] as THNPC;
                 if (npc != null && npc != wielder && !npc.IsDyingOrDead())
                 {
-                    collide(npc);
+                    if (useRay)
+                        npc.ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch);
+                    else
+                        npc.ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch);
                 }
             }
             if (wielderAllegiance == THAllegiance.FOE || wielderAllegiance == THAllegiance.NEUTRAL)
@@ -497,7 +499,10 @@ namespace WelveRex
                 {
                     if (heroes[i] != wielder && !heroes[i].IsDyingOrDead())
                     {
-                        collide(heroes[i]);
+                        if (useRay)
+                            heroes[i].ComputeAOERayCharacterCollision(wielderAllegiance, ray, mCollisionResultsScratch);
+                        else
+                            heroes[i].ComputeAOECharacterCollision(wielderAllegiance, bounds, mCollisionResultsScratch);
                     }
                 }
             }
@@ -588,9 +593,7 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult SkewerTilesInBounds(THCollidable bounds)
         {
-            return DamageHitTiles(
-                tileMapGroup => THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList),
-                SkewerTile);
+            return DamageHitTiles(bounds, default(THRay), false, true);
         }
 
         /// <summary>
@@ -598,9 +601,7 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult SkewerTilesInRay(THRay ray)
         {
-            return DamageHitTiles(
-                tileMapGroup => THRectanglePhysics.ComputeAOERayIntersection(ref ray, tileMapGroup, false, mDamageTypes, mHitTileList),
-                SkewerTile);
+            return DamageHitTiles(default(THCollidable), ray, true, true);
         }
 
         /// <summary>
@@ -608,25 +609,31 @@ namespace WelveRex
         /// </summary>
         internal THDamageResult DamageTilesInBounds(THCollidable bounds)
         {
-            return DamageHitTiles(
-                tileMapGroup => THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList),
-                tileIndex => DalviLin.GetGameplay().GetCurrentRoom().DamageTile(tileIndex, this));
+            return DamageHitTiles(bounds, default(THRay), false, false);
         }
 
-        // Lets query fill mHitTileList from the current tile map group, then hands every hit tile
-        // that does not handle damage as an NPC to damage.
-        private THDamageResult DamageHitTiles(Func<THTileMapGroup, bool> query, Func<int, THDamageResult> damage)
+        // Fills mHitTileList with the damageable tiles the bounds (or the ray when useRay) touch,
+        // then skewers (when skewer) or damages every hit tile that does not handle damage as an NPC.
+        private THDamageResult DamageHitTiles(THCollidable bounds, THRay ray, bool useRay, bool skewer)
         {
             THDamageResult damageResult = THDamageResult.NONE;
             THTileMapGroup tileMapGroup = DalviLin.GetGameplay().GetCurrentTileMapGroup();
             mHitTileList.Clear();
-            if (query(tileMapGroup))
+            bool hit;
+            if (useRay)
+                hit = THRectanglePhysics.ComputeAOERayIntersection(ref ray, tileMapGroup, false, mDamageTypes, mHitTileList);
+            else
+                hit = THRectanglePhysics.ComputeStaticCollidableToFlaggedTileCollision(tileMapGroup, bounds, mDamageTypes, mHitTileList);
+            if (hit)
             {
                 for (int i = 0; i < mHitTileList.Count; i++)
                 {
                     if (!tileMapGroup.GetHandlesDamageAsNPC(mHitTileList[i]))
                     {
-                        damageResult |= damage(mHitTileList[i]);
+                        if (skewer)
+                            damageResult |= SkewerTile(mHitTileList[i]);
+                        else
+                            damageResult |= DalviLin.GetGameplay().GetCurrentRoom().DamageTile(mHitTileList[i], this);
                     }
                 }
             }

@@ -1,8 +1,9 @@
 // Stand-in for the FMOD Studio 2.x C# API (namespace FMOD.Studio), written from the calls in
 // src/THFMODAudio.cs and src/THFMODSoundEffect.cs. No registry serves FMOD and no audio device is
-// rebuilt: nothing is heard, but every instance keeps what was set on it (started, paused,
-// stopped, volume, pitch, parameters, callback) and its timeline runs on the real clock, so the
-// game's queries and callbacks behave as with sound.
+// rebuilt: nothing is heard, but every instance keeps its play state (started, paused, stopped)
+// and callback, and its timeline runs on the real clock, so the game's queries and callbacks
+// behave as with sound. Volume, pitch and parameter values are checked and answer OK, but are not
+// kept, as nothing reads them back.
 //
 // Banks. loadBankFile opens the path as given (relative paths resolve against the working
 // directory, as FMOD does). A missing file answers ERR_FILE_NOTFOUND. An existing file loads; it
@@ -210,7 +211,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mVolume = volume;
             return RESULT.OK;
         }
     }
@@ -324,7 +324,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_PARAM;
             }
-            mState.mParameterValues[name] = value;
             return RESULT.OK;
         }
 
@@ -345,7 +344,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mVolume = volume;
             return RESULT.OK;
         }
 
@@ -355,7 +353,6 @@ namespace FMOD.Studio
             {
                 return RESULT.ERR_INVALID_HANDLE;
             }
-            mState.mPitch = pitch;
             return RESULT.OK;
         }
 
@@ -449,7 +446,6 @@ namespace FMOD.Studio
         internal BankState LoadBank(string fileName)
         {
             BankState bank = new BankState();
-            bank.mFileName = fileName;
             foreach (string rawLine in File.ReadAllLines(fileName))
             {
                 string[] words = rawLine.Split(new char[] { ' ', '\t' }, global::System.StringSplitOptions.RemoveEmptyEntries);
@@ -528,12 +524,10 @@ namespace FMOD.Studio
 
     internal class BankState
     {
-        internal string mFileName;
     }
 
     internal class BusState
     {
-        internal float mVolume = 1f;
     }
 
     internal class EventDescriptionState
@@ -555,10 +549,7 @@ namespace FMOD.Studio
         internal PLAYBACK_STATE mPlaybackState = PLAYBACK_STATE.STOPPED;
         internal bool mPaused;
         internal bool mReleased;
-        internal float mVolume = 1f;
-        internal float mPitch = 1f;
         internal float mPosition;
-        internal Dictionary<string, float> mParameterValues = new Dictionary<string, float>();
         internal EVENT_CALLBACK mCallback;
         internal EVENT_CALLBACK_TYPE mCallbackMask;
 

@@ -2160,6 +2160,9 @@ namespace WelveRex
 			mSaveStationDictionary = null;
 			mSaveStations = null;
 
+			mTriggerRegions.Clear();
+			mGenericRegions.Clear();
+
 			mBoss = null;
 			mElsenova = null;
 

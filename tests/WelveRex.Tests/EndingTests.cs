@@ -21,6 +21,7 @@ namespace WelveRex.Tests
 		private const float DOOR_X = 2904;          // TalkRoomDoor / TalkRoomDoorInside centre
 		private const float NUKE_X = 2688;          // the Nuke's position (bottom centre) in MeridianPortal
 		private const float SAFETY_X = 2488;        // SafetyTrigger region in DamagedEscapeShaft (x 2480-2496)
+		private const float DARKROOM_LEFT_X = 2160; // left edge of DarkRoom (left of TalkRoom); ToolRoom2 lies to its left
 
 		private readonly GameHost mHost;
 
@@ -39,15 +40,30 @@ namespace WelveRex.Tests
 			GameplayUtil.LoadGameAt(mHost, "TalkRoom", "SaveStation5", edit);
 		}
 
-		// The text of the dialogue window the running cutscene shows.
+		// The text block of the dialogue window the running cutscene displays past its fade-in
+		// (on the game thread; null while no dialogue is displayed).
+		private static THTextBlock CutsceneTextBlock()
+		{
+			THCutsceneState cutscene = GameplayUtil.UIState<THCutsceneState>();
+			THCutsceneDialogueEvent dialogueEvent = cutscene == null ? null : FrontEndUtil.Field(cutscene, "mCurrentEvent") as THCutsceneDialogueEvent;
+			if (dialogueEvent == null || FrontEndUtil.Field(dialogueEvent, "mSubState").ToString() != "DISPLAY_CURRENT_DIALOGUE")
+			{
+				return null;
+			}
+			return (THTextBlock)FrontEndUtil.Field(FrontEndUtil.Field(dialogueEvent, "mDialogueWindow"), "mTextBlock");
+		}
+
+		// Waits until the running cutscene's dialogue has typed its text, and returns the text.
 		private string CutsceneText()
 		{
-			return mHost.Invoke(() =>
-			{
-				object dialogueEvent = FrontEndUtil.Field(GameplayUtil.UIState<THCutsceneState>(), "mCurrentEvent");
-				object window = FrontEndUtil.Field(dialogueEvent, "mDialogueWindow");
-				return ((THTextBlock)FrontEndUtil.Field(window, "mTextBlock")).GetText();
-			});
+			Assert.True(mHost.Until(() => Typed(CutsceneTextBlock()), 10), Describe());
+			return mHost.Invoke(() => CutsceneTextBlock().GetText());
+		}
+
+		// Whether the text block holds text and has typed all of it.
+		private static bool Typed(THTextBlock text)
+		{
+			return text != null && !string.IsNullOrEmpty(text.GetText()) && text.TeletypeFinished();
 		}
 
 		// Up at the person's prompt plays a cutscene; returns its line and closes it with Cancel.
@@ -56,7 +72,6 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("TalkRoomPerson"), 5), Describe());
 			FrontEndUtil.Tap(mHost, Keys.Up);
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 5), Describe());
-			FrontEndUtil.RunFor(mHost, 1000);
 			string text = CutsceneText();
 			GameplayUtil.DismissUI(mHost);
 			return text;
@@ -82,7 +97,6 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Ansible"), 5), Describe());
 			FrontEndUtil.Tap(mHost, Keys.F);
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 5), Describe());
-			FrontEndUtil.RunFor(mHost, 1000);
 			Assert.Equal("Portal armed. Entry is one way.", CutsceneText());
 			GameplayUtil.DismissUI(mHost);
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().IsCompleted("DLG_TalkRoomTerminal")));
@@ -102,9 +116,9 @@ namespace WelveRex.Tests
 			LoadAtTalkRoom();
 			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Left, () => GameplayUtil.HasUIState<THMessageState>(), 5), Describe());
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetGameplayPaused()));
-			FrontEndUtil.RunFor(mHost, 1500);
-			string text = mHost.Invoke(() => ((THMessageBox)FrontEndUtil.Field(GameplayUtil.UIState<THMessageState>(), "mMessageBox")).GetTextBlock().GetText());
-			Assert.Equal("A person and a terminal are in this room.", text);
+			THTextBlock text = mHost.Invoke(() => ((THMessageBox)FrontEndUtil.Field(GameplayUtil.UIState<THMessageState>(), "mMessageBox")).GetTextBlock());
+			Assert.True(mHost.Until(() => Typed(text), 10), Describe());
+			Assert.Equal("A person and a terminal are in this room.", mHost.Invoke(() => text.GetText()));
 
 			FrontEndUtil.Tap(mHost, Keys.Escape);
 			FrontEndUtil.RunFor(mHost, 500);
@@ -114,12 +128,31 @@ namespace WelveRex.Tests
 		}
 
 		// Job 30: once the person has spoken, the DemoEnd region at TalkRoom's right side
-		// (x 2976-2992) fades out, types the THANK_YOU box and, on OK, returns to the title.
+		// (x 2976-2992) fades out, types the THANK_YOU box and, on OK, returns to the title. The
+		// hero first goes out through DarkRoom to ToolRoom2 and back (the message region's key
+		// point is done, so it stays shut): TalkRoom is left (a room stays active until the room
+		// after it is left) and entered again, and its region still fires once.
 		[Fact]
 		public void DemoEndRegionThanksThePlayerAndReturnsToTitle()
 		{
-			LoadAtTalkRoom(save => save.AddKeyPoint("DLG_TalkRoomPerson1"));
-			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Right, () => GameplayUtil.HasUIState<THDemoEndState>(), 10), Describe());
+			LoadAtTalkRoom(save =>
+			{
+				save.AddKeyPoint("DLG_TalkRoomPerson1");
+				save.AddKeyPoint("MSG_TalkRoom");
+			});
+			GameplayUtil.WalkTo(mHost, DARKROOM_LEFT_X - 8);
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("ToolRoom2", GameplayUtil.Room().GetName());
+				Assert.False(DalviLin.GetGameplay().GetCurrentWorldLayer().GetRoom("TalkRoom").GetActivated());
+			});
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Right, () => GameplayUtil.HasUIState<THDemoEndState>(), 20), Describe());
+			Assert.Equal("TalkRoom", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+			Assert.Equal(1, mHost.Invoke(() =>
+			{
+				DalviLinStateManager ui = DalviLin.mGame.GetUIStateManager();
+				return Enumerable.Range(0, ui.GetStateCount()).Count(i => ui.GetState(i) is THDemoEndState);
+			}));
 			Assert.True(mHost.Until(() => FrontEndUtil.Field(GameplayUtil.UIState<THDemoEndState>(), "mSubState").ToString() == "DISPLAY_MESSAGE", 5), Describe());
 			THTextBlock text = mHost.Invoke(() => ((THMessageBox)FrontEndUtil.Field(GameplayUtil.UIState<THDemoEndState>(), "mMessageBox")).GetTextBlock());
 			Assert.True(mHost.Until(() => text.TeletypeFinished(), 10), Describe());
@@ -145,8 +178,9 @@ namespace WelveRex.Tests
 		}
 
 		// Job 28: the ending region starts the escape at the Nuke: the countdown runs from 3600
-		// frames with the alarm and the emergency lighting, and saving from the pause menu is
-		// refused (the game stays in play, slot 0 keeps the save it was loaded from).
+		// frames with the alarm, the emergency lighting and the escape song (AV2_11Battle), and
+		// saving from the pause menu is refused (the game stays in play, slot 0 keeps the save it
+		// was loaded from).
 		[Fact]
 		public void EndingRegionStartsTheEscapeCountdown()
 		{
@@ -157,7 +191,9 @@ namespace WelveRex.Tests
 				Assert.Equal(NUKE_X, GameplayUtil.Hero().GetPosition().X, 1);
 				Assert.True(DalviLin.GetGameplay().UseEmergencyLighting());
 				Assert.True(DalviLin.GetGameplay().GetCountDownFrames() > 3400, "countdown " + DalviLin.GetGameplay().GetCountDownFrames());
+				Assert.Equal("AV2_11Battle", DalviLin.mGame.mAudio.GetCurrentTrack()?.mName);
 			});
+			Assert.True(mHost.Until(() => DalviLin.mGame.mAudio.IsMusicPlaying(), 5), Describe());
 			THSoundEffect alarm = mHost.Invoke(() => (THSoundEffect)FrontEndUtil.Field(DalviLin.GetGameplay(), "mAlarm"));
 			float before = mHost.Invoke(() => DalviLin.GetGameplay().GetCountDownFrames());
 			int beeps = 0;
@@ -297,7 +333,6 @@ namespace WelveRex.Tests
 			foreach (string line in new[] { "You made it out.", "Rest now. It is over.", "Welcome back." })
 			{
 				Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 20), Describe());
-				FrontEndUtil.RunFor(mHost, 1000);
 				Assert.Equal(line, CutsceneText());
 				FrontEndUtil.Tap(mHost, Keys.Escape);
 				Assert.True(mHost.Until(() => !GameplayUtil.HasUIState<THCutsceneState>(), 5), Describe());
@@ -309,9 +344,8 @@ namespace WelveRex.Tests
 			FrontEndUtil.Tap(mHost, Keys.Space);
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THPostCreditsState>(), 10), Describe());
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 10), Describe());
-			FrontEndUtil.RunFor(mHost, 1000);
-			Assert.Equal("Afterworld", mHost.Invoke(() => GameplayUtil.Room().GetName()));
 			Assert.Equal("This is not the end.", CutsceneText());
+			Assert.Equal("Afterworld", mHost.Invoke(() => GameplayUtil.Room().GetName()));
 			FrontEndUtil.Tap(mHost, Keys.Escape);
 
 			string[] lines = ReadFinalScoreThenLeave();

@@ -118,27 +118,44 @@ namespace WelveRex.Tests
 			{
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				FrontEndUtil.WaitFor<THSelectSaveGameState>(mHost, "SELECT_LOAD_FILE");
+				// The labels (UI.csv): the heading, the menu, the empty slot's NEW GAME and the
+				// filled slot's item and map percentages.
+				mHost.Invoke(() =>
+				{
+					object state = DalviLin.GetPrimaryState();
+					Assert.Equal("LOAD GAME", FrontEndUtil.Text(state, "mHeadingText"));
+					Assert.Equal("COPY CLEAR EXIT", FrontEndUtil.Text(state, "mCopyText") + " " + FrontEndUtil.Text(state, "mClearText") + " " + FrontEndUtil.Text(state, "mExitText"));
+					System.Collections.IList slots = (System.Collections.IList)FrontEndUtil.Field(state, "mSaveWindows");
+					Assert.Equal("NEW GAME", FrontEndUtil.Text(slots[1], "mNewGameText"));
+					Assert.StartsWith("ITEMS ", FrontEndUtil.Text(slots[0], "mItemPercentText"));
+					Assert.StartsWith("MAP ", FrontEndUtil.Text(slots[0], "mMapPercentText"));
+				});
 
 				// Stops: 0-2 slots, 3 Copy, 4 Clear, 5 Exit. Copy starts on the filled slot 0 and
 				// offers slot 1 as the target.
 				FrontEndUtil.Tap(mHost, Keys.Down, 3);
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				AssertSubState("SELECT_COPY_FROM_FILE");
+				Assert.Equal("COPY WHICH FILE?", mHost.Invoke(() => FrontEndUtil.Text(DalviLin.GetPrimaryState(), "mHeadingText")));
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				AssertSubState("SELECT_COPY_TO_FILE");
+				Assert.Equal("COPY TO WHICH FILE?", mHost.Invoke(() => FrontEndUtil.Text(DalviLin.GetPrimaryState(), "mHeadingText")));
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				AssertSubState("SELECT_LOAD_FILE");
 				Assert.NotNull(mHost.Invoke(() => Saves().LoadGame(1)));
 
 				// The cursor is back on slot 1; Clear is three stops further and starts on slot 0,
-				// Down moves to the next filled slot, 1. The box defaults to No; Left picks Yes.
+				// Down moves to the next filled slot, 1. The box types its question out (a press
+				// before the end only finishes the typing), defaults to No; Left picks Yes.
 				FrontEndUtil.Tap(mHost, Keys.Down, 3);
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				AssertSubState("SELECT_DELETE_FILE");
+				Assert.Equal("CLEAR WHICH FILE?", mHost.Invoke(() => FrontEndUtil.Text(DalviLin.GetPrimaryState(), "mHeadingText")));
 				FrontEndUtil.Tap(mHost, Keys.Down);
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				AssertSubState("CONFIRM_DELETE");
-				FrontEndUtil.RunFor(mHost, 500);
+				Assert.Equal("Clear this file? It cannot be undone.", mHost.Invoke(() => FrontEndUtil.Text(FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mConfirmBox"), "mTextBlock")));
+				Assert.True(mHost.Until(() => ((THMessageBox)FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mConfirmBox")).GetTextBlock().TeletypeFinished(), 5));
 				FrontEndUtil.Tap(mHost, Keys.Left);
 				FrontEndUtil.Tap(mHost, Keys.Space);
 				FrontEndUtil.WaitFor<THSelectSaveGameState>(mHost, "SELECT_LOAD_FILE", 5);
@@ -236,6 +253,14 @@ namespace WelveRex.Tests
 				{
 					object state = DalviLin.GetPrimaryState();
 					Assert.Same(FrontEndUtil.Field(state, "mContinueText"), ((THCursorGroup)FrontEndUtil.Field(state, "mCursorGroup")).GetCurrentStop());
+					// The labels (UI.csv): heading, menu and the best and last times; none is blank.
+					Assert.Equal("CONTINUE", FrontEndUtil.Text(state, "mContinueText"));
+					Assert.Equal("NEW RUN", FrontEndUtil.Text(state, "mGoText"));
+					System.Collections.Generic.List<string> shown = FrontEndUtil.Texts(FrontEndUtil.Field(state, "mWindow"));
+					Assert.Contains("SPEEDRUN", shown);
+					Assert.Contains(shown, text => text.StartsWith("BEST TIME: "));
+					Assert.Contains(shown, text => text.StartsWith("LAST TIME: "));
+					Assert.DoesNotContain("", shown);
 				});
 				double before = mHost.Invoke(() => ((THSaveData)FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mSpeedRunSave")).mEffectiveFrames);
 				FrontEndUtil.RunFor(mHost, 200);

@@ -116,6 +116,33 @@ namespace WelveRex.Tests
 			throw new MissingFieldException(target.GetType().Name, name);
 		}
 
+		/// <summary>The text that a text block field of a state, window or box holds.</summary>
+		public static string Text(object target, string name)
+		{
+			return ((THTextBlock)Field(target, name)).GetText();
+		}
+
+		/// <summary>
+		/// The texts of the text blocks a window holds (its labels, title and cursor stops), and of
+		/// those in any window among its components.
+		/// </summary>
+		public static List<string> Texts(object window)
+		{
+			List<string> texts = new List<string>();
+			foreach (object component in (System.Collections.IEnumerable)Field(window, "mComponents"))
+			{
+				if (component is THTextBlock block)
+				{
+					texts.Add(block.GetText());
+				}
+				else if (component is THWindow)
+				{
+					texts.AddRange(Texts(component));
+				}
+			}
+			return texts;
+		}
+
 		/// <summary>
 		/// Presses and releases keys together as a player taps them: held for TAP_MS of the
 		/// game's clock, then released for as long. The game batches fast render frames into one

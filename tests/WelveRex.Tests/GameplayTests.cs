@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -30,7 +31,8 @@ namespace WelveRex.Tests
 		}
 
 		// Job 8: a new game runs the helicopter intro and the landing dialogue, then the hero
-		// stands in the first room and takes input.
+		// stands in the first room and takes input, the intro's fade-in finished (the helicopter's
+		// landing, Content/Spine/IndrasHeli.json, lasts at least the fade).
 		[Fact]
 		public void NewGameLandsHeroInFirstRoom()
 		{
@@ -52,6 +54,7 @@ namespace WelveRex.Tests
 				Assert.IsType<THIndra>(hero);
 				Assert.True(GameplayUtil.Room().GetPixelBoundsF().Contains(hero.GetPosition().X, hero.GetPosition().Y - 1), GameplayUtil.Describe());
 				Assert.Equal(THHeroStates.IDLE, hero.GetStateType());
+				Assert.Equal(1f, DalviLin.mGraphics.GetScreenBrightness());
 			});
 		}
 
@@ -225,12 +228,21 @@ namespace WelveRex.Tests
 			Assert.Empty(mHost.Invoke(() => GameplayUtil.Room().GetItems()));
 		}
 
-		// Job 17: with the arm, Up at the save station saves there; loading the slot afresh from
-		// the title puts the hero back at the station.
+		// Job 17: with the arm, Up at the save station saves there and the result box says so;
+		// loading the slot afresh from the title puts the hero back at the station.
 		[Fact]
 		public void SaveStationSavesAndSlotLoadsThere()
 		{
-			GameplayUtil.NewGameSavedAtStation(mHost);
+			GameplayUtil.NewGameInRoom2(mHost, true);
+			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
+				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
+			string result = mHost.Invoke(() => FrontEndUtil.Text(FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mMessageBox"), "mTextBlock"));
+			FrontEndUtil.Tap(mHost, Keys.Space);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			Assert.Equal("Game saved.", result);
 
 			THSaveData saved = mHost.Invoke(() => DalviLin.mGame.GetSaveManager().LoadGame(0));
 			Assert.Equal("SaveStation1", saved.GetSavePoint(THWorldLayerType.Outside));
@@ -250,16 +262,19 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 18: Menu (Enter) opens the pause menu and pauses play; Cancel closes it and play goes on.
+		// Job 18: Menu (Enter) opens the pause menu, with its title and entries (UI.csv), and
+		// pauses play; Cancel closes it and play goes on.
 		[Fact]
 		public void PauseMenuOpensAndCloses()
 		{
 			GameplayUtil.Playing(mHost);
 			FrontEndUtil.Tap(mHost, Keys.Enter);
 			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THPauseMenuState>() && DalviLin.mGame.GetGameplayPaused()), Describe());
+			List<string> shown = mHost.Invoke(() => FrontEndUtil.Texts(FrontEndUtil.Field(GameplayUtil.UIState<THPauseMenuState>(), "mWindow")));
 			FrontEndUtil.RunFor(mHost, 500);
 			FrontEndUtil.Tap(mHost, Keys.Escape);
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			Assert.Empty(new[] { "PAUSED", "MAP", "INVENTORY", "OPTIONS", "BACK TO GAME", "QUIT TO TITLE" }.Except(shown));
 		}
 
 		private void CloseScreen()
@@ -302,14 +317,19 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in.
+		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in,
+		// named over the map, with its labels and the next page's name (UI.csv).
 		[Fact]
 		public void MapScreenOpens()
 		{
 			GameplayUtil.Playing(mHost);
 			THWindow window = GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.START);
 			Assert.IsType<THMapWindow>(window);
+			string[] layer = mHost.Invoke(() => new[] { DalviLin.GetGameplay().GetCurrentWorldLayerType().ToString().ToUpperInvariant(), FrontEndUtil.Text(window, "mWorldLayerName") });
+			List<string> shown = mHost.Invoke(() => FrontEndUtil.Texts(window));
 			CloseScreen();
+			Assert.Equal(layer[0], layer[1]);
+			Assert.Empty(new[] { "ITEMS", "MAP", "ZOOM", "SET REMINDER", "FAST TRAVEL", "LAYER", "INVENTORY" }.Except(shown));
 		}
 
 		// Job 21: with ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
@@ -325,7 +345,10 @@ namespace WelveRex.Tests
 			GameplayUtil.WalkTo(mHost, GameplayUtil.FAST_TRAVEL_ITEM_X - 4);
 			FrontEndUtil.Tap(mHost, Keys.F);
 			Assert.True(mHost.Invoke(() => GameplayUtil.HasUIState<THAcquireItemState>()), Describe());
+			// The pickup panel names the arm (Items.csv).
+			string name = mHost.Invoke(() => FrontEndUtil.Text(FrontEndUtil.Field(GameplayUtil.UIState<THAcquireItemState>(), "mItemMessage"), "mNameBlock"));
 			GameplayUtil.DismissUI(mHost);
+			Assert.Equal("TRAVEL ARM", name);
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetHasFastTravel()));
 			GameplayUtil.WalkTo(mHost, GameplayUtil.DOOR_X);
 			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("Door1Inside"), 5), Describe());
@@ -347,16 +370,23 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 22: the map screen's Inventory page.
+		// Job 22: the map screen's Inventory page, with its labels (UI.csv) and the name of the
+		// item in the first slot (Items.csv).
 		[Fact]
 		public void InventoryPageOpens()
 		{
 			GameplayUtil.Playing(mHost);
-			Assert.IsType<THInventoryWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.INVENTORY));
+			THWindow window = GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.INVENTORY);
+			Assert.IsType<THInventoryWindow>(window);
+			List<string> shown = mHost.Invoke(() => FrontEndUtil.Texts(window));
+			string item = mHost.Invoke(() => FrontEndUtil.Text(window, "mDescriptiveText"));
 			CloseScreen();
+			Assert.Empty(new[] { "EQUIPMENT", "ITEMS", "EQUIPPED", "UPGRADES", "POWER-UPS", "EQUIP", "INFO", "MAP" }.Except(shown));
+			Assert.NotEqual("", item);
 		}
 
-		// Job 23: the Skills page appears once the hero holds the Amashilama arm.
+		// Job 23: the Skills page appears once the hero holds the Amashilama arm, with its title
+		// and its skill category (UI.csv, Skills.csv).
 		[Fact]
 		public void SkillsPageOpensWithTheArm()
 		{
@@ -365,17 +395,25 @@ namespace WelveRex.Tests
 				GameplayUtil.NewGame(mHost);
 				GameplayUtil.TakeItem(mHost);
 			}
-			Assert.IsType<THSkillWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.SKILLS));
+			THWindow window = GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.SKILLS);
+			Assert.IsType<THSkillWindow>(window);
+			List<string> shown = mHost.Invoke(() => FrontEndUtil.Texts(window));
+			string description = mHost.Invoke(() => FrontEndUtil.Text(window, "mDescriptiveText"));
 			CloseScreen();
+			Assert.Empty(new[] { "SKILLS", "BASIC" }.Except(shown));
+			Assert.Equal("Skills that raise your health and nano points.", description);
 		}
 
-		// Job 24: the map screen's Notes page.
+		// Job 24: the map screen's Notes page, with its title (UI.csv).
 		[Fact]
 		public void NotesPageOpens()
 		{
 			GameplayUtil.Playing(mHost);
-			Assert.IsType<THNotesWindow>(GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.NOTES));
+			THWindow window = GameplayUtil.OpenScreenPage(mHost, THInventorySubScreen.NOTES);
+			Assert.IsType<THNotesWindow>(window);
+			List<string> shown = mHost.Invoke(() => FrontEndUtil.Texts(window));
 			CloseScreen();
+			Assert.Contains("NOTES", shown);
 		}
 
 		// Job 25: the secret code on the title (Up Up Down Down Left Right Left Right) gives a new

@@ -41,6 +41,19 @@ namespace WelveRex.Tests
 			return GameplayUtil.Room().GetGameObjects().OfType<THBreachPortal>().Single(p => p.GetName() == name);
 		}
 
+		// Up at the portal in the Breach room brings the drone back out to ToolRoom2.
+		private void TakePortalBack()
+		{
+			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("BreachPortal1Breach"), 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Up);
+			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 15), Describe());
+			mHost.Invoke(() =>
+			{
+				Assert.Equal("ToolRoom2", GameplayUtil.Room().GetName());
+				Assert.IsType<THDrone>(GameplayUtil.Hero());
+			});
+		}
+
 		// Job 15: the drone (Item2, S, swaps to it in place) takes the portal in ToolRoom2 with
 		// Up: it glitches into the Breach room at the same place, which is drawn through the Breach
 		// composite with the technique of the room's parallax set, and the Breach trophy unlocks;
@@ -70,14 +83,7 @@ namespace WelveRex.Tests
 				Assert.Equal(breach.mTechnique, DalviLin.mGraphics.GetBreachEffect().CurrentTechnique.Name);
 			});
 
-			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("BreachPortal1Breach"), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Up);
-			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 15), Describe());
-			mHost.Invoke(() =>
-			{
-				Assert.Equal("ToolRoom2", GameplayUtil.Room().GetName());
-				Assert.IsType<THDrone>(GameplayUtil.Hero());
-			});
+			TakePortalBack();
 		}
 
 		// Job 12: ArmKi, taken from the floor and used, sends out the reveal pulse, which shows
@@ -140,14 +146,7 @@ namespace WelveRex.Tests
 			});
 
 			GameplayUtil.WalkTo(mHost, PORTAL_X - 2);
-			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("BreachPortal1Breach"), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Up);
-			Assert.True(mHost.Until(() => DalviLin.GetGameplay().GetCurrentWorldLayerType() == THWorldLayerType.Outside && GameplayUtil.IsFree(), 15), Describe());
-			mHost.Invoke(() =>
-			{
-				Assert.Equal("ToolRoom2", GameplayUtil.Room().GetName());
-				Assert.IsType<THDrone>(GameplayUtil.Hero());
-			});
+			TakePortalBack();
 		}
 	}
 }

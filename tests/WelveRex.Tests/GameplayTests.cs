@@ -233,15 +233,7 @@ namespace WelveRex.Tests
 		[Fact]
 		public void SaveStationSavesAndSlotLoadsThere()
 		{
-			GameplayUtil.NewGameInRoom2(mHost, true);
-			GameplayUtil.WalkTo(mHost, GameplayUtil.SAVE_STATION_X);
-			Assert.True(mHost.Until(() => GameplayUtil.PromptFor("SaveStation1"), 5), Describe());
-			FrontEndUtil.Tap(mHost, Keys.Up);
-			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THApocalypseSaveStationSaveState>()
-				&& FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
-			string result = mHost.Invoke(() => FrontEndUtil.Text(FrontEndUtil.Field(GameplayUtil.UIState<THApocalypseSaveStationSaveState>(), "mMessageBox"), "mTextBlock"));
-			FrontEndUtil.Tap(mHost, Keys.Space);
-			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			string result = GameplayUtil.NewGameSavedAtStation(mHost);
 			Assert.Equal("Game saved.", result);
 
 			THSaveData saved = mHost.Invoke(() => DalviLin.mGame.GetSaveManager().LoadGame(0));

@@ -105,8 +105,11 @@ namespace WelveRex.Tests
 			WalkTo(host, ROOM2_X);
 		}
 
-		/// <summary>A new game that takes the arm and saves at the station; the result box is closed with OK.</summary>
-		public static void NewGameSavedAtStation(GameHost host)
+		/// <summary>
+		/// A new game that takes the arm and saves at the station; the result box is closed with OK.
+		/// Returns the text the result box showed.
+		/// </summary>
+		public static string NewGameSavedAtStation(GameHost host)
 		{
 			NewGameInRoom2(host, true);
 			WalkTo(host, SAVE_STATION_X);
@@ -114,8 +117,10 @@ namespace WelveRex.Tests
 			FrontEndUtil.Tap(host, Keys.Up);
 			Assert.True(host.Until(() => HasUIState<THApocalypseSaveStationSaveState>()
 				&& FrontEndUtil.Field(UIState<THApocalypseSaveStationSaveState>(), "mSubState").ToString() == "MESSAGE_BOX", 5), Describe());
+			string result = host.Invoke(() => FrontEndUtil.Text(FrontEndUtil.Field(UIState<THApocalypseSaveStationSaveState>(), "mMessageBox"), "mTextBlock"));
 			FrontEndUtil.Tap(host, Keys.Space);
 			Assert.True(host.Until(() => IsFree(), 5), Describe());
+			return result;
 		}
 
 		/// <summary>Whether the gameplay runs a death state.</summary>

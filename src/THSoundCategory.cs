@@ -2,6 +2,7 @@ namespace WelveRex
 {
     public enum THSoundCategory
     {
-        MenuGameplayFX,
+        // Its callers pass it as the instance count of a sound effect, so it is one instance.
+        MenuGameplayFX = 1,
     }
 }

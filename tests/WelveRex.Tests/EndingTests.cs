@@ -346,6 +346,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THCutsceneState>(), 10), Describe());
 			Assert.Equal("This is not the end.", CutsceneText());
 			Assert.Equal("Afterworld", mHost.Invoke(() => GameplayUtil.Room().GetName()));
+			Assert.Equal("AV2_AfterworldWind", mHost.Invoke(() => DalviLin.mGame.mAudio.GetCurrentTrack()?.mName));
 			FrontEndUtil.Tap(mHost, Keys.Escape);
 
 			string[] lines = ReadFinalScoreThenLeave();

@@ -55,6 +55,11 @@ namespace WelveRex.Tests
 				Assert.True(GameplayUtil.Room().GetPixelBoundsF().Contains(hero.GetPosition().X, hero.GetPosition().Y - 1), GameplayUtil.Describe());
 				Assert.Equal(THHeroStates.IDLE, hero.GetStateType());
 				Assert.Equal(1f, DalviLin.mGraphics.GetScreenBrightness());
+				// every sound effect made by then found its event in SoundEffects.bank
+				foreach (KeyValuePair<string, THSoundEffect> sound in (Dictionary<string, THSoundEffect>)FrontEndUtil.Field(DalviLin.mGame.mAudio, "mSoundEffects"))
+				{
+					Assert.True(sound.Value.GetNumInstances() > 0, sound.Key);
+				}
 			});
 		}
 

@@ -125,10 +125,12 @@ namespace WelveRex
                     {
                         // In a speed run with no flash, play resumes at once, and BYPASS makes the
                         // next Update remove this state.
+                        mPreviousMusicVolume = DalviLin.mGame.mAudio.GetMusicVolume();
                         ResumePlay();
                         mSubState = THAcquireItemSubState.BYPASS;
                         // Returning here skips the music ducking, so ResumePlay's volume restore
-                        // uses the default of 1.
+                        // keeps the current volume.
+                        base.Initialize();
                         return;
                     }
                     

@@ -36,12 +36,11 @@ namespace WelveRex
 		{
 			if (!string.IsNullOrEmpty(name))
 			{
-				// An unknown item name gives null data, and the type check that follows would then
-				// fail.
+				// An unknown item name gives null data, and then the NPC's animation is used.
 				this.mItemData = DalviLin.mGame.GetItemFactory().GetItemData(name);
 				// Apocalypse nodes show the item's own icon, with a breach variant. Other items
 				// use the NPC's animation.
-				if (this.mItemData.mItemRecord.mType == THItemType.APOCALYPSE_NODE)
+				if (this.mItemData != null && this.mItemData.mItemRecord.mType == THItemType.APOCALYPSE_NODE)
 				{
 					if (DalviLin.GetGameplay().IsBreach())
 					{

@@ -376,7 +376,7 @@ namespace WelveRex
 			this.mGlitchRaySound = this.CreateSoundEffect("RapidDeepBlips");
 			this.mGlitchRaySound.SetLooped(true);
 
-			this.mInsectBuzzSound = this.CreateUniqueSoundEffect("InsectBuzz", 1);
+			this.mInsectBuzzSound = this.CreateSoundEffect("InsectBuzz", 1);
 			this.mInsectBuzzSound.SetLooped(true);
 
 			this.mInsectBuzzSound2 = this.CreateSoundEffect("InsectBuzz2");

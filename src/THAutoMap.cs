@@ -611,9 +611,10 @@ namespace WelveRex
                     " but it was never mapped to begin with. Roomname: " + room.GetName());
             }
 
-            // Throws if the id was never mapped, because the error above only logs and does not
-            // return.
-            THAutoMapRoom autoMapRoom = mRoomDictionary[id];
+            // An id that was never mapped leaves this null, and the door flags below are still
+            // cleared.
+            THAutoMapRoom autoMapRoom;
+            mRoomDictionary.TryGetValue(id, out autoMapRoom);
 
             Rectangle tileBounds = room.GetTileBounds();
             THTileMapGroup tileMapGroup = room.GetTileMapGroup();

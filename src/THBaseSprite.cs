@@ -229,8 +229,8 @@ namespace WelveRex
 
     public Vector2 GetVisualPosition()
     {
-        // Returns the position only. mVisualOffset is not applied.
-        return mPosition;
+        // Returns the position with mVisualOffset applied.
+        return mPosition + mVisualOffset;
     }
 
     public virtual void SetAngle(float radians)

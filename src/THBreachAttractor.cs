@@ -306,7 +306,8 @@ namespace WelveRex
                 }
                 // The current cell is killed as well. The cell's BeginDeath skips its report while
                 // this machine is dying, because BeginDeath above already set that state.
-                mCurrentPowerCell.BeginDeath();
+                if (mCurrentPowerCell != null)
+                    mCurrentPowerCell.BeginDeath();
             }
             else
             {

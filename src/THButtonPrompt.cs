@@ -141,11 +141,13 @@ namespace WelveRex
 					if (THInput.UsingGamepad())
 					{
 						mButtonQuad.SetTexture(mContent.Load<Texture2D>("Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(action)));
+						mButtonText.SetText(DalviLin.mGame.mInput.GetKeyTextFromAction(action));
 						buttonGraphic = mButtonQuad;
 					}
 					else
 					{
 						mButtonText.SetText(DalviLin.mGame.mInput.GetKeyTextFromAction(action));
+						mButtonQuad.SetTexture(mContent.Load<Texture2D>("Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(action)));
 						buttonGraphic = mButtonText;
 					}
 				}

@@ -154,7 +154,7 @@ namespace WelveRex
             // At low detail no automaton runs, so the unchanging seed texture is shown.
             if (DalviLin.mGame.GetSettingsData().mGraphicsDetail > 0)
             {
-                return mCellularAutomataOutput;
+                return mCellularAutomataInput;
             }
             else
             {

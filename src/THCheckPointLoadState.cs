@@ -97,6 +97,9 @@ namespace WelveRex
             {
                 // Without a pan, the black screen set above is replaced at once by full brightness
                 // and the sequence goes straight to PAUSE.
+                DalviLin.GetGameplay().mCamera.SetPosition(mCameraTargetPos);
+                DalviLin.GetGameplay().mCamera.Follow(mCharacter.GetSprite());
+                DalviLin.GetGameplay().mCamera.SetClampToCurrentRoom(true);
                 OnIntroEnd();
             }
 

@@ -129,10 +129,8 @@ namespace WelveRex
                 {
                     bCollisionDetected = true;
                     collResultsList.Add(currCollRes);
-                    // Only the first colliding segment in list order is used, not the earliest in
-                    // time; the sort below works on a single entry. List order therefore decides
-                    // which contact wins.
-                    break;  // No reason to gather more results until we can process these
+                    // Every colliding segment is gathered; the sort below picks the earliest in
+                    // time, so list order does not decide which contact wins.
                 }
             }
 
@@ -439,12 +437,12 @@ namespace WelveRex
 
 			double angle = Math.Acos(dotProduct);
 
-			// Removes the normal component; the resulting unit-scale vector is then scaled by
-			// |v|·sin(angle). E.g. speed 10 hitting at 60 degrees to the normal slides at about
-			// 8.7 along the surface times the tangent fraction.
+			// Removes the normal component, leaving a vector of length sin(angle), which is then
+			// scaled by |v|. E.g. speed 10 hitting at 60 degrees to the normal slides at about
+			// 8.7 along the surface.
 			Vector2 newVelocity = normalizedVelocity - normal*dotProduct;
 
-			float newVelocityMagnitude = velocity.Length() * (float) Math.Sin(angle);
+			float newVelocityMagnitude = velocity.Length();
 
 			return (newVelocity * newVelocityMagnitude);
 		}

@@ -106,8 +106,8 @@ namespace WelveRex
 
                 // compute position
                 float radiansOffset = mRadiansElapsed;
-                MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
-                radiansOffset *= 1.0f + mSpeedRandomization;
+                float speedRandomization = MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
+                radiansOffset *= 1.0f + speedRandomization;
                 float randomAngle = normalizedRandom2;
                 // The starting angle is spread over the full circle: byte 0 gives 0 and byte 255
                 // gives 2π.

@@ -157,8 +157,8 @@ namespace WelveRex
                 linePosition.Y += effectiveSize;
                 // create drift motion 
                 float radiansOffset = MathHelper.Lerp(mRadiansElapsed, mRadiansElapsed * 0.5f, centerDistance);
-                MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
-                radiansOffset *= 1.0f + mSpeedRandomization;
+                float speedRandom = MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
+                radiansOffset *= 1.0f + speedRandom;
                 // The phase comes from the particle's original source x, so neighbours in the
                 // source stay in phase. Source width must be nonzero.
                 float randomAngle = originalSourcePosition.X / sourceBounds.Width;

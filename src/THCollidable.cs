@@ -316,8 +316,9 @@ namespace WelveRex {
                         localCollidable.LocalRotateAndScale(angle, scale, flip);
                         mChildCollidables[i] = localCollidable;
                     }
+                    // The bounds come from the already placed children, so the center is final.
                     UpdateMultiCollidableBounds();
-                    break;
+                    return;
             }
             Vector2 center = mCenter;
             if (((int)flip & (int)SpriteEffects.FlipHorizontally) != 0) {
@@ -355,6 +356,7 @@ namespace WelveRex {
                         localCollidable.LocalScale(scale);
                         mChildCollidables[i] = localCollidable;
                     }
+                    UpdateMultiCollidableBounds();
                     break;
             }
         }
@@ -755,7 +757,10 @@ namespace WelveRex {
                     if (dist > radii) {
                         return Vector2.Zero;
                     }
-                    // With equal centers, diff is zero and Normalize gives NaN components.
+                    // With equal centers, diff is zero, so X is used as the push direction.
+                    if (diff == Vector2.Zero) {
+                        diff = Vector2.UnitX;
+                    }
                     diff.Normalize();
                     float pushBackDist = radii - dist;
                     return diff * pushBackDist;
@@ -837,11 +842,12 @@ namespace WelveRex {
             if (ComputeIntersection(other, ref pushBack) &&
                 pushBack != new Vector2(0f, 0f)) {
                 float pushLength = pushBack.Length();
-                results.mCollisionPos = GetCenter();
                 // Uses >= so that a later hit of equal depth replaces the earlier result.
                 if (pushLength >= maxDepth) {
                     maxDepth = pushLength;
                     hitPlayer = true;
+                    results.mCollisionPos = GetCenter();
+                    results.mCollisionDirs = default(THCollisionDirs);
                     results.mSourceFlags = mCollisionFlags;
                     results.mTargetFlags = other.mCollisionFlags;
                     results.mNormal = Vector2.Normalize(pushBack);
@@ -906,10 +912,10 @@ namespace WelveRex {
             THCollidable[] otherCollidables = other.GetChildCollidables();
             for (int i = 0; i < otherCollidables.Length; i++) {
                 THCollidable otherCollidable = otherCollidables[i];
+                int startCount = resultsList.Count;
                 if (ComputeAOECollision(otherCollidable, resultsList, hitCharacter)) {
-                    // Writes the current child index into every entry in resultsList, including
-                    // entries that were in the list before this call.
-                    for (int j = 0; j < resultsList.Count; j++) {
+                    // Writes the current child index into the entries added for this child.
+                    for (int j = startCount; j < resultsList.Count; j++) {
                         THCollisionResults results = resultsList[j];
                         results.mMultiCollidableIndex = i;
                         resultsList[j] = results;
@@ -930,15 +936,17 @@ namespace WelveRex {
                 // Each child starts from depth zero, so its depth is measured on its own before
                 // being compared with the caller's maxDepth.
                 float localMaxDepth = 0f;
-                if (ComputeDeepestCollision(child, ref localMaxDepth, ref results)) {
+                THCollisionResults localResults = results;
+                if (ComputeDeepestCollision(child, ref localMaxDepth, ref localResults)) {
                     // The first vulnerable child ends the search at once, even if an invulnerable
                     // child was deeper.
-                    if ((results.mTargetFlags & THSpriteCollisionFlags.INVULNERABLE) == 0) {
+                    if ((localResults.mTargetFlags & THSpriteCollisionFlags.INVULNERABLE) == 0) {
                         // If this is a PLAYER colliding offensively or whatever, then we
                         // have to accept the first collision we detect and ignore the rest.
                         // Otherwise we might pick the deepest invulnerable spot and the player will never
                         // do damage!
                         maxDepth = localMaxDepth;
+                        results = localResults;
                         results.mMultiCollidableIndex = i;
                         hitSomething = true;
                         break;
@@ -946,6 +954,7 @@ namespace WelveRex {
                         // Just keep going, because is there a case where we want the last vulnerable collision instead?
                         if (localMaxDepth > maxDepth) {
                             maxDepth = localMaxDepth;
+                            results = localResults;
                             results.mMultiCollidableIndex = i;
                             hitSomething = true;    
                         }                        

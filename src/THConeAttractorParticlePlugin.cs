@@ -154,8 +154,8 @@ namespace WelveRex
 
                     // compute position
                     float radiansOffset = mRadiansElapsed;
-                    MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
-                    radiansOffset *= 1.0f + mSpeedRandomization;
+                    float speedOffset = MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, normalizedRandom2);
+                    radiansOffset *= 1.0f + speedOffset;
                     float randomAngle = normalizedRandom2;
                     randomAngle = MathHelper.TwoPi * randomAngle;
                     randomAngle += radiansOffset;

@@ -46,6 +46,7 @@ namespace WelveRex
             // is added. Clearing the flag before this line would insert an event each time a row
             // is built.
             mAddEventToolStripComboBox.SelectedItem = eventNames[0];
+            mAddEventToolStripComboBox.SelectedIndex = -1;
 
             mDisableEvents = false;
 
@@ -276,6 +277,11 @@ namespace WelveRex
 
             string eventName = mAddEventToolStripComboBox.SelectedItem.ToString();
             THCutsceneEventType type = (THCutsceneEventType)Enum.Parse(typeof(THCutsceneEventType), eventName);
+
+            mDisableEvents = true;
+            mAddEventToolStripComboBox.SelectedIndex = -1;
+            mDisableEvents = false;
+
             AddCutsceneEvent(type);
         }
 

@@ -395,6 +395,10 @@ namespace WelveRex
                         mTileMapGroup.SetHidden(mTileMapIndex, false);
                     }
                 }
+                else
+                {
+                    mTileMapGroup.SetHidden(mTileMapIndex, false);
+                }
             }
         }
 

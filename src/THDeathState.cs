@@ -466,10 +466,10 @@ namespace WelveRex
                             if (mRoomChangeAction != THRoomChangeAction.STAY_IN_ROOM)
                             {
                                 THDebug.Print("THDeathState:Update(), loading new room.");
-                                // The room is loaded from the saved room for mDestWorldType, not
-                                // from mDestRoomName. During the final battle the two can differ.
+                                // The room is loaded from mDestRoomName, which holds the fixed
+                                // final-battle room or the saved room for mDestWorldType.
                                 room = DalviLin.GetGameplay().SetWorldLayer(mCharacter, mDestWorldType,
-                                    DalviLin.mGame.GetCurrentSave().GetSaveRoom(mDestWorldType));
+                                    mDestRoomName);
                             }
                             else
                             {

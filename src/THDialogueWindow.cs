@@ -182,10 +182,10 @@ namespace WelveRex {
 
 		public override void Update(float elapsedFrames) {
 			// A zero or negative duration means the page waits for the player; a positive one
-			// advances automatically once it passes below zero.
+			// advances automatically once it runs down to zero or below.
 			if (mPageDurationTicks > 0) {
 				mPageDurationTicks -= elapsedFrames;
-				if (mPageDurationTicks < 0) {
+				if (mPageDurationTicks <= 0) {
 					THDebug.PrintVerbose( THLogPriority.DEBUG, "Page duration over.  Loading next page." );
 					LoadNextPage();
 					StartTeletype();

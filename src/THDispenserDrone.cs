@@ -209,8 +209,8 @@ namespace WelveRex {
 
         private void AddItemToRoom() {
             // mLastObject may be null when CreateItem returned nothing; this switches on the
-            // current entry, which a hack during OPEN may have changed.
-            switch (mCurrentItem.mMapObjectType) {
+            // type recorded at spawn, which a hack during OPEN does not change.
+            switch (mLastMapObjectType) {
                 case THMapObjectType.ApocalypseUrn:
                 case THMapObjectType.NPC:
                     DalviLin.GetGameplay().GetCurrentRoom().AddNPC(mLastObject);

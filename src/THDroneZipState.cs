@@ -176,20 +176,21 @@ namespace WelveRex
       }
       this.mDistance = MathHelper.Clamp(this.mDistance, 0f, 12f * 7f);
       THCollidable worldCollisionBounds = this.mDrone.GetWorldCollisionBounds();
+      Vector2 zipAnchor;
       if (this.mZipFacing == THFacingDirs.Left)
       {
-        Vector2 leftAnchor = new Vector2(worldCollisionBounds.GetLeft(), worldCollisionBounds.GetBottom());
+        zipAnchor = new Vector2(worldCollisionBounds.GetLeft(), worldCollisionBounds.GetBottom());
       }
       else
       {
         this.mZipFacing = THFacingDirs.Right;
-        Vector2 rightAnchor = new Vector2(worldCollisionBounds.GetRight(), worldCollisionBounds.GetBottom());
+        zipAnchor = new Vector2(worldCollisionBounds.GetRight(), worldCollisionBounds.GetBottom());
       }
       if (this.mLedgeNPC != null)
       {
         this.UpdateLedgeNPC();
       }
-      Vector2 newPosition = this.mLatchPosition - this.mZipDirection * this.mDistance;
+      Vector2 newPosition = this.mLatchPosition - this.mZipDirection * this.mDistance + (this.mDrone.GetPosition() - zipAnchor);
       // Velocity is set to the release speed along the zip so the jump state that follows inherits
       // it.
       Vector2 newVelocity = this.mZipDirection * this.mReleaseSpeed;

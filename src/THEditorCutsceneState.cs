@@ -31,6 +31,7 @@ namespace WelveRex
 			}
 
 			mGlobalSprites = new System.Collections.Generic.List<THCutsceneSprite>();
+			mGlobalTextEvents = new System.Collections.Generic.List<THTextEvent>();
 			mCamera = new THCamera();
 
 			// The camera covers a 432x240 area centered on its middle point (216, 120), so its top
@@ -51,9 +52,8 @@ namespace WelveRex
 			{
 				foreach(THTextEventData textEventData in mCutsceneData.mGlobalTextEvents)
 				{
-					// The created event is not stored here, so the THTextEvent constructor itself
-					// has to register it for Update and Draw to reach it.
-					new THTextEvent(textEventData);
+					// The created event is stored in the global text list so Update and Draw reach it.
+					mGlobalTextEvents.Add(new THTextEvent(textEventData));
 				}
 			}
 

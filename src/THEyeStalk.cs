@@ -142,6 +142,7 @@ namespace WelveRex
                     mgr.RemoveSpawner(mSpawners[i]);
                 }
             }
+            mSpawners = null;
 
             base.Die();
         }
@@ -157,7 +158,7 @@ namespace WelveRex
                     mgr.RemoveSpawner(mSpawners[i]);
                 }
             }
-            // Only Glitch nulls the list, which stops emission and damage for the rest of this
+            // Glitch nulls the list, which stops emission and damage for the rest of this
             // object's life.
             mSpawners = null;
 

@@ -164,6 +164,7 @@ namespace WelveRex
 
         internal override void PauseGame()
         {
+            mWasPlayingBeforePause = false;
             for (int i = 0; i < mInstances.Count; i++)
             {
                 FMOD.Studio.PLAYBACK_STATE state;
@@ -172,11 +173,10 @@ namespace WelveRex
                 bool paused = false;
                 mInstances[i].getPaused(out paused);
 
-                // The flag is overwritten per instance, so its final value reflects only the last
-                // instance in the pool.
+                // The flag is set if any instance in the pool was playing and got paused here.
                 if (paused || state == PLAYBACK_STATE.STOPPED || state == PLAYBACK_STATE.STOPPING)
                 {
-                    mWasPlayingBeforePause = false;
+                    continue;
                 }
                 else
                 {

@@ -411,7 +411,8 @@ namespace WelveRex
                         }
                         else
                         {
-                            // Right case works by default
+                            // Right case uses no flip
+                            mSprite.SetFlip(SpriteEffects.None);
                         }
                     }
                     else
@@ -423,7 +424,8 @@ namespace WelveRex
                         }
                         else
                         {
-                            // Right case works by default
+                            // Right case uses no flip
+                            mSprite.SetFlip(SpriteEffects.None);
                         }
                     }
                 }

@@ -89,10 +89,10 @@ namespace WelveRex
             //  everything outside of the visible room, the most efficent route might be the
             //  direct route, causing the character to go off the screen)
             // Thus, we expand and then intersect with the path bounds
-            int changedBoundsLeft = changedBounds.X - 1;
-            int changedBoundsRight = changedBounds.Right + 1;
-            int changedBoundsTop = changedBounds.Y - 1;
-            int changedBoundsBottom = changedBounds.Bottom + 1;
+            int changedBoundsLeft = changedBounds.X - 1 - mCharTileBounds.Right;
+            int changedBoundsRight = changedBounds.Right + 1 - mCharTileBounds.Left;
+            int changedBoundsTop = changedBounds.Y - 1 - mCharTileBounds.Bottom;
+            int changedBoundsBottom = changedBounds.Bottom + 1 - mCharTileBounds.Top;
 
             Rectangle simulationBounds = new Rectangle(changedBoundsLeft, 
                                                        changedBoundsTop, 

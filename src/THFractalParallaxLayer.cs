@@ -85,17 +85,21 @@ namespace WelveRex
 
 			// mTime counts frames, so dividing by 60 gives seconds at 60 frames per second.
 			float time = mTime / 60.0f;
-			time *= mParallaxData.mFractalData.mTimeScale;
+			float zoom = mZoom;
+			if ( mParallaxData.mFractalData != null )
+			{
+				time *= mParallaxData.mFractalData.mTimeScale;
 
-			float maxZoom = mParallaxData.mFractalData.mMaxZoom;
-			float minZoom = mParallaxData.mFractalData.mMinZoom;
-			float zoomFrames = mParallaxData.mFractalData.mZoomFrames;
-			// The zoom eases between min and max over 2*zoomFrames frames; sin = 0 gives delta
-			// 0.25, so zoom is a quarter of the way along.
-			float delta = ( float )Math.Sin( MathHelper.Pi * mTime / zoomFrames ) + 1.0f;
-			delta *= 0.5f;
-			delta = ( float )Math.Pow( delta, 2.0f );
-			float zoom = MathHelper.Lerp( minZoom, maxZoom, delta );
+				float maxZoom = mParallaxData.mFractalData.mMaxZoom;
+				float minZoom = mParallaxData.mFractalData.mMinZoom;
+				float zoomFrames = mParallaxData.mFractalData.mZoomFrames;
+				// The zoom eases between min and max over 2*zoomFrames frames; sin = 0 gives delta
+				// 0.25, so zoom is a quarter of the way along.
+				float delta = ( float )Math.Sin( MathHelper.Pi * mTime / zoomFrames ) + 1.0f;
+				delta *= 0.5f;
+				delta = ( float )Math.Pow( delta, 2.0f );
+				zoom = MathHelper.Lerp( minZoom, maxZoom, delta );
+			}
 
 			Vector2 pan = camera.GetClampedPosition();
 			pan -= parallaxBounds.Center;

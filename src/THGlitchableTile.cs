@@ -90,6 +90,15 @@ namespace WelveRex
 
         public bool ApplyState(THTileGlitchStateData state)
         {
+            //don't switch anything if passability would be removed while a hero is contained
+            foreach (THTileGlitchProperties prop in state.mProperties)
+            {
+                if (prop == THTileGlitchProperties.RemovePassability && IsHeroContained())
+                {
+                    return false;
+                }
+            }
+
             mCurrentVisual = mGlitchManager.GetGlitchVisual(state.mVisualType);
             foreach (THTileGlitchProperties prop in state.mProperties)
             {
@@ -169,6 +178,19 @@ namespace WelveRex
 
             mCurrentState = state;
             return true;
+        }
+
+        private bool IsHeroContained()
+        {
+            RectangleF tileBounds = GetCollisionBounds();
+            foreach (THHero hero in DalviLin.GetGameplay().GetCurrentRoom().GetHeroes())
+            {
+                if (!hero.IsDyingOrDead() && tileBounds.Intersects(hero.GetWorldCollisionBounds().CreateBoundingRect()))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         public virtual bool TakeDamage(THWeapon weapon)

@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 namespace WelveRex
 {
     /// <summary>
-    /// Full-screen layer whose colours come entirely from the background effect's gradient
-    /// technique.
+    /// Full-screen layer whose colours come from the background effect's gradient technique,
+    /// tinted by the layer's colour multiply, brightness and alpha.
     /// </summary>
     class THGradientParallaxLayer : THParallaxLayer
     {
@@ -70,7 +70,7 @@ namespace WelveRex
             foreach (EffectPass pass in backgroundEffect.CurrentTechnique.Passes)
             {
                 // The blank texture only supplies coverage for the full-screen quad.
-                spriteBatch.Draw(DalviLin.mGraphics.GetBlankTexture(), drawBounds, null, Color.White, 0, Vector2.Zero, SpriteEffects.None, 0);
+                spriteBatch.Draw(DalviLin.mGraphics.GetBlankTexture(), drawBounds, null, new Color(DrawColor), 0, Vector2.Zero, SpriteEffects.None, 0);
 
                 pass.Apply();
             }

@@ -342,6 +342,13 @@ namespace WelveRex
                 mDeviceManager.ApplyChanges();
             }
 
+            // Without loaded settings there is no window scale or mode to apply yet. LoadContent
+            // applies them again later.
+            if (DalviLin.mGame.GetSettingsData() == null)
+            {
+                return;
+            }
+
             int num = 1920;
             int num2 = 1080;
             if (mDeviceManager.GraphicsDevice != null)

@@ -180,11 +180,15 @@ namespace WelveRex
                     // value, not from the loop counter.
                     int idx = AddNPC(npc, npcs[cnt].mReticleEntry, npcDir);
 
-                    // An insertion ahead of the chosen enemy shifts it one place right without
-                    // updating mCurrentIndex, so the index can then point at a neighbour.
+                    // An insertion ahead of the chosen enemy shifts it one place right, so
+                    // mCurrentIndex moves with it.
                     if (mCurrentNPC == npc)
                     {
                         mCurrentIndex = idx;
+                    }
+                    else if (mCurrentIndex != -1 && mCurrentIndex >= idx)
+                    {
+                        mCurrentIndex++;
                     }
                 }
             }
@@ -456,8 +460,8 @@ namespace WelveRex
                         mFadeTicks = THHackTargetingState.FADE_FRAMES;
                     }
 
-                    // Cancel does not end this branch, so Left/Right and the window's input are
-                    // still read in the same frame.
+                    // Once cancelled, Left/Right and the window's input are no longer read in the
+                    // same frame.
                     if (input.CancelDepressed())
                     {
                         if (mWindow != null)
@@ -468,7 +472,7 @@ namespace WelveRex
                         mSubState = THHackTargetingSubState.CANCEL;
                     }
 
-                    if (mCurrentIndex != -1)
+                    if (mCurrentIndex != -1 && mSubState == THHackTargetingSubState.CHOOSE_TARGET)
                     {
                         if (mNPCs.Count > 1)
                         {

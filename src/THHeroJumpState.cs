@@ -953,7 +953,7 @@ namespace WelveRex
                     }
                 }
             }
-            if (mSourceState == THJumpSourceState.DEFAULT)
+            if (mSourceState == THJumpSourceState.FALLING_THROUGH_PLATFORM)
             {
                 if (mHero.GetPosition().Y - mStartY >= 16.0f)
                 {

@@ -269,6 +269,7 @@ namespace WelveRex
 					THFacingDirs frameStartFacing = mHero.GetFacing();
 					
 					mHero.LockFacing(false);
+					mHero.SetGroundNPC( null );
 					
 					// Without the ledge hang upgrade, or while holding Down, jump only lets go.
 					// Pushing away from the wall starts a normal jump, otherwise a ledge jump.

@@ -104,7 +104,7 @@ namespace WelveRex
 
            THCharacter character = DalviLin.GetGameplay().GetHero();
 
-            Vector2 targetPos = character.GetWorldHurtBounds().mCenter;
+            Vector2 targetPos = character != null ? character.GetWorldHurtBounds().mCenter : Vector2.Zero;
             Vector2 myAimingPos = new Vector2(mBarrelBone.worldX, mBarrelBone.worldY);
 
             // Update turret angle.
@@ -113,7 +113,7 @@ namespace WelveRex
                 // A SEIZE hack locks the barrel at 90 degrees instead of tracking the hero.
                 mTurretAngle = 90.0f;
             }
-            else
+            else if (character != null)
             {
                 Vector2 newVector = targetPos - myAimingPos;
                 float dist = newVector.Length();

@@ -161,9 +161,9 @@ namespace WelveRex
             // charge speed.
             float submergeTime = SUBMERGE_FRAMES * mSpeed;
 
-            // A surfaced drone that is wounded dives only when the runway is at most that long,
-            // that is, when it has little room ahead.
-            if ((result == THDamageResult.WOUNDED) && (mSubmerged == false) && (GetRunWayLength() <= submergeTime))
+            // A surfaced drone that is wounded dives only when the runway is at least that long,
+            // that is, when it has room ahead.
+            if ((result == THDamageResult.WOUNDED) && (mSubmerged == false) && (GetRunWayLength() >= submergeTime))
             {
                 Submerge();
             }

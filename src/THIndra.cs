@@ -384,7 +384,7 @@ namespace WelveRex
 			if (onoff && this.mDroneControlState != THDroneControlState.ACTIVE) {
 				this.mDroneControlState = THDroneControlState.ACTIVE;
 			}
-			else if (this.mDroneControlState != THDroneControlState.INACTIVE) {
+			else if (!onoff && this.mDroneControlState != THDroneControlState.INACTIVE) {
 				this.mDroneControlState = THDroneControlState.INACTIVE;
 				if (foundTerrain) {
 					// Bring Trace's animation back to normal

@@ -462,7 +462,7 @@ class THIndraApocalypse : THNPC
 			{
 				((THAimingSprite)mSprite).SetAiming(THAimingDirs.UH);
 			}
-			else if (angle > 112.5f)
+			else if (angle > -112.5f && angle <= -67.5f)
 			{
 				((THAimingSprite)mSprite).SetAiming(THAimingDirs.U);
 			}
@@ -492,7 +492,7 @@ class THIndraApocalypse : THNPC
 			{
 				((THAimingSprite)mSprite).SetAiming(THAimingDirs.UH);
 			}
-			else if (angle > 112.5f && angle <= 67.5)
+			else if (angle > -112.5f && angle <= -67.5f)
 			{
 				((THAimingSprite)mSprite).SetAiming(THAimingDirs.U);
 			}
@@ -1095,7 +1095,7 @@ class THIndraApocalypse : THNPC
 			return;
 		}
 
-		// While the projectile is held, the body is drawn first in its own immediate batch with
+		// While the projectile is held, the projectile is drawn first in its own immediate batch with
 		// the sprite effect, and base.Draw is then called.
 		if (!mProjectileSprite.GetVisible())
 		{
@@ -1109,7 +1109,7 @@ class THIndraApocalypse : THNPC
 				SamplerState.PointClamp, DepthStencilState.None,
 				RasterizerState.CullNone, spriteEffect);
 
-		mSprite.Draw(spriteBatch);
+		mProjectileSprite.Draw(spriteBatch);
 		spriteBatch.End();
 
 		base.Draw(spriteBatch, camera, effect);

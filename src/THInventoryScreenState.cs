@@ -115,8 +115,8 @@ namespace WelveRex
                 mWindows.Add(mPasswordWindow);
             }
 
-            // CORRECT THE INDEX IF IT'S BEYOND THE RANGE OF THE WINDOW COUNT.
-            if ((int)startingScreen >= mWindows.Count)
+            // CORRECT THE SUB SCREEN IF ITS PAGE IS NOT PRESENT.
+            if (!mSubScreenToIndex.ContainsKey(startingScreen))
             {
                 startingScreen = THInventorySubScreen.START;
             }

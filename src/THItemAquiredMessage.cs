@@ -99,6 +99,23 @@ namespace WelveRex
                         THInputActions action = DalviLin.mGame.mInput.GetActionFromItemIndex(mEquippedItemIndex);
                         mUseButtonQuad1 = DalviLin.mGame.mInput.CreateUIComponentFromAction(content, action);
                     }
+                    else if (THInput.UsingGamepad())
+                    {
+                        mSelectButtonQuad = new THUITexturedQuad(
+                            content, 
+                            "Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(THInputActions.ItemSelect));
+                    }
+                    else if (quickSelect != -1)
+                    {
+                        mSelectButtonQuad = new THTextBlock(
+                            DalviLin.mGame.GetMediumFont(), 
+                            quickSelect.ToString(), 
+                            Vector2.Zero, 
+                            64, 
+                            false, 
+                            1.0f);
+                        mSelectButtonQuad.SetColor(DalviLin.mGame.GetGameConstants().mKeyColor);
+                    }
 
                     mNameKey = itemData.mItemRecord.mName.ToUpperInvariant() + "_NAME";
                     mDescriptionKey = itemData.mItemRecord.mName.ToUpperInvariant() + "_DESCRIPTION";

@@ -67,6 +67,7 @@ namespace WelveRex {
             float currentIndexDistance;
             mCurrentPathObject.GetNearestVertex(mPosition, out currentIndex, out currentIndexDistance);
             mCurrentVertexIndex = currentIndex;
+            mNextVertexIndex = (mCurrentVertexIndex + 1) % mCurrentPathObject.mVertices.Length; // handle looping
             SetPosition(mCurrentPathObject.mVertices[mCurrentVertexIndex]);
             mSpriteTrain = new THSpriteTrain(mPosition, NUM_BODY_SEGS);
             // Ceiling of 6 and of 4 gives 6 and 4 frames for the large and small segments.

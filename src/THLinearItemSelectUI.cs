@@ -278,10 +278,10 @@ namespace WelveRex {
             THHeroType heroType = DalviLin.GetGameplay().GetHero().GetHeroType();
             string[] equippedItems = DalviLin.mGame.GetCurrentSave().GetEquippedItems(heroType);
 
-            // An opaque blend is used over the transparent clear. The icons overwrite the strip
+            // An alpha blend is used over the transparent clear. The icons are blended into the strip
             // pixels, and the key labels are drawn after each icon, on top of it.
             spriteBatch.Begin(SpriteSortMode.Deferred,
-                               BlendState.Opaque,
+                               BlendState.NonPremultiplied,
                                SamplerState.PointClamp,
                                DepthStencilState.None,
                                RasterizerState.CullNone,

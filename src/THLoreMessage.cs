@@ -67,7 +67,7 @@ namespace WelveRex {
                     break;
                 case THItemLanguage.Vykhya:
                     titleFont = DalviLin.mGame.GetVykhyaFont8x8();
-                    if (DalviLin.mGame.LanguageIsUnicode()) {
+                    if (DalviLin.mGame.LanguageIsUnicode() && !DalviLin.mGame.GetCurrentSave().mTranslateVykhya) {
                         referenceLanguage = THLanguageOption.English;
                     }
 

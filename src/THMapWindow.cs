@@ -170,7 +170,7 @@ namespace WelveRex
                 mZoomButton = new THUITexturedQuad(DalviLin.mGame.mContent, "Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(THInputActions.Zoom));
             else
             {
-                mZoomButton = new THTextBlock(DalviLin.mGame.GetMediumFont(), (DalviLin.mGame.mInput.GetKeyTextFromAction(THInputActions.UseSelected)).ToUpper(), Vector2.Zero, 64);
+                mZoomButton = new THTextBlock(DalviLin.mGame.GetMediumFont(), (DalviLin.mGame.mInput.GetKeyTextFromAction(THInputActions.Zoom)).ToUpper(), Vector2.Zero, 64);
                 mZoomButton.SetColor(DalviLin.mGame.GetGameConstants().mKeyColor);
             }
             Vector2 initialButtonPos = new Vector2(MAP_X, MAP_Y);
@@ -552,12 +552,11 @@ namespace WelveRex
             // handle map reminders
             if (DalviLin.mGame.mInput.ActionDepressed(THInputActions.OK))
             {
-                if ((data & THAutoMapCellFlags.VISITED) != 0)
+                if ((data & THAutoMapCellFlags.VISITED) != 0 && md.GetRoomDictionary().ContainsKey((uint)data & 0xFFFF))
                 {
                     uint roomId = (uint)data & 0xFFFF;
-                    // Unlike the fast-travel path, this indexes the dictionary without
-                    // ContainsKey. A visited cell whose id is missing from the dictionary throws
-                    // here.
+                    // Like the fast-travel path, the id is checked with ContainsKey before the
+                    // dictionary is indexed.
                     THAreaData val = md.GetRoomDictionary()[roomId].mAreaData;
 
                     bool isVisible = false;

@@ -539,15 +539,15 @@ namespace WelveRex
                     position, smoothedPosition, velocity, angle, smoothedAngle, flip);
             }
 
-            // indra is dereferenced here and below without a null check, so this path expects the
-            // wielder to be the Indra hero type.
-            if (indra.GetPaused() && !DalviLin.GetGameplay().GetIsInAnyRoomTransition())
+            // indra is null for other hero types, so the charge handling below runs only for the
+            // Indra hero type.
+            if (indra != null && indra.GetPaused() && !DalviLin.GetGameplay().GetIsInAnyRoomTransition())
             {
                 mChargeFrames = 0;
                 mChargeLerp = 0;
             }
 
-            if (indra.GetSaveData().GetHasMeleeCharge())
+            if (indra != null && indra.GetSaveData().GetHasMeleeCharge())
             {
                 if (mChargeFrames >= STROBE_BEGIN && indra.GetInput().ActionReleased(mAction) &&
                     indra.CanFire(this))
@@ -670,7 +670,7 @@ namespace WelveRex
                         // and the charge projectile is never fired.
                         if (mFullHealthProjectileWeapon != null)
                         {
-                            if (character.GetDamageAmount() == 0 && indra.GetSaveData().GetHasFullHealthProjectile())
+                            if (character.GetDamageAmount() == 0 && indra != null && indra.GetSaveData().GetHasFullHealthProjectile())
                             {
                                 mFullHealthProjectileWeapon.Fire(character, "Weapon", character.GetAllegiance(), angle);
                             }
@@ -701,8 +701,11 @@ namespace WelveRex
                                 impactName = GetImpactName();
                             THSpriteExplosion spriteExplosion = DalviLin.GetGameplay().GetEffectsManager().StartExplosion(
                                 impactName, weaponPos, this, character);
-                            spriteExplosion.GetSprite().SetAngle(angle);
-                            spriteExplosion.SetTint(mWeaponData.mPulseColor / 255);
+                            if (spriteExplosion != null)
+                            {
+                                spriteExplosion.GetSprite().SetAngle(angle);
+                                spriteExplosion.SetTint(mWeaponData.mPulseColor / 255);
+                            }
                         }
                     }
                     // ACTION_END stops the damaging part of the swing while the animation keeps

@@ -314,7 +314,9 @@ namespace WelveRex
             mRenderLayerDictionary[layer.mAnimationIndex] = layer;
             // With no draw order data, layers draw in the order they are registered. Otherwise the
             // constructor sets the order.
-            if (mMultiSpriteData.mDrawOrderData == null)
+            if (mMultiSpriteData.mDrawOrderData == null ||
+                mMultiSpriteData.mDrawOrderData.mLayers == null ||
+                mMultiSpriteData.mDrawOrderData.mLayers.Count == 0)
             {
                 mRenderLayers.Add(layer);
             }

@@ -673,6 +673,10 @@ namespace WelveRex
             {
                 // A non-null last texture means a batch is still open and has to be ended here.
                 spriteBatch.End();
+
+                // The layers leave scale randomization set for their batches; clear it once the
+                // last batch has flushed so later draws with the shared effect do not pick it up.
+                THGraphics.SetEffectParameter(DalviLin.GetGameplay().GetNPCEffect(), "ScaleRandomization", 0.0f);
             }
         }
     }

@@ -556,10 +556,7 @@ namespace WelveRex
 
                         THGraphics.SetEffectParameter(effect, "NPCTextureSize", new Vector2((float)mTexture.Width, (float)mTexture.Height));
                         THGraphics.SetEffectParameter(effect, "ObjectPosition", mPosition);
-                        if (usesScaleRandomization)
-                        {
-                            THGraphics.SetEffectParameter(effect, "ScaleRandomization", 1.0f);
-                        }
+                        THGraphics.SetEffectParameter(effect, "ScaleRandomization", usesScaleRandomization ? 1.0f : 0.0f);
 
                         // draw just the frame
                         spriteBatch.Begin(Microsoft.Xna.Framework.Graphics.SpriteSortMode.Deferred, Microsoft.Xna.Framework.Graphics.BlendState.NonPremultiplied,
@@ -584,10 +581,7 @@ namespace WelveRex
 
                         THGraphics.SetEffectParameter(effect, "NPCTextureSize", new Vector2((float)spriteTexture.Width, (float)spriteTexture.Height));
                         THGraphics.SetEffectParameter(effect, "ObjectPosition", mPosition);
-                        if (usesScaleRandomization)
-                        {
-                            THGraphics.SetEffectParameter(effect, "ScaleRandomization", 1.0f);
-                        }
+                        THGraphics.SetEffectParameter(effect, "ScaleRandomization", usesScaleRandomization ? 1.0f : 0.0f);
 
                         spriteBatch.Begin(Microsoft.Xna.Framework.Graphics.SpriteSortMode.Deferred, Microsoft.Xna.Framework.Graphics.BlendState.NonPremultiplied,
                             Microsoft.Xna.Framework.Graphics.SamplerState.PointWrap, Microsoft.Xna.Framework.Graphics.DepthStencilState.None,
@@ -614,10 +608,7 @@ namespace WelveRex
                     Vector4 npcGlitch = effect.Parameters["Static_Heat_Glitch_W"].GetValueVector4();
                     Vector4 npcPulse = effect.Parameters["PulseColor"].GetValueVector4();
 
-                    if (usesScaleRandomization)
-                    {
-                        THGraphics.SetEffectParameter(effect, "ScaleRandomization", 1.0f);
-                    }
+                    THGraphics.SetEffectParameter(effect, "ScaleRandomization", usesScaleRandomization ? 1.0f : 0.0f);
 
                     mObject.CustomDraw(spriteBatch, DalviLin.GetGameplay().GetCamera(), effect);
 
@@ -625,10 +616,10 @@ namespace WelveRex
                     effect.CurrentTechnique = technique;
                     THGraphics.SetEffectParameter(effect, "Static_Heat_Glitch_W", npcGlitch);
                     THGraphics.SetEffectParameter(effect, "PulseColor", npcPulse);
-                }
 
-                // Reset after every visible layer so randomization does not leak into later draws.
-                THGraphics.SetEffectParameter(effect, "ScaleRandomization", 0.0f);
+                    // Reset after the object's own draw so randomization does not leak into later draws.
+                    THGraphics.SetEffectParameter(effect, "ScaleRandomization", 0.0f);
+                }
             }
 
             return lastTexture;

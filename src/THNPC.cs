@@ -56,6 +56,7 @@ namespace WelveRex
         {
             // Only the fields assigned below are copied; the rest keep their field initialisers.
             mName = other.mName;
+            mClass = other.mClass;
 
             mAllegiance = other.mAllegiance;
             mHitPoints = other.mHitPoints;
@@ -66,13 +67,17 @@ namespace WelveRex
 
             mHardness = other.mHardness;
             mHackLevel = other.mHackLevel;
+            mThreatLevel = other.mThreatLevel;
 
             mMultiSpriteXML = other.mMultiSpriteXML;
             mProxySpriteSheet = other.mProxySpriteSheet;
             mSpriteSheet = other.mSpriteSheet;
+            mSpinePath = other.mSpinePath;
+            mSpineIsBinary = other.mSpineIsBinary;
             mColorScheme = other.mColorScheme;
 
             mHackable = other.mHackable;
+            mIdleAnim = other.mIdleAnim;
 
             mHurtSound = other.mHurtSound;
 
@@ -100,10 +105,14 @@ namespace WelveRex
                 mActions.AddRange(other.mActions);
             }
 
+            mDoDamageGlow = other.mDoDamageGlow;
             mPulseColor = other.mPulseColor;
             mPulseRate = other.mPulseRate;
 
             mSpeedFactor = other.mSpeedFactor;
+            mStunResistance = other.mStunResistance;
+            mKnockbackResistance = other.mKnockbackResistance;
+            mDamageImpact = other.mDamageImpact;
 
 
             mDeathExplosion = other.mDeathExplosion;
@@ -113,11 +122,14 @@ namespace WelveRex
             mDeathExplosionPeriod = other.mDeathExplosionPeriod;
             mHealthDropChance = other.mHealthDropChance;
             mHealthDropPoints = other.mHealthDropPoints;
+            mNanoDropPoints = other.mNanoDropPoints;
 
             mGlitchNPC = other.mGlitchNPC;
             mGlitchVisual = other.mGlitchVisual;
+            mMountable = other.mMountable;
 
             mMeleeWeapon = other.mMeleeWeapon;
+            mAIData = other.mAIData;
 
             mLocomotorData = other.mLocomotorData;
         }

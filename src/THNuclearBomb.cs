@@ -29,10 +29,10 @@ namespace WelveRex
         /// </summary>
         private const float MAX_FUEL_LEVEL = 192.0f;
         /// <summary>
-        /// The bomb starts full. A new game only fills it through AddFuel, and AddFuel has no lower
+        /// The bomb starts empty. A new game only fills it through AddFuel, and AddFuel has no lower
         /// bound check.
         /// </summary>
-        private float mFuelLevel = MAX_FUEL_LEVEL;
+        private float mFuelLevel = 0.0f;
 
         // The fuel bar to represent the bomb fuel level.
         private THSprite mFuelSprite;

@@ -273,6 +273,7 @@ namespace WelveRex
 			THPathLink goalLink = null;
 			// Implementation of A*
 			// Init frontier
+			startLink.mParent = null;
 			mFrontier.Clear();
 			mFrontier.Enqueue(startLink, 0.0f);
 			// Init cost so far
@@ -601,9 +602,9 @@ namespace WelveRex
 		{
 			if (!LineOfSight(currentLink.mParent.mDestPoint, currentLink.mDestPoint, charTileBounds))
 			{
-				// Resetting to MaxValue makes the first costed neighbour always win the comparison
+				// Starting at MaxValue makes the first costed neighbour always win the comparison
 				// below.
-				currentLink.mCost = Single.MaxValue;
+				float bestCost = Single.MaxValue;
 				var neighbors = pathGraph.GetNeighbors(currentLink.mDestPoint);
 				if (neighbors != null)
 				{
@@ -617,18 +618,17 @@ namespace WelveRex
 							var source = CurSourceCost.mLink;
 							float dist = Heuristic(source.mDestPoint, currentLink.mDestPoint);
 							THPathCost newCost;
-							// This adds to the link's own cost field rather than the stored cost
-							// so far for that tile.
-							newCost.mCost = source.mCost + dist;
+							// This adds to the stored cost so far for that tile.
+							newCost.mCost = CurSourceCost.mCost + dist;
 							newCost.mLength = CurSourceCost.mLength + 1;
 							newCost.mLink = source;
 							// Ensure we update if we find a new shorter path to reach the current node.
-							if (newCost.mCost < currentLink.mCost)
+							if (newCost.mCost < bestCost)
 							{
-								currentLink.mCost = newCost.mCost;
+								bestCost = newCost.mCost;
 								currentLink.mParent = source;
-								// This writes over the shared link's mCost, which is the value
-								// ComputeCost returns in later searches.
+								// The best cost is kept locally so the shared link's mCost, which
+								// ComputeCost returns, is left as built.
 								mCostSoFar[currentLink.mDestPoint] = newCost;
 							}
 						}

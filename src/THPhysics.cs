@@ -64,7 +64,7 @@ namespace WelveRex
 
             // A point outside the map counts as a collision, so callers treat the map edge as
             // solid.
-            if (!tileMap.ContainsIndex(index))
+            if (xtile < 0 || xtile >= tileMap.mWidthTiles || !tileMap.ContainsIndex(index))
             {
                 THDebug.PrintVerbose("Tile index out of range!");
                 results.mTileIndex = index;

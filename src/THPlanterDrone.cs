@@ -129,6 +129,7 @@ namespace WelveRex
         private void EnterAggro()
         {
             this.mIsAggro = true;
+            this.mAggroticks = 360f;
             // Max keeps haste speed (2) when already faster than the aggro speed of 1.5.
             this.mSpeed = Math.Max(this.mSpeed, 1.5f);
             this.mSprite.SetTimeStretch(1f / this.mSpeed);

@@ -122,7 +122,7 @@ namespace WelveRex
                                     (mLastPosition.Y > mSurfacePosition.Y && mPosition.Y < mSurfacePosition.Y))
                                 {
                                     GetAdditionalSound("Roar1").Play(mPosition);
-                                    DalviLin.GetGameplay().GetEffectsManager().StartExplosion("GreenFireSplash", mSurfacePosition, null, null, THAllegiance.NONE);
+                                    DalviLin.GetGameplay().GetEffectsManager().StartExplosion("BubblingFluidSplash", mSurfacePosition, null, null, THAllegiance.NONE);
                                 }
 
                                 //reset position back to start if we're done

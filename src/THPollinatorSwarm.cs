@@ -43,6 +43,8 @@ using Microsoft.Xna.Framework;using Microsoft.Xna.Framework.Content;namespace We
 		protected override void UpdateInternal(float elapsedFrames) {
 			if (mIsAlive && !mPaused && mDamageStunFrames == 0) {
 				THCharacter target = GetTargetEnemy();
+				if (target != null && (target.GetWorldCollisionBounds().GetCenter() - mPosition).Length() > ATTRACT_RANGE)
+					target = null;
 				if (target != null) {
 					Vector2 targetPos = target.GetWorldCollisionBounds().GetCenter();
 					Vector2 toTargetPos = targetPos - mPosition;

@@ -220,6 +220,7 @@ namespace WelveRex
 						if (volatileCell)
 						{
 							THCollidable worldCollideable = GetWorldCollisionBounds();
+							bool detonated = false;
 							List<DalviLinObject> NPCs = DalviLin.GetGameplay().GetCurrentRoom().GetNPCs();
 							for (int i = 0; i < NPCs.Count; ++i)
 							{
@@ -231,15 +232,16 @@ namespace WelveRex
 									if (npc.GetWorldCollisionBounds().Intersects(worldCollideable))
 									{
 										Die();
+										detonated = true;
 										break;
 									}
 								}
 							}
-							// Die may run twice in one frame if both an NPC and a hero touch the
-							// cell.
+							// Die runs at most once per frame even if both an NPC and a hero touch
+							// the cell.
 							foreach(THHero hero in DalviLin.GetGameplay().GetCurrentRoom().GetHeroes())
 							{
-								if(hero.GetWorldHurtBounds().Intersects(worldCollideable))
+								if(!detonated && hero.GetWorldHurtBounds().Intersects(worldCollideable))
 								{
 									Die();
 									break;

@@ -66,10 +66,8 @@ namespace WelveRex
 
 			foreach (KeyValuePair<string, string> current in this.mProperties)
 			{
-				// Each key reassigns num, so only the last enumerated pair affects the hash; equal
-				// objects still hash alike only if enumeration order matches.
-				num = current.Key.GetHashCode();
-				num = num * 397 ^ current.Value.GetHashCode();
+				// Per-pair hashes are summed, so the result does not depend on enumeration order.
+				num += (current.Key.GetHashCode() * 397) ^ current.Value.GetHashCode();
 			}
 
 			return num;

@@ -52,9 +52,9 @@ namespace WelveRex
                 int randomU = random.Next(0, uCount);
                 int randomV = random.Next(0, vCount);
 
-                // The U and V offsets are the tile index divided by the texture size, not scaled
-                // by the tile size, so the chosen origins fall within the first few texels.
-                particles[nextindex].mTexCoords = new RectangleF((float)randomU / (float)texture.Width, (float)randomV / (float)texture.Height, (float)mPixelWidth / (float)texture.Width, (float)mPixelHeight / (float)texture.Height);
+                // The U and V offsets are the tile index scaled by the tile size, then divided
+                // by the texture size, so the chosen origin is the top-left of the picked tile.
+                particles[nextindex].mTexCoords = new RectangleF((float)(randomU * mPixelWidth) / (float)texture.Width, (float)(randomV * mPixelHeight) / (float)texture.Height, (float)mPixelWidth / (float)texture.Width, (float)mPixelHeight / (float)texture.Height);
                 particles[nextindex].mVertexOffset0 = topLeft;
                 particles[nextindex].mVertexOffset1 = topRight;
                 particles[nextindex].mVertexOffset2 = bottomLeft;

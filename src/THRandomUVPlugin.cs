@@ -88,6 +88,8 @@ namespace WelveRex
             float startRandomizeRange = ((float)DalviLin.mGame.GetDateTimeRandom().NextDouble() * inverseRandomizePercentage);
             mBaseStaticTextureRangeMin = startRandomizeRange;
             mBaseStaticTextureRangeMax = startRandomizeRange + StaticTileRandomizePercentage;
+            mStaticTextureRangeMin = mBaseStaticTextureRangeMin;
+            mStaticTextureRangeMax = mBaseStaticTextureRangeMax;
             if (mRandomizeData.mAnimateRandomUV)
             {
                 mRandomizeDuration = DalviLin.mGame.GetDateTimeRandom().Next(mRandomizeData.mMinRandomUVDuration,
@@ -201,8 +203,7 @@ namespace WelveRex
             THGraphics.SetEffectParameter(effect, "CorruptionAmount", 1f);
             THGraphics.SetEffectParameter(effect, "GlobalTileOffset", mBaseGlobalOffset + mDeltaGlobalOffset);
 
-            // These stay 0 until the first rest or selection roll, because the constructor sets
-            // only the base window.
+            // These start at the base window, which the constructor also copies here.
             THGraphics.SetEffectParameter(effect, "StaticTextureRangeMin", mStaticTextureRangeMin);
             THGraphics.SetEffectParameter(effect, "StaticTextureRangeMax", mStaticTextureRangeMax);
 

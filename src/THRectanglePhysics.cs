@@ -59,9 +59,9 @@ namespace WelveRex
                                                          ref heroRect, ref earliestResults))
                     {
                         didCollide = true;
-                        // On a hero hit the character recorded is the mover itself, while on NPC
-                        // hits the NPC is recorded.
-                        earliestResults.mCharacter = character;
+                        // On a hero hit the hero is recorded, just as on NPC hits the NPC is
+                        // recorded.
+                        earliestResults.mCharacter = hero;
                     }
                 }
             }

@@ -1039,13 +1039,13 @@ namespace WelveRex
 							}
 						}
 					}
-					else if (mCameraBoundsType.HasFlag(THCameraBoundsType.LockOnEnter))
+					else if (mCameraBoundsType == THCameraBoundsType.LockOnEnter)
 					{
 						// For lock-on-enter rooms whose bounds are not in force, entering the
-						// bounds fully calls the same disable path.
+						// bounds fully puts them back in force.
 						if (mCameraBounds.Contains(spriteBounds))
 						{
-							DalviLin.GetGameplay().GetCurrentRoom().DisableCameraBounds();
+							mUseCameraBounds = true;
 							if (camera.GetPositionSmoothing() == 0)
 							{
 								camera.SetPositionSmoothing(30f);
@@ -2253,13 +2253,14 @@ namespace WelveRex
 					// so that we can keep order more consistent
 					while (gameObjectsToAdd != null && gameObjectsToAdd.Count > 0)
 					{
+						List<DalviLinObject> newObjects = new List<DalviLinObject>(gameObjectsToAdd);
 						foreach (DalviLinObject gameObject in gameObjectsToAdd)
 						{
 							gameObjects.Add(gameObject);
 						}
 						gameObjectsToAdd.Clear();
 
-						foreach (DalviLinObject gameObject in gameObjects)
+						foreach (DalviLinObject gameObject in newObjects)
 						{
 							if (gameObject.IsAlive() || gameObject.IsDying())
 							{
@@ -2424,6 +2425,11 @@ namespace WelveRex
 			if (mForceFieldActivated == false)
 			{
 				mForceFieldActivated = true;
+				if (mRoomSaveData != null)
+				{
+					mRoomSaveData.mForceFieldActivated = mForceFieldActivated;
+					DalviLin.mGame.GetCurrentSave().UpdateRoomSaveData(mWorldLayer.GetWorldType(), mRoomSaveData);
+				}
 				foreach (THDamageableTile damageableTile in mForceFieldTiles)
 				{
 				    damageableTile.Reset();

@@ -221,7 +221,7 @@ namespace WelveRex
 									break;
 
 								case THActionState.EXECUTE:
-									if (action.GetWeapon().GetWeaponType() == THWeaponType.BEAM)
+									if (action.GetWeapon().GetWeaponType() != THWeaponType.LASER)
 									{
 										if (mShotsRemaining > 0)
 										{

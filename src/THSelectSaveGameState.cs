@@ -818,9 +818,10 @@ namespace WelveRex
 					THMessageboxResult tHMessageboxResult2 = this.mConfirmBox.UpdateLoop(elapsedFrames);
 					if (tHMessageboxResult2 == THMessageboxResult.OK)
 					{
-						// After DoCopy fails, the sub-state is still CONFIRM_COPY while
-						// mConfirmBox is set to null.
+						// Whether or not DoCopy succeeds, the box is closed and the main menu
+						// is shown again.
 						this.DoCopy((int)this.mCopyFromPosition, (int)this.mCursorPosition);
+						this.mSubState = THSelectSaveGameState.THSelectSaveGameSubState.SELECT_LOAD_FILE;
 						this.mConfirmBox = null;
 					}
 					else if (tHMessageboxResult2 == THMessageboxResult.CANCEL || tHMessageboxResult2 == THMessageboxResult.NO)

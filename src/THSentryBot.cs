@@ -131,7 +131,11 @@ namespace WelveRex
 
 		public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
 		{
-			mState = THSentryBotState.ATTRACT;
+			if (attacker != null)
+			{
+				mEnemyPosition = attacker.GetWorldCollisionBounds().GetCenter();
+				mState = THSentryBotState.ATTRACT;
+			}
 			return base.TakeDamage(weapon, attacker, ref collisionResults);
 		}
 			

@@ -113,6 +113,7 @@ namespace WelveRex
 			mKeyMappings = new List<THKeyMapping>(other.mKeyMappings);
 			mItems = new List<string>(other.mItems);
 			mSpeedRunDifficulty = other.mSpeedRunDifficulty;
+			mIconStyle = other.mIconStyle;
 			mShowSpeedRunCheckpoints = other.mShowSpeedRunCheckpoints;
 			mGraphicsDetail = other.mGraphicsDetail;
 			mVSync = other.mVSync;

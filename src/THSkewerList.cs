@@ -14,9 +14,8 @@ namespace WelveRex
 		internal THSkewerList(THWeapon weapon) : 
 			this(weapon.GetMaxSkewer(), weapon.GetMaxSkewer(), weapon.GetDamagePeriod())
 		{
-			// Overrides the weapon stored by nothing else, so Update never refreshes mDamagePeriod
-			// from a weapon; the period chosen at construction stays fixed.
-			mWeapon = null;
+			// Stores the weapon so Update refreshes mDamagePeriod from it when its level changes.
+			mWeapon = weapon;
 		}
 
 		// Constructor

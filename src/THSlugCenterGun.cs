@@ -42,7 +42,7 @@ namespace WelveRex
 			if (mIsAlive)
 			{
 				mWeapon.Fire((THCharacter)this, "Muzzle0", THAllegiance.FOE, MathHelper.ToRadians(160f));
-				mSprite.PlayAnimation("SlugGunCenteFire", true);
+				mSprite.PlayAnimation("SlugGunCenterFire", true);
 				mSprite.QueueAnimation("SlugGunCenterIdle", 0);
 			}
 		}

@@ -106,11 +106,11 @@ namespace WelveRex
             }
 
             // A negative Direction scales velocity by its value, so -1 reverses the crawl; with
-            // flipH and a positive value the velocity is scaled but not reversed.
+            // flipH and no negative value the crawl is simply reversed.
             float direction = mapObject.GetPropertyAsFloat("Direction");
             if (direction < 0||mapObject.mFlipH)
             {
-                mVelocity *= direction;
+                mVelocity *= (direction < 0) ? direction : -1.0f;
                 mSprite.SetFlip(SpriteEffects.FlipHorizontally);
             }
 

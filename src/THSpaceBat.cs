@@ -107,7 +107,8 @@ namespace WelveRex
               // normalising.
               if (Math.Abs(direction.Y) > Math.Abs(direction.X))
                 direction.Y = Math.Abs(direction.X) * Math.Sign(direction.Y);
-              direction.Normalize();
+              if (direction != Vector2.Zero)
+                direction.Normalize();
 
               Vector2 acceleration = direction * ACCELERATION * elapsedFrames;
               mVelocity += acceleration;

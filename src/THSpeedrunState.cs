@@ -186,6 +186,7 @@ namespace WelveRex
 
             mGoText = new THTextBlock(DalviLin.mGame.GetMediumFont(), DalviLin.mGame.GetText().GetText("SPEEDRUN_GO"), new Vector2(xCursor, yCursor), MENU_WIDTH);
             mGoText.SetTextEffects(THTextEffectsEnum.SHADOWED);
+            mWindow.AddComponent(mGoText);
             mCursorGroup.AddStop(mGoText);
 
             yCursor += (int)mGoText.GetBounds().Height;

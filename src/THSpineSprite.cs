@@ -200,12 +200,14 @@ namespace WelveRex
 			}
 			if (slot != null)
 			{
-				// The cast throws if the slot's current attachment is not a point attachment, and
-				// fails if the slot has no attachment at all.
-				PointAttachment pointAttachment = (PointAttachment)slot.Attachment;
-				pointAttachment.ComputeWorldPosition(slot.Bone, out position.X, out position.Y);
-				angle = pointAttachment.ComputeWorldRotation(slot.Bone);
-				return true;
+				// Only a point attachment counts. Any other attachment, or none, falls through.
+				PointAttachment pointAttachment = slot.Attachment as PointAttachment;
+				if (pointAttachment != null)
+				{
+					pointAttachment.ComputeWorldPosition(slot.Bone, out position.X, out position.Y);
+					angle = pointAttachment.ComputeWorldRotation(slot.Bone);
+					return true;
+				}
 			}
 			position = Vector2.Zero;
 			angle = 0f;
@@ -438,8 +440,8 @@ namespace WelveRex
 			float result;
 			if (this.mState.GetCurrent(0) != null)
 			{
-				// TrackEnd is converted from seconds to 60 fps frames.
-				result = this.mState.GetCurrent(0).TrackEnd * 60f;
+				// The animation's duration is converted from seconds to 60 fps frames.
+				result = this.mState.GetCurrent(0).Animation.Duration * 60f;
 			}
 			else
 			{

@@ -27,6 +27,11 @@ namespace Spine
 		/// </summary>
 		internal float mDuration;
 
+		public float Duration
+		{
+			get { return mDuration; }
+		}
+
 		internal Animation(string name, float duration)
 		{
 			Name = name;
@@ -122,11 +127,6 @@ namespace Spine
 		public bool Loop;
 
 		/// <summary>
-		/// The end of the animation in seconds, i.e. its duration.
-		/// </summary>
-		public float TrackEnd;
-
-		/// <summary>
 		/// True once the animation has played to its end at least once.
 		/// </summary>
 		public bool IsComplete
@@ -139,7 +139,6 @@ namespace Spine
 			Animation = animation;
 			Loop = loop;
 			mDelay = delay;
-			TrackEnd = animation.mDuration;
 		}
 
 		/// <summary>

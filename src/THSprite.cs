@@ -682,10 +682,9 @@ namespace WelveRex
             if (mQueuedAnimationName != null)
             {
                 PlayAnimation(mQueuedAnimationName, true);
-                // As in Update, the start frame is capped at the count rather than count minus
-                // one, and the index is changed after PlayAnimation has already set mCurrentFrame
-                // from frame 0.
-                mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount());
+                // As in Update, the start frame is capped at the last key frame, and the index is
+                // changed after PlayAnimation has already set mCurrentFrame from frame 0.
+                mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount() - 1);
             }
         }
         
@@ -967,12 +966,10 @@ namespace WelveRex
                                             OnFinished(null);
                                             PlayAnimation(mQueuedAnimationName, true);
 
-                                            // The queued start frame is capped at the key frame
-                                            // count, not count minus one, so a queued frame equal
-                                            // to the count leaves the index one past the last
+                                            // The queued start frame is capped at the last key
                                             // frame. The current frame is then read from this
                                             // index a few lines further down.
-                                            mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount());
+                                            mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount() - 1);
                                         }
                                         else
                                         {
@@ -1012,7 +1009,7 @@ namespace WelveRex
                                             // a reversed animation ends.
                                             mReverse = false;
                                             PlayAnimation(mQueuedAnimationName, true);
-                                            mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount());
+                                            mFrameIndex = Math.Min(mQueuedAnimationFrame, mCurrentAnimation.GetKeyFrameCount() - 1);
                                         }
                                         else
                                         {

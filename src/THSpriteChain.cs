@@ -273,7 +273,7 @@ namespace WelveRex
 				// Middle links are solved from both ends toward the centre so neither end
 				// dominates; for example with 8 links halfIndex is 3, the forward pass covers 1 to
 				// 2 and the backward pass covers 6 down to 3.
-				int halfIndex = (mLinks.Length / 2) - 1;
+				int halfIndex = System.Math.Max((mLinks.Length / 2) - 1, 1);
 				// and now split those into the middle.
 				for (int a = 1; a < halfIndex; ++a)
 				{
@@ -325,14 +325,13 @@ namespace WelveRex
 								break;
 							}
 					}
+				}
 
-					foreach (THSpriteChainLink link in mLinks)
-					{
-						// Each link's sprite is advanced by the full elapsedFrames once per
-						// simulation step, so with several steps in one call the sprite animation
-						// advances more than once.
-						link.mSprite.Update(elapsedFrames);
-					}
+				foreach (THSpriteChainLink link in mLinks)
+				{
+					// Each link's sprite is advanced by the full elapsedFrames once per call,
+					// however many simulation steps ran.
+					link.mSprite.Update(elapsedFrames);
 				}
 			}
 

@@ -126,7 +126,7 @@ namespace WelveRex
 
         internal void Draw(SpriteBatch spriteBatch)
         {
-            if (mVisible)
+            if (mVisible && this.mPlaying)
             {
                 this.mSprite.Draw(spriteBatch);
             }

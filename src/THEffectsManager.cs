@@ -261,15 +261,17 @@ namespace WelveRex
 			}
 			
 			THEffectLayer layer = mLayers[(int)explosion.mExplosionData.mRenderLayer];
+			// An explosion without a sprite (only group explosions) goes to the alpha bucket.
+			THRenderType renderType = explosion.GetSprite() != null ? explosion.GetSprite().GetRenderType() : THRenderType.Alpha;
 			// While Update is walking the lists, new entries go to the pending buckets; adding to
 			// a list being enumerated by foreach would throw.
 			if(mSafeToAdd)
 			{
-				layer.mSpriteExplosions[(int)explosion.GetSprite().GetRenderType()].Add(explosion);
+				layer.mSpriteExplosions[(int)renderType].Add(explosion);
 			}
 			else
 			{
-				layer.mSpriteExplosionsToAdd[(int)explosion.GetSprite().GetRenderType()].Add(explosion);
+				layer.mSpriteExplosionsToAdd[(int)renderType].Add(explosion);
 			}
 		}
 		

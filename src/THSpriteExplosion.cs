@@ -95,9 +95,14 @@ namespace WelveRex
                 mFadeInFrames = mExplosionData.mFadeInDuration * mSpriteDuration;
                 mFadeOutFrames = mExplosionData.mFadeOutDuration * mSpriteDuration;
 
-                // This resets the lifetime to the sprite duration alone, so any extension from
-                // group explosions made in the constructor no longer applies.
+                // This resets the lifetime to the sprite duration, then extends it again to cover
+                // the end of the latest group explosion.
                 mDuration = mSpriteDuration;
+                if( mGroupExplosions != null )
+                {
+                    for( int i = 0; i < mGroupExplosions.Length; ++i )
+                        mDuration = Math.Max(mDuration, mGroupExplosions[i].mStartTime + mGroupExplosions[i].mDuration);
+                }
             }
         }
 
@@ -364,7 +369,7 @@ namespace WelveRex
 
             // Damage is applied on every update while the explosion runs, using the sprite's
             // current hit bounds.
-            if (!mFinished && mCausesDamage)
+            if (!mFinished && mCausesDamage && mSprite != null)
             {
                 mWeapon.ComputeAOECharacterCollisionAndDamage(mCharacter, mAllegiance, mSprite.GetWorldHitBounds());
                 mWeapon.DamageTilesInBounds(mSprite.GetWorldHitBounds());
@@ -374,7 +379,8 @@ namespace WelveRex
 
         internal void Draw(SpriteBatch spriteBatch)
         {
-            mSprite.Draw(spriteBatch);
+            if (mSprite != null)
+                mSprite.Draw(spriteBatch);
         }
     }
 }

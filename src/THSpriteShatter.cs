@@ -165,7 +165,7 @@ namespace WelveRex
             float widthVariation = explosionData.mWidthVariation;
             float heightVariation = explosionData.mHeightVariation;
 
-            for (int y = 0; y < heightFragments; y++)
+            for (int y = 0; y < heightFragments && numSpawnedPixels < numFragments; y++)
             {
                 float fragmentX = sourceBounds.X;
                 for (int x = 0; x < widthFragments; x++)
@@ -204,7 +204,7 @@ namespace WelveRex
 
                     XnaVec2 initialVelocity = XnaVec2.Lerp(explosionData.mInitialVelocity - velocityVariation, explosionData.mInitialVelocity + velocityVariation, (float)random.NextDouble());
                     
-                    particle.mVelocity = initialVelocity + (XnaVec2.Normalize(relative) * radialSpeed * speedModifier);
+                    particle.mVelocity = initialVelocity + (relative == XnaVec2.Zero ? XnaVec2.Zero : XnaVec2.Normalize(relative) * radialSpeed * speedModifier);
                     particle.mAcceleration = explosionData.mAcceleration;
 
                     float rotationRate = MathHelper.Lerp(explosionData.mRotationRate - rotationRateVariation, explosionData.mRotationRate + rotationRateVariation, (float)random.NextDouble());

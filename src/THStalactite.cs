@@ -128,9 +128,9 @@ namespace WelveRex
 
 		public override void Die()
 		{
-			// A stalactite that never fell still has solid tiles, so they are cleared here; Fall
-			// already cleared them in the other states.
-			if (this.mSubState == THStalactiteState.IDLE)
+			// A stalactite that never fell, idle or still in its fall delay, has solid tiles, so
+			// they are cleared here; Fall already cleared them in the other states.
+			if (this.mSubState == THStalactiteState.IDLE || this.mSubState == THStalactiteState.FALL_DELAY)
 			{
 				ClearCollision();
 			}

@@ -216,8 +216,11 @@ namespace WelveRex
 
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
         {
-            // Any hit puts the drone into aggro, interrupting surfacing or attacking.
-            EnterAggro();
+            // A hit puts an idle or patrolling drone into aggro; surfacing and attacking carry on.
+            if (mState == THSubmersibleDroneState.IDLE || mState == THSubmersibleDroneState.PATROL)
+            {
+                EnterAggro();
+            }
             return base.TakeDamage(weapon, attacker, ref collisionResults);
         }
 
@@ -237,6 +240,7 @@ namespace WelveRex
                 {
                     mPosition.Y = mSurfaceY;
                 }
+                mGeneralPosition = mPosition;
             }
             else
             {

@@ -80,6 +80,7 @@ namespace WelveRex
 			mEndColorAmount = endColorAmount;
 
 			mDimRoomAmount = dimRoomAmount;
+			mBuzzSound = coalesceSound;
 
 		}
 

@@ -135,7 +135,7 @@ namespace WelveRex
 			{
 				this.mTopSprite.SetPosition(this.mTrace.GetSprite().GetAttachmentPoint(1));
 				this.mTopSprite.SetFlip(this.mTrace.GetSprite().GetFlip());
-				this.mTopSprite.SetAiming(this.mTopSprite.GetAiming());
+				this.mTopSprite.SetAiming(((THAimingSprite)this.mTrace.GetSprite()).GetAiming());
 
 				this.mTopSprite.Update(elapsedFrames);
 			}
@@ -144,7 +144,7 @@ namespace WelveRex
 			{
 				this.mBottomSprite.SetPosition(this.mTrace.GetSprite().GetAttachmentPoint(1));
 				this.mBottomSprite.SetFlip(this.mTrace.GetSprite().GetFlip());
-				this.mBottomSprite.SetAiming(this.mBottomSprite.GetAiming());
+				this.mBottomSprite.SetAiming(((THAimingSprite)this.mTrace.GetSprite()).GetAiming());
 				
 				this.mBottomSprite.Update(elapsedFrames);
 			}

@@ -485,6 +485,7 @@ namespace WelveRex
 
                         if (mLength == maxLength)
                         {
+                            mFinalAimDirection = aimDirection;
                             if (mFireChargeProjectile)
                             {
                                 mState = THTetheredChargeState.RETURNING;

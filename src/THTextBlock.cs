@@ -300,7 +300,7 @@ namespace WelveRex
         public override void CustomDraw(SpriteBatch spriteBatch, RasterizerState rasterizerState)
         {
             spriteBatch.Begin(SpriteSortMode.Deferred,
-                BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone,
+                BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, rasterizerState,
                 null, null);
             Draw(spriteBatch);
             spriteBatch.End();

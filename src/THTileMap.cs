@@ -42,9 +42,18 @@ namespace WelveRex
             {
                 byte[] compressed = new byte[compressedLength];
 
-                // A single Read call may return fewer bytes than asked for; the return value is
-                // not checked.
-                input.Read(compressed, 0, compressedLength);
+                // A single Read call may return fewer bytes than asked for, so reads repeat until
+                // the buffer is full or the stream ends.
+                int offset = 0;
+                while (offset < compressedLength)
+                {
+                    int read = input.Read(compressed, offset, compressedLength - offset);
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                    offset += read;
+                }
 
                 MemoryStream memoryStream = new MemoryStream(compressed, 0, compressedLength);
                 BinaryReader binaryReader = new BinaryReader(memoryStream);

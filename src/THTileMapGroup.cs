@@ -1779,15 +1779,15 @@ namespace WelveRex
 			graphicsDevice.BlendState = blendState;
 
 			// The vertices are written straight into mVertices through a pinned pointer, with no
-			// bounds check. The array holds MAX_RENDER_QUADS * 4 = 1972 vertices, so at most 493
-			// non-empty tiles in drawBounds may be emitted in one call. Anything beyond that
-			// writes past the array.
+			// per-write bounds check. The array holds MAX_RENDER_QUADS * 4 = 1972 vertices, so at most 493
+			// non-empty tiles in drawBounds may be emitted in one call. Tiles beyond that are
+			// not drawn.
 			fixed (VertexPositionColorTexture* pVertices = mVertices)
 			{
 				// Fill render buffers
 				for (int tileY = drawBounds.Y; tileY < drawBounds.Bottom; ++tileY)
 				{
-					for (int tileX = drawBounds.X; tileX < drawBounds.Right; ++tileX)
+					for (int tileX = drawBounds.X; tileX < drawBounds.Right && numVertices < mVertices.Length; ++tileX)
 					{
 						int actualTileMapIndex = tileY * mWidthTiles + tileX;
 
@@ -1938,7 +1938,7 @@ namespace WelveRex
 			{
 				for (int tileY = drawBounds.Y; tileY < drawBounds.Bottom; ++tileY)
 				{
-					for (int tileX = drawBounds.X; tileX < drawBounds.Right; ++tileX)
+					for (int tileX = drawBounds.X; tileX < drawBounds.Right && numVertices < mVertices.Length; ++tileX)
 					{
 						int tileIndex = tileY * mWidthTiles + tileX;
 

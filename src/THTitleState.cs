@@ -812,7 +812,7 @@ namespace WelveRex
             // The cursor always returns to Start after sign-in.
             this.mCursorGroup.SetCursorAtStop(0);
 
-            mSubState = THTitleSubState.IDLE;
+            mSubState = (mConfirmBox != null) ? THTitleSubState.FILE_ERROR : THTitleSubState.IDLE;
             mClearInputTimer = 6.0f;  
         }
 

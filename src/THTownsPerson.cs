@@ -265,7 +265,7 @@ namespace WelveRex
 
 			// Infection starts when the hero's hit bounds touch this townsperson, once the save
 			// has the drone. It is recorded only once, while the time is still -1.
-			if (mInfectable && mNPCSaveData.mInfectionTime == -1 && DalviLin.mGame.GetCurrentSave().mHasDrone)
+			if (hero != null && mInfectable && mNPCSaveData.mInfectionTime == -1 && DalviLin.mGame.GetCurrentSave().mHasDrone)
 			{
 				THCollidable worldHitBounds = hero.GetWorldHitBounds();
 				if (worldHitBounds.ComputeIntersection(GetWorldHurtBounds().CreateBoundingRect()))

@@ -67,6 +67,7 @@ namespace WelveRex
                     e, null);
                 base.Draw(spriteBatch);
                 spriteBatch.End();
+                gd.ScissorRectangle = oldScissorRect;
 
                 // Before the reveal starts only the destination text is drawn.
                 if (!mTeletypeStarted) return;

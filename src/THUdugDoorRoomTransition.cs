@@ -309,7 +309,10 @@ namespace WelveRex
 
                             DalviLin.GetGameplay().mCamera.SetScreenScale(screenScale);
 
-                            mSourceRoom.GetWorldLayer().SetPreDoorBrightness(1.0f - progress);
+                            if (mDoFade)
+                            {
+                                mSourceRoom.GetWorldLayer().SetPreDoorBrightness(1.0f - progress);
+                            }
 
                             if (mDestRoom.GetMusicTrack() != mSourceRoom.GetMusicTrack())
                             {

@@ -171,6 +171,10 @@ namespace WelveRex
         /// </summary>
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
         {
+            if (mState == THUdugMiteState.PATROL)
+            {
+                mLastKnownEnemyPosition = attacker != null ? attacker.GetWorldHurtBounds().mCenter : mPosition;
+            }
             EnterAttract();
             mVisiblityState = THUdugMiteVisibilityState.VISIBLE;
             mVisibilityFrames = VISIBLE_FRAMES;
@@ -608,8 +612,8 @@ namespace WelveRex
             int count = 0;
             if (mChildren != null)
             {
-                count += mChildren[0].CountChildren();
-                count += mChildren[1].CountChildren();
+                count += 1 + mChildren[0].CountChildren();
+                count += 1 + mChildren[1].CountChildren();
             }
 
             return count;

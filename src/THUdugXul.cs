@@ -242,8 +242,13 @@ namespace WelveRex
 
             base.UpdateInternal(elapsedFrames);
 
-            // The tendrils keep moving and dealing damage even when the creature is paused,
-            // stunned or dead, because this part is outside the alive check.
+            if (!mIsAlive || mPaused)
+            {
+                return;
+            }
+
+            // The tendrils keep moving and dealing damage while the creature is stunned,
+            // but stop while it is paused or dead.
             mTendrilTicks += elapsedFrames;
 
             for (int t = 0; t < 4; t++)

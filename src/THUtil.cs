@@ -36,8 +36,8 @@ namespace WelveRex
 		    
 		    float inputAngle = THUtil.GetAngleFromVector(inVector);
 		    
-		    float deltaMin = Math.Abs(MathHelper.WrapAngle(inputAngle - minAngle));
-		    float deltaMax = Math.Abs(MathHelper.WrapAngle(inputAngle - maxAngle));
+		    float deltaMin = Math.Abs(MathHelper.WrapAngle(inputAngle - THUtil.GetAngleFromVector(min)));
+		    float deltaMax = Math.Abs(MathHelper.WrapAngle(inputAngle - THUtil.GetAngleFromVector(max)));
 		    
 		    // The edge nearer in angle is tested first, so a vector outside both half-planes snaps
 		    // to the closer limit.

@@ -220,7 +220,7 @@ namespace WelveRex
 
                             float max = mPreviousPathPosition.Y - jump.mHeight;
 
-                            float overShoot = max - position.Y;
+                            float overShoot = position.Y - max;
 
                             float tDrop = 0;
 

@@ -265,7 +265,7 @@ namespace WelveRex
             float timeSpan = 2;
 
             // Time at which the falling speed reaches the cap of 5 used below.
-            float accelerationTime = 5 / gravity;
+            float accelerationTime = (5 - jumpTrajectory.mStartYSpeed) / gravity;
 
             float curTime = 0;
 

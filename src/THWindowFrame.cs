@@ -236,8 +236,10 @@ namespace WelveRex
 			mFinalBounds = bounds;
 			mBounds = bounds;
 			// Re-running the style setup recomputes the rollout frame counts for the new height.
-			// It can also reset mState to OPEN or OPENING, depending on mStartOpen.
+			// The current mState is kept across that call.
+			THWindowFrameState state = mState;
 			InitOpenCloseStyle(mOpenStyle, mCloseStyle, mOpenFrames, mCloseFrames, mOpenSound, mCloseSound);
+			mState = state;
 
 			if (mOpenStyle == THWindowOpenCloseStyle.VERTICAL_ROLLOUT)
 			{

@@ -618,15 +618,14 @@ namespace WelveRex
                 // For example, 30 of 120 ticks with the hero below the cloud line gives 0.35 *
                 // 0.25 = 0.0875.
                 mFrontParallaxSet.SetAlpha( mSubmergedCloudAlpha * (mFrontParallaxFadeTicks / FRONT_PARALLAX_FADE_FRAMES) );
-                mFrontParallaxSet.Update( elapsedFrames, DalviLin.GetGameplay().GetCamera(), mParallaxBounds );
+                mFrontParallaxSet.Update( elapsedFrames, DalviLin.GetGameplay().GetCamera(), mFrontParallaxBounds );
             }
 
             if (mPreviousFrontParallaxSet != null)
             {
                 // The outgoing front set fades out on the same tick count as the new one fades in,
                 // so at 30 ticks it draws at 0.75 while the new set is at 0.25. It updates against
-                // mFrontParallaxBounds, whereas the current front set updates against
-                // mParallaxBounds.
+                // mFrontParallaxBounds, as the current front set does.
                 mPreviousFrontParallaxSet.SetAlpha( 1.0f - ( mFrontParallaxFadeTicks / FRONT_PARALLAX_FADE_FRAMES ) );
                 mPreviousFrontParallaxSet.Update( elapsedFrames, DalviLin.GetGameplay().GetCamera(), mFrontParallaxBounds );
             }

@@ -69,8 +69,12 @@ namespace WelveRex
 
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
         {
-            // Any hit makes it chase, even without sight of the attacker.
-            this.mState = THAirPurifierDrone.THAirPurifierDroneState.ATTRACT;
+            // A hit by a known attacker makes it chase the attacker, even without sight of it.
+            if (attacker != null)
+            {
+                this.mEnemyPosition = attacker.GetWorldCollisionBounds().GetCenter();
+                this.mState = THAirPurifierDrone.THAirPurifierDroneState.ATTRACT;
+            }
             return base.TakeDamage(weapon, attacker, ref collisionResults);
         }
 

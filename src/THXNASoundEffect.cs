@@ -114,18 +114,14 @@ namespace WelveRex
 
         internal override void PauseGame()
         {
+            mWasPlayingBeforePause = false;
             for(int i = 0; i < mInstances.Count; ++i)
             {
                 if(mInstances[i].State == Microsoft.Xna.Framework.Audio.SoundState.Playing)
                 {
-                    // The flag reflects only the last instance checked, so a playing instance
-                    // followed by a stopped one leaves it false.
+                    // The flag is set if any instance in the pool was playing and got paused here.
                     mWasPlayingBeforePause = true;
                     mInstances[i].Pause();
-                }
-                else
-                {
-                    mWasPlayingBeforePause = false;
                 }
             }
         }

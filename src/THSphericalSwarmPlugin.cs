@@ -136,7 +136,7 @@ namespace WelveRex
 
                 float randomOffset = MathHelper.Lerp(-mSpeedRandomization, mSpeedRandomization, n2);
 
-                rad *= 1.0f + mSpeedRandomization;
+                rad *= 1.0f + randomOffset;
 
                 float normalized = (sourcePosition.X / widthReciprocal);
                 normalized = MathHelper.TwoPi * normalized;

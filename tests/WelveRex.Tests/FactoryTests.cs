@@ -20,6 +20,13 @@ namespace WelveRex.Tests
 			"<THNPCData mName=\"RuleTestBlob\" mClass=\"RuleTestBlobClass\" mHitPoints=\"40\"/>" +
 			"</THNPCSettings>";
 
+		// A glitchable NPC whose corrupted variant is built through a shared class, not its own name.
+		private const string GlitchNPCXml =
+			"<THNPCSettings>" +
+			"<THNPCData mName=\"RuleTestGlitchable\" mClass=\"RuleTestBlobClass\" mHitPoints=\"20\"><mSpriteSheet>ToolEnemies.xml</mSpriteSheet><mGlitchNPC>RuleTestCorrupted</mGlitchNPC></THNPCData>" +
+			"<THNPCData mName=\"RuleTestCorrupted\" mClass=\"RuleTestBlobClass\" mHitPoints=\"30\"><mSpriteSheet>ToolEnemies.xml</mSpriteSheet></THNPCData>" +
+			"</THNPCSettings>";
+
 		private const string WeaponXml =
 			"<THWeaponSettings>" +
 			"<THWeaponData mName=\"RuleTestGun\"><mDamage>7</mDamage><mOwnerType>NPC</mOwnerType></THWeaponData>" +
@@ -36,6 +43,7 @@ namespace WelveRex.Tests
 				THNPCFactory.AddDelegate("RuleTestBlobClass", (content, mapObject, data, position, flipH, flipV) => new THNPC(content, data, position));
 				THWeaponFactory.AddDelegate("RuleTestSpecialGun", (content, data, spriteData, texture) => new SpecialWeapon(content, data));
 				RuleTestUtil.ProvideXml("RuleTest/NPCs.xml", typeof(THNPCSettings), NPCXml);
+				RuleTestUtil.ProvideXml("RuleTest/GlitchNPCs.xml", typeof(THNPCSettings), GlitchNPCXml);
 				RuleTestUtil.ProvideXml("RuleTest/Weapons.xml", typeof(THWeaponSettings), WeaponXml);
 			});
 		}
@@ -75,6 +83,26 @@ namespace WelveRex.Tests
 				Assert.Null(factory.GetNPCData("RuleTestNobody"));
 				Assert.Null(factory.Create(DalviLin.mGame.Content, null, "RuleTestNobody", Vector2.Zero));
 				Assert.Null(factory.Create(DalviLin.mGame.Content, null, "RuleTestOrphan", Vector2.Zero));
+			});
+		}
+
+		// The corrupted copy of the data keeps its definition's class, so CorruptNPC (the glitch
+		// ray's address glitch) builds the corrupted variant through that class.
+		[Fact]
+		public void CorruptedVariantIsBuiltThroughItsClass()
+		{
+			GameplayUtil.Playing(mHost);
+			mHost.Invoke(() =>
+			{
+				THNPCFactory factory = new THNPCFactory();
+				factory.LoadNPCs("RuleTest/GlitchNPCs.xml");
+				THNPC source = factory.Create(DalviLin.GetGameplay().GetContent(), null, "RuleTestGlitchable", new Vector2(64, 32));
+				Assert.NotNull(source);
+
+				THNPC corrupted = factory.CorruptNPC(source);
+
+				Assert.NotNull(corrupted);
+				Assert.Equal("RuleTestCorrupted", corrupted.GetName());
 			});
 		}
 

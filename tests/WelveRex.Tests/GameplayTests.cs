@@ -187,6 +187,31 @@ namespace WelveRex.Tests
 			}
 		}
 
+		// An NPC queued with AddNPC (as spawners and shots do) joins the room after the update
+		// pass; the enemies already updated that frame are not updated a second time.
+		[Fact]
+		public void QueuedNPCDoesNotUpdateTheOthersTwice()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, false);
+			mHost.Invoke(() =>
+			{
+				THRoom room = GameplayUtil.Room();
+				THPotato potato = GameplayUtil.Enemies().OfType<THPotato>().Single();
+				Vector2 before = potato.GetPosition();
+				room.Update(1f);
+				float step = Vector2.Distance(before, potato.GetPosition());
+
+				THNPC added = DalviLin.GetGameplay().GetNPCFactory().Create(DalviLin.GetGameplay().GetContent(), null, "Potato", potato.GetPosition(), false, false);
+				room.AddNPC(added);
+				before = potato.GetPosition();
+				room.Update(1f);
+				float stepWithAdd = Vector2.Distance(before, potato.GetPosition());
+
+				Assert.Contains(added, room.GetNPCs());
+				Assert.True(step > 0 && stepWithAdd < step * 1.5f, "potato moved " + step + " then " + stepWithAdd);
+			});
+		}
+
 		// Job 15: walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
 		// Inside and Up again comes back Outside.
 		[Fact]
@@ -486,6 +511,29 @@ namespace WelveRex.Tests
 			GameplayUtil.DismissUI(mHost);
 		}
 
+		// A dialogue page timed to 3 frames, updated one frame a tick, gives way to the next page
+		// once its time has run out (Dialogue.csv lines).
+		[Fact]
+		public void TimedDialoguePageAdvancesWhenItsTimeRunsOut()
+		{
+			string text = mHost.Invoke(() =>
+			{
+				THDialogueWindow window = new THDialogueWindow(DalviLin.mGame.mContent, DalviLin.mGame.GetMediumFont(), true, false);
+				List<THCutscenePage> pages = new List<THCutscenePage>
+				{
+					new THCutscenePage { mTextKey = "DLG_TALKROOMPERSON1_1", mDuration = 3 },
+					new THCutscenePage { mTextKey = "DLG_TALKROOMPERSON2_1" },
+				};
+				window.Initialize(new RectangleF(0, 0, 200, 48), true, pages, false);
+				for (int i = 0; i < 10; i++)
+				{
+					window.Update(1.0f);
+				}
+				return ((THTextBlock)FrontEndUtil.Field(window, "mTextBlock")).GetText();
+			});
+			Assert.Equal("The door leads to the portal. There is no way back.", text);
+		}
+
 		// Job 31: the HUD draws the hero's health bar (top left of the UI buffer, in the health
 		// colour).
 		[Fact]
@@ -503,6 +551,26 @@ namespace WelveRex.Tests
 			});
 			Color expected = mHost.Invoke(() => (Color)FrontEndUtil.Field(FrontEndUtil.Field(DalviLin.GetGameplay().GetHUD(), "mIndraHealthBarUI"), "mColor"));
 			Assert.True(Math.Abs(pixel.R - expected.R) < 8 && Math.Abs(pixel.G - expected.G) < 8 && Math.Abs(pixel.B - expected.B) < 8 && pixel.A > 200, "pixel " + pixel + " expected " + expected);
+		}
+
+		// A queued animation asked to start past its last key frame (as THFungine queues Idle at
+		// frame 2) starts on its last frame when the playing one ends, instead of reading one past it.
+		[Fact]
+		public void QueuedAnimationStartingPastItsEndHoldsItsLastFrame()
+		{
+			mHost.Invoke(() =>
+			{
+				THSprite sprite = new THSprite(DalviLin.mGame.GetUISpriteSheet().mSpriteData, DalviLin.mGame.GetUISpriteTexture());
+				sprite.PlayAnimation("TwoFlash", true);
+				int count = sprite.GetAnimation("SaveAnimation").GetKeyFrameCount();
+				sprite.QueueAnimation("SaveAnimation", count);
+				for (int i = 0; i < 60; i++)
+				{
+					sprite.Update(1.0f);
+				}
+				Assert.Equal("SaveAnimation", sprite.GetCurrentAnimationName());
+				Assert.Equal(count - 1, sprite.GetKeyFrameIndex());
+			});
 		}
 	}
 }

@@ -16,6 +16,7 @@ namespace WelveRex.Tests
 		// World x positions (pixels; tools/world.json x + 432) in ToolRoom1.
 		private const float HACK_ARM_X = 1432;      // ArmMushhus's centre
 		private const float DISRUPTOR_X = 1464;     // AddressDisruptor1's centre
+		private const float BETWEEN_SNARES_X = 1548;  // HackSnare's and GlitchSnare's centres lie 52 px either side
 		private const float BEAM_SPOT_X = 1568;     // GlitchSnare, VisualSnare and GlitchBlock1 lie 32 to 88 px to the right
 		private const int GLITCH_BLOCK_TILE_X = 76 + 27, GLITCH_BLOCK_TILE_Y = 12 + 15;   // GlitchBlock1's tile, with the map's margin
 
@@ -65,6 +66,25 @@ namespace WelveRex.Tests
 				Assert.True(snare.HasStatusHack(THHackEffectType.SLOW));
 				Assert.Equal(0.5f, snare.GetTimeScale());
 			});
+		}
+
+		// Hack cancelled with Left in the same frame: between HackSnare and GlitchSnare both are
+		// marked; Cancel (Escape) and Left pressed together close the window and open no other, so
+		// targeting ends and play goes on.
+		[Fact]
+		public void CancelWithLeftInTheSameFrameEndsTargeting()
+		{
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3");
+			GameplayUtil.TakeItemAt(mHost, HACK_ARM_X, "ArmMushhus");
+			THHackingTool tool = mHost.Invoke(() => GameplayUtil.Hero().GetEquippedItem(4) as THHackingTool);
+			Assert.NotNull(tool);
+			GameplayUtil.WalkTo(mHost, BETWEEN_SNARES_X);
+
+			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Q, () => tool.GetNPCList().Count > 1, 5), "not marked: " + Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THHackTargetingState>()
+				&& FrontEndUtil.Field(GameplayUtil.UIState<THHackTargetingState>(), "mWindow") is THNPCHackingWindow, 5), Describe());
+			FrontEndUtil.Tap(mHost, Keys.Escape, Keys.Left);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
 		// Glitch ray: AddressDisruptor1, taken in ToolRoom1, is put on Item3 (D) in the equipment

@@ -78,7 +78,7 @@ namespace WelveRex
 			
 			// Exact compare with pi/2. When aiming down and moving down, more vertical velocity is
 			// kept so the stream does not lag behind a fall.
-			if (velocity.Y > 0.0f && angle == 1.5707964f)
+			if (velocity.Y > 0.0f && angle == MathHelper.PiOver2)
 			{
 				velocity.Y *= 0.75f;
 			}

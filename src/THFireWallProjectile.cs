@@ -108,7 +108,7 @@ namespace WelveRex
 						((THFireWall)mWeapon).SetParticleBuffer(mCentralSpawner.GetBuffer());
 						mCentralSpawner.SetPosition(mPosition);
 						// Points emission straight up: -pi/2 radians, or -90 degrees.
-						mCentralSpawner.SetRotation(-1.5707964f);
+						mCentralSpawner.SetRotation(-MathHelper.PiOver2);
 						// Starts at zero emission. The burn branch sets the real scale on
 						// following frames.
 						mCentralSpawner.SetEmissionScale(0.0f);

@@ -152,11 +152,11 @@ namespace WelveRex {
 
                 minAngle = THUtil.GetAngleFromVector( minVector );
                 if ( minAngle < 0f ) {
-                    minAngle += 6.28318548f;
+                    minAngle += MathHelper.TwoPi;
                 }
                 maxAngle = THUtil.GetAngleFromVector( maxVector );
                 if ( maxAngle < 0f ) {
-                    maxAngle += 6.28318548f;
+                    maxAngle += MathHelper.TwoPi;
                 }
             }
 

@@ -144,8 +144,8 @@ namespace WelveRex
 				if (this.mFrameCount < 120f)
 				{
 					// Linear fade: after 60 of 120 frames the ratio is 0.5 and brightness is 0.5.
-					float num = this.mFrameCount / 120f;
-					this.mBrightness = 1f - num;
+					float fadeRatio = this.mFrameCount / 120f;
+					this.mBrightness = 1f - fadeRatio;
 				}
 				else
 				{
@@ -205,9 +205,8 @@ namespace WelveRex
 			{
 				// Brightness is read before the counter moves on and reaches full after 90 frames,
 				// well before the 360-frame pan ends.
-				float num2 = Microsoft.Xna.Framework.MathHelper.Clamp(this.mFrameCount / 90f, 0f, 1f);
-				this.mBrightness = num2;
-				Microsoft.Xna.Framework.Vector2 position2 = DalviLin.GetGameplay().mCamera.GetPosition();
+				this.mBrightness = Microsoft.Xna.Framework.MathHelper.Clamp(this.mFrameCount / 90f, 0f, 1f);
+				Microsoft.Xna.Framework.Vector2 cameraPosition = DalviLin.GetGameplay().mCamera.GetPosition();
 				this.mFrameCount += elapsedFrames;
 				float amount = this.mFrameCount / 360f;
 				if (amount >= 1f)
@@ -221,11 +220,11 @@ namespace WelveRex
 				}
 				else
 				{
-					Microsoft.Xna.Framework.Vector2 get;
+					Microsoft.Xna.Framework.Vector2 panPosition;
 					// SmoothStep eases in and out: at 180 of 360 frames the camera is halfway
 					// between the two positions.
-					Microsoft.Xna.Framework.Vector2.SmoothStep(ref this.mCameraStartPos, ref this.mCameraTargetPos, amount, out get);
-					DalviLin.GetGameplay().mCamera.SetPosition(get);
+					Microsoft.Xna.Framework.Vector2.SmoothStep(ref this.mCameraStartPos, ref this.mCameraTargetPos, amount, out panPosition);
+					DalviLin.GetGameplay().mCamera.SetPosition(panPosition);
 				}
 				break;
 			}

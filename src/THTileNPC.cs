@@ -26,16 +26,16 @@ namespace WelveRex
 			int tileIndexAtPixel = currentTileMapGroup.GetTileIndexAtPixel(mStartingBounds.X, mStartingBounds.Y);
 			// A value of uint.MaxValue means there is no tile here. The object then keeps zero
 			// source bounds, leaves the map tiles as they are and sets no collision.
-			uint num = tileLayer.mTiles[tileIndexAtPixel];
-			if (num == uint.MaxValue)
+			uint tileValue = tileLayer.mTiles[tileIndexAtPixel];
+			if (tileValue == uint.MaxValue)
 			{
 				return;
 			}
 
 			// The top two bits of the tile value are masked off before the source rectangle is
 			// looked up.
-			uint num2 = (uint)(num & 1073741823U);
-			mSourceBounds = currentTileMapGroup.ComputeSourceRect(num2);
+			uint tileSetIndex = tileValue & 1073741823U;
+			mSourceBounds = currentTileMapGroup.ComputeSourceRect(tileSetIndex);
 			// The source rectangle spans the whole object, not one tile, so a multi-tile block is
 			// drawn as one quad.
 			mSourceBounds.Width = mStartingBounds.Width;

@@ -129,48 +129,48 @@ namespace WelveRex
 				return;
 			}
 			float suspicionLevel = this.mAIComponent.GetSuspicionLevel();
-			THSprite aIEmote = this.mNPC.GetAIEmote();
+			THSprite emote = this.mNPC.GetAIEmote();
 			switch (this.mSubState)
 			{
 			case THIntroSpotterPatrolState.THSpotterPatrolSubState.PATROL:
-				if (aIEmote.GetVisible() && aIEmote.IsFinished())
+				if (emote.GetVisible() && emote.IsFinished())
 				{
-					aIEmote.SetVisible(false);
+					emote.SetVisible(false);
 					return;
 				}
 				break;
 			case THIntroSpotterPatrolState.THSpotterPatrolSubState.INVESTIGATION:
 				// Once paused, the emote works as a gauge: its frame follows suspicion instead of
 				// playing over time.
-				if (aIEmote.GetPaused())
+				if (emote.GetPaused())
 				{
 					// Suspicion 5 maps to the first frame and 100 to the last; e.g. 52.5 on an
 					// 11-frame emote gives (47.5 / 95) × 10 = 5, so frame 5.
-					float num = 95f;
-					float num2 = suspicionLevel - 5f;
-					num2 /= num;
-					num2 = Microsoft.Xna.Framework.MathHelper.Clamp(num2, 0f, 1f);
-					int num3 = (int)((float)(aIEmote.GetKeyFrameCount() - 1) * num2);
-					aIEmote.SetFrameIndex(num3);
+					float suspicionRange = 95f;
+					float gaugeFraction = suspicionLevel - 5f;
+					gaugeFraction /= suspicionRange;
+					gaugeFraction = Microsoft.Xna.Framework.MathHelper.Clamp(gaugeFraction, 0f, 1f);
+					int frameIndex = (int)((float)(emote.GetKeyFrameCount() - 1) * gaugeFraction);
+					emote.SetFrameIndex(frameIndex);
 					return;
 				}
-				if (aIEmote.IsFinished())
+				if (emote.IsFinished())
 				{
-					aIEmote.PlayAnimation("Suspicion", true);
-					aIEmote.SetPaused(true);
+					emote.PlayAnimation("Suspicion", true);
+					emote.SetPaused(true);
 					return;
 				}
 				break;
 			case THIntroSpotterPatrolState.THSpotterPatrolSubState.AGGRO:
-				if (aIEmote.GetPaused())
+				if (emote.GetPaused())
 				{
-					aIEmote.SetFrameIndex(aIEmote.GetKeyFrameCount() - 1);
+					emote.SetFrameIndex(emote.GetKeyFrameCount() - 1);
 					return;
 				}
-				if (aIEmote.IsFinished())
+				if (emote.IsFinished())
 				{
-					aIEmote.PlayAnimation("Exclamation", true);
-					aIEmote.SetPaused(true);
+					emote.PlayAnimation("Exclamation", true);
+					emote.SetPaused(true);
 					return;
 				}
 				break;

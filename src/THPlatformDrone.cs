@@ -52,8 +52,8 @@ namespace WelveRex
         protected override void ApplyInstantHack(THHackEffect hack)
         {
             base.ApplyInstantHack(hack);
-            THHackEffectType mType = hack.mData.mType;
-            if (mType == THHackEffectType.ACTIVATE)
+            THHackEffectType hackType = hack.mData.mType;
+            if (hackType == THHackEffectType.ACTIVATE)
             {
                 this.BeginMotion();
             }
@@ -61,17 +61,17 @@ namespace WelveRex
 
         internal void BeginMotion()
         {
-            int num;
-            float num2;
+            int nearestIndex;
+            float nearestDistance;
             // Starts from the nearest vertex and heads for the farther end. A tie goes forward,
             // e.g. 5 vertices at index 2 gives 2 behind and 2 ahead, so delta is +1.
-            this.mPathObject.GetNearestVertex(this.mPosition, out num, out num2);
-            int num3 = num;
-            int num4 = this.mPathObject.mVertices.Length - 1 - num;
-            this.mCurrentIndex = num;
-            // If the start vertex is already an end, the farther end is the opposite one, so num +
+            this.mPathObject.GetNearestVertex(this.mPosition, out nearestIndex, out nearestDistance);
+            int verticesBehind = nearestIndex;
+            int verticesAhead = this.mPathObject.mVertices.Length - 1 - nearestIndex;
+            this.mCurrentIndex = nearestIndex;
+            // If the start vertex is already an end, the farther end is the opposite one, so nearestIndex +
             // delta stays in range.
-            if (num4 >= num3)
+            if (verticesAhead >= verticesBehind)
             {
                 this.mVertexDelta = 1;
             }
@@ -86,25 +86,25 @@ namespace WelveRex
         {
             if (this.mIsAlive && !this.mPaused)
             {
-                THPlatformDroneStates tHPlatformDroneStates = this.mState;
-                if (tHPlatformDroneStates != THPlatformDroneStates.IDLE)
+                THPlatformDroneStates state = this.mState;
+                if (state != THPlatformDroneStates.IDLE)
                 {
-                    if (tHPlatformDroneStates == THPlatformDroneStates.MOVING)
+                    if (state == THPlatformDroneStates.MOVING)
                     {
                         // Target is the next vertex; mCurrentIndex only advances once within 1
                         // unit of it.
-                        int num = this.mCurrentIndex + this.mVertexDelta;
-                        Vector2 vector2 = this.mPathObject.mVertices[num] - this.mPosition;
-                        float num2 = vector2.Length();
-                        Vector2 vector3 = vector2 / num2;
+                        int nextIndex = this.mCurrentIndex + this.mVertexDelta;
+                        Vector2 toNext = this.mPathObject.mVertices[nextIndex] - this.mPosition;
+                        float distance = toNext.Length();
+                        Vector2 direction = toNext / distance;
                         // This check runs before the divide result is used, so a zero distance
                         // never becomes a movement direction.
-                        if (num2 <= 1f)
+                        if (distance <= 1f)
                         {
-                            this.mCurrentIndex = num;
+                            this.mCurrentIndex = nextIndex;
                             // Stops at either end of the path and snaps exactly onto the end
                             // vertex; a new ACTIVATE sends it back the other way.
-                            if (num == 0 || num >= this.mPathObject.mVertices.Length - 1)
+                            if (nextIndex == 0 || nextIndex >= this.mPathObject.mVertices.Length - 1)
                             {
                                 this.mState = THPlatformDroneStates.IDLE;
                                 this.mPosition = this.mPathObject.mVertices[this.mCurrentIndex];
@@ -113,7 +113,7 @@ namespace WelveRex
                         }
                         else
                         {
-                            this.mVelocity = vector3 * 1f;
+                            this.mVelocity = direction * 1f;
                             this.mPosition += this.mVelocity * elapsedFrames;
                         }
                     }

@@ -164,17 +164,17 @@ namespace WelveRex
 		{
 			if (mItemData.ContainsKey(name))
 			{
-				THItemData tHItemData = mItemData[name];
-				switch (tHItemData.mItemRecord.mType)
+				THItemData itemData = mItemData[name];
+				switch (itemData.mItemRecord.mType)
 				{
 				case THItemType.HEALTH_DROP:
-					return new THHealthDrop(tHItemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
+					return new THHealthDrop(itemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
 				case THItemType.NANO_DROP:
-					return new THNanoDrop(tHItemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
+					return new THNanoDrop(itemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
 				case THItemType.GUDANNA_BOMB_DROP:
-					return new THGudAnnaBombDrop(tHItemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
+					return new THGudAnnaBombDrop(itemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
 				default:
-					return new THConsumableItem(tHItemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
+					return new THConsumableItem(itemData, mDefaultSpriteSheet.mSpriteData, mDefaultTexture, position);
 				}
 			}
 			return null;
@@ -222,23 +222,23 @@ namespace WelveRex
 		internal void CreateDrops(int hitPoints, RectangleF bounds, string name)
 		{
 			Vector2 center = bounds.Center;
-			THItemData itemData = this.GetItemData(name + "0");
-			THItemData itemData2 = this.GetItemData(name + "1");
+			THItemData smallItemData = this.GetItemData(name + "0");
+			THItemData largeItemData = this.GetItemData(name + "1");
 			hitPoints = (int)((float)hitPoints * DalviLin.mGame.GetCurrentSave().GetHealthDropAmountDifficultyMultiplier());
-			int num = hitPoints / (int)itemData2.mValue;
-			int num2 = num * (int)itemData2.mValue;
+			int numLargeDrops = hitPoints / (int)largeItemData.mValue;
+			int largeDropPoints = numLargeDrops * (int)largeItemData.mValue;
 			// An exact multiple leaves one point for small drops. Example: 10 hit points with
 			// large value 5 and small value 1 gives 2 large drops and 1 small drop.
-			if (num2 == hitPoints)
+			if (largeDropPoints == hitPoints)
 			{
-				num2--;
+				largeDropPoints--;
 			}
 			// Integer division drops any remainder smaller than one small drop's value.
-			int numDrops = (hitPoints - num2) / (int)itemData.mValue;
+			int numDrops = (hitPoints - largeDropPoints) / (int)smallItemData.mValue;
 			// Scatter radius is half the larger side of the bounds, with at least 8 units.
 			float radius = Math.Max(Math.Max(bounds.Width, bounds.Height), 16f) * 0.5f;
 			this.CreateDrops(numDrops, center, radius, name + "0");
-			this.CreateDrops(num, center, radius, name + "1");
+			this.CreateDrops(numLargeDrops, center, radius, name + "1");
 		}
 		/// <summary>
 		/// Scatters drops uniformly over a disc. The square root on the random radius stops drops
@@ -249,15 +249,15 @@ namespace WelveRex
 			THFastRandom dateTimeRandom = DalviLin.mGame.GetDateTimeRandom();
 			for (int i = 0; i < numDrops; i++)
 			{
-				float num = (float)dateTimeRandom.NextDouble();
-				num = (float)Math.Sqrt((double)num);
-				num *= radius;
-				float num2 = (float)dateTimeRandom.NextDouble() * 6.28318548f;
-				float num3 = (float)Math.Cos((double)num2) * num;
-				float num4 = (float)Math.Sin((double)num2) * num;
-				Vector2 position = new Vector2(num3, num4) + center;
-				THConsumableItem tHConsumableItem = this.CreateConsumable(name, position);
-				DalviLin.GetGameplay().GetCurrentRoom().AddConsumable(tHConsumableItem);
+				float distance = (float)dateTimeRandom.NextDouble();
+				distance = (float)Math.Sqrt(distance);
+				distance *= radius;
+				float angle = (float)dateTimeRandom.NextDouble() * MathHelper.TwoPi;
+				float offsetX = (float)Math.Cos(angle) * distance;
+				float offsetY = (float)Math.Sin(angle) * distance;
+				Vector2 position = new Vector2(offsetX, offsetY) + center;
+				THConsumableItem consumable = this.CreateConsumable(name, position);
+				DalviLin.GetGameplay().GetCurrentRoom().AddConsumable(consumable);
 			}
 		}
 	}

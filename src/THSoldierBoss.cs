@@ -74,40 +74,40 @@ namespace WelveRex
             if (this.mIsAlive)
             {
                 float nonSyncedBeatCount = DalviLin.mGame.mAudio.GetNonSyncedBeatCount();
-                Vector4 vector;
+                Vector4 pulseColor;
                 // The beat position modulo 4 picks one tint per beat of a four-beat bar: Red,
                 // DarkRed, Red, then White on the fourth beat.
-                float num2 = nonSyncedBeatCount % 4f;
-                if (num2 < 1f)
+                float beatInBar = nonSyncedBeatCount % 4f;
+                if (beatInBar < 1f)
                 {
-                    vector = Color.Red.ToVector4();
+                    pulseColor = Color.Red.ToVector4();
                 }
-                else if (num2 < 2f)
+                else if (beatInBar < 2f)
                 {
-                    vector = Color.DarkRed.ToVector4();
+                    pulseColor = Color.DarkRed.ToVector4();
                 }
-                else if (num2 < 3f)
+                else if (beatInBar < 3f)
                 {
-                    vector = Color.Red.ToVector4();
+                    pulseColor = Color.Red.ToVector4();
                 }
                 else
                 {
-                    vector = Color.White.ToVector4();
+                    pulseColor = Color.White.ToVector4();
                 }
                 // Sine of beat·π·pulseRate plus π/2 starts each beat cycle at the peak; with
                 // pulseRate 1 it runs from +1 at beat 0 to -1 at beat 1. Scaling by 1.5 then
                 // clamping to [-1,1] flattens the peaks, and the last step maps the result to
                 // [0,1] as a brightness.
-                float num3 = (float) Math.Sin((double) ((((nonSyncedBeatCount * 3.1415926535897931f) * this.mNPCData.mPulseRate) + 1.5707963267948966f)));
-                num3 *= MAX_ANIMATION_SPEED;
-                num3 = MathHelper.Clamp(num3, -1f, 1f);
-                num3 = (num3 + 1f) * 0.5f;
-                vector *= num3;
+                float pulse = (float) Math.Sin(((nonSyncedBeatCount * MathHelper.Pi) * this.mNPCData.mPulseRate) + MathHelper.PiOver2);
+                pulse *= MAX_ANIMATION_SPEED;
+                pulse = MathHelper.Clamp(pulse, -1f, 1f);
+                pulse = (pulse + 1f) * 0.5f;
+                pulseColor *= pulse;
                 // Fraction of health lost, clamped to [0,1] in case hit points fall below zero or
                 // exceed the maximum; for example 25 of 100 left gives 0.75. It goes to the
                 // shader's second component.
-                float num4 = 1f - (((float) this.mHitPoints) / ((float) this.mMaxHitPoints));
-                num4 = MathHelper.Clamp(num4, 0f, 1f);
+                float damageFraction = 1f - (((float) this.mHitPoints) / ((float) this.mMaxHitPoints));
+                damageFraction = MathHelper.Clamp(damageFraction, 0f, 1f);
                 if (this.mDamageFlashFrames > 0f)
                 {
                     effect.CurrentTechnique = effect.Techniques["DamageTechnique"];
@@ -118,9 +118,9 @@ namespace WelveRex
                 }
                 // The flash strength falls with the remaining flash frames; 20 frames gives 0.75
                 // and 0 frames gives 0.
-                float num5 = (this.mDamageFlashFrames * 0.75f) / 20f;
-                THGraphics.SetEffectParameter(effect, "Static_Heat_Glitch_W", new Vector4(num5, num4, 0f, 0f));
-                THGraphics.SetEffectParameter(effect, "PulseColor", vector);
+                float flashStrength = (this.mDamageFlashFrames * 0.75f) / 20f;
+                THGraphics.SetEffectParameter(effect, "Static_Heat_Glitch_W", new Vector4(flashStrength, damageFraction, 0f, 0f));
+                THGraphics.SetEffectParameter(effect, "PulseColor", pulseColor);
                 this.mMultiSprite.Draw(spriteBatch);
             }
         }
@@ -201,13 +201,13 @@ namespace WelveRex
                 // side-gun interval falls from 80 to 40 frames.
                 float t = MathHelper.Lerp(1f, 1.5f, damageAmount);
                 this.mSprite.SetTimeStretch(1f / t);
-                float num3 = MathHelper.Lerp(1f, MAX_ADRENALINE_FACTOR, damageAmount);
-                float num4 = MathHelper.Lerp(MAX_FIRING_ROF, MIN_FIRING_ROF, damageAmount);
-                RectangleF xf = DalviLin.GetGameplay().GetCurrentRoom().GetPixelBounds();
+                float adrenalineFactor = MathHelper.Lerp(1f, MAX_ADRENALINE_FACTOR, damageAmount);
+                float firingInterval = MathHelper.Lerp(MAX_FIRING_ROF, MIN_FIRING_ROF, damageAmount);
+                RectangleF roomBounds = DalviLin.GetGameplay().GetCurrentRoom().GetPixelBounds();
                 if (this.mState == THSoldierBossState.IDLE)
                 {
                     this.mIdleFrames += elapsedFrames;
-                    if (this.mIdleFrames >= (IDLE_FRAMES / num3))
+                    if (this.mIdleFrames >= (IDLE_FRAMES / adrenalineFactor))
                     {
                         this.SwitchToReloadState();
                     }
@@ -215,7 +215,7 @@ namespace WelveRex
                 else if (this.mState == THSoldierBossState.RELOAD)
                 {
                     this.mReloadFrames += elapsedFrames;
-                    if (this.mReloadFrames >= (RELOAD_FRAMES / num3))
+                    if (this.mReloadFrames >= (RELOAD_FRAMES / adrenalineFactor))
                     {
                         this.SwitchToFiringState();
                     }
@@ -239,10 +239,10 @@ namespace WelveRex
                         // This shift is measured before the idle animation resets the layer, then
                         // moved into mPosition so the boss stays where the walk left it instead of
                         // snapping back.
-                        float num5 = this.mBodyGroup.GetPosition().X;
-                        float num6 = this.mWalkStartX - num5;
+                        float bodyX = this.mBodyGroup.GetPosition().X;
+                        float walkOffset = this.mWalkStartX - bodyX;
                         this.SwitchToIdleState();
-                        this.mPosition.X -= num6;
+                        this.mPosition.X -= walkOffset;
                         this.mSprite.SetPosition(this.mPosition);
                         this.mSprite.Update(0f);
                     }
@@ -252,9 +252,9 @@ namespace WelveRex
                     this.mROFCounter += elapsedFrames;
                     // A loop rather than an if, so a long frame that passes several intervals
                     // fires every volley it owes and keeps the remainder.
-                    while (this.mROFCounter >= num4)
+                    while (this.mROFCounter >= firingInterval)
                     {
-                        this.mROFCounter -= num4;
+                        this.mROFCounter -= firingInterval;
                         // Even counts fire muzzles 0 and 1, odd counts fire 2 and 3, so the pairs
                         // alternate from volley to volley.
                         if ((this.mMuzzleAlternator & 1) == 0)

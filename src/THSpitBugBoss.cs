@@ -183,8 +183,8 @@ namespace WelveRex
 		/// </summary>
 		public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
 		{
-			THDamageResult thdamageResult = base.TakeDamage(weapon, attacker, ref collisionResults);
-			if (thdamageResult == THDamageResult.WOUNDED)
+			THDamageResult damageResult = base.TakeDamage(weapon, attacker, ref collisionResults);
+			if (damageResult == THDamageResult.WOUNDED)
 			{
 				if (collisionResults.mMultiCollidableIndex == this.mHeadCollisionIndex)
 				{
@@ -193,7 +193,7 @@ namespace WelveRex
 					this.mToStingDamage += weapon.GetDamage();
 					if (this.mIsAlive && !this.mIsDying)
 					{
-						return thdamageResult;
+						return damageResult;
 					}
 				}
 				else
@@ -201,7 +201,7 @@ namespace WelveRex
 					this.mToStingDamage += weapon.GetDamage();
 				}
 			}
-			return thdamageResult;
+			return damageResult;
 		}
 
 		public override float GetSpeedFactor()
@@ -219,16 +219,16 @@ namespace WelveRex
 		{
 			if (this.mIsAlive && !this.mIsDying)
 			{
-				Vector2 vector = DalviLin.GetGameplay().GetHero().GetPosition() - this.mPosition;
+				Vector2 toHero = DalviLin.GetGameplay().GetHero().GetPosition() - this.mPosition;
 				float damageAmount = this.GetDamageAmount();
 				// The lerp runs from 1.0 at no damage to 1.5 at full damage, which speeds the
 				// countdowns and acceleration. For example, a damage amount of 0.5 gives 1.25.
 				float adrenalineFactor = MathHelper.Lerp(1f, THSpitBugBoss.MAX_ADRENALINE_FACTOR, damageAmount);
-				// The animation slowdown divisor runs from 1 to 2. Time stretch is set to 1/num,
+				// The animation slowdown divisor runs from 1 to 2. Time stretch is set to 1/animationSlowdown,
 				// so at full damage the stretch is 0.5.
-				float num = MathHelper.Lerp(1f, 2f, damageAmount);
-				Vector2 vector2 = this.IDLE_ACCELERATION * adrenalineFactor;
-				RectangleF rectangleF = DalviLin.GetGameplay().GetCurrentRoom().GetPixelBounds();
+				float animationSlowdown = MathHelper.Lerp(1f, 2f, damageAmount);
+				Vector2 acceleration = this.IDLE_ACCELERATION * adrenalineFactor;
+				RectangleF roomBounds = DalviLin.GetGameplay().GetCurrentRoom().GetPixelBounds();
 				// This countdown runs in every living state, including the launch state itself,
 				// and is reset to 720 only when the launch animation ends.
 				this.mLaunchFighterCountDown -= elapsedFrames;
@@ -270,7 +270,7 @@ namespace WelveRex
 				{
 				case THSpitBugBoss.THSpitBugBossState.IDLE:
 				{
-					this.mSprite.SetTimeStretch(1f / num);
+					this.mSprite.SetTimeStretch(1f / animationSlowdown);
 					this.mFireCountDown -= elapsedFrames * adrenalineFactor;
 					this.mPositionCountDown -= elapsedFrames * adrenalineFactor;
 					if (this.mPositionCountDown <= 0f)
@@ -299,7 +299,7 @@ namespace WelveRex
 						this.SwitchToFiringState();
 						break;
 					}
-					Vector2 vector4 = Vector2.Zero;
+					Vector2 steering = Vector2.Zero;
 					// While cornered, the boss keeps steering toward the side opposite the wall,
 					// whichever way it faces. The flag clears once it reaches the preferred
 					// distance or beyond.
@@ -307,14 +307,14 @@ namespace WelveRex
 					{
 						// Dead band of ±16 px around the preferred horizontal distance. Inside it,
 						// velocity decays by 5% per frame instead of accelerating.
-						if (vector.X > this.mPreferredDistance.X + 16f)
+						if (toHero.X > this.mPreferredDistance.X + 16f)
 						{
 							this.mCorneredOnRight = false;
-							vector4.X = vector2.X;
+							steering.X = acceleration.X;
 						}
-						else if (vector.X < this.mPreferredDistance.X - 16f)
+						else if (toHero.X < this.mPreferredDistance.X - 16f)
 						{
-							vector4.X = -vector2.X;
+							steering.X = -acceleration.X;
 						}
 						else
 						{
@@ -324,14 +324,14 @@ namespace WelveRex
 					}
 					else if (!this.mCorneredOnRight && (this.mFacing == THFacingDirs.Left || this.mCorneredOnLeft))
 					{
-						if (vector.X < -(this.mPreferredDistance.X + 16f))
+						if (toHero.X < -(this.mPreferredDistance.X + 16f))
 						{
 							this.mCorneredOnLeft = false;
-							vector4.X = -vector2.X;
+							steering.X = -acceleration.X;
 						}
-						else if (vector.X > -(this.mPreferredDistance.X - 16f))
+						else if (toHero.X > -(this.mPreferredDistance.X - 16f))
 						{
-							vector4.X = vector2.X;
+							steering.X = acceleration.X;
 						}
 						else
 						{
@@ -341,31 +341,31 @@ namespace WelveRex
 					}
 					// If the downward ray hits nothing, floor Y stays 0 and the boss targets a
 					// hover height above 0.
-					float num2 = 0f;
+					float floorY = 0f;
 					// A 1024 px ray straight down from the anchor finds the floor below it.
-					Vector2 vector5 = new Vector2(this.mGeneralPosition.X, this.mGeneralPosition.Y + 1024f);
-					THRay thray = new THRay(this.mGeneralPosition, vector5);
+					Vector2 rayEnd = new Vector2(this.mGeneralPosition.X, this.mGeneralPosition.Y + 1024f);
+					THRay ray = new THRay(this.mGeneralPosition, rayEnd);
 					THCollisionResults collisionResults = new THCollisionResults(this.mPosition, this.mVelocity, elapsedFrames, THCollisionDirs.None);
-					if (THRectanglePhysics.ComputeDeepestRayIntersection(ref thray, DalviLin.GetGameplay().GetCurrentTileMapGroup(), true, true, false, 0U, ref collisionResults, false, true))
+					if (THRectanglePhysics.ComputeDeepestRayIntersection(ref ray, DalviLin.GetGameplay().GetCurrentTileMapGroup(), true, true, false, 0U, ref collisionResults, false, true))
 					{
-						num2 = collisionResults.mCollisionPos.Y;
+						floorY = collisionResults.mCollisionPos.Y;
 					}
 					// The target Y is the floor minus the preferred height. Screen Y grows
 					// downward, so a larger distance means hovering higher.
-					float num3 = num2 - this.mPreferredDistance.Y;
-					if (this.mPosition.Y > num3 + 8f)
+					float targetY = floorY - this.mPreferredDistance.Y;
+					if (this.mPosition.Y > targetY + 8f)
 					{
-						vector4.Y = -vector2.Y;
+						steering.Y = -acceleration.Y;
 					}
-					else if (this.mPosition.Y < num3 - 8f)
+					else if (this.mPosition.Y < targetY - 8f)
 					{
-						vector4.Y = vector2.Y;
+						steering.Y = acceleration.Y;
 					}
 					else
 					{
 						this.mVelocity.Y = this.mVelocity.Y * (1f - 0.05f * elapsedFrames);
 					}
-					this.mVelocity += vector4 * elapsedFrames;
+					this.mVelocity += steering * elapsedFrames;
 					// Velocity is clamped per axis to ±1.75 px per frame after acceleration is
 					// applied.
 					this.mVelocity.X = MathHelper.Clamp(this.mVelocity.X, -this.MAX_IDLE_VELOCITY.X, this.MAX_IDLE_VELOCITY.X);
@@ -374,12 +374,12 @@ namespace WelveRex
 					this.mElapsedFrames += elapsedFrames * adrenalineFactor;
 					// Being within 192 px of a room edge sets the cornered flag for that side.
 					// This overrides facing-based steering on the next idle frame.
-					if (this.mGeneralPosition.X <= rectangleF.X + 192f)
+					if (this.mGeneralPosition.X <= roomBounds.X + 192f)
 					{
 						this.mCorneredOnRight = false;
 						this.mCorneredOnLeft = true;
 					}
-					else if (this.mGeneralPosition.X >= rectangleF.Right - 192f)
+					else if (this.mGeneralPosition.X >= roomBounds.Right - 192f)
 					{
 						this.mCorneredOnLeft = false;
 						this.mCorneredOnRight = true;
@@ -477,36 +477,36 @@ namespace WelveRex
 			if (this.mIsAlive)
 			{
 				float nonSyncedBeatCount = DalviLin.mGame.mAudio.GetNonSyncedBeatCount();
-				Vector4 vector4;
+				Vector4 pulseColor;
 				// The beat cycle has four steps: red, dark red, red, then white.
-				float num = nonSyncedBeatCount % 4f;
-				if (num < 1f)
+				float beatInBar = nonSyncedBeatCount % 4f;
+				if (beatInBar < 1f)
 				{
-					vector4 = Color.Red.ToVector4();
+					pulseColor = Color.Red.ToVector4();
 				}
-				else if (num < 2f)
+				else if (beatInBar < 2f)
 				{
-					vector4 = Color.DarkRed.ToVector4();
+					pulseColor = Color.DarkRed.ToVector4();
 				}
-				else if (num < 3f)
+				else if (beatInBar < 3f)
 				{
-					vector4 = Color.Red.ToVector4();
+					pulseColor = Color.Red.ToVector4();
 				}
 				else
 				{
-					vector4 = Color.White.ToVector4();
+					pulseColor = Color.White.ToVector4();
 				}
 				// A cosine of the beat, scaled by 1.5 and clamped, then mapped from 0 to 1. This
 				// holds full and zero brightness a little longer than a plain sine would.
-				float num2 = (float)Math.Sin((double)(nonSyncedBeatCount * 3.1415927f * this.mNPCData.mPulseRate + 1.5707964f));
-				num2 *= 1.5f;
-				num2 = MathHelper.Clamp(num2, -1f, 1f);
-				num2 = (num2 + 1f) * 0.5f;
-				vector4 *= num2;
+				float pulse = (float)Math.Sin(nonSyncedBeatCount * MathHelper.Pi * this.mNPCData.mPulseRate + MathHelper.PiOver2);
+				pulse *= 1.5f;
+				pulse = MathHelper.Clamp(pulse, -1f, 1f);
+				pulse = (pulse + 1f) * 0.5f;
+				pulseColor *= pulse;
 				// Fraction of health lost, from 0 to 1, passed to the shader alongside the flash
 				// strength. For example, 20 flash frames gives 0.75.
-				float num3 = 1f - (float)this.mHitPoints / (float)this.mMaxHitPoints;
-				num3 = MathHelper.Clamp(num3, 0f, 1f);
+				float damageFraction = 1f - (float)this.mHitPoints / (float)this.mMaxHitPoints;
+				damageFraction = MathHelper.Clamp(damageFraction, 0f, 1f);
 				if (this.mDamageFlashFrames > 0f)
 				{
 					effect.CurrentTechnique = effect.Techniques["DamageTechnique"];
@@ -515,9 +515,9 @@ namespace WelveRex
 				{
 					effect.CurrentTechnique = effect.Techniques["DefaultTechnique"];
 				}
-				float num4 = this.mDamageFlashFrames * 0.75f / 20f;
-				THGraphics.SetEffectParameter(effect, "Static_Heat_Glitch_W", new Vector4(num4, num3, 0f, 0f));
-				THGraphics.SetEffectParameter(effect, "PulseColor", vector4);
+				float flashStrength = this.mDamageFlashFrames * 0.75f / 20f;
+				THGraphics.SetEffectParameter(effect, "Static_Heat_Glitch_W", new Vector4(flashStrength, damageFraction, 0f, 0f));
+				THGraphics.SetEffectParameter(effect, "PulseColor", pulseColor);
 				this.mMultiSprite.Draw(spriteBatch);
 			}
 		}

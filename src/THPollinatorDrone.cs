@@ -135,7 +135,7 @@ namespace WelveRex
             base.ApplyStatusHack(hack);
             if (hack.mData.mType == THHackEffectType.SWARM)
             {
-                THRoom tHRoom = DalviLin.GetGameplay().GetCurrentRoom();
+                THRoom room = DalviLin.GetGameplay().GetCurrentRoom();
                 // The first drone hit creates the swarm and pulls every unswarmed pollinator in
                 // the room into it. Drones already in a swarm skip this, which stops the recursion
                 // through ApplyHack.
@@ -143,17 +143,17 @@ namespace WelveRex
                 {
                     // Offset by one unit, presumably to avoid a zero distance; the swarm's
                     // position is used directly as the orbit center.
-                    THPollinatorSwarm tHPollinatorSwarm = (THPollinatorSwarm)DalviLin.GetGameplay().GetNPCFactory().Create(DalviLin.GetGameplay().GetCurrentRoom().GetWorldLayer().mContent, null, "PollinatorSwarm", this.mPosition + Vector2.One, false, false);
-                    DalviLin.GetGameplay().GetCurrentRoom().AddNPC(tHPollinatorSwarm);
-                    SetSwarm(tHPollinatorSwarm);
-                    List<DalviLinObject> nPCs = tHRoom.GetNPCs();
-                    for (int i = 0; i < nPCs.Count; i++)
+                    THPollinatorSwarm swarm = (THPollinatorSwarm)DalviLin.GetGameplay().GetNPCFactory().Create(DalviLin.GetGameplay().GetCurrentRoom().GetWorldLayer().mContent, null, "PollinatorSwarm", this.mPosition + Vector2.One, false, false);
+                    DalviLin.GetGameplay().GetCurrentRoom().AddNPC(swarm);
+                    SetSwarm(swarm);
+                    List<DalviLinObject> npcs = room.GetNPCs();
+                    for (int i = 0; i < npcs.Count; i++)
                     {
-                        THPollinatorDrone tHPollinatorDrone = nPCs[i] as THPollinatorDrone;
-                        if ((tHPollinatorDrone != null) && (tHPollinatorDrone.GetSwarm() == null))
+                        THPollinatorDrone drone = npcs[i] as THPollinatorDrone;
+                        if ((drone != null) && (drone.GetSwarm() == null))
                         {
-                            tHPollinatorDrone.SetSwarm(this.mSwarm);
-                            tHPollinatorDrone.ApplyHack(hack);
+                            drone.SetSwarm(this.mSwarm);
+                            drone.ApplyHack(hack);
                         }
                     }
                 }
@@ -190,29 +190,29 @@ namespace WelveRex
         private void FlyToNextTarget()
         {
             List<THMapObject> pollinatables = DalviLin.GetGameplay().GetCurrentRoom().GetPollinatables();
-            THMapObject tHMapObject = null;
+            THMapObject nearestTarget = null;
             // float.MaxValue, so any plant is closer.
-            float num = 3.40282347E+38f;
+            float nearestDistanceSq = float.MaxValue;
             foreach (THMapObject current in pollinatables)
             {
-                Vector2 vector = current.GetBounds().Center - this.mPosition;
-                float num2 = vector.LengthSquared();
+                Vector2 toTarget = current.GetBounds().Center - this.mPosition;
+                float distanceSq = toTarget.LengthSquared();
                 // Picks the nearest plant not among the last RECENT_COUNT visited; if every plant
                 // is recent or there are none, the drone just idles again.
-                if (num2 < num && !this.mPreviousTargets.Contains(current))
+                if (distanceSq < nearestDistanceSq && !this.mPreviousTargets.Contains(current))
                 {
-                    tHMapObject = current;
-                    num = num2;
+                    nearestTarget = current;
+                    nearestDistanceSq = distanceSq;
                 }
             }
-            if (tHMapObject != null)
+            if (nearestTarget != null)
             {
                 if (this.mPreviousTargets.Count >= RECENT_COUNT)
                 {
                     this.mPreviousTargets.Dequeue();
                 }
-                this.mPreviousTargets.Enqueue(tHMapObject);
-                Rectangle rectangle = (Rectangle)tHMapObject.GetBounds();
+                this.mPreviousTargets.Enqueue(nearestTarget);
+                Rectangle rectangle = (Rectangle)nearestTarget.GetBounds();
                 // Target is a random point at least 4 units inside the plant's bounds. A plant 8
                 // units or smaller per side leaves an empty or inverted range for Random.Next.
                 rectangle.Inflate(-4, -4);
@@ -236,7 +236,7 @@ namespace WelveRex
                 }
                 else
                 {
-                    THPollinatorFacing tHPollinatorFacing = this.mPollinatorFacing;
+                    THPollinatorFacing previousFacing = this.mPollinatorFacing;
                     // Cooldown counts only outside STING, so a dive and its return cannot start a
                     // new sting until COOLDOWN_TICKS frames after the dive ends.
                     if (this.mState != THPollinatorDroneState.STING)
@@ -250,11 +250,11 @@ namespace WelveRex
                                 // Cooldown is clamped once a target exists, so a drone out of
                                 // range checks again every frame.
                                 this.mCoolDownTicks = 0f;
-                                Vector2 vector2 = targetEnemy.GetWorldHurtBounds().GetCenter() - this.mPosition;
-                                this.mDiveDistance = vector2.Length();
+                                Vector2 toEnemy = targetEnemy.GetWorldHurtBounds().GetCenter() - this.mPosition;
+                                this.mDiveDistance = toEnemy.Length();
                                 if (this.mDiveDistance <= STING_RANGE)
                                 {
-                                    this.mStingDir = vector2 / this.mDiveDistance;
+                                    this.mStingDir = toEnemy / this.mDiveDistance;
                                     this.mStingStartPos = this.mPosition;
                                     // The dive overshoots the foe's center by 8 units.
                                     this.mDiveDistance += 8f;
@@ -264,8 +264,7 @@ namespace WelveRex
                             }
                         }
                     }
-                    THPollinatorDroneState tHPollinatorDroneState = this.mState;
-                    switch (tHPollinatorDroneState)
+                    switch (this.mState)
                     {
                         case THPollinatorDroneState.IDLE:
                             this.mIdleFrames += elapsedFrames;
@@ -276,28 +275,28 @@ namespace WelveRex
                             break;
                         case THPollinatorDroneState.FLY_TO_TARGET:
                             {
-                                Vector2 vector3 = this.mTargetPosition - this.mPosition;
-                                float num = vector3.Length();
-                                if (num == 0f)
+                                Vector2 toTarget = this.mTargetPosition - this.mPosition;
+                                float distance = toTarget.Length();
+                                if (distance == 0f)
                                 {
                                     this.Pollinate();
                                 }
                                 else
                                 {
-                                    Vector2 value = vector3 / num;
+                                    Vector2 direction = toTarget / distance;
                                     // Braking distance: stopping from max speed 2 at 0.075 per
                                     // frame takes 2^2 / (2 * 0.075), about 26.67 units.
-                                    float num2 = 26.666666f;
-                                    float value2;
-                                    if (num > num2)
+                                    float brakingDistance = 26.666666f;
+                                    float speedChange;
+                                    if (distance > brakingDistance)
                                     {
-                                        value2 = ACCELERATION * elapsedFrames;
+                                        speedChange = ACCELERATION * elapsedFrames;
                                     }
                                     else
                                     {
-                                        value2 = -0.075f * elapsedFrames;
+                                        speedChange = -0.075f * elapsedFrames;
                                     }
-                                    this.mCurrentSpeed += value2;
+                                    this.mCurrentSpeed += speedChange;
                                     if (this.mCurrentSpeed > 2f)
                                     {
                                         this.mCurrentSpeed = 2f;
@@ -306,12 +305,12 @@ namespace WelveRex
                                     {
                                         this.mCurrentSpeed = 0.5f;
                                     }
-                                    this.mVelocity = value * this.mCurrentSpeed;
+                                    this.mVelocity = direction * this.mCurrentSpeed;
                                     this.mPosition += this.mVelocity * elapsedFrames;
                                     // Speed 0.5 to 2 maps to 0.25 to 1, so time stretch goes from
                                     // about 3.25 down to 1.
-                                    float num3 = this.mCurrentSpeed / 2f;
-                                    float timeStretch = MathHelper.Lerp(4f, 1f, num3);
+                                    float speedFraction = this.mCurrentSpeed / 2f;
+                                    float timeStretch = MathHelper.Lerp(4f, 1f, speedFraction);
                                     this.mPropellerSprite.SetTimeStretch(timeStretch);
                                     // Within 1 unit the drone snaps onto the target, since its 0.5
                                     // minimum speed could otherwise step past it.
@@ -333,11 +332,11 @@ namespace WelveRex
                             break;
                         case THPollinatorDroneState.RETURN:
                             {
-                                Vector2 vector4 = this.mStingStartPos - this.mPosition;
-                                if (vector4.Length() > 2f)
+                                Vector2 toStart = this.mStingStartPos - this.mPosition;
+                                if (toStart.Length() > 2f)
                                 {
-                                    vector4.Normalize();
-                                    this.mPosition += vector4 * (2f * elapsedFrames);
+                                    toStart.Normalize();
+                                    this.mPosition += toStart * (2f * elapsedFrames);
                                 }
                                 else
                                 {
@@ -367,24 +366,24 @@ namespace WelveRex
                             {
                                 // At 4 degrees per frame, one orbit of radius 19 takes 90 frames.
                                 this.mOrbitDegrees += elapsedFrames * 4f;
-                                float mRadians = THUtil.DegreesToRadians(this.mOrbitDegrees);
-                                Vector2 value3 = THUtil.GetVectorFromAngle(mRadians);
-                                Vector2 vector5 = this.mSwarm.GetPosition() + value3 * 19f - this.mPosition;
-                                float num4 = vector5.Length();
-                                if (num4 != 0f)
+                                float orbitRadians = THUtil.DegreesToRadians(this.mOrbitDegrees);
+                                Vector2 orbitDirection = THUtil.GetVectorFromAngle(orbitRadians);
+                                Vector2 toOrbitPoint = this.mSwarm.GetPosition() + orbitDirection * 19f - this.mPosition;
+                                float distance = toOrbitPoint.Length();
+                                if (distance != 0f)
                                 {
-                                    Vector2 value4 = vector5 / num4;
+                                    Vector2 direction = toOrbitPoint / distance;
                                     // Steers toward the moving orbit point with acceleration 0.25,
                                     // speed capped at 2, so the drone trails the point smoothly.
-                                    Vector2 vector6 = value4 * 0.25f * elapsedFrames;
-                                    this.mVelocity += vector6;
-                                    float num5 = this.mVelocity.Length();
-                                    if (num5 != 0f)
+                                    Vector2 steering = direction * 0.25f * elapsedFrames;
+                                    this.mVelocity += steering;
+                                    float speed = this.mVelocity.Length();
+                                    if (speed != 0f)
                                     {
-                                        value4 = this.mVelocity / num5;
+                                        direction = this.mVelocity / speed;
                                     }
-                                    float num6 = MathHelper.Clamp(num5, 0f, 2f);
-                                    this.mVelocity = value4 * num6;
+                                    float clampedSpeed = MathHelper.Clamp(speed, 0f, 2f);
+                                    this.mVelocity = direction * clampedSpeed;
                                     this.mPosition += this.mVelocity * elapsedFrames;
                                     this.mPropellerSprite.SetTimeStretch(1f);
                                 }
@@ -402,7 +401,7 @@ namespace WelveRex
                     }
                     // Compares last frame's facing with the new one to play the turn animation
                     // once per change.
-                    switch (tHPollinatorFacing)
+                    switch (previousFacing)
                     {
                         case THPollinatorFacing.BACK:
                             if (this.mPollinatorFacing == THPollinatorFacing.RIGHT)

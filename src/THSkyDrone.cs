@@ -181,15 +181,15 @@ namespace WelveRex
             // vertically around its path point. mElapsedFrames is still 0 at this point.
             mPosition = mGeneralTargetPosition + ComputeWaveMotion(mElapsedFrames, 0f, 0f, 1f, 0f, 20f);
             mLeftTurbine = (THSkyDroneTurbine)DalviLin.GetGameplay().GetNPCFactory().Create(content, null, "SkyDroneTurbine", mPosition);
-            THSprite tHSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-            tHSprite.PlayAnimation("TurbineIdle");
-            mLeftTurbine.SetSprite(tHSprite);
+            THSprite turbineSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+            turbineSprite.PlayAnimation("TurbineIdle");
+            mLeftTurbine.SetSprite(turbineSprite);
             DalviLin.GetGameplay().GetCurrentRoom().AddNPC(mLeftTurbine);
             mLeftTurbine.SetParent(this);
             mRightTurbine = (THSkyDroneTurbine)DalviLin.GetGameplay().GetNPCFactory().Create(content, null, "SkyDroneTurbine", mPosition);
-            tHSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-            tHSprite.PlayAnimation("TurbineIdle");
-            mRightTurbine.SetSprite(tHSprite);
+            turbineSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+            turbineSprite.PlayAnimation("TurbineIdle");
+            mRightTurbine.SetSprite(turbineSprite);
             DalviLin.GetGameplay().GetCurrentRoom().AddNPC(mRightTurbine);
             mRightTurbine.SetParent(this);
             mLeftMissilePod = (THSkyDroneMissilePod)DalviLin.GetGameplay().GetNPCFactory().Create(content, null, "SkyDroneMissilePod", mPosition);
@@ -228,61 +228,61 @@ namespace WelveRex
             int segmentSimulationSize = (int)Math.Ceiling(8.0);
             mHeadSeg = new THSkyDroneBodySegHolder(mSprite);
             mHeadSeg.Initialize(null, mPosition, 12f, segmentSimulationSize);
-            THSkyDroneBodySegHolder tHSkyDroneBodySegHolder = mHeadSeg;
+            THSkyDroneBodySegHolder previousSeg = mHeadSeg;
             // Builds the tail as a chain: each holder is initialized with the previous one as its
             // parent, head first. Indices 0-4 are large, 5-9 medium and 10-14 small. Index 1
             // carries the missile pod base and index 2 the turbine base, and other code reads
             // those two indices directly.
             for (int i = 0; i < 15; i++)
             {
-                THSprite tHSprite2 = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-                float num;
+                THSprite segSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+                float segSize;
                 float segLength;
                 if (i < 5)
                 {
-                    num = 10f;
+                    segSize = 10f;
                     segLength = 8f;
                     switch (i)
                     {
                         case 1:
-                            tHSprite2.PlayAnimation("MissilePodsBase");
+                            segSprite.PlayAnimation("MissilePodsBase");
                             break;
                         case 2:
-                            tHSprite2.PlayAnimation("TurbineBase");
+                            segSprite.PlayAnimation("TurbineBase");
                             break;
                         default:
-                            tHSprite2.PlayAnimation("LargeSegment");
+                            segSprite.PlayAnimation("LargeSegment");
                             break;
                     }
                 }
                 else if (i < 10)
                 {
-                    num = 8f;
+                    segSize = 8f;
                     segLength = 6f;
-                    tHSprite2.PlayAnimation("MediumSegment");
+                    segSprite.PlayAnimation("MediumSegment");
                 }
                 else
                 {
-                    num = 6f;
+                    segSize = 6f;
                     segLength = 5f;
-                    tHSprite2.PlayAnimation("SmallSegment");
+                    segSprite.PlayAnimation("SmallSegment");
                 }
-                tHSprite2.SetPaused(true);
+                segSprite.SetPaused(true);
                 // Simulation steps scale with segment size, for example ceil(10 / 1.5) = 7 for
                 // large, ceil(8 / 1.5) = 6 for medium and ceil(6 / 1.5) = 4 for small segments.
-                int bodySegSimulationSize = (int)Math.Ceiling(num / 1.5f);
-                THSkyDroneBodySegHolder tHSkyDroneBodySegHolder2 = new THSkyDroneBodySegHolder(tHSprite2);
-                tHSkyDroneBodySegHolder2.Initialize(tHSkyDroneBodySegHolder, mPosition, segLength, bodySegSimulationSize);
-                tHSkyDroneBodySegHolder = tHSkyDroneBodySegHolder2;
-                mBodySegs.Add(tHSkyDroneBodySegHolder2);
+                int bodySegSimulationSize = (int)Math.Ceiling(segSize / 1.5f);
+                THSkyDroneBodySegHolder bodySeg = new THSkyDroneBodySegHolder(segSprite);
+                bodySeg.Initialize(previousSeg, mPosition, segLength, bodySegSimulationSize);
+                previousSeg = bodySeg;
+                mBodySegs.Add(bodySeg);
             }
             // Patrol must be entered before the warm-up updates, since UpdateInternal dispatches
             // on mState and mMaxSpeed.
             EnterPatrol(60f);
             // Pre-simulates 120 frames so the body chain has settled behind the head before the
             // first frame is drawn.
-            int num2 = segmentSimulationSize * 15;
-            for (int j = 0; j < num2; j++)
+            int warmUpFrames = segmentSimulationSize * 15;
+            for (int j = 0; j < warmUpFrames; j++)
             {
                 UpdateInternal(1f);
             }
@@ -371,23 +371,23 @@ namespace WelveRex
         /// </summary>
         private void ComputeNextAttack()
         {
-            bool num = mLeftMissilePod.IsDyingOrDead() && mRightMissilePod.IsDyingOrDead();
-            bool flag = mLeftTurbine.IsDyingOrDead() && mRightTurbine.IsDyingOrDead();
+            bool podsDestroyed = mLeftMissilePod.IsDyingOrDead() && mRightMissilePod.IsDyingOrDead();
+            bool turbinesDestroyed = mLeftTurbine.IsDyingOrDead() && mRightTurbine.IsDyingOrDead();
             // Freezes the un-bobbed target at the current spot and zeroes acceleration. The drone
             // then hovers in place during the attack, using the fixed-speed branch in
             // UpdateInternal.
             mGeneralTargetPosition = mPosition - mWaveOffset;
             mAcceleration = 0f;
             mVelocity = Vector2.Zero;
-            if (num && flag)
+            if (podsDestroyed && turbinesDestroyed)
             {
                 BeginCharge();
             }
-            else if (num)
+            else if (podsDestroyed)
             {
                 LoadFlamethrower();
             }
-            else if (flag)
+            else if (turbinesDestroyed)
             {
                 LoadMissiles();
             }
@@ -492,22 +492,22 @@ namespace WelveRex
             {
                 // The volley index selects the pod's attachment point, so each missile in the
                 // volley leaves a different tube.
-                Vector2 attachmentPoint = mLeftMissilePod.GetSprite().GetAttachmentPoint(index);
-                THTrackingBomb tHTrackingBomb = (THTrackingBomb)DalviLin.GetGameplay().GetNPCFactory().Create(mContent, null, "TrackingBomb", attachmentPoint);
-                THSprite tHSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-                tHTrackingBomb.SetSprite(tHSprite);
-                tHTrackingBomb.Launch(mLeftMissilePod, index);
-                DalviLin.GetGameplay().GetCurrentRoom().AddNPC(tHTrackingBomb);
+                Vector2 leftAttachmentPoint = mLeftMissilePod.GetSprite().GetAttachmentPoint(index);
+                THTrackingBomb leftBomb = (THTrackingBomb)DalviLin.GetGameplay().GetNPCFactory().Create(mContent, null, "TrackingBomb", leftAttachmentPoint);
+                THSprite leftBombSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+                leftBomb.SetSprite(leftBombSprite);
+                leftBomb.Launch(mLeftMissilePod, index);
+                DalviLin.GetGameplay().GetCurrentRoom().AddNPC(leftBomb);
                 play = true;
             }
             if (!mRightMissilePod.IsDyingOrDead())
             {
-                Vector2 attachmentPoint2 = mRightMissilePod.GetSprite().GetAttachmentPoint(index);
-                THTrackingBomb tHTrackingBomb2 = (THTrackingBomb)DalviLin.GetGameplay().GetNPCFactory().Create(mContent, null, "TrackingBomb", attachmentPoint2);
-                THSprite tHSprite2 = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-                tHTrackingBomb2.SetSprite(tHSprite2);
-                tHTrackingBomb2.Launch(mRightMissilePod, index);
-                DalviLin.GetGameplay().GetCurrentRoom().AddNPC(tHTrackingBomb2);
+                Vector2 rightAttachmentPoint = mRightMissilePod.GetSprite().GetAttachmentPoint(index);
+                THTrackingBomb rightBomb = (THTrackingBomb)DalviLin.GetGameplay().GetNPCFactory().Create(mContent, null, "TrackingBomb", rightAttachmentPoint);
+                THSprite rightBombSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+                rightBomb.SetSprite(rightBombSprite);
+                rightBomb.Launch(mRightMissilePod, index);
+                DalviLin.GetGameplay().GetCurrentRoom().AddNPC(rightBomb);
                 play = true;
             }
             if (play)
@@ -536,11 +536,11 @@ namespace WelveRex
             mVelocity = Vector2.Zero;
             mElectricalBuzzSound.Play();
             mElectricalBuzzSound.Resume();
-            THSprite tHSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
-            tHSprite.PlayAnimation("ElectricArc");
+            THSprite arcSprite = new THSprite(mSprite.GetSpriteData(), mSprite.GetTexture());
+            arcSprite.PlayAnimation("ElectricArc");
             // The arc sprite is attached to the head at slot 0. The melee weapon is re-enabled
             // together with it.
-            mSprite.AttachSprite(tHSprite, 0);
+            mSprite.AttachSprite(arcSprite, 0);
             mMeleeWeapon = mElectricArcWeapon;
         }
 
@@ -620,25 +620,25 @@ namespace WelveRex
                 mRightFlameSpawner.SetEmissionScale(0f);
                 DalviLin.GetGameplay().GetEffectsManager().GetParticleManager().RemoveSpawner(mRightFlameSpawner);
             }
-            bool flag = false;
+            bool turbinesDestroyed = false;
             if (mLeftTurbine.IsDyingOrDead() && mRightTurbine.IsDyingOrDead())
             {
-                flag = true;
+                turbinesDestroyed = true;
                 // Once both turbines or both pods are gone, their base segment switches to the
                 // plain large segment art.
                 mBodySegs[2].GetSprite().PlayAnimation("LargeSegment", false);
                 mFlameThrowerSound.Stop();
                 mFlameThrowerSound.Dispose();
             }
-            bool flag2 = false;
+            bool podsDestroyed = false;
             if (mLeftMissilePod.IsDyingOrDead() && mRightMissilePod.IsDyingOrDead())
             {
-                flag2 = true;
+                podsDestroyed = true;
                 mBodySegs[1].GetSprite().PlayAnimation("LargeSegment", false);
             }
             // Losing the last of the four parts starts the charge at once, whatever state the
             // drone was in.
-            if (flag && flag2)
+            if (turbinesDestroyed && podsDestroyed)
             {
                 BeginCharge();
             }
@@ -693,21 +693,21 @@ namespace WelveRex
                             {
                                 // The modulo wraps the last vertex back to index 0, so the path is
                                 // patrolled as a loop.
-                                int num = (mCurrentVertexIndex + 1) % mCurrentPathObject.mVertices.Length;
-                                Vector2 value = mCurrentPathObject.mVertices[num] - mGeneralTargetPosition;
-                                float num2 = value.Length();
+                                int nextVertexIndex = (mCurrentVertexIndex + 1) % mCurrentPathObject.mVertices.Length;
+                                Vector2 toNextVertex = mCurrentPathObject.mVertices[nextVertexIndex] - mGeneralTargetPosition;
+                                float distance = toNextVertex.Length();
                                 // 1.5 equals the patrol speed per frame; inside that distance the
                                 // vertex counts as reached and the previous direction is kept.
-                                if (num2 <= 1.5f)
+                                if (distance <= 1.5f)
                                 {
-                                    mCurrentVertexIndex = num;
+                                    mCurrentVertexIndex = nextVertexIndex;
                                 }
                                 else
                                 {
-                                    mCurrentDirection = value / num2;
+                                    mCurrentDirection = toNextVertex / distance;
                                 }
-                                Vector2 value2 = mCurrentDirection * 1.5f;
-                                mGeneralTargetPosition += value2 * elapsedFrames;
+                                Vector2 patrolVelocity = mCurrentDirection * 1.5f;
+                                mGeneralTargetPosition += patrolVelocity * elapsedFrames;
                                 targetPosition = mGeneralTargetPosition + mWaveOffset;
                                 // Any known target turns patrol into aggro. The target is set by
                                 // the vision check below or by TakeDamage.
@@ -727,11 +727,11 @@ namespace WelveRex
                                 // sin(0..pi), which goes 0, then 1, then back to 0. The X offset
                                 // therefore swings -48, +48, -48, for example +48 at tick 60. The
                                 // hover height is 80 px above the enemy.
-                                float num3 = mStrafeTicks % 120f;
-                                num3 /= 120f;
-                                num3 *= (float)Math.PI;
-                                num3 = (float)Math.Sin(num3);
-                                mGeneralTargetPosition.X += MathHelper.Lerp(-48f, 48f, num3);
+                                float strafePhase = mStrafeTicks % 120f;
+                                strafePhase /= 120f;
+                                strafePhase *= (float)Math.PI;
+                                strafePhase = (float)Math.Sin(strafePhase);
+                                mGeneralTargetPosition.X += MathHelper.Lerp(-48f, 48f, strafePhase);
                                 targetPosition = mGeneralTargetPosition + mWaveOffset;
                                 mCooldownFrames -= elapsedFrames;
                                 if (mCooldownFrames <= 0f)
@@ -744,7 +744,7 @@ namespace WelveRex
                                     {
                                         break;
                                     }
-                                    bool flag = false;
+                                    bool facingEnemy = false;
                                     // The drone attacks only when both the head and the turbine
                                     // segment face the enemy, so flames and pods point at the
                                     // player.
@@ -752,14 +752,14 @@ namespace WelveRex
                                     {
                                         if (mSprite.GetFacing() == THFacingDirs.Left && mBodySegs[2].GetSprite().GetFacing() == THFacingDirs.Left)
                                         {
-                                            flag = true;
+                                            facingEnemy = true;
                                         }
                                     }
                                     else if (mSprite.GetFacing() == THFacingDirs.Right && mBodySegs[2].GetSprite().GetFacing() == THFacingDirs.Right)
                                     {
-                                        flag = true;
+                                        facingEnemy = true;
                                     }
-                                    if (flag)
+                                    if (facingEnemy)
                                     {
                                         ComputeNextAttack();
                                     }
@@ -868,17 +868,16 @@ namespace WelveRex
                         }
                         if (v != Vector2.Zero)
                         {
-                            Vector2 value3 = v;
-                            value3.Normalize();
-                            Vector2 value4 = value3 * mAcceleration * elapsedFrames;
-                            mVelocity += value4;
+                            Vector2 direction = v;
+                            direction.Normalize();
+                            Vector2 steering = direction * mAcceleration * elapsedFrames;
+                            mVelocity += steering;
                             // Caps the speed at mMaxSpeed while keeping the direction; a zero
                             // velocity is skipped because it cannot be normalized.
-                            float num4 = MathHelper.Min(mMaxSpeed, mVelocity.Length());
-                            if (num4 != 0f)
+                            float speed = MathHelper.Min(mMaxSpeed, mVelocity.Length());
+                            if (speed != 0f)
                             {
-                                Vector2 value5 = Vector2.Normalize(mVelocity);
-                                mVelocity = value5 * num4;
+                                mVelocity = Vector2.Normalize(mVelocity) * speed;
                             }
                         }
                         else
@@ -898,9 +897,9 @@ namespace WelveRex
                     }
                     else if (v != Vector2.Zero)
                     {
-                        Vector2 value6 = v;
-                        value6.Normalize();
-                        mVelocity = value6 * 1.5f;
+                        Vector2 direction = v;
+                        direction.Normalize();
+                        mVelocity = direction * 1.5f;
                     }
                     else
                     {
@@ -923,28 +922,28 @@ namespace WelveRex
                 {
                     mBodySegs[j].UpdateAngle();
                 }
-                THSprite sprite = mBodySegs[2].GetSprite();
-                mLeftTurbine.GetSprite().SetFacing(sprite.GetFacing());
-                mRightTurbine.GetSprite().SetFacing(sprite.GetFacing());
-                Vector2 a = sprite.GetAttachmentPoint("LeftTurbine");
-                Vector2 b = sprite.GetAttachmentPoint("RightTurbine");
-                Vector2 attachmentOffset = mLeftTurbine.GetSprite().GetAttachmentOffset("LeftTurbine");
-                Vector2 attachmentOffset2 = default(Vector2);
+                THSprite turbineBaseSprite = mBodySegs[2].GetSprite();
+                mLeftTurbine.GetSprite().SetFacing(turbineBaseSprite.GetFacing());
+                mRightTurbine.GetSprite().SetFacing(turbineBaseSprite.GetFacing());
+                Vector2 leftTurbinePoint = turbineBaseSprite.GetAttachmentPoint("LeftTurbine");
+                Vector2 rightTurbinePoint = turbineBaseSprite.GetAttachmentPoint("RightTurbine");
+                Vector2 leftTurbineOffset = mLeftTurbine.GetSprite().GetAttachmentOffset("LeftTurbine");
+                Vector2 rightTurbineOffset = default(Vector2);
                 // On a horizontal flip the left and right attachment points swap. Only the left
                 // turbine has an offset, so the offset moves to the right side with the swap.
-                if (sprite.GetFlip() == SpriteEffects.FlipHorizontally)
+                if (turbineBaseSprite.GetFlip() == SpriteEffects.FlipHorizontally)
                 {
-                    THUtil.Swap(ref a, ref b);
-                    THUtil.Swap(ref attachmentOffset, ref attachmentOffset2);
+                    THUtil.Swap(ref leftTurbinePoint, ref rightTurbinePoint);
+                    THUtil.Swap(ref leftTurbineOffset, ref rightTurbineOffset);
                 }
-                mLeftTurbine.SetPosition(a - attachmentOffset);
-                mRightTurbine.SetPosition(b - attachmentOffset2);
-                THSprite sprite2 = mBodySegs[1].GetSprite();
-                Vector2 attachmentPoint = sprite2.GetAttachmentPoint("LeftPod");
-                Vector2 attachmentPoint2 = sprite2.GetAttachmentPoint("RightPod");
-                if (sprite2.GetFlip() == SpriteEffects.FlipHorizontally)
+                mLeftTurbine.SetPosition(leftTurbinePoint - leftTurbineOffset);
+                mRightTurbine.SetPosition(rightTurbinePoint - rightTurbineOffset);
+                THSprite podBaseSprite = mBodySegs[1].GetSprite();
+                Vector2 leftPodPoint = podBaseSprite.GetAttachmentPoint("LeftPod");
+                Vector2 rightPodPoint = podBaseSprite.GetAttachmentPoint("RightPod");
+                if (podBaseSprite.GetFlip() == SpriteEffects.FlipHorizontally)
                 {
-                    THUtil.Swap(ref attachmentPoint, ref attachmentPoint2);
+                    THUtil.Swap(ref leftPodPoint, ref rightPodPoint);
                     // On a flip the pods also swap sprites, so the "Left" and "Right" animations
                     // stay on the correct screen side.
                     mLeftMissilePod.SetSprite(mRightMissilePodSprite);
@@ -955,23 +954,23 @@ namespace WelveRex
                     mLeftMissilePod.SetSprite(mLeftMissilePodSprite);
                     mRightMissilePod.SetSprite(mRightMissilePodSprite);
                 }
-                mLeftMissilePod.GetSprite().SetFacing(sprite2.GetFacing());
-                mRightMissilePod.GetSprite().SetFacing(sprite2.GetFacing());
-                mLeftMissilePod.SetPosition(attachmentPoint);
-                mRightMissilePod.SetPosition(attachmentPoint2);
+                mLeftMissilePod.GetSprite().SetFacing(podBaseSprite.GetFacing());
+                mRightMissilePod.GetSprite().SetFacing(podBaseSprite.GetFacing());
+                mLeftMissilePod.SetPosition(leftPodPoint);
+                mRightMissilePod.SetPosition(rightPodPoint);
                 mLeftMissilePodSprite.Update(elapsedFrames);
                 mRightMissilePodSprite.Update(elapsedFrames);
-                THCharacter tHCharacter = GetTargetEnemy();
+                THCharacter target = GetTargetEnemy();
                 mEnemyVisible = false;
-                if (tHCharacter != null && tHCharacter.IsAlive())
+                if (target != null && target.IsAlive())
                 {
-                    THCollidable worldHurtBounds = tHCharacter.GetWorldHurtBounds();
+                    THCollidable worldHurtBounds = target.GetWorldHurtBounds();
                     // The facing becomes a view angle (pi when facing left, 0 when facing right).
                     // The cone is 100 degrees wide and 220 px long. mEnemyVisible is cleared first
                     // so that it reflects only this frame.
                     if (THAIComponent.IsEnemyInRangeAndFOV(worldHurtBounds, mPosition, (mFacing == THFacingDirs.Left) ? ((float)Math.PI) : 0f, 220f, MathHelper.ToRadians(100f), out float _))
                     {
-                        mTargetEnemy = tHCharacter;
+                        mTargetEnemy = target;
                         mLastKnownEnemyPosition = worldHurtBounds.mCenter;
                         mEnemyVisible = true;
                     }
@@ -1007,9 +1006,9 @@ namespace WelveRex
                     // Layering from back to front: tail segments from 14 down to 2 and the head,
                     // then the right pod, segment 1, the left pod, both turbines, and finally
                     // segment 0 and the head on top.
-                    for (int num = mBodySegs.Count - 1; num >= 2; num--)
+                    for (int segIndex = mBodySegs.Count - 1; segIndex >= 2; segIndex--)
                     {
-                        mBodySegs[num].Draw(spriteBatch);
+                        mBodySegs[segIndex].Draw(spriteBatch);
                     }
                     mSprite.Draw(spriteBatch);
                     pass.Apply();
@@ -1019,7 +1018,7 @@ namespace WelveRex
                 mRightMissilePod.CustomDraw(spriteBatch, camera, effect);
                 BeginNPCDraw(effect);
                 spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                foreach (EffectPass pass2 in effect.CurrentTechnique.Passes)
+                foreach (EffectPass pass in effect.CurrentTechnique.Passes)
                 {
                     mBodySegs[1].Draw(spriteBatch);
                 }
@@ -1030,14 +1029,14 @@ namespace WelveRex
                 mLeftTurbine.CustomDraw(spriteBatch, camera, effect);
                 BeginNPCDraw(effect);
                 spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                foreach (EffectPass pass3 in effect.CurrentTechnique.Passes)
+                foreach (EffectPass pass in effect.CurrentTechnique.Passes)
                 {
-                    for (int num2 = 0; num2 >= 0; num2--)
+                    for (int segIndex = 0; segIndex >= 0; segIndex--)
                     {
-                        mBodySegs[num2].Draw(spriteBatch);
+                        mBodySegs[segIndex].Draw(spriteBatch);
                     }
                     mSprite.Draw(spriteBatch);
-                    pass3.Apply();
+                    pass.Apply();
                 }
                 spriteBatch.End();
                 EndNPCDraw();

@@ -111,12 +111,12 @@ namespace WelveRex
 			this.mBreachBombExplode.Play();
 			// Half the view diagonal approximates the radius of the visible area.
 			RectangleF floatBounds = DalviLin.GetGameplay().GetCamera().GetFloatBounds();
-			float num = floatBounds.Size.Length() * 0.5f;
-			float num2 = (floatBounds.Center - THEndingState.BREACH_BOMB_CENTER).Length();
+			float halfDiagonal = floatBounds.Size.Length() * 0.5f;
+			float bombDistance = (floatBounds.Center - THEndingState.BREACH_BOMB_CENTER).Length();
 			// If the bomb is within one view diagonal of the camera centre, the shockwave starts
 			// at once with a small radius. Otherwise it starts just short of the view edge, so
 			// little time passes before the wave comes into sight.
-			if (num2 < num * 2f)
+			if (bombDistance < halfDiagonal * 2f)
 			{
 				this.mBlastRadius = 16f;
 				this.mBreachBombShockwaveSound.Play();
@@ -125,7 +125,7 @@ namespace WelveRex
 			}
 			else
 			{
-				this.mBlastRadius = num2 - num;
+				this.mBlastRadius = bombDistance - halfDiagonal;
 				this.mSubState = THEndingState.THEndingSubState.BREACH_BOMB_EXPLODE;
 			}
 			// Stopping the song and clearing the escape flag follows the countdown change above,
@@ -143,12 +143,12 @@ namespace WelveRex
 			{
 				DalviLin.mGame.GetTrophyManager().Unlock(THTrophies.Speedrunner);
 			}
-			settingsData.mLastEffectiveTimeFrames = (double)currentSave.mEffectiveFrames;
+			settingsData.mLastEffectiveTimeFrames = currentSave.mEffectiveFrames;
 			// A best time of zero stands for no record yet, so the first finish always becomes the
 			// best.
-			if (settingsData.mBestEffectiveTimeFrames == 0.0 || (double)currentSave.mEffectiveFrames < settingsData.mBestEffectiveTimeFrames)
+			if (settingsData.mBestEffectiveTimeFrames == 0.0 || currentSave.mEffectiveFrames < settingsData.mBestEffectiveTimeFrames)
 			{
-				settingsData.mBestEffectiveTimeFrames = (double)currentSave.mEffectiveFrames;
+				settingsData.mBestEffectiveTimeFrames = currentSave.mEffectiveFrames;
 			}
 			DalviLin.mGame.GetSaveManager().SaveObject(settingsData, "Settings.xml");
 			// Pacifist is unlocked only when none of the seven listed bosses is marked completed.
@@ -172,13 +172,13 @@ namespace WelveRex
 			DalviLin.GetGameplay().GetDrone().SetVisible(false);
 			DalviLin.GetGameplay().SetHero(this.mIndra);
 			DalviLin.GetGameplay().GetCamera().Follow(this.mIndra.GetSprite());
-			string text = "DamagedEscapeShaft";
+			string roomName = "DamagedEscapeShaft";
 			// The hero is placed where the sleeping NPC stands, and the NPC sprite is hidden so
 			// only one body shows.
-			THNPC tHNPC = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, this.mIndra, text).GetNPC("IndraSleeping");
-			tHNPC.GetSprite().SetVisible(false);
+			THNPC sleepingIndra = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, this.mIndra, roomName).GetNPC("IndraSleeping");
+			sleepingIndra.GetSprite().SetVisible(false);
 			this.mIndra.GetSprite().PlayAnimation("Dead", true);
-			this.mIndra.SetPosition(tHNPC.GetPosition());
+			this.mIndra.SetPosition(sleepingIndra.GetPosition());
 			this.mIndra.SetFacing(THFacingDirs.Left);
 			this.mFrameCount = 0f;
 			this.mSubState = THEndingState.THEndingSubState.PAUSE1;
@@ -220,18 +220,18 @@ namespace WelveRex
 			this.mRumbleSound.Stop();
 			DalviLin.mGraphics.SetBreachBombRadius(0f);
 			THWorldLayer currentWorldLayer = DalviLin.GetGameplay().GetCurrentWorldLayer();
-			string text = "MeridianPortal";
-			THRoom tHRoom = null;
-			if (DalviLin.GetGameplay().GetCurrentRoom().GetName() != text)
+			string roomName = "MeridianPortal";
+			THRoom portalRoom = null;
+			if (DalviLin.GetGameplay().GetCurrentRoom().GetName() != roomName)
 			{
-				tHRoom = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, DalviLin.GetGameplay().GetHero(), text);
+				portalRoom = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, DalviLin.GetGameplay().GetHero(), roomName);
 			}
 			else
 			{
-				tHRoom = DalviLin.GetGameplay().GetCurrentRoom();
+				portalRoom = DalviLin.GetGameplay().GetCurrentRoom();
 			}
-			THNPC tHNPC = tHRoom.GetNPC("Nuke");
-			DalviLin.GetGameplay().GetHero().SetPosition(tHNPC.GetPosition());
+			THNPC nuke = portalRoom.GetNPC("Nuke");
+			DalviLin.GetGameplay().GetHero().SetPosition(nuke.GetPosition());
 			THSwitchSaveData switchData = DalviLin.mGame.GetCurrentSave().GetSwitchData("MeridianEscapePower");
 			// Each switch is turned off only if the save has data for it.
 			if (switchData != null)
@@ -272,11 +272,11 @@ namespace WelveRex
 				// The wave is counted as past the screen only once its radius, less a 384-pixel
 				// core, is beyond the far corner of the view, that is the centre distance plus
 				// half the diagonal.
-				float f = this.mBlastRadius - 384f;
+				float radiusPastCore = this.mBlastRadius - 384f;
 				RectangleF cameraBounds = DalviLin.GetGameplay().GetCamera().GetFloatBounds();
 				float halfDiagonal = cameraBounds.Size.Length() * 0.5f;
-				float num = (cameraBounds.Center - THEndingState.BREACH_BOMB_CENTER).Length();
-				if (f > num + halfDiagonal)
+				float bombDistance = (cameraBounds.Center - THEndingState.BREACH_BOMB_CENTER).Length();
+				if (radiusPastCore > bombDistance + halfDiagonal)
 				{
 					if (currentSave.IsCompleted("Safety"))
 					{
@@ -345,17 +345,17 @@ namespace WelveRex
 				break;
 			case THEndingState.THEndingSubState.FADE_OUT1:
 			{
-				float num2 = DalviLin.mGraphics.GetScreenBrightness();
-				num2 -= elapsedFrames / 180f;
-				if (num2 <= 0f)
+				float brightness = DalviLin.mGraphics.GetScreenBrightness();
+				brightness -= elapsedFrames / 180f;
+				if (brightness <= 0f)
 				{
 					this.mBlackFadeAmount = 0f;
-					num2 = 0f;
+					brightness = 0f;
 					this.mFrameCount = 0f;
 					THWorldLayer currentWorldLayer = DalviLin.GetGameplay().GetCurrentWorldLayer();
 					string levelName = "DrushkaRoomEnding";
-					THRoom tHRoom = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, this.mIndra, levelName);
-					System.Collections.Generic.List<THGenericRegion> genericRegionsMatching = tHRoom.GetGenericRegionsMatching("DrushkaRoomSpawnPoint");
+					THRoom room = DalviLin.GetGameplay().LoadRoom(currentWorldLayer, this.mIndra, levelName);
+					System.Collections.Generic.List<THGenericRegion> genericRegionsMatching = room.GetGenericRegionsMatching("DrushkaRoomSpawnPoint");
 					// Relies on the room having at least one region named DrushkaRoomSpawnPoint;
 					// the hero stands at the bottom centre of the first.
 					this.mIndra.SetPosition(genericRegionsMatching[0].GetBounds().CreateBoundingRect().GetBottomCenter());
@@ -363,7 +363,7 @@ namespace WelveRex
 					DalviLin.GetGameplay().GetCamera().Follow(this.mIndra.GetSprite());
 					this.mSubState = THEndingState.THEndingSubState.PAUSE3;
 				}
-				DalviLin.mGraphics.SetScreenBrightness(num2);
+				DalviLin.mGraphics.SetScreenBrightness(brightness);
 				break;
 			}
 			case THEndingState.THEndingSubState.PAUSE3:
@@ -377,13 +377,13 @@ namespace WelveRex
 				break;
 			case THEndingState.THEndingSubState.WAIT_FOR_CUTSCENE3_TO_FINISH:
 			{
-				float num3 = DalviLin.mGraphics.GetScreenBrightness();
-				num3 += elapsedFrames / 180f;
-				if ((double)num3 > 1.0)
+				float brightness = DalviLin.mGraphics.GetScreenBrightness();
+				brightness += elapsedFrames / 180f;
+				if (brightness > 1f)
 				{
-					num3 = 1f;
+					brightness = 1f;
 				}
-				DalviLin.mGraphics.SetScreenBrightness(num3);
+				DalviLin.mGraphics.SetScreenBrightness(brightness);
 				if (this.mCutscene.IsFinished())
 				{
 					this.mSubState = THEndingState.THEndingSubState.FADE_OUT2;
@@ -392,14 +392,14 @@ namespace WelveRex
 			}
 			case THEndingState.THEndingSubState.FADE_OUT2:
 			{
-				float num4 = DalviLin.mGraphics.GetScreenBrightness();
-				num4 -= elapsedFrames / 180f;
-				if (num4 <= 0f)
+				float brightness = DalviLin.mGraphics.GetScreenBrightness();
+				brightness -= elapsedFrames / 180f;
+				if (brightness <= 0f)
 				{
-					num4 = 0f;
+					brightness = 0f;
 					this.mSubState = THEndingState.THEndingSubState.LOAD_NEXT;
 				}
-				DalviLin.mGraphics.SetScreenBrightness(num4);
+				DalviLin.mGraphics.SetScreenBrightness(brightness);
 				break;
 			}
 			case THEndingState.THEndingSubState.LOAD_NEXT:
@@ -419,8 +419,8 @@ namespace WelveRex
 				}
 				else if (!DalviLin.mGame.GetUIStateManager().ContainsStateOfType(typeof(THCreditsState)))
 				{
-					DalviLinState state2 = new THCreditsState(DalviLin.mGraphics.GetDeviceManager(), DalviLin.mGame.mContent, DalviLin.mGame.GetCurrentSave());
-					DalviLin.mGame.AddUIState(state2);
+					DalviLinState state = new THCreditsState(DalviLin.mGraphics.GetDeviceManager(), DalviLin.mGame.mContent, DalviLin.mGame.GetCurrentSave());
+					DalviLin.mGame.AddUIState(state);
 				}
 				else
 				{

@@ -33,35 +33,35 @@ namespace WelveRex
 		public THSpriteLight(ContentManager content, THNPCData npcData, THMapObject mapObject, Microsoft.Xna.Framework.Vector2 position)
 			: base(content, npcData, position, mapObject)
 		{
-			string text = mapObject.GetProperty("Shape");
+			string shapeName = mapObject.GetProperty("Shape");
 			// Throws if the Shape property is missing or names no THSpriteLightShape value;
 			// parsing ignores case.
-			THSpriteLightShape tHSpriteLightShape = (THSpriteLightShape)Enum.Parse(typeof(THSpriteLightShape), text, true);
+			THSpriteLightShape shape = (THSpriteLightShape)Enum.Parse(typeof(THSpriteLightShape), shapeName, true);
 			this.mLightBounds = mapObject.GetBounds();
 
-			Vector2 vector2 = position;
-			Vector2 vector3 = position;
-			switch (tHSpriteLightShape)
+			Vector2 bulbPosition = position;
+			Vector2 lightPosition = position;
+			switch (shape)
 			{
 				case THSpriteLightShape.CONE:
-					vector2 = mapObject.GetBounds().GetTopCenter();
-					vector3 = vector2;
+					bulbPosition = mapObject.GetBounds().GetTopCenter();
+					lightPosition = bulbPosition;
 					break;
 				case THSpriteLightShape.RADIUS:
-					vector2 = mapObject.GetBounds().Center;
+					bulbPosition = mapObject.GetBounds().Center;
 					// Snaps the centre down to the 16-pixel tile grid, then shifts half a tile
 					// right: a centre of (37, 50) becomes (32, 48), then (40, 48).
-					vector2 = ((vector2 / 16f).ToPoint()).ToVector2() * 16f;
-					vector2.X += 8f;
-					vector3 = mapObject.GetBounds().Center;
+					bulbPosition = ((bulbPosition / 16f).ToPoint()).ToVector2() * 16f;
+					bulbPosition.X += 8f;
+					lightPosition = mapObject.GetBounds().Center;
 					break;
 			}
-			SetPosition(vector2);
+			SetPosition(bulbPosition);
 
-			string text2 = mapObject.GetProperty("BulbAnimation");
-			if (text2 != null)
+			string bulbAnimation = mapObject.GetProperty("BulbAnimation");
+			if (bulbAnimation != null)
 			{
-				mSprite.PlayAnimation(text2, true);
+				mSprite.PlayAnimation(bulbAnimation, true);
 			}
 			else
 			{
@@ -72,39 +72,39 @@ namespace WelveRex
 
 			mLightTextureSprite = new THSprite(mSpriteAsTHSprite.GetSpriteData(), mSpriteAsTHSprite.GetTexture());
 
-			string text3 = mapObject.GetProperty("LightAnimation");
-			mLightSprite.PlayAnimation(text3, true);
-			string text4 = mapObject.GetProperty("LightTextureAnimation");
-			mLightTextureSprite.PlayAnimation(text4, true);
-			RectangleF rectangleF = (RectangleF)this.mLightSprite.GetCurrentFrame().GetSourceRect();
+			string lightAnimation = mapObject.GetProperty("LightAnimation");
+			mLightSprite.PlayAnimation(lightAnimation, true);
+			string lightTextureAnimation = mapObject.GetProperty("LightTextureAnimation");
+			mLightTextureSprite.PlayAnimation(lightTextureAnimation, true);
+			RectangleF lightFrameRect = (RectangleF)this.mLightSprite.GetCurrentFrame().GetSourceRect();
 
 			// Scale that stretches one light frame over the map object's bounds, e.g. 64x32 bounds
 			// over a 32x32 frame gives (2, 1).
-			Vector2 vector4 = new Vector2(this.mLightBounds.Width / rectangleF.Width, this.mLightBounds.Height / rectangleF.Height);
-			this.mLightSprite.SetPosition(vector3);
-			this.mLightSprite.SetScale(vector4);
-			this.mLightTextureSprite.SetPosition(vector3);
-			this.mLightTextureSprite.SetScale(vector4);
-			string text5 = mapObject.GetProperty("Intensity");
-			if (text5 != null)
+			Vector2 lightScale = new Vector2(this.mLightBounds.Width / lightFrameRect.Width, this.mLightBounds.Height / lightFrameRect.Height);
+			this.mLightSprite.SetPosition(lightPosition);
+			this.mLightSprite.SetScale(lightScale);
+			this.mLightTextureSprite.SetPosition(lightPosition);
+			this.mLightTextureSprite.SetScale(lightScale);
+			string intensityProperty = mapObject.GetProperty("Intensity");
+			if (intensityProperty != null)
 			{
-				this.mIntensity = float.Parse(text5, CultureInfo.InvariantCulture.NumberFormat);
+				this.mIntensity = float.Parse(intensityProperty, CultureInfo.InvariantCulture.NumberFormat);
 			}
-			string text6 = mapObject.GetProperty("Color");
-			if (text6 != null)
+			string colorProperty = mapObject.GetProperty("Color");
+			if (colorProperty != null)
 			{
-				this.mColor = THUtil.HTMLToColor(text6);
+				this.mColor = THUtil.HTMLToColor(colorProperty);
 			}
 			this.mSprite.SetTint(this.mColor);
-			string text7 = mapObject.GetProperty("LightGlowIntensity");
-			if (text7 != null)
+			string glowIntensityProperty = mapObject.GetProperty("LightGlowIntensity");
+			if (glowIntensityProperty != null)
 			{
-				this.mLightGlowIntensity = float.Parse(text7, CultureInfo.InvariantCulture.NumberFormat);
+				this.mLightGlowIntensity = float.Parse(glowIntensityProperty, CultureInfo.InvariantCulture.NumberFormat);
 			}
-			string text8 = mapObject.GetProperty("LightGlowColor");
-			if (text8 != null)
+			string glowColorProperty = mapObject.GetProperty("LightGlowColor");
+			if (glowColorProperty != null)
 			{
-				this.mLightGlowColor = THUtil.HTMLToColor(text8);
+				this.mLightGlowColor = THUtil.HTMLToColor(glowColorProperty);
 			}
 			this.UpdateLightIntensity();
 		}
@@ -123,18 +123,18 @@ namespace WelveRex
 			// Fade fraction 0..1. Below 1 it is stepped into fifths by ceiling, so the light
 			// brightens in five visible steps: 13 of 60 ticks gives 0.217, times 5 is 1.08,
 			// ceiling 2, so 0.4.
-			float num = this.mFadeTicks / LIGHT_FADE_TICKS;
-			if (num < 1f)
+			float fadeFraction = this.mFadeTicks / LIGHT_FADE_TICKS;
+			if (fadeFraction < 1f)
 			{
-				float num2 = 5f;
-				num *= num2;
-				num = (float)Math.Ceiling((double)num);
-				num /= num2;
+				float stepCount = 5f;
+				fadeFraction *= stepCount;
+				fadeFraction = (float)Math.Ceiling(fadeFraction);
+				fadeFraction /= stepCount;
 			}
 			// The light sprite gets half the configured intensity; the glow sprite below gets the
 			// full glow intensity. Both scale with the stepped fade fraction.
-			this.mLightSprite.SetTint(this.mColor * (this.mIntensity * 0.5f * num));
-			this.mLightTextureSprite.SetTint(this.mLightGlowColor * this.mLightGlowIntensity * num);
+			this.mLightSprite.SetTint(this.mColor * (this.mIntensity * 0.5f * fadeFraction));
+			this.mLightTextureSprite.SetTint(this.mLightGlowColor * this.mLightGlowIntensity * fadeFraction);
 		}
 
 		/// <summary>

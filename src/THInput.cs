@@ -110,9 +110,9 @@ namespace WelveRex
 			this.mKeyToText = new Dictionary<Keys, string>();
 			// Every Keys value first gets its enum name as a label, then short labels override
 			// some of them. Any key not overridden still has a label.
-			foreach (object obj in Enum.GetValues(typeof(Keys)))
+			foreach (object enumValue in Enum.GetValues(typeof(Keys)))
             {
-				Keys key = (Keys)((int)obj);
+				Keys key = (Keys)((int)enumValue);
 				this.mKeyToText[key] = key.ToString();
             }
 			this.mKeyToText[Keys.CapsLock] = "CapsL";
@@ -339,18 +339,18 @@ namespace WelveRex
 		internal void LoadButtonSettings(THSettingsData settings)
 		{
 			this.mActionToButton = new Dictionary<THInputActions, THButtons>();
-			foreach (THButtonMapping thbuttonMapping in settings.mButtonMappings)
+			foreach (THButtonMapping buttonMapping in settings.mButtonMappings)
             {
-				this.MapButtonAction(thbuttonMapping.mButton, thbuttonMapping.mAction);
+				this.MapButtonAction(buttonMapping.mButton, buttonMapping.mAction);
             }
 		}
 
 		internal void LoadKeySettings(THSettingsData settings)
 		{
 			this.mActionToKey = new Dictionary<THInputActions, Keys>();
-			foreach (THKeyMapping thKeyMapping in settings.mKeyMappings)
+			foreach (THKeyMapping keyMapping in settings.mKeyMappings)
             {
-				this.MapKeyAction(thKeyMapping.mKey, thKeyMapping.mAction);
+				this.MapKeyAction(keyMapping.mKey, keyMapping.mAction);
             }
 		}
 
@@ -361,16 +361,16 @@ namespace WelveRex
 		internal void SaveSettings(THSettingsData settings)
 		{
 			settings.mButtonMappings = new List<THButtonMapping>();
-			foreach (KeyValuePair<THInputActions, THButtons> keyValuePair in this.mActionToButton)
+			foreach (KeyValuePair<THInputActions, THButtons> buttonPair in this.mActionToButton)
             {
-				THButtonMapping thbuttonMapping = new THButtonMapping(keyValuePair.Value, keyValuePair.Key);
-				settings.mButtonMappings.Add(thbuttonMapping);
+				THButtonMapping buttonMapping = new THButtonMapping(buttonPair.Value, buttonPair.Key);
+				settings.mButtonMappings.Add(buttonMapping);
             }
 			settings.mKeyMappings = new List<THKeyMapping>();
-			foreach (KeyValuePair<THInputActions, Keys> keyValuePair2 in this.mActionToKey)
+			foreach (KeyValuePair<THInputActions, Keys> keyPair in this.mActionToKey)
 			{
-				THKeyMapping thKeyMapping = new THKeyMapping(keyValuePair2.Value, keyValuePair2.Key);
-				settings.mKeyMappings.Add(thKeyMapping);
+				THKeyMapping keyMapping = new THKeyMapping(keyPair.Value, keyPair.Key);
+				settings.mKeyMappings.Add(keyMapping);
 			}
 			DalviLin.mGame.GetSaveManager().SaveObject(settings, "Settings.xml");
 		}
@@ -522,17 +522,17 @@ namespace WelveRex
 		/// </summary>
 		internal THUIComponent CreateUIComponentFromAction(ContentManager content, THInputActions action)
 		{
-			THUIComponent thuicomponent;
+			THUIComponent component;
 			if (THInput.UsingGamepad())
             {
-				thuicomponent = new THUITexturedQuad(content, "Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(action));
+				component = new THUITexturedQuad(content, "Art/Textures/UI/Input/" + DalviLin.mGame.mInput.GetButtonIconFromAction(action));
             }
 			else
             {
-				thuicomponent = new THTextBlock(DalviLin.mGame.GetMediumFont(), DalviLin.mGame.mInput.GetKeyTextFromAction(action), Vector2.Zero, 64, false, 1f);
-				thuicomponent.SetColor(DalviLin.mGame.GetGameConstants().mKeyColor);
+				component = new THTextBlock(DalviLin.mGame.GetMediumFont(), DalviLin.mGame.mInput.GetKeyTextFromAction(action), Vector2.Zero, 64, false, 1f);
+				component.SetColor(DalviLin.mGame.GetGameConstants().mKeyColor);
             }
-			return thuicomponent;
+			return component;
 		}
 
 		/// <summary>
@@ -692,53 +692,53 @@ namespace WelveRex
 			// on the frame the tracker enters SecondTap.
 			foreach (KeyValuePair<THInputActions, THDoubleTapTracker> keyValuePair in this.mDoubleTapStates)
             {
-				THDoubleTapTracker thdoubleTapTracker = keyValuePair.Value;
-				thdoubleTapTracker.mLastState = thdoubleTapTracker.mState;
+				THDoubleTapTracker tracker = keyValuePair.Value;
+				tracker.mLastState = tracker.mState;
 				if (this.AllActionsDown(keyValuePair.Key))
                 {
-					switch (thdoubleTapTracker.mState)
+					switch (tracker.mState)
 					{
 						case THDoubleTapState.AwaitFirstTap:
-							thdoubleTapTracker.mState = THDoubleTapState.FirstTap;
-							thdoubleTapTracker.mFrames = elapsedFrames;
+							tracker.mState = THDoubleTapState.FirstTap;
+							tracker.mFrames = elapsedFrames;
 							break;
 						case THDoubleTapState.FirstTap:
-							thdoubleTapTracker.mFrames += elapsedFrames;
+							tracker.mFrames += elapsedFrames;
 							// A first tap held 10 frames or more does not count as a tap. The
 							// state stays HeldTooLong until the input is released.
-							if (thdoubleTapTracker.mFrames >= 10f)
+							if (tracker.mFrames >= 10f)
 							{
-								thdoubleTapTracker.mState = THDoubleTapState.HeldTooLong;
+								tracker.mState = THDoubleTapState.HeldTooLong;
 							}
 							break;
 						case THDoubleTapState.Release:
-							thdoubleTapTracker.mState = THDoubleTapState.SecondTap;
-							thdoubleTapTracker.mFrames = elapsedFrames;
+							tracker.mState = THDoubleTapState.SecondTap;
+							tracker.mFrames = elapsedFrames;
 							break;
 						default:
-							thdoubleTapTracker.mFrames += elapsedFrames;
+							tracker.mFrames += elapsedFrames;
 							break;
 					}
                 }
 				else if (this.ActionUp(keyValuePair.Key))
                 {
-					switch (thdoubleTapTracker.mState)
+					switch (tracker.mState)
                     {
 						case THDoubleTapState.FirstTap:
-							thdoubleTapTracker.mState = THDoubleTapState.Release;
-							thdoubleTapTracker.mFrames = elapsedFrames;
+							tracker.mState = THDoubleTapState.Release;
+							tracker.mFrames = elapsedFrames;
 							break;
 						case THDoubleTapState.Release:
-							thdoubleTapTracker.mFrames += elapsedFrames;
+							tracker.mFrames += elapsedFrames;
 							// Second-tap window: the input must come back within 10 frames of
 							// release, or the tracker resets.
-							if (thdoubleTapTracker.mFrames >= 10f)
+							if (tracker.mFrames >= 10f)
 							{
-								thdoubleTapTracker.mState = THDoubleTapState.AwaitFirstTap;
+								tracker.mState = THDoubleTapState.AwaitFirstTap;
 							}
 							break;
 						default:
-							thdoubleTapTracker.mState = THDoubleTapState.AwaitFirstTap;
+							tracker.mState = THDoubleTapState.AwaitFirstTap;
 							break;
 					}
 				}
@@ -754,45 +754,45 @@ namespace WelveRex
 		{
 			foreach (KeyValuePair<THInputActions, THRepeatPressTracker> keyValuePair in this.mRepeatPressStates)
 			{
-				THRepeatPressTracker threpeatPressTracker = keyValuePair.Value;
-				threpeatPressTracker.mLastState = threpeatPressTracker.mState;
+				THRepeatPressTracker tracker = keyValuePair.Value;
+				tracker.mLastState = tracker.mState;
 				if (this.ActionDown(keyValuePair.Key))
 				{
-					switch (threpeatPressTracker.mState)
+					switch (tracker.mState)
 					{
 						case THRepeatPressState.AwaitFirstPress:
-							threpeatPressTracker.mState = THRepeatPressState.FirstPress;
-							threpeatPressTracker.mFrames = elapsedFrames;
+							tracker.mState = THRepeatPressState.FirstPress;
+							tracker.mFrames = elapsedFrames;
 							break;
 						case THRepeatPressState.FirstPress:
-							threpeatPressTracker.mFrames += elapsedFrames;
-							if (threpeatPressTracker.mFrames >= 30f)
+							tracker.mFrames += elapsedFrames;
+							if (tracker.mFrames >= 30f)
 							{
-								threpeatPressTracker.mState = THRepeatPressState.RepeatRelease;
+								tracker.mState = THRepeatPressState.RepeatRelease;
 							}
 							break;
 						case THRepeatPressState.RepeatRelease:
-							threpeatPressTracker.mState = THRepeatPressState.RepeatPress;
-							threpeatPressTracker.mFrames = elapsedFrames;
+							tracker.mState = THRepeatPressState.RepeatPress;
+							tracker.mFrames = elapsedFrames;
 							break;
 						case THRepeatPressState.RepeatPress:
-							threpeatPressTracker.mFrames += elapsedFrames;
-							if (threpeatPressTracker.mFrames >= 6f)
+							tracker.mFrames += elapsedFrames;
+							if (tracker.mFrames >= 6f)
 							{
-								threpeatPressTracker.mState = THRepeatPressState.RepeatRelease;
+								tracker.mState = THRepeatPressState.RepeatRelease;
 								// The counter is reset to this frame's elapsed time, not to zero.
-								threpeatPressTracker.mFrames = elapsedFrames;
+								tracker.mFrames = elapsedFrames;
 							}
 							break;
 						default:
-							threpeatPressTracker.mFrames += elapsedFrames;
+							tracker.mFrames += elapsedFrames;
 							break;
 					}
 				}
 				else if (this.ActionUp(keyValuePair.Key))
                 {
-					threpeatPressTracker.mState = THRepeatPressState.AwaitFirstPress;
-					threpeatPressTracker.mFrames = 0f;
+					tracker.mState = THRepeatPressState.AwaitFirstPress;
+					tracker.mFrames = 0f;
                 }
 			}
 		}
@@ -801,25 +801,25 @@ namespace WelveRex
 		{
 			if (this.mActionToButton.ContainsKey(action))
 			{
-				THButtons thbuttons = this.GetButtonFromAction(action);
-				this.UpdateButtonDown(thbuttons, action);
+				THButtons button = this.GetButtonFromAction(action);
+				this.UpdateButtonDown(button, action);
 				// When the option is on, the matching left-stick half also sets the action, so the
 				// stick and the D-pad both work.
-				if (DalviLin.mGame.GetSettingsData().mLeftAnalogEqualsDPad && (thbuttons == THButtons.DPadUp || thbuttons == THButtons.DPadDown || thbuttons == THButtons.DPadRight || thbuttons == THButtons.DPadLeft))
+				if (DalviLin.mGame.GetSettingsData().mLeftAnalogEqualsDPad && (button == THButtons.DPadUp || button == THButtons.DPadDown || button == THButtons.DPadRight || button == THButtons.DPadLeft))
 				{
-					if (thbuttons == THButtons.DPadUp)
+					if (button == THButtons.DPadUp)
 					{
 						this.UpdateButtonDown(THButtons.LeftThumbstickUp, action);
 					}
-					else if (thbuttons == THButtons.DPadDown)
+					else if (button == THButtons.DPadDown)
 					{
 						this.UpdateButtonDown(THButtons.LeftThumbstickDown, action);
 					}
-					else if (thbuttons == THButtons.DPadRight)
+					else if (button == THButtons.DPadRight)
 					{
 						this.UpdateButtonDown(THButtons.LeftThumbstickRight, action);
 					}
-					else if (thbuttons == THButtons.DPadLeft)
+					else if (button == THButtons.DPadLeft)
 					{
 						this.UpdateButtonDown(THButtons.LeftThumbstickLeft, action);
 					}
@@ -933,16 +933,16 @@ namespace WelveRex
 		/// </summary>
 		private Vector2 ExcludeCircularDeadZone(Vector2 value)
 		{
-			float num = value.Length();
+			float length = value.Length();
 			// This also covers a zero vector, so the division that follows never divides by zero.
-			if (num <= 0.3f)
+			if (length <= 0.3f)
 			{
 				return Vector2.Zero;
 			}
-			Vector2 vector = value / num;
-			float num2 = 0.7f;
-			float num3 = (num - 0.3f) / num2;
-			return vector * num3;
+			Vector2 direction = value / length;
+			float liveRange = 0.7f;
+			float scaledLength = (length - 0.3f) / liveRange;
+			return direction * scaledLength;
 		}
 
 		/// <summary>
@@ -952,99 +952,99 @@ namespace WelveRex
 		/// </summary>
 		public float GetAnalogValue(THInputActions action)
 		{
-			THButtons thbuttons = this.GetButtonFromAction(action);
+			THButtons button = this.GetButtonFromAction(action);
 			// When the left stick mirrors the D-pad, a D-pad mapping is read as the matching stick
 			// half, giving analog strength instead of a digital 1.
-			if (DalviLin.mGame.GetSettingsData().mLeftAnalogEqualsDPad && (thbuttons == THButtons.DPadUp || thbuttons == THButtons.DPadDown || thbuttons == THButtons.DPadRight || thbuttons == THButtons.DPadLeft))
+			if (DalviLin.mGame.GetSettingsData().mLeftAnalogEqualsDPad && (button == THButtons.DPadUp || button == THButtons.DPadDown || button == THButtons.DPadRight || button == THButtons.DPadLeft))
             {
-				if (thbuttons == THButtons.DPadUp)
+				if (button == THButtons.DPadUp)
                 {
-					thbuttons = THButtons.LeftThumbstickUp;
+					button = THButtons.LeftThumbstickUp;
 				}
-				else if (thbuttons == THButtons.DPadDown)
+				else if (button == THButtons.DPadDown)
                 {
-					thbuttons = THButtons.LeftThumbstickDown;
+					button = THButtons.LeftThumbstickDown;
 				}
-				else if (thbuttons == THButtons.DPadRight)
+				else if (button == THButtons.DPadRight)
                 {
-					thbuttons = THButtons.LeftThumbstickRight;
+					button = THButtons.LeftThumbstickRight;
 				}
-				else if (thbuttons == THButtons.DPadLeft)
+				else if (button == THButtons.DPadLeft)
                 {
-					thbuttons = THButtons.LeftThumbstickLeft;
+					button = THButtons.LeftThumbstickLeft;
 				}
 			}
-			switch (thbuttons)
+			switch (button)
             {
 				case THButtons.LeftThumbstickUp:
 					{
-						Vector2 vector = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
-						if (vector.Y > 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
+						if (stick.Y > 0f)
                         {
-							return vector.Y;
+							return stick.Y;
 						}
 						break;
 					}
 				case THButtons.LeftThumbstickDown:
 					{
-						Vector2 vector2 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
-						if (vector2.Y < 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
+						if (stick.Y < 0f)
                         {
-							return Math.Abs(vector2.Y);
+							return Math.Abs(stick.Y);
 						}
 						break;
 					}
 				case THButtons.LeftThumbstickRight:
 					{
-						Vector2 vector3 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
-						if (vector3.X > 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
+						if (stick.X > 0f)
                         {
-							return vector3.X;
+							return stick.X;
 						}
 						break;
 					}
 				case THButtons.LeftThumbstickLeft:
 					{
-						Vector2 vector4 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
-						if (vector4.X < 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Left);
+						if (stick.X < 0f)
                         {
-							return Math.Abs(vector4.X);
+							return Math.Abs(stick.X);
 						}
 						break;
 					}
 				case THButtons.RightThumbstickUp:
 					{
-						Vector2 vector5 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
-						if (vector5.Y > 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
+						if (stick.Y > 0f)
                         {
-							return vector5.Y;
+							return stick.Y;
 						}
 						break;
 					}
 				case THButtons.RightThumbstickDown:
 					{
-						Vector2 vector6 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
-						if (vector6.Y < 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
+						if (stick.Y < 0f)
                         {
-							return Math.Abs(vector6.Y);
+							return Math.Abs(stick.Y);
 						}
 						break;
 					}
 				case THButtons.RightThumbstickRight:
 					{
-						Vector2 vector7 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
-						if (vector7.X > 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
+						if (stick.X > 0f)
                         {
-							return vector7.X;
+							return stick.X;
 						}
 						break;
 					}
 				case THButtons.RightThumbstickLeft:
 					{
-						Vector2 vector8 = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
-						if (vector8.X < 0f)
+						Vector2 stick = this.ExcludeCircularDeadZone(this.mGamePadState.ThumbSticks.Right);
+						if (stick.X < 0f)
                         {
-							return Math.Abs(vector8.X);
+							return Math.Abs(stick.X);
 						}
 						break;
 					}
@@ -1153,25 +1153,25 @@ namespace WelveRex
 
 			for (PlayerIndex playerIndex = PlayerIndex.One; playerIndex <= PlayerIndex.Four; playerIndex++)
 			{
-				GamePadState state2 = GamePad.GetState(playerIndex, GamePadDeadZone.Circular);
+				GamePadState padState = GamePad.GetState(playerIndex, GamePadDeadZone.Circular);
 				// Stick directions are checked separately because they are not part of the Buttons
 				// comparison against NullButtons.
-				if (state2.Buttons != THInput.NullButtons
-					|| state2.IsButtonDown(Buttons.LeftThumbstickDown)
-					|| state2.IsButtonDown(Buttons.LeftThumbstickLeft)
-					|| state2.IsButtonDown(Buttons.LeftThumbstickRight)
-					|| state2.IsButtonDown(Buttons.LeftThumbstickUp)
-					|| state2.IsButtonDown(Buttons.RightThumbstickDown)
-					|| state2.IsButtonDown(Buttons.RightThumbstickLeft)
-					|| state2.IsButtonDown(Buttons.RightThumbstickRight)
-					|| state2.IsButtonDown(Buttons.RightThumbstickUp))
+				if (padState.Buttons != THInput.NullButtons
+					|| padState.IsButtonDown(Buttons.LeftThumbstickDown)
+					|| padState.IsButtonDown(Buttons.LeftThumbstickLeft)
+					|| padState.IsButtonDown(Buttons.LeftThumbstickRight)
+					|| padState.IsButtonDown(Buttons.LeftThumbstickUp)
+					|| padState.IsButtonDown(Buttons.RightThumbstickDown)
+					|| padState.IsButtonDown(Buttons.RightThumbstickLeft)
+					|| padState.IsButtonDown(Buttons.RightThumbstickRight)
+					|| padState.IsButtonDown(Buttons.RightThumbstickUp))
                 {
 					if (THInput.mGamePadIndex != playerIndex)
                     {
 						THDebug.Print(THLogPriority.INFO, "Gamepad player index set to " + playerIndex);
                     }
 					THInput.mGamePadIndex = playerIndex;
-					state = state2;
+					state = padState;
 				}
 			}
 			return state;

@@ -213,13 +213,13 @@ namespace WelveRex
             }
             foreach (THItemData item in DalviLin.mGame.GetCurrentSave().GetEquippableItems(mHeroType))
             {
-                THWeapon w = DalviLin.GetGameplay().GetWeaponFactory().GetWeapon(item.mItemRecord.mName);
-                mAllItems.Add(w);
+                THWeapon weapon = DalviLin.GetGameplay().GetWeaponFactory().GetWeapon(item.mItemRecord.mName);
+                mAllItems.Add(weapon);
             }
-            foreach (THItemData item2 in DalviLin.mGame.GetCurrentSave().GetUsableItems(mHeroType))
+            foreach (THItemData item in DalviLin.mGame.GetCurrentSave().GetUsableItems(mHeroType))
             {
-                THWeapon w2 = DalviLin.GetGameplay().GetWeaponFactory().GetWeapon(item2.mItemRecord.mName);
-                mAllItems.Add(w2);
+                THWeapon weapon = DalviLin.GetGameplay().GetWeaponFactory().GetWeapon(item.mItemRecord.mName);
+                mAllItems.Add(weapon);
             }
             if (mSaveData.IsItemAcquired("Drill"))
             {
@@ -501,13 +501,13 @@ namespace WelveRex
 
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults, THCollisionDirs collisionDir)
         {
-            THDamageResult thdamageResult = THDamageResult.NONE;
+            THDamageResult damageResult = THDamageResult.NONE;
             // Only the ACTIVE shield state blocks hits, even though ForceShieldActive also counts
             // FADEIN.
             if (mForceShieldState != THForceShieldState.ACTIVE)
             {
-                thdamageResult = base.TakeDamage(weapon, attacker, ref collisionResults);
-                if (thdamageResult != THDamageResult.NONE)
+                damageResult = base.TakeDamage(weapon, attacker, ref collisionResults);
+                if (damageResult != THDamageResult.NONE)
                 {
                     // A hit during a wall teleport interrupts it before the wound state takes
                     // over.
@@ -519,7 +519,7 @@ namespace WelveRex
                     ((THHeroWoundState)SetState(THHeroStates.WOUND)).Init(this, collisionDir, true, weapon.GetDamageStunFrames(), 2f);
                 }
             }
-            return thdamageResult;
+            return damageResult;
         }
 
         public override void Die()
@@ -596,8 +596,8 @@ namespace WelveRex
         /// </summary>
         public bool GrappleLatch()
         {
-            int num;
-            if (!THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref mPosition, GetLocalCollisionBounds().CreateBoundingRect(), true, true, out num, this))
+            int groundTile;
+            if (!THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref mPosition, GetLocalCollisionBounds().CreateBoundingRect(), true, true, out groundTile, this))
             {
                 if (GetAimingDir() == THAimingDirs.U)
                 {
@@ -826,9 +826,9 @@ namespace WelveRex
                     // The wall effect adds half its visual percent to the screen distortion
                     // chance. Example: 0.6 gives 0.3.
                     mTeleportVisualIntervalTicks = 1f;
-                    float num = GetWallTeleportVisualPercent();
-                    num *= 0.5f;
-                    DalviLin.GetGameplay().SetScreenDistortionChanceAdder(num);
+                    float distortionChance = GetWallTeleportVisualPercent();
+                    distortionChance *= 0.5f;
+                    DalviLin.GetGameplay().SetScreenDistortionChanceAdder(distortionChance);
                     return;
                 }
             }
@@ -848,26 +848,26 @@ namespace WelveRex
         {
             THTileMapGroup tileMapGroup = room.GetTileMapGroup();
             int widthTiles = tileMapGroup.mWidthTiles;
-            RectangleF rectangleF = localBounds.CreateBoundingRect();
-            rectangleF.Offset(position);
+            RectangleF worldBounds = localBounds.CreateBoundingRect();
+            worldBounds.Offset(position);
             int left;
             int right;
             int top;
             int bottom;
             // The ranges returned are used as inclusive bounds in the loops below.
-            tileMapGroup.GetTileRangeExclusive(rectangleF, out left, out right, out top, out bottom);
+            tileMapGroup.GetTileRangeExclusive(worldBounds, out left, out right, out top, out bottom);
             for (int i = top; i <= bottom; i++)
             {
                 for (int j = left; j <= right; j++)
                 {
                     // Tiles are indexed row-major. Example: row 3, column 5 at a width of 40 gives
                     // 125.
-                    int num = i * widthTiles + j;
-                    if (!tileMapGroup.GetPassable(num) && tileMapGroup.GetCollisionShape(num) != THTileCollisionShape.PLATFORM)
+                    int tileIndex = i * widthTiles + j;
+                    if (!tileMapGroup.GetPassable(tileIndex) && tileMapGroup.GetCollisionShape(tileIndex) != THTileCollisionShape.PLATFORM)
                     {
-                        if (tileMapGroup.GetDamageable(num))
+                        if (tileMapGroup.GetDamageable(tileIndex))
                         {
-                            if (tileMapGroup.GetProperties(num).mType == THMapObjectType.ForceField)
+                            if (tileMapGroup.GetProperties(tileIndex).mType == THMapObjectType.ForceField)
                             {
                                 return true;
                             }
@@ -879,24 +879,24 @@ namespace WelveRex
                     }
                 }
             }
-            foreach (THNPC thnpc in room.GetNPCs())
+            foreach (THNPC npc in room.GetNPCs())
             {
-                if (!thnpc.IsDyingOrDead() && thnpc.GetSprite() != null)
+                if (!npc.IsDyingOrDead() && npc.GetSprite() != null)
                 {
-                    THCollidable worldCollisionBounds = thnpc.GetWorldCollisionBounds();
+                    THCollidable worldCollisionBounds = npc.GetWorldCollisionBounds();
                     if (worldCollisionBounds.mType == THCollidableType.RECTANGLE && (worldCollisionBounds.mCollisionFlags & THSpriteCollisionFlags.SOLID_SURFACE) != 0)
                     {
-                        RectangleF rectangleF2 = worldCollisionBounds.CreateBoundingRect();
-                        if (rectangleF2.Intersects(rectangleF))
+                        RectangleF npcBounds = worldCollisionBounds.CreateBoundingRect();
+                        if (npcBounds.Intersects(worldBounds))
                         {
                             return true;
                         }
                     }
                     else if (worldCollisionBounds.mType == THCollidableType.MULTI)
                     {
-                        foreach (THCollidable thcollidable in worldCollisionBounds.GetChildCollidables())
+                        foreach (THCollidable child in worldCollisionBounds.GetChildCollidables())
                         {
-                            if (thcollidable.mType == THCollidableType.RECTANGLE && (thcollidable.mCollisionFlags & THSpriteCollisionFlags.SOLID_SURFACE) != 0 && thcollidable.CreateBoundingRect().Intersects(rectangleF))
+                            if (child.mType == THCollidableType.RECTANGLE && (child.mCollisionFlags & THSpriteCollisionFlags.SOLID_SURFACE) != 0 && child.CreateBoundingRect().Intersects(worldBounds))
                             {
                                 return true;
                             }
@@ -936,73 +936,73 @@ namespace WelveRex
                     DalviLin.GetGameplay().GetHUD().GetWallTeleportUI().Show();
                     mAirTeleportStart = mPosition;
                     THCollidable localCollisionBounds = GetLocalCollisionBounds();
-                    Vector2 zero = Vector2.Zero;
+                    Vector2 teleportOffset = Vector2.Zero;
                     // Diagonals are tested before single directions, so a combined double-tap
                     // takes the diagonal. The outer test guarantees one branch sets a non-zero
                     // vector before it is normalized.
                     if (mInput.ActionDoubleTapPressed(THInputActions.Up | THInputActions.Left))
                     {
-                        zero.X = -1f;
-                        zero.Y = -1f;
+                        teleportOffset.X = -1f;
+                        teleportOffset.Y = -1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Up | THInputActions.Right))
                     {
-                        zero.X = 1f;
-                        zero.Y = -1f;
+                        teleportOffset.X = 1f;
+                        teleportOffset.Y = -1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Down | THInputActions.Left))
                     {
-                        zero.X = -1f;
-                        zero.Y = 1f;
+                        teleportOffset.X = -1f;
+                        teleportOffset.Y = 1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Down | THInputActions.Right))
                     {
-                        zero.X = 1f;
-                        zero.Y = 1f;
+                        teleportOffset.X = 1f;
+                        teleportOffset.Y = 1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Left))
                     {
-                        zero.X = -1f;
+                        teleportOffset.X = -1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Right))
                     {
-                        zero.X = 1f;
+                        teleportOffset.X = 1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Up))
                     {
-                        zero.Y = -1f;
+                        teleportOffset.Y = -1f;
                     }
                     else if (mInput.ActionDoubleTapPressed(THInputActions.Down))
                     {
-                        zero.Y = 1f;
+                        teleportOffset.Y = 1f;
                     }
                     // After normalizing, a diagonal covers the same total distance. Example: 52
                     // gives about 36.8 px on each axis.
-                    zero.Normalize();
-                    zero *= distance;
-                    Vector2 vector = mPosition + zero;
+                    teleportOffset.Normalize();
+                    teleportOffset *= distance;
+                    Vector2 destination = mPosition + teleportOffset;
                     // Destinations are searched from the full distance back toward the start in
                     // 16ths. Example: at 52 px, the tries are 52, 48.75, 45.5 and so on.
-                    int num = 16;
-                    bool flag;
+                    int step = 16;
+                    bool blocked;
                     if (mGlitchTeleportLevel == THGlitchTeleportLevel.AirTeleport)
                     {
                         do
                         {
-                            float amount = (float)num / 16f;
-                            vector = Vector2.Lerp(mPosition, mPosition + zero, amount);
-                            THCollisionResults thcollisionResults;
-                            flag = THRectanglePhysics.ComputeCharacterVersusRoomCollision(this, DalviLin.GetGameplay().GetCurrentRoom(), vector,
-                                localCollisionBounds, Vector2.Zero, elapsedFrames, true, out thcollisionResults);
-                            num--;
-                            // Air teleport takes the first spot without collision. Because num was
+                            float amount = (float)step / 16f;
+                            destination = Vector2.Lerp(mPosition, mPosition + teleportOffset, amount);
+                            THCollisionResults collisionResults;
+                            blocked = THRectanglePhysics.ComputeCharacterVersusRoomCollision(this, DalviLin.GetGameplay().GetCurrentRoom(), destination,
+                                localCollisionBounds, Vector2.Zero, elapsedFrames, true, out collisionResults);
+                            step--;
+                            // Air teleport takes the first spot without collision. Because step was
                             // already decremented, it then holds the next lower step.
-                            if (!flag)
+                            if (!blocked)
                             {
                                 break;
                             }
                         }
-                        while (num > 0);
+                        while (step > 0);
                     }
                     else if (mGlitchTeleportLevel == THGlitchTeleportLevel.Overclock)
                     {
@@ -1015,17 +1015,17 @@ namespace WelveRex
                         // tiles and stop only at what that test treats as solid.
                         do
                         {
-                            float amount2 = (float)num / 16f;
-                            vector = Vector2.Lerp(mPosition, mPosition + zero, amount2);
-                            flag = OverclockCollides(DalviLin.GetGameplay().GetCurrentRoom(), vector, localCollisionBounds);
-                            num--;
+                            float amount = (float)step / 16f;
+                            destination = Vector2.Lerp(mPosition, mPosition + teleportOffset, amount);
+                            blocked = OverclockCollides(DalviLin.GetGameplay().GetCurrentRoom(), destination, localCollisionBounds);
+                            step--;
                         }
-                        while (flag && num > 0);
+                        while (blocked && step > 0);
                     }
                     // A count run down to 0 counts as failure, and the hero stays in place.
-                    if (num == 0)
+                    if (step == 0)
                     {
-                        vector = mPosition;
+                        destination = mPosition;
                         mLastTeleportFailed = true;
                     }
                     else
@@ -1049,8 +1049,8 @@ namespace WelveRex
                             // Adding 1 undoes the last decrement to give the accepted step. The
                             // trail then walks from that step down to 0 inclusive, damaging and
                             // spawning at each one.
-                            num += 1;
-                            float num2 = (float)num;
+                            step += 1;
+                            float stepCount = (float)step;
                             THCollidable localBounds = localCollisionBounds;
                             // The enemy damage box is 6 px larger than the collision box. The tile
                             // box is raised 1 px, which probably avoids chewing the floor
@@ -1064,36 +1064,36 @@ namespace WelveRex
                             mOverclockShadowSpawner.SetEmissionScale(1f);
                             do
                             {
-                                float amount3 = (float)num / 16f;
-                                Vector2 p = Vector2.Lerp(mPosition, mPosition + zero, amount3);
-                                THCollidable localBounds2 = localBounds;
-                                localBounds2.mCenter += p;
-                                THCollidable localBounds3 = localCollisionBounds;
-                                localBounds3.mCenter.Y = localBounds3.mCenter.Y - 1f;
-                                localBounds3.mCenter += p;
-                                mOverclockWeapon.ComputeAOECharacterCollisionAndDamage(this, GetAllegiance(), localBounds2);
-                                mOverclockTileDestroyer.DamageTilesInBounds(localBounds3);
+                                float amount = (float)step / 16f;
+                                Vector2 p = Vector2.Lerp(mPosition, mPosition + teleportOffset, amount);
+                                THCollidable damageBounds = localBounds;
+                                damageBounds.mCenter += p;
+                                THCollidable tileBounds = localCollisionBounds;
+                                tileBounds.mCenter.Y = tileBounds.mCenter.Y - 1f;
+                                tileBounds.mCenter += p;
+                                mOverclockWeapon.ComputeAOECharacterCollisionAndDamage(this, GetAllegiance(), damageBounds);
+                                mOverclockTileDestroyer.DamageTilesInBounds(tileBounds);
                                 // Trail alpha runs from 1 at the destination to 0.2 at the start.
                                 // Example: with 12 steps, step 6 gets 0.6.
-                                float value = MathHelper.Lerp(0.2f, 1f, (float)num / num2);
-                                Vector4 tint = new Vector4(1f, 1f, 1f, value);
+                                float trailAlpha = MathHelper.Lerp(0.2f, 1f, (float)step / stepCount);
+                                Vector4 tint = new Vector4(1f, 1f, 1f, trailAlpha);
                                 mOverclockGhostSpawner.SetPosition(p);
                                 mOverclockGhostSpawner.SetTint(tint);
                                 mOverclockGhostSpawner.Spawn(1, 0f, 0f);
-                                RectangleF rectangleF = localVisualBounds;
-                                rectangleF.Offset(p);
-                                mOverclockHighlightSpawner.SetPosition(rectangleF.Center);
+                                RectangleF trailVisualBounds = localVisualBounds;
+                                trailVisualBounds.Offset(p);
+                                mOverclockHighlightSpawner.SetPosition(trailVisualBounds.Center);
                                 mOverclockHighlightSpawner.SetTint(tint);
                                 mOverclockHighlightSpawner.Spawn(1, 0f, 0f);
-                                mOverclockSquaresSpawner.SetPosition(rectangleF.Center);
+                                mOverclockSquaresSpawner.SetPosition(trailVisualBounds.Center);
                                 mOverclockSquaresSpawner.SetTint(tint);
                                 mOverclockSquaresSpawner.Spawn(1, 0f, 0f);
-                                mOverclockShadowSpawner.SetPosition(rectangleF.Center);
+                                mOverclockShadowSpawner.SetPosition(trailVisualBounds.Center);
                                 mOverclockShadowSpawner.SetTint(tint);
                                 mOverclockShadowSpawner.Spawn(1, 0f, 0f);
-                                num--;
+                                step--;
                             }
-                            while (num >= 0);
+                            while (step >= 0);
                             DalviLin.mGame.mAudio.mOverclockSound.Play();
                         }
                         else
@@ -1103,7 +1103,7 @@ namespace WelveRex
                         // Clears the ground NPC before moving, so the hero is not left attached to
                         // what it stood on.
                         SetGroundNPC(null);
-                        SetPosition(vector);
+                        SetPosition(destination);
                         DalviLin.GetGameplay().GetHUD().GetWallTeleportUI().OnSuccess();
                         // Camera smoothing softens the jump in position and is then disabled
                         // gradually.
@@ -1140,11 +1140,11 @@ namespace WelveRex
                 }
                 else if (mGlitchTeleportLevel == THGlitchTeleportLevel.Overclock && mAirTeleportCooldownTicks > 17.5f)
                 {
-                    THCollidable localCollisionBounds2 = GetLocalCollisionBounds();
-                    localCollisionBounds2.mExtents.X = localCollisionBounds2.mExtents.X + 2f;
-                    localCollisionBounds2.mCenter.Y = localCollisionBounds2.mCenter.Y - 1f;
-                    localCollisionBounds2.mCenter += mPosition;
-                    mOverclockTileDestroyer.DamageTilesInBounds(localCollisionBounds2);
+                    THCollidable tileDamageBounds = GetLocalCollisionBounds();
+                    tileDamageBounds.mExtents.X = tileDamageBounds.mExtents.X + 2f;
+                    tileDamageBounds.mCenter.Y = tileDamageBounds.mCenter.Y - 1f;
+                    tileDamageBounds.mCenter += mPosition;
+                    mOverclockTileDestroyer.DamageTilesInBounds(tileDamageBounds);
                 }
             }
             // Shared by both levels. The percent is 0 outside cooldown, which drives the else
@@ -1172,19 +1172,19 @@ namespace WelveRex
                 // with alpha equal to the visual percent.
                 if (mOverclockGhostSpawner != null)
                 {
-                    Vector4 tint2 = new Vector4(1f, 1f, 1f, airTeleportVisualPercent);
+                    Vector4 tint = new Vector4(1f, 1f, 1f, airTeleportVisualPercent);
                     mOverclockGhostSpawner.SetPosition(mPosition);
-                    mOverclockGhostSpawner.SetTint(tint2);
+                    mOverclockGhostSpawner.SetTint(tint);
                     mOverclockGhostSpawner.SetEmissionScale(1f);
                     RectangleF visualBounds = GetVisualBounds();
                     mOverclockHighlightSpawner.SetPosition(visualBounds.Center);
-                    mOverclockHighlightSpawner.SetTint(tint2);
+                    mOverclockHighlightSpawner.SetTint(tint);
                     mOverclockHighlightSpawner.SetEmissionScale(1f);
                     mOverclockSquaresSpawner.SetPosition(visualBounds.Center);
-                    mOverclockSquaresSpawner.SetTint(tint2);
+                    mOverclockSquaresSpawner.SetTint(tint);
                     mOverclockSquaresSpawner.SetEmissionScale(1f);
                     mOverclockShadowSpawner.SetPosition(visualBounds.Center);
-                    mOverclockShadowSpawner.SetTint(tint2);
+                    mOverclockShadowSpawner.SetTint(tint);
                     mOverclockShadowSpawner.SetEmissionScale(1f);
                 }
             }
@@ -1223,9 +1223,9 @@ namespace WelveRex
             mSprite.PlayAnimation("DeployDrone", true);
             if (mCurrentState == GetState(THHeroStates.CROUCHWALK) || mCurrentState == GetState(THHeroStates.CROUCH))
             {
-                THSprite thsprite = (THSprite)mSprite;
+                THSprite sprite = (THSprite)mSprite;
                 // From a crouch, the deploy animation jumps to its last key frame.
-                thsprite.SetFrameIndex(thsprite.GetKeyFrameCount() - 1);
+                sprite.SetFrameIndex(sprite.GetKeyFrameCount() - 1);
             }
             return SetState(THHeroStates.IDLE);
         }
@@ -1233,16 +1233,16 @@ namespace WelveRex
         internal void ActivateForceShield(bool onoff)
         {
             Vector2 position = mPosition;
-            int num;
+            int groundTile;
             // Only the result is used. The elevation works on a copy, so mPosition is not moved.
-            bool flag = THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref position, GetLocalCollisionBounds().CreateBoundingRect(), false, false, out num, this);
+            bool elevated = THRectanglePhysics.ElevateToTerrain(DalviLin.GetGameplay().GetCurrentRoom(), ref position, GetLocalCollisionBounds().CreateBoundingRect(), false, false, out groundTile, this);
             if (onoff)
             {
                 mForceShieldFadeInTicks = 0f;
                 mForceShieldState = THForceShieldState.FADEIN;
                 mForceShieldSprite.SetVisible(true);
                 DalviLin.mGame.mAudio.mSaveStationActivateSound.Play(mPosition);
-                if (flag)
+                if (elevated)
                 {
                     // Plays the deploy animation only when ElevateToTerrain returned true. A
                     // shield turned on while it returns false gets no animation change.
@@ -1256,7 +1256,7 @@ namespace WelveRex
                 // finished.
                 mForceShieldFadeInTicks = 30f;
                 mForceShieldState = THForceShieldState.FADEOUT;
-                if (flag)
+                if (elevated)
                 {
                     mSprite.PlayAnimation("Hatch", true);
                     mSprite.QueueAnimation("Idle", 0);
@@ -1336,8 +1336,8 @@ namespace WelveRex
                         return;
                     }
                     mStaminaPoints = 0f;
-                    THDamageResult thdamageResult = LeechDamage(200);
-                    if ((thdamageResult == THDamageResult.WOUNDED || thdamageResult == THDamageResult.DIED) && mWoundSound != null)
+                    THDamageResult damageResult = LeechDamage(200);
+                    if ((damageResult == THDamageResult.WOUNDED || damageResult == THDamageResult.DIED) && mWoundSound != null)
                     {
                         mWoundSound.Play(mPosition);
                         return;
@@ -1400,9 +1400,9 @@ namespace WelveRex
             }
             float airTeleportVisualPercent = GetAirTeleportVisualPercent();
             effect.CurrentTechnique = effect.Techniques["GlitchTechnique"];
-            THSprite thsprite = (THSprite)mSprite;
-            THFrameData currentFrame = thsprite.GetCurrentFrame();
-            Vector2 textureSize = new Vector2(thsprite.GetTexture().Width, thsprite.GetTexture().Height);
+            THSprite sprite = (THSprite)mSprite;
+            THFrameData currentFrame = sprite.GetCurrentFrame();
+            Vector2 textureSize = new Vector2(sprite.GetTexture().Width, sprite.GetTexture().Height);
             Vector2 center = new Vector2(currentFrame.mOriginX - currentFrame.mCropX, currentFrame.mOriginY - currentFrame.mCropY);
             THGraphics.SetEffectParameter(effect, "StaticOffset", mStaticOffset);
             THGraphics.SetEffectParameter(effect, "TraceTextureSize", textureSize);
@@ -1412,13 +1412,13 @@ namespace WelveRex
             // up to the visual percent. The real position is restored after the loop.
             for (int i = 0; i < AirGlitchGhosts.Length; i++)
             {
-                GlitchGhost thglitchGhost = AirGlitchGhosts[i];
-                THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(thglitchGhost.StaticMin, thglitchGhost.StaticMax));
+                GlitchGhost ghost = AirGlitchGhosts[i];
+                THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(ghost.StaticMin, ghost.StaticMax));
                 float amount = 0f;
                 amount = DalviLin.mGame.GetDateTimeRandom().NextFloat(0f, airTeleportVisualPercent);
-                Vector2 position2 = Vector2.Lerp(mPosition, mAirTeleportStart, amount);
+                Vector2 ghostPosition = Vector2.Lerp(mPosition, mAirTeleportStart, amount);
                 spriteBatch.Begin(SpriteSortMode.Texture, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                mSprite.SetPosition(position2);
+                mSprite.SetPosition(ghostPosition);
                 mSprite.Draw(spriteBatch);
                 spriteBatch.End();
             }
@@ -1428,21 +1428,21 @@ namespace WelveRex
             {
                 Texture2D tileSetRenderTarget = DalviLin.GetGameplay().GetTileSetRenderTarget();
                 THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(0.5f, 0.625f));
-                RectangleF rectangleF = (RectangleF)currentFrame.GetSourceRect();
+                RectangleF sourceRect = (RectangleF)currentFrame.GetSourceRect();
                 // The random offset picks a spot in the tileset render target snapped to an
                 // 8-pixel grid. The frame origin is then subtracted so the patch lines up with the
                 // sprite.
-                Vector2 vector2 = mStaticOffset * new Vector2(tileSetRenderTarget.Width, tileSetRenderTarget.Height);
-                vector2 /= 8f;
-                vector2.X = (float)Math.Floor((double)vector2.X);
-                vector2.Y = (float)Math.Floor((double)vector2.Y);
-                vector2 *= 8f;
-                vector2 -= center * Vector2.One;
-                rectangleF.SetPosition(vector2);
+                Vector2 staticSourcePosition = mStaticOffset * new Vector2(tileSetRenderTarget.Width, tileSetRenderTarget.Height);
+                staticSourcePosition /= 8f;
+                staticSourcePosition.X = (float)Math.Floor(staticSourcePosition.X);
+                staticSourcePosition.Y = (float)Math.Floor(staticSourcePosition.Y);
+                staticSourcePosition *= 8f;
+                staticSourcePosition -= center * Vector2.One;
+                sourceRect.SetPosition(staticSourcePosition);
                 // Truncating to whole pixels keeps the point-sampled patch sharp.
-                Vector2 vector3 = new Vector2((int)mPosition.X, (int)mPosition.Y);
+                Vector2 drawPosition = new Vector2((int)mPosition.X, (int)mPosition.Y);
                 spriteBatch.Begin(SpriteSortMode.Texture, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                spriteBatch.Draw(tileSetRenderTarget, vector3, (Rectangle)rectangleF, Color.White, 0f, center, Vector2.One, mSprite.GetFlip(), 0f);
+                spriteBatch.Draw(tileSetRenderTarget, drawPosition, (Rectangle)sourceRect, Color.White, 0f, center, Vector2.One, mSprite.GetFlip(), 0f);
                 spriteBatch.End();
             }
         }
@@ -1476,9 +1476,9 @@ namespace WelveRex
             }
             float wallTeleportVisualPercent = GetWallTeleportVisualPercent();
             effect.CurrentTechnique = effect.Techniques["GlitchTechnique"];
-            THSprite thsprite = (THSprite)mSprite;
-            THFrameData currentFrame = thsprite.GetCurrentFrame();
-            Vector2 textureSize = new Vector2(thsprite.GetTexture().Width, thsprite.GetTexture().Height);
+            THSprite sprite = (THSprite)mSprite;
+            THFrameData currentFrame = sprite.GetCurrentFrame();
+            Vector2 textureSize = new Vector2(sprite.GetTexture().Width, sprite.GetTexture().Height);
             Vector2 center = new Vector2(currentFrame.mOriginX - currentFrame.mCropX, currentFrame.mOriginY - currentFrame.mCropY);
             THGraphics.SetEffectParameter(effect, "StaticOffset", mStaticOffset);
             THGraphics.SetEffectParameter(effect, "TraceTextureSize", textureSize);
@@ -1486,45 +1486,45 @@ namespace WelveRex
             Vector2 position = mPosition;
             for (int i = 0; i < mWallGlitchGhosts.Length; i++)
             {
-                GlitchGhost thglitchGhost = mWallGlitchGhosts[i];
-                THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(thglitchGhost.StaticMin, thglitchGhost.StaticMax));
-                float num = 0.0f;
+                GlitchGhost ghost = mWallGlitchGhosts[i];
+                THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(ghost.StaticMin, ghost.StaticMax));
+                float ghostOffset = 0.0f;
                 // Each ghost is shifted along the stored visual direction with chance OffsetChance
                 // × percent. Otherwise it draws in place.
-                if (DalviLin.mGame.GetDateTimeRandom().NextDouble() < thglitchGhost.OffsetChance * wallTeleportVisualPercent)
+                if (DalviLin.mGame.GetDateTimeRandom().NextDouble() < ghost.OffsetChance * wallTeleportVisualPercent)
                 {
                     switch (i)
                     {
                         case 0:
                             // Random shift from -16 to 15 px, scaled by the percent. Example:
                             // percent 0.5 gives -8 to 7.5.
-                            num = DalviLin.mGame.GetDateTimeRandom().Next(0, 32);
-                            num -= 16f;
-                            num *= wallTeleportVisualPercent;
+                            ghostOffset = DalviLin.mGame.GetDateTimeRandom().Next(0, 32);
+                            ghostOffset -= 16f;
+                            ghostOffset *= wallTeleportVisualPercent;
                             break;
                         case 1:
                             // Steps in multiples of 8. Example: percent 1 gives (5 - 3) × 8 = 16;
                             // percent 0.3 gives (2 - 3) × 8 = -8.
-                            num = wallTeleportVisualPercent;
-                            num *= 5f;
-                            num = (float)Math.Ceiling((double)num);
-                            num -= 3f;
-                            num *= 8f;
+                            ghostOffset = wallTeleportVisualPercent;
+                            ghostOffset *= 5f;
+                            ghostOffset = (float)Math.Ceiling(ghostOffset);
+                            ghostOffset -= 3f;
+                            ghostOffset *= 8f;
                             break;
                         case 2:
                             // Steps in multiples of 16. Example: percent 1 gives 16; percent 0.5
                             // gives (2 - 2) × 16 = 0.
-                            num = wallTeleportVisualPercent;
-                            num *= 3f;
-                            num = (float)Math.Ceiling((double)num);
-                            num -= 2f;
-                            num *= 16f;
+                            ghostOffset = wallTeleportVisualPercent;
+                            ghostOffset *= 3f;
+                            ghostOffset = (float)Math.Ceiling(ghostOffset);
+                            ghostOffset -= 2f;
+                            ghostOffset *= 16f;
                             break;
                     }
                 }
-                Vector2 vector2 = mTeleportVisualDir * num;
+                Vector2 ghostShift = mTeleportVisualDir * ghostOffset;
                 spriteBatch.Begin(SpriteSortMode.Texture, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                mSprite.SetPosition(position + vector2);
+                mSprite.SetPosition(position + ghostShift);
                 mSprite.Draw(spriteBatch);
                 spriteBatch.End();
             }
@@ -1534,17 +1534,17 @@ namespace WelveRex
             {
                 Texture2D tileSetRenderTarget = DalviLin.GetGameplay().GetTileSetRenderTarget();
                 THGraphics.SetEffectParameter(effect, "StaticMin_StaticMax", new Vector2(0.5f, 0.625f));
-                RectangleF rectangleF = (RectangleF)currentFrame.GetSourceRect();
-                Vector2 vector3 = mStaticOffset * new Vector2(tileSetRenderTarget.Width, tileSetRenderTarget.Height);
-                vector3 /= 8f;
-                vector3.X = (float)Math.Floor((double)vector3.X);
-                vector3.Y = (float)Math.Floor((double)vector3.Y);
-                vector3 *= 8f;
-                vector3 -= center * Vector2.One;
-                rectangleF.SetPosition(vector3);
-                Vector2 vector4 = new Vector2((int)mPosition.X, (int)mPosition.Y);
+                RectangleF sourceRect = (RectangleF)currentFrame.GetSourceRect();
+                Vector2 staticSourcePosition = mStaticOffset * new Vector2(tileSetRenderTarget.Width, tileSetRenderTarget.Height);
+                staticSourcePosition /= 8f;
+                staticSourcePosition.X = (float)Math.Floor(staticSourcePosition.X);
+                staticSourcePosition.Y = (float)Math.Floor(staticSourcePosition.Y);
+                staticSourcePosition *= 8f;
+                staticSourcePosition -= center * Vector2.One;
+                sourceRect.SetPosition(staticSourcePosition);
+                Vector2 drawPosition = new Vector2((int)mPosition.X, (int)mPosition.Y);
                 spriteBatch.Begin(SpriteSortMode.Texture, BlendState.NonPremultiplied, SamplerState.PointWrap, DepthStencilState.None, RasterizerState.CullNone, effect);
-                spriteBatch.Draw(tileSetRenderTarget, vector4, (Rectangle)rectangleF, Color.White, 0f, center, Vector2.One, mSprite.GetFlip(), 0f);
+                spriteBatch.Draw(tileSetRenderTarget, drawPosition, (Rectangle)sourceRect, Color.White, 0f, center, Vector2.One, mSprite.GetFlip(), 0f);
                 spriteBatch.End();
             }
         }
@@ -1578,11 +1578,11 @@ namespace WelveRex
             {
                 DrawAirTeleport(spriteBatch, effect);
             }
-            foreach (THWeapon thweapon in mAllItems)
+            foreach (THWeapon weapon in mAllItems)
             {
-                if (thweapon.RequiresUpdate())
+                if (weapon.RequiresUpdate())
                 {
-                    thweapon.DrawCharacter(spriteBatch, camera);
+                    weapon.DrawCharacter(spriteBatch, camera);
                 }
             }
             if (mForceShieldState != THForceShieldState.INACTIVE)

@@ -227,7 +227,7 @@ namespace WelveRex
 			bool flipH = mFlipH;
 			bool flipV = mFlipV;
 
-			THDamageableTileVertex thdamageableTileVertex = default(THDamageableTileVertex);
+			THDamageableTileVertex vertex = default(THDamageableTileVertex);
 
 			float widthPowerInverse = tileSetTexture.Width;
 			float heightPowerInverse = tileSetTexture.Height;
@@ -243,49 +243,49 @@ namespace WelveRex
 			// 0 1
 			// 2 3
 
-			thdamageableTileVertex.Position.X = currentBounds.X;
-			thdamageableTileVertex.Position.Y = currentBounds.Y;
-			thdamageableTileVertex.TextureCoordinate.X = rectangle.X / widthPowerInverse;
-			thdamageableTileVertex.TextureCoordinate.Y = rectangle.Y / heightPowerInverse;
-			thdamageableTileVertex.Color = Color.White;
-			thdamageableTileVertex.DamageWidthHeightUnused.X = damageFloat;
-			thdamageableTileVertex.DamageWidthHeightUnused.Y = currentBounds.Width;
-			thdamageableTileVertex.DamageWidthHeightUnused.Z = currentBounds.Height;
-			thdamageableTileVertex.CenterXCenterY = currentBounds.Center;
-			vertices[vertIndex++] = thdamageableTileVertex;
+			vertex.Position.X = currentBounds.X;
+			vertex.Position.Y = currentBounds.Y;
+			vertex.TextureCoordinate.X = rectangle.X / widthPowerInverse;
+			vertex.TextureCoordinate.Y = rectangle.Y / heightPowerInverse;
+			vertex.Color = Color.White;
+			vertex.DamageWidthHeightUnused.X = damageFloat;
+			vertex.DamageWidthHeightUnused.Y = currentBounds.Width;
+			vertex.DamageWidthHeightUnused.Z = currentBounds.Height;
+			vertex.CenterXCenterY = currentBounds.Center;
+			vertices[vertIndex++] = vertex;
 
-			thdamageableTileVertex.Position.X = currentBounds.Right;
-			thdamageableTileVertex.Position.Y = currentBounds.Y;
-			thdamageableTileVertex.TextureCoordinate.X = rectangle.Right / widthPowerInverse;
-			thdamageableTileVertex.TextureCoordinate.Y = rectangle.Y / heightPowerInverse;
-			thdamageableTileVertex.Color = Color.White;
-			thdamageableTileVertex.DamageWidthHeightUnused.X = damageFloat;
-			thdamageableTileVertex.DamageWidthHeightUnused.Y = currentBounds.Width;
-			thdamageableTileVertex.DamageWidthHeightUnused.Z = currentBounds.Height;
-			thdamageableTileVertex.CenterXCenterY = currentBounds.Center;
-			vertices[vertIndex++] = thdamageableTileVertex;
+			vertex.Position.X = currentBounds.Right;
+			vertex.Position.Y = currentBounds.Y;
+			vertex.TextureCoordinate.X = rectangle.Right / widthPowerInverse;
+			vertex.TextureCoordinate.Y = rectangle.Y / heightPowerInverse;
+			vertex.Color = Color.White;
+			vertex.DamageWidthHeightUnused.X = damageFloat;
+			vertex.DamageWidthHeightUnused.Y = currentBounds.Width;
+			vertex.DamageWidthHeightUnused.Z = currentBounds.Height;
+			vertex.CenterXCenterY = currentBounds.Center;
+			vertices[vertIndex++] = vertex;
 
-			thdamageableTileVertex.Position.X = currentBounds.X;
-			thdamageableTileVertex.Position.Y = currentBounds.Bottom;
-			thdamageableTileVertex.TextureCoordinate.X = rectangle.X / widthPowerInverse;
-			thdamageableTileVertex.TextureCoordinate.Y = rectangle.Bottom / heightPowerInverse;
-			thdamageableTileVertex.Color = Color.White;
-			thdamageableTileVertex.DamageWidthHeightUnused.X = damageFloat;
-			thdamageableTileVertex.DamageWidthHeightUnused.Y = currentBounds.Width;
-			thdamageableTileVertex.DamageWidthHeightUnused.Z = currentBounds.Height;
-			thdamageableTileVertex.CenterXCenterY = currentBounds.Center;
-			vertices[vertIndex++] = thdamageableTileVertex;
+			vertex.Position.X = currentBounds.X;
+			vertex.Position.Y = currentBounds.Bottom;
+			vertex.TextureCoordinate.X = rectangle.X / widthPowerInverse;
+			vertex.TextureCoordinate.Y = rectangle.Bottom / heightPowerInverse;
+			vertex.Color = Color.White;
+			vertex.DamageWidthHeightUnused.X = damageFloat;
+			vertex.DamageWidthHeightUnused.Y = currentBounds.Width;
+			vertex.DamageWidthHeightUnused.Z = currentBounds.Height;
+			vertex.CenterXCenterY = currentBounds.Center;
+			vertices[vertIndex++] = vertex;
 
-			thdamageableTileVertex.Position.X = currentBounds.Right;
-			thdamageableTileVertex.Position.Y = currentBounds.Bottom;
-			thdamageableTileVertex.TextureCoordinate.X = rectangle.Right / widthPowerInverse;
-			thdamageableTileVertex.TextureCoordinate.Y = rectangle.Bottom / heightPowerInverse;
-			thdamageableTileVertex.Color = Color.White;
-			thdamageableTileVertex.DamageWidthHeightUnused.X = damageFloat;
-			thdamageableTileVertex.DamageWidthHeightUnused.Y = currentBounds.Width;
-			thdamageableTileVertex.DamageWidthHeightUnused.Z = currentBounds.Height;
-			thdamageableTileVertex.CenterXCenterY = currentBounds.Center;
-			vertices[vertIndex++] = thdamageableTileVertex;
+			vertex.Position.X = currentBounds.Right;
+			vertex.Position.Y = currentBounds.Bottom;
+			vertex.TextureCoordinate.X = rectangle.Right / widthPowerInverse;
+			vertex.TextureCoordinate.Y = rectangle.Bottom / heightPowerInverse;
+			vertex.Color = Color.White;
+			vertex.DamageWidthHeightUnused.X = damageFloat;
+			vertex.DamageWidthHeightUnused.Y = currentBounds.Width;
+			vertex.DamageWidthHeightUnused.Z = currentBounds.Height;
+			vertex.CenterXCenterY = currentBounds.Center;
+			vertices[vertIndex++] = vertex;
 
 			// Flips swap texture coordinates between the corner pairs, leaving positions
 			// unchanged: left with right for flipH, top with bottom for flipV.

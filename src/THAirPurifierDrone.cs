@@ -134,8 +134,8 @@ namespace WelveRex
                             // back: at 60 frames sin(pi/2)=1, giving +16.
                             float strafe = this.mStrafeTicks % 120f;
                             strafe /= 120f;
-                            strafe *= 3.14159274f;
-                            strafe = (float)Math.Sin((double)strafe);
+                            strafe *= MathHelper.Pi;
+                            strafe = (float)Math.Sin(strafe);
                             point.X += MathHelper.Lerp(-16f, 16f, strafe);
                             Vector2 velocity = point - this.mPosition;
                             THCollisionResults collisionResults;

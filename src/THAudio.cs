@@ -677,7 +677,7 @@ namespace WelveRex
 		/// </summary>
 		internal float GetPulseValue(float beatsPerPulse, float amplitude = 1f, float phaseOffset = 0f)
 		{
-			float sinValue = (float)Math.Sin(this.GetBeatCount() * 3.14159274f / beatsPerPulse + 3.14159274f * phaseOffset) * amplitude;
+			float sinValue = (float)Math.Sin(this.GetBeatCount() * MathHelper.Pi / beatsPerPulse + MathHelper.Pi * phaseOffset) * amplitude;
 			float clippedValue = MathHelper.Clamp(sinValue, -1f, 1f);
 			return (clippedValue + 1f) * 0.5f;
 		}

@@ -247,7 +247,7 @@ namespace WelveRex
 			// particles keep the mirrored look.
 			if (this.mSkeleton.FlipX)
 			{
-				rotation += 3.14159274f;
+				rotation += MathHelper.Pi;
 				scale.X *= -1f;
 			}
 			RegionAttachment regionAttachment = slot.Attachment as RegionAttachment;

@@ -54,7 +54,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 15: the drone (Item2, S, swaps to it in place) takes the portal in ToolRoom2 with
+		// The drone (Item2, S, swaps to it in place) takes the portal in ToolRoom2 with
 		// Up: it glitches into the Breach room at the same place, which is drawn through the Breach
 		// composite with the technique of the room's parallax set, and the Breach trophy unlocks;
 		// Up at the portal there brings it back out to ToolRoom2.
@@ -86,7 +86,7 @@ namespace WelveRex.Tests
 			TakePortalBack();
 		}
 
-		// Job 12: ArmKi, taken from the floor and used, sends out the reveal pulse, which shows
+		// ArmKi, taken from the floor and used, sends out the reveal pulse, which shows
 		// the hidden portal high in the room.
 		[Fact]
 		public void ArmKiRevealsTheHiddenPortal()
@@ -102,7 +102,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => !(bool)FrontEndUtil.Field(DalviLin.GetGameplay(), "mVisionEffectEnabled"), 10), Describe());
 		}
 
-		// Job 12: the BreachAttractor, taken from the floor and used below the hidden portal,
+		// The BreachAttractor, taken from the floor and used below the hidden portal,
 		// pulls that portal (the nearest) down to the heroine until it arrives.
 		[Fact]
 		public void AttractorPullsThePortalDown()
@@ -124,7 +124,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Jobs 12/15: ArmHalam, taken from the floor by the heroine, is the drone's usable item:
+		// ArmHalam, taken from the floor by the heroine, is the drone's usable item:
 		// the drone (swapped in with S) uses it to open a rift that takes it into the Breach room
 		// at the same place, and Up at the portal there brings it back out to ToolRoom2.
 		[Fact]

@@ -77,7 +77,7 @@ namespace WelveRex.Tests
 			return text;
 		}
 
-		// Job 26: Up at the townsperson plays the first dialogue, then the second each time after.
+		// Up at the townsperson plays the first dialogue, then the second each time after.
 		[Fact]
 		public void PersonSaysTwoLinesInTurn()
 		{
@@ -88,7 +88,7 @@ namespace WelveRex.Tests
 			Assert.Equal("The door leads to the portal. There is no way back.", TalkToPerson());
 		}
 
-		// Job 26: Item1 (F) at the terminal's prompt plays its cutscene once; the prompt is gone after.
+		// Item1 (F) at the terminal's prompt plays its cutscene once; the prompt is gone after.
 		[Fact]
 		public void TerminalPlaysItsCutsceneOnce()
 		{
@@ -108,7 +108,7 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => GameplayUtil.HasUIState<THCutsceneState>()), Describe());
 		}
 
-		// Job 26: the Message region at TalkRoom's left side (x 2608-2624) opens a message box with
+		// The Message region at TalkRoom's left side (x 2608-2624) opens a message box with
 		// its text (Messages.csv), which pauses play; Cancel leaves it open, OK closes it.
 		[Fact]
 		public void MessageRegionShowsItsText()
@@ -127,7 +127,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
-		// Job 30: once the person has spoken, the DemoEnd region at TalkRoom's right side
+		// Once the person has spoken, the DemoEnd region at TalkRoom's right side
 		// (x 2976-2992) fades out, types the THANK_YOU box and, on OK, returns to the title. The
 		// hero first goes out through DarkRoom to ToolRoom2 and back (the message region's key
 		// point is done, so it stays shut): TalkRoom is left (a room stays active until the room
@@ -177,7 +177,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => DalviLin.GetGameplay().IsEscapeSequence() && GameplayUtil.IsFree(), 20), Describe());
 		}
 
-		// Job 28: the ending region starts the escape at the Nuke: the countdown runs from 3600
+		// The ending region starts the escape at the Nuke: the countdown runs from 3600
 		// frames with the alarm, the emergency lighting and the escape song (AV2_11Battle), and
 		// saving from the pause menu is refused (the game stays in play, slot 0 keeps the save it
 		// was loaded from).
@@ -256,7 +256,7 @@ namespace WelveRex.Tests
 			return lines;
 		}
 
-		// Jobs 28/29: when the countdown runs out before Safety is reached, the ending's blast
+		// When the countdown runs out before Safety is reached, the ending's blast
 		// passes and the escape starts again at the Nuke with a full countdown.
 		[Fact]
 		public void EscapeRunningOutBeforeSafetyRestartsAtTheNuke()
@@ -275,7 +275,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 29: the Safety region on the way out (DamagedEscapeShaft) gives the key point; when the
+		// The Safety region on the way out (DamagedEscapeShaft) gives the key point; when the
 		// countdown then runs out, the default save (its avatar NANO: it holds ArmAnuman) goes to the
 		// final score with the time, items, map and deaths, and from there to the title.
 		[Fact]
@@ -300,7 +300,7 @@ namespace WelveRex.Tests
 			Assert.Equal("DEATHS: 0", lines[3]);
 		}
 
-		// Job 29: a player's save past the GateBreaker without ArmAnuman (avatar TRAPPED_AS_DRONE,
+		// A player's save past the GateBreaker without ArmAnuman (avatar TRAPPED_AS_DRONE,
 		// not NANO) and holding every counted item escapes the same way, then wakes in
 		// DamagedEscapeShaft where IndraSleeping lay, sees the Damu cutscenes, the Drushka cutscene
 		// in DrushkaRoomEnding, the credits (skipped with OK), the post-credits scene in Afterworld

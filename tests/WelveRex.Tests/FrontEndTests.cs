@@ -30,7 +30,7 @@ namespace WelveRex.Tests
 			return DalviLin.mGame.GetSaveManager();
 		}
 
-		// Job 2: the cursor wraps both ways and OK opens the screen of the entry under it.
+		// The cursor wraps both ways and OK opens the screen of the entry under it.
 		[Fact]
 		public void TitleMenuCursorWrapsAndOKOpensTheChosenScreen()
 		{
@@ -49,7 +49,7 @@ namespace WelveRex.Tests
 			FrontEndUtil.ToTitle(mHost);
 		}
 
-		// Job 3: while the title menu sits idle, the title song's timeline marker (Music.bank:
+		// While the title menu sits idle, the title song's timeline marker (Music.bank:
 		// at the song's start, so the song is started over here) pans into the story scroll;
 		// Cancel fades the scroll out and the title menu comes back, the song still playing.
 		[Fact]
@@ -75,7 +75,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Invoke(() => DalviLin.mGame.mAudio.IsMusicPlaying()));
 		}
 
-		// Job 4: Up Up Down Down Left Right Left Right on the title plays the code: the
+		// Up Up Down Down Left Right Left Right on the title plays the code: the
 		// ButtonMasher trophy unlocks and the save screen is told, so a new game gets the
 		// password tool.
 		[Fact]
@@ -99,7 +99,7 @@ namespace WelveRex.Tests
 			FrontEndUtil.ToTitle(mHost);
 		}
 
-		// Job 5: Start opens the slot screen; a filled slot is copied into an empty one, the copy
+		// Start opens the slot screen; a filled slot is copied into an empty one, the copy
 		// is cleared after a Yes, and Exit returns to the title. Picking a slot (load or new game)
 		// leads into gameplay and is left to the gameplay tests.
 		[Fact]
@@ -174,7 +174,7 @@ namespace WelveRex.Tests
 			}
 		}
 
-		// Job 6: Options opens each of its five windows and backs out of it, switches the
+		// Options opens each of its five windows and backs out of it, switches the
 		// language and back, and on leaving writes Settings.xml with the changed audio level.
 		[Fact]
 		public void OptionsOpensEachWindowSwitchesLanguageAndSavesSettings()
@@ -228,7 +228,7 @@ namespace WelveRex.Tests
 			return (THCursorGroup)FrontEndUtil.Field(DalviLin.GetPrimaryState(), "mCursorGroup");
 		}
 
-		// Job 7: with a speedrun saved in slot 3, the speedrun screen offers Continue first and
+		// With a speedrun saved in slot 3, the speedrun screen offers Continue first and
 		// its timer keeps running while the menu is open; Cancel returns to the title. Go and
 		// Continue lead into gameplay and are left to the gameplay tests.
 		[Fact]
@@ -277,7 +277,7 @@ namespace WelveRex.Tests
 			}
 		}
 
-		// Job 32: one Alt+Enter press, held as long as a player holds keys, switches fullscreen
+		// One Alt+Enter press, held as long as a player holds keys, switches fullscreen
 		// once, on the device and in the saved settings, and is not taken as Menu/OK.
 		[Fact]
 		public void AltEnterTogglesFullscreenOncePerPress()
@@ -311,7 +311,7 @@ namespace WelveRex.Tests
 			}
 		}
 
-		// Job 33: an unlock reaches the online service, and the service reports it back when the
+		// An unlock reaches the online service, and the service reports it back when the
 		// trophy manager asks it on start, even after the local flag was lost.
 		[Fact]
 		public void UnlockedTrophyComesBackFromTheOnlineService()
@@ -328,7 +328,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 36: Exit on the title ends the game: MonoGame raises Exiting and the game shuts the
+		// Exit on the title ends the game: MonoGame raises Exiting and the game shuts the
 		// online service down. The test cancels the exit so the shared game keeps running, and
 		// puts the service back.
 		[Fact]

@@ -30,7 +30,7 @@ namespace WelveRex.Tests
 			return mHost.Invoke(() => GameplayUtil.Describe());
 		}
 
-		// Job 8: a new game runs the helicopter intro and the landing dialogue, then the hero
+		// A new game runs the helicopter intro and the landing dialogue, then the hero
 		// stands in the first room and takes input, the intro's fade-in finished (the helicopter's
 		// landing, Content/Spine/IndrasHeli.json, lasts at least the fade).
 		[Fact]
@@ -63,7 +63,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 9: holding a direction runs, Space jumps and lands again, Down crouches.
+		// Holding a direction runs, Space jumps and lands again, Down crouches.
 		[Fact]
 		public void HeroRunsJumpsAndCrouches()
 		{
@@ -95,7 +95,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 5), Describe());
 		}
 
-		// Job 10: Item2 (S) fires the swap arm (ArmAnuman): a swarm swaps control in place to the
+		// Item2 (S) fires the swap arm (ArmAnuman): a swarm swaps control in place to the
 		// drone, which runs under the arrows while the heroine stays; the drone's Item1 (F,
 		// ExitDroneNano) swaps control back to the heroine where the drone stands.
 		[Fact]
@@ -121,7 +121,7 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => DalviLin.GetGameplay().GetDrone().GetIsActiveHero()));
 		}
 
-		// Job 11: Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
+		// Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
 		[Fact]
 		public void BlasterShotsKillThePotato()
 		{
@@ -144,7 +144,7 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => GameplayUtil.Room().GetNPCs().Contains(potato)), "potato alive, hp " + mHost.Invoke(() => potato.GetHitPoints()));
 		}
 
-		// Job 13: holding ItemSelect (R) with a usable item (the Flare of DefaultSaveData) opens
+		// Holding ItemSelect (R) with a usable item (the Flare of DefaultSaveData) opens
 		// the item select, which pauses play and selects the item; letting go closes it, and
 		// UseSelected (T) fires the selected item.
 		[Fact]
@@ -170,7 +170,7 @@ namespace WelveRex.Tests
 			Assert.True(shots > 0, "no projectile: " + Describe());
 		}
 
-		// Job 14: the enemies in Room2 move on their own.
+		// The enemies in Room2 move on their own.
 		[Fact]
 		public void EnemiesMove()
 		{
@@ -212,7 +212,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 15: walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
+		// Walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
 		// Inside and Up again comes back Outside.
 		[Fact]
 		public void EdgeLeadsToNextRoomAndDoorLinksOutsideAndInside()
@@ -243,7 +243,7 @@ namespace WelveRex.Tests
 			Assert.Equal("Room2", mHost.Invoke(() => GameplayUtil.Room().GetName()));
 		}
 
-		// Job 16: Item1 at the arm's prompt takes it: the pickup plays, the arm leaves the room and
+		// Item1 at the arm's prompt takes it: the pickup plays, the arm leaves the room and
 		// the save holds it.
 		[Fact]
 		public void ItemIsTakenAtItsPrompt()
@@ -258,7 +258,7 @@ namespace WelveRex.Tests
 			Assert.Empty(mHost.Invoke(() => GameplayUtil.Room().GetItems()));
 		}
 
-		// Job 17: with the arm, Up at the save station saves there and the result box says so;
+		// With the arm, Up at the save station saves there and the result box says so;
 		// loading the slot afresh from the title puts the hero back at the station.
 		[Fact]
 		public void SaveStationSavesAndSlotLoadsThere()
@@ -284,7 +284,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 18: Menu (Enter) opens the pause menu, with its title and entries (UI.csv), and
+		// Menu (Enter) opens the pause menu, with its title and entries (UI.csv), and
 		// pauses play; Cancel closes it and play goes on.
 		[Fact]
 		public void PauseMenuOpensAndCloses()
@@ -305,7 +305,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
-		// Job 19: after a save at the station, the InstaDeath region at Room1's left wall kills
+		// After a save at the station, the InstaDeath region at Room1's left wall kills
 		// the hero; the death sequence runs and the hero re-forms at the station with full health.
 		[Fact]
 		public void HeroDiesAndRespawnsAtSaveStation()
@@ -324,7 +324,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 19, before any station save: the new game's save point is a checkpoint region, and the
+		// Before any station save: the new game's save point is a checkpoint region, and the
 		// hero respawns there.
 		[Fact]
 		public void HeroDyingBeforeAnySaveRespawnsAtTheCheckpoint()
@@ -339,7 +339,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in,
+		// Map (Tab) opens the map screen; its map page shows the world the hero is in,
 		// named over the map, with its labels and the next page's name (UI.csv).
 		[Fact]
 		public void MapScreenOpens()
@@ -354,7 +354,7 @@ namespace WelveRex.Tests
 			Assert.Empty(new[] { "ITEMS", "MAP", "ZOOM", "SET REMINDER", "FAST TRAVEL", "LAYER", "INVENTORY" }.Except(shown));
 		}
 
-		// Job 21: with ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
+		// With ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
 		// the hero from SaveStation1 in Room2 to SaveStation2 in Room1.
 		[Fact]
 		public void FastTravelLeadsToTheOtherStation()
@@ -392,7 +392,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 22: the map screen's Inventory page, with its labels (UI.csv) and the name of the
+		// The map screen's Inventory page, with its labels (UI.csv) and the name of the
 		// item in the first slot (Items.csv).
 		[Fact]
 		public void InventoryPageOpens()
@@ -407,7 +407,7 @@ namespace WelveRex.Tests
 			Assert.NotEqual("", item);
 		}
 
-		// Job 23: the Skills page appears once the hero holds the Amashilama arm, with its title
+		// The Skills page appears once the hero holds the Amashilama arm, with its title
 		// and its skill category (UI.csv, Skills.csv).
 		[Fact]
 		public void SkillsPageOpensWithTheArm()
@@ -426,7 +426,7 @@ namespace WelveRex.Tests
 			Assert.Equal("Skills that raise your health and nano points.", description);
 		}
 
-		// Job 24: the map screen's Notes page, with its title (UI.csv).
+		// The map screen's Notes page, with its title (UI.csv).
 		[Fact]
 		public void NotesPageOpens()
 		{
@@ -438,7 +438,7 @@ namespace WelveRex.Tests
 			Assert.Contains("NOTES", shown);
 		}
 
-		// Job 25: the secret code on the title (Up Up Down Down Left Right Left Right) gives a new
+		// The secret code on the title (Up Up Down Down Left Right Left Right) gives a new
 		// game the PasswordTool; its Password page takes a 12-character cheat code into slot 1,
 		// and the password manager applies it (MaxHitPoints 6: 300 hit points).
 		[Fact]
@@ -489,7 +489,7 @@ namespace WelveRex.Tests
 			CloseScreen();
 		}
 
-		// Jobs 26/27: walking into the Dialogue trigger region plays its cutscene: a dialogue
+		// Walking into the Dialogue trigger region plays its cutscene: a dialogue
 		// window with the line from Dialogue.csv, which OK closes.
 		[Fact]
 		public void TriggerRegionPlaysDialogue()
@@ -534,7 +534,7 @@ namespace WelveRex.Tests
 			Assert.Equal("The door leads to the portal. There is no way back.", text);
 		}
 
-		// Job 31: the HUD draws the hero's health bar (top left of the UI buffer, in the health
+		// The HUD draws the hero's health bar (top left of the UI buffer, in the health
 		// colour).
 		[Fact]
 		public void HudShowsHealthBar()

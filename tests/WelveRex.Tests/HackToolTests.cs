@@ -6,7 +6,7 @@ using Xunit;
 namespace WelveRex.Tests
 {
 	/// <summary>
-	/// The hack and glitch tools (job 12), played in ToolRoom1 of tools/world.json: the hack arm
+	/// The hack and glitch tools, played in ToolRoom1 of tools/world.json: the hack arm
 	/// (ArmMushhus) and the glitch ray (AddressDisruptor1) lie there as items, with the Snares
 	/// they work on and a glitchable block. Each test loads a player's save at SaveStation3.
 	/// </summary>

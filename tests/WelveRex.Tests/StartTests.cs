@@ -12,7 +12,7 @@ namespace WelveRex.Tests
 			mHost = host;
 		}
 
-		// Job 1: the program starts, shows the company logo, then the title screen.
+		// The program starts, shows the company logo, then the title screen.
 		[Fact]
 		public void StartShowsLogoThenTitle()
 		{

@@ -54,7 +54,7 @@ namespace WelveRex.Tests
 			GameplayUtil.DismissUI(mHost);
 		}
 
-		// Job 15, boss door: walking into the door in the wall leads into the boss room, whose
+		// Boss door: walking into the door in the wall leads into the boss room, whose
 		// unbeaten boss is revealed (the boss room's pause and roars, then the boss track).
 		[Fact]
 		public void BossDoorLeadsIntoTheBossRoom()
@@ -68,8 +68,8 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 14: once revealed, the boss takes the Blaster's shots (Item1) until it dies; its defeat
-		// cutscene plays and the save records it beaten (job 7: in a speedrun, with a split under
+		// Once revealed, the boss takes the Blaster's shots (Item1) until it dies; its defeat
+		// cutscene plays and the save records it beaten (in a speedrun, with a split under
 		// the boss's display name), after which the drone (Item2) may go through the boss door out
 		// of the boss room, where the area's track plays again, and back in.
 		[Fact]
@@ -98,7 +98,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Invoke(() => GameplayUtil.Hero() is THDrone));
 		}
 
-		// Job 15, freight elevator: Up at Elevator1 rides to Elevator2 in BossRoom (the boss's
+		// Freight elevator: Up at Elevator1 rides to Elevator2 in BossRoom (the boss's
 		// reveal, which plays there, is dismissed), and Up there rides back.
 		[Fact]
 		public void ElevatorRidesToTheOtherRoomAndBack()
@@ -119,7 +119,7 @@ namespace WelveRex.Tests
 			Assert.Equal(ELEVATOR1_X, mHost.Invoke(() => GameplayUtil.Hero().GetPosition().X), 1);
 		}
 
-		// Job 15, linked ports: through Door2 to PortRoom1 (Inside), Up at Port1 carries the hero to
+		// Linked ports: through Door2 to PortRoom1 (Inside), Up at Port1 carries the hero to
 		// Port2 in PortRoom2, and Up there carries her back.
 		[Fact]
 		public void LinkedPortsCarryTheHeroBetweenRooms()

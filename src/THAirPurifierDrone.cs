@@ -69,8 +69,12 @@ namespace WelveRex
 
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
         {
-            // Any hit makes it chase, even without sight of the attacker.
-            this.mState = THAirPurifierDrone.THAirPurifierDroneState.ATTRACT;
+            // A hit by a known attacker makes it chase the attacker, even without sight of it.
+            if (attacker != null)
+            {
+                this.mEnemyPosition = attacker.GetWorldCollisionBounds().GetCenter();
+                this.mState = THAirPurifierDrone.THAirPurifierDroneState.ATTRACT;
+            }
             return base.TakeDamage(weapon, attacker, ref collisionResults);
         }
 
@@ -130,8 +134,8 @@ namespace WelveRex
                             // back: at 60 frames sin(pi/2)=1, giving +16.
                             float strafe = this.mStrafeTicks % 120f;
                             strafe /= 120f;
-                            strafe *= 3.14159274f;
-                            strafe = (float)Math.Sin((double)strafe);
+                            strafe *= MathHelper.Pi;
+                            strafe = (float)Math.Sin(strafe);
                             point.X += MathHelper.Lerp(-16f, 16f, strafe);
                             Vector2 velocity = point - this.mPosition;
                             THCollisionResults collisionResults;

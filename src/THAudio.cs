@@ -376,7 +376,7 @@ namespace WelveRex
 			this.mGlitchRaySound = this.CreateSoundEffect("RapidDeepBlips");
 			this.mGlitchRaySound.SetLooped(true);
 
-			this.mInsectBuzzSound = this.CreateUniqueSoundEffect("InsectBuzz", 1);
+			this.mInsectBuzzSound = this.CreateSoundEffect("InsectBuzz", 1);
 			this.mInsectBuzzSound.SetLooped(true);
 
 			this.mInsectBuzzSound2 = this.CreateSoundEffect("InsectBuzz2");
@@ -677,7 +677,7 @@ namespace WelveRex
 		/// </summary>
 		internal float GetPulseValue(float beatsPerPulse, float amplitude = 1f, float phaseOffset = 0f)
 		{
-			float sinValue = (float)Math.Sin(this.GetBeatCount() * 3.14159274f / beatsPerPulse + 3.14159274f * phaseOffset) * amplitude;
+			float sinValue = (float)Math.Sin(this.GetBeatCount() * MathHelper.Pi / beatsPerPulse + MathHelper.Pi * phaseOffset) * amplitude;
 			float clippedValue = MathHelper.Clamp(sinValue, -1f, 1f);
 			return (clippedValue + 1f) * 0.5f;
 		}

@@ -30,7 +30,7 @@ namespace WelveRex.Tests
 			return mHost.Invoke(() => GameplayUtil.Describe());
 		}
 
-		// Job 8: a new game runs the helicopter intro and the landing dialogue, then the hero
+		// A new game runs the helicopter intro and the landing dialogue, then the hero
 		// stands in the first room and takes input, the intro's fade-in finished (the helicopter's
 		// landing, Content/Spine/IndrasHeli.json, lasts at least the fade).
 		[Fact]
@@ -63,7 +63,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 9: holding a direction runs, Space jumps and lands again, Down crouches.
+		// Holding a direction runs, Space jumps and lands again, Down crouches.
 		[Fact]
 		public void HeroRunsJumpsAndCrouches()
 		{
@@ -95,7 +95,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.Hero().GetStateType() == THHeroStates.IDLE, 5), Describe());
 		}
 
-		// Job 10: Item2 (S) fires the swap arm (ArmAnuman): a swarm swaps control in place to the
+		// Item2 (S) fires the swap arm (ArmAnuman): a swarm swaps control in place to the
 		// drone, which runs under the arrows while the heroine stays; the drone's Item1 (F,
 		// ExitDroneNano) swaps control back to the heroine where the drone stands.
 		[Fact]
@@ -121,7 +121,7 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => DalviLin.GetGameplay().GetDrone().GetIsActiveHero()));
 		}
 
-		// Job 11: Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
+		// Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
 		[Fact]
 		public void BlasterShotsKillThePotato()
 		{
@@ -144,7 +144,7 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => GameplayUtil.Room().GetNPCs().Contains(potato)), "potato alive, hp " + mHost.Invoke(() => potato.GetHitPoints()));
 		}
 
-		// Job 13: holding ItemSelect (R) with a usable item (the Flare of DefaultSaveData) opens
+		// Holding ItemSelect (R) with a usable item (the Flare of DefaultSaveData) opens
 		// the item select, which pauses play and selects the item; letting go closes it, and
 		// UseSelected (T) fires the selected item.
 		[Fact]
@@ -170,7 +170,7 @@ namespace WelveRex.Tests
 			Assert.True(shots > 0, "no projectile: " + Describe());
 		}
 
-		// Job 14: the enemies in Room2 move on their own.
+		// The enemies in Room2 move on their own.
 		[Fact]
 		public void EnemiesMove()
 		{
@@ -187,7 +187,32 @@ namespace WelveRex.Tests
 			}
 		}
 
-		// Job 15: walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
+		// An NPC queued with AddNPC (as spawners and shots do) joins the room after the update
+		// pass; the enemies already updated that frame are not updated a second time.
+		[Fact]
+		public void QueuedNPCDoesNotUpdateTheOthersTwice()
+		{
+			GameplayUtil.NewGameInRoom2(mHost, false);
+			mHost.Invoke(() =>
+			{
+				THRoom room = GameplayUtil.Room();
+				THPotato potato = GameplayUtil.Enemies().OfType<THPotato>().Single();
+				Vector2 before = potato.GetPosition();
+				room.Update(1f);
+				float step = Vector2.Distance(before, potato.GetPosition());
+
+				THNPC added = DalviLin.GetGameplay().GetNPCFactory().Create(DalviLin.GetGameplay().GetContent(), null, "Potato", potato.GetPosition(), false, false);
+				room.AddNPC(added);
+				before = potato.GetPosition();
+				room.Update(1f);
+				float stepWithAdd = Vector2.Distance(before, potato.GetPosition());
+
+				Assert.Contains(added, room.GetNPCs());
+				Assert.True(step > 0 && stepWithAdd < step * 1.5f, "potato moved " + step + " then " + stepWithAdd);
+			});
+		}
+
+		// Walking off Room1's right edge scrolls to Room2; Up at the exterior door goes
 		// Inside and Up again comes back Outside.
 		[Fact]
 		public void EdgeLeadsToNextRoomAndDoorLinksOutsideAndInside()
@@ -218,7 +243,7 @@ namespace WelveRex.Tests
 			Assert.Equal("Room2", mHost.Invoke(() => GameplayUtil.Room().GetName()));
 		}
 
-		// Job 16: Item1 at the arm's prompt takes it: the pickup plays, the arm leaves the room and
+		// Item1 at the arm's prompt takes it: the pickup plays, the arm leaves the room and
 		// the save holds it.
 		[Fact]
 		public void ItemIsTakenAtItsPrompt()
@@ -233,7 +258,7 @@ namespace WelveRex.Tests
 			Assert.Empty(mHost.Invoke(() => GameplayUtil.Room().GetItems()));
 		}
 
-		// Job 17: with the arm, Up at the save station saves there and the result box says so;
+		// With the arm, Up at the save station saves there and the result box says so;
 		// loading the slot afresh from the title puts the hero back at the station.
 		[Fact]
 		public void SaveStationSavesAndSlotLoadsThere()
@@ -259,7 +284,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 18: Menu (Enter) opens the pause menu, with its title and entries (UI.csv), and
+		// Menu (Enter) opens the pause menu, with its title and entries (UI.csv), and
 		// pauses play; Cancel closes it and play goes on.
 		[Fact]
 		public void PauseMenuOpensAndCloses()
@@ -280,7 +305,7 @@ namespace WelveRex.Tests
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 		}
 
-		// Job 19: after a save at the station, the InstaDeath region at Room1's left wall kills
+		// After a save at the station, the InstaDeath region at Room1's left wall kills
 		// the hero; the death sequence runs and the hero re-forms at the station with full health.
 		[Fact]
 		public void HeroDiesAndRespawnsAtSaveStation()
@@ -299,7 +324,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 19, before any station save: the new game's save point is a checkpoint region, and the
+		// Before any station save: the new game's save point is a checkpoint region, and the
 		// hero respawns there.
 		[Fact]
 		public void HeroDyingBeforeAnySaveRespawnsAtTheCheckpoint()
@@ -314,7 +339,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 20: Map (Tab) opens the map screen; its map page shows the world the hero is in,
+		// Map (Tab) opens the map screen; its map page shows the world the hero is in,
 		// named over the map, with its labels and the next page's name (UI.csv).
 		[Fact]
 		public void MapScreenOpens()
@@ -329,7 +354,7 @@ namespace WelveRex.Tests
 			Assert.Empty(new[] { "ITEMS", "MAP", "ZOOM", "SET REMINDER", "FAST TRAVEL", "LAYER", "INVENTORY" }.Except(shown));
 		}
 
-		// Job 21: with ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
+		// With ArmDun (taken in InsideRoom1), the map page's Item2 (S) on Room1's cell fast-travels
 		// the hero from SaveStation1 in Room2 to SaveStation2 in Room1.
 		[Fact]
 		public void FastTravelLeadsToTheOtherStation()
@@ -367,7 +392,7 @@ namespace WelveRex.Tests
 			});
 		}
 
-		// Job 22: the map screen's Inventory page, with its labels (UI.csv) and the name of the
+		// The map screen's Inventory page, with its labels (UI.csv) and the name of the
 		// item in the first slot (Items.csv).
 		[Fact]
 		public void InventoryPageOpens()
@@ -382,7 +407,7 @@ namespace WelveRex.Tests
 			Assert.NotEqual("", item);
 		}
 
-		// Job 23: the Skills page appears once the hero holds the Amashilama arm, with its title
+		// The Skills page appears once the hero holds the Amashilama arm, with its title
 		// and its skill category (UI.csv, Skills.csv).
 		[Fact]
 		public void SkillsPageOpensWithTheArm()
@@ -401,7 +426,7 @@ namespace WelveRex.Tests
 			Assert.Equal("Skills that raise your health and nano points.", description);
 		}
 
-		// Job 24: the map screen's Notes page, with its title (UI.csv).
+		// The map screen's Notes page, with its title (UI.csv).
 		[Fact]
 		public void NotesPageOpens()
 		{
@@ -413,7 +438,7 @@ namespace WelveRex.Tests
 			Assert.Contains("NOTES", shown);
 		}
 
-		// Job 25: the secret code on the title (Up Up Down Down Left Right Left Right) gives a new
+		// The secret code on the title (Up Up Down Down Left Right Left Right) gives a new
 		// game the PasswordTool; its Password page takes a 12-character cheat code into slot 1,
 		// and the password manager applies it (MaxHitPoints 6: 300 hit points).
 		[Fact]
@@ -464,7 +489,7 @@ namespace WelveRex.Tests
 			CloseScreen();
 		}
 
-		// Jobs 26/27: walking into the Dialogue trigger region plays its cutscene: a dialogue
+		// Walking into the Dialogue trigger region plays its cutscene: a dialogue
 		// window with the line from Dialogue.csv, which OK closes.
 		[Fact]
 		public void TriggerRegionPlaysDialogue()
@@ -486,7 +511,30 @@ namespace WelveRex.Tests
 			GameplayUtil.DismissUI(mHost);
 		}
 
-		// Job 31: the HUD draws the hero's health bar (top left of the UI buffer, in the health
+		// A dialogue page timed to 3 frames, updated one frame a tick, gives way to the next page
+		// once its time has run out (Dialogue.csv lines).
+		[Fact]
+		public void TimedDialoguePageAdvancesWhenItsTimeRunsOut()
+		{
+			string text = mHost.Invoke(() =>
+			{
+				THDialogueWindow window = new THDialogueWindow(DalviLin.mGame.mContent, DalviLin.mGame.GetMediumFont(), true, false);
+				List<THCutscenePage> pages = new List<THCutscenePage>
+				{
+					new THCutscenePage { mTextKey = "DLG_TALKROOMPERSON1_1", mDuration = 3 },
+					new THCutscenePage { mTextKey = "DLG_TALKROOMPERSON2_1" },
+				};
+				window.Initialize(new RectangleF(0, 0, 200, 48), true, pages, false);
+				for (int i = 0; i < 10; i++)
+				{
+					window.Update(1.0f);
+				}
+				return ((THTextBlock)FrontEndUtil.Field(window, "mTextBlock")).GetText();
+			});
+			Assert.Equal("The door leads to the portal. There is no way back.", text);
+		}
+
+		// The HUD draws the hero's health bar (top left of the UI buffer, in the health
 		// colour).
 		[Fact]
 		public void HudShowsHealthBar()
@@ -503,6 +551,26 @@ namespace WelveRex.Tests
 			});
 			Color expected = mHost.Invoke(() => (Color)FrontEndUtil.Field(FrontEndUtil.Field(DalviLin.GetGameplay().GetHUD(), "mIndraHealthBarUI"), "mColor"));
 			Assert.True(Math.Abs(pixel.R - expected.R) < 8 && Math.Abs(pixel.G - expected.G) < 8 && Math.Abs(pixel.B - expected.B) < 8 && pixel.A > 200, "pixel " + pixel + " expected " + expected);
+		}
+
+		// A queued animation asked to start past its last key frame (as THFungine queues Idle at
+		// frame 2) starts on its last frame when the playing one ends, instead of reading one past it.
+		[Fact]
+		public void QueuedAnimationStartingPastItsEndHoldsItsLastFrame()
+		{
+			mHost.Invoke(() =>
+			{
+				THSprite sprite = new THSprite(DalviLin.mGame.GetUISpriteSheet().mSpriteData, DalviLin.mGame.GetUISpriteTexture());
+				sprite.PlayAnimation("TwoFlash", true);
+				int count = sprite.GetAnimation("SaveAnimation").GetKeyFrameCount();
+				sprite.QueueAnimation("SaveAnimation", count);
+				for (int i = 0; i < 60; i++)
+				{
+					sprite.Update(1.0f);
+				}
+				Assert.Equal("SaveAnimation", sprite.GetCurrentAnimationName());
+				Assert.Equal(count - 1, sprite.GetKeyFrameIndex());
+			});
 		}
 	}
 }

@@ -56,11 +56,11 @@ namespace WelveRex
 
             if (newPosition.X < enemy.mLastKnownPosition.X)
             {
-                mFacing = THFacingDirs.Left;
+                mFacing = THFacingDirs.Right;
             }
             else
             {
-                mFacing = THFacingDirs.Right;
+                mFacing = THFacingDirs.Left;
             }
 
             mPosition = newPosition;

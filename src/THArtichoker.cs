@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 namespace WelveRex
 {
     /// <summary>
-    /// Ambusher that hides until the target is within VISION_RANGE, then emerges, leaps toward the
-    /// target's last seen position, and patrols ledges after landing. While ADDRESS-glitched, it
+    /// Ambusher that hides until it sees the target within VISION_RANGE, then emerges, leaps toward
+    /// the target's last seen position, and patrols ledges after landing. While ADDRESS-glitched, it
     /// shows one passcode character at a time above itself.
     /// </summary>
     [THFactory(typeof(THArtichoker))]
@@ -143,8 +143,8 @@ namespace WelveRex
                     switch (mState)
                     {
                         case ArtichokerState.HIDING:
-                            // Within range it always goes to EMERGE. The line-of-sight result only
-                            // decides whether mLastKnownEnemyPosition is refreshed first.
+                            // Within range it goes to EMERGE only with line of sight, which also
+                            // records the position it will leap toward.
                             if (distanceToEnemy <= VISION_RANGE)
                             {
                                 float? angle = THAIComponent.HasLineOfSight(center, VISION_RANGE, DalviLin.GetGameplay().GetCurrentTileMapGroup(), enemyBounds);
@@ -154,8 +154,6 @@ namespace WelveRex
                                     mState = ArtichokerState.EMERGE;
                                     mSprite.PlayAnimation("Emerge", true);
                                 }
-                                mState = ArtichokerState.EMERGE;
-                                mSprite.PlayAnimation("Emerge", true);
                             }
                             break;
                         case ArtichokerState.EMERGE:

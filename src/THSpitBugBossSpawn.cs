@@ -155,11 +155,11 @@ namespace WelveRex
                                 // inside that band it stops moving vertically.
                                 if (heroOff.Y < -PREFERRED_HEIGHT)
                                 {
-                                    mVelocity.Y = Y_SPEED;
+                                    mVelocity.Y = -Y_SPEED;
                                 }
                                 else if (heroOff.Y > PREFERRED_HEIGHT)
                                 {
-                                    mVelocity.Y = -Y_SPEED;
+                                    mVelocity.Y = Y_SPEED;
                                 }
                                 else
                                 {

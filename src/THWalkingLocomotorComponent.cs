@@ -49,9 +49,9 @@ namespace WelveRex
             Point sourceTile = (sourcePosition / 16f).ToPoint();
 
             // The NPC position may sit in open air above the ground, so the start tile moves down
-            // to the first non-passable tile, which is the ground the path graph starts from. This
-            // does not stop if no filled tile lies below.
-            while (mTileMapGroup.GetPassable(sourceTile.X, sourceTile.Y)) // Advance until the tile is filled
+            // to the first non-passable tile, which is the ground the path graph starts from. If no
+            // filled tile lies below, it stops at the map's bottom row.
+            while (sourceTile.Y < mTileMapGroup.mHeightTiles - 1 && mTileMapGroup.GetPassable(sourceTile.X, sourceTile.Y)) // Advance until the tile is filled
                 sourceTile.Y++;
 
             mStartLink.mDestPoint = sourceTile;

@@ -243,8 +243,9 @@ namespace WelveRex
                 case THCutsceneDialogueStyle.Thought:
                 {
                     // Thought windows fade with alpha over the event's fade durations instead of
-                    // rolling out. Those durations are never 0 here, because the constructor has
-                    // already adjusted them.
+                    // rolling out. From the constructor a saved 0 still arrives here as 0, because
+                    // the adjustment runs after this call; the window then opens and closes at
+                    // once.
                     bgHeight = 0;
                     bgColor = this.mCutsceneCharacter.mThoughtBGColor;
                     textColor = this.mCutsceneCharacter.mThoughtTextColor;

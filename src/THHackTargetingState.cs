@@ -143,7 +143,6 @@ namespace WelveRex
             }
 
             DalviLin.mGame.SetGameplayPaused(true);
-            DalviLin.mGame.mAudio.PauseGame();
             // Starts below any possible dot product (range -1 to 1), so the first eligible enemy
             // always wins.
             float closestDot = float.MinValue;

@@ -69,7 +69,6 @@ namespace WelveRex
         public override void Initialize()
         {
             DalviLin.mGame.SetGameplayPaused(true);
-            DalviLin.mGame.mAudio.PauseGame();
 
             mCursorGroup.Initialize("HackingCursorSprite");
 

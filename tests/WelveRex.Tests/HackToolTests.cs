@@ -40,7 +40,7 @@ namespace WelveRex.Tests
 		// Hack: the hack arm taken in ToolRoom1 goes on Item5 (Q) by itself. Holding Q marks the
 		// Snare in reach; letting go opens the targeting state (play paused) with the Snare's
 		// hacking window; OK applies its hack (SLOW), which takes its nano points and slows the
-		// Snare to half speed.
+		// Snare to half speed. A looped sound paused with play plays on afterwards.
 		[Fact]
 		public void HackArmSlowsTheSnare()
 		{
@@ -51,15 +51,17 @@ namespace WelveRex.Tests
 			THNPC snare = mHost.Invoke(() => Npc("HackSnare"));
 			float nanoPoints = mHost.Invoke(() => DalviLin.mGame.GetCurrentSave().GetNanoPoints());
 			Assert.True(nanoPoints >= 100, "nano points " + nanoPoints);
+			THSoundEffect loop = PlayLoop();
 
 			Assert.True(FrontEndUtil.HoldUntil(mHost, Keys.Q, () => tool.GetNPCList().Any(e => e.mNPC == snare), 5), "not marked: " + Describe());
-			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THHackTargetingState>() && DalviLin.mGame.GetGameplayPaused(), 5), Describe());
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THHackTargetingState>() && DalviLin.mGame.GetGameplayPaused() && Paused(loop), 5), Describe());
 			Assert.Same(snare, mHost.Invoke(() => FrontEndUtil.Field(GameplayUtil.UIState<THHackTargetingState>(), "mCurrentNPC")));
 			Assert.True(mHost.Until(() => FrontEndUtil.Field(GameplayUtil.UIState<THHackTargetingState>(), "mWindow") is THNPCHackingWindow, 5), Describe());
 			FrontEndUtil.RunFor(mHost, 300);
 			FrontEndUtil.Tap(mHost, Keys.Space);
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
 
+			Assert.False(mHost.Invoke(() => Paused(loop)), "the looped sound stays paused");
 			mHost.Invoke(() =>
 			{
 				Assert.Equal(nanoPoints - 100, DalviLin.mGame.GetCurrentSave().GetNanoPoints());
@@ -85,6 +87,41 @@ namespace WelveRex.Tests
 				&& FrontEndUtil.Field(GameplayUtil.UIState<THHackTargetingState>(), "mWindow") is THNPCHackingWindow, 5), Describe());
 			FrontEndUtil.Tap(mHost, Keys.Escape, Keys.Left);
 			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+		}
+
+		// Hacking menu: opened on HackSnare while a looped sound plays, it pauses play and that
+		// sound; cancelled (Escape), it closes and the sound plays on.
+		[Fact]
+		public void CancelledHackingMenuResumesLoopedSounds()
+		{
+			GameplayUtil.LoadGameAt(mHost, "ToolRoom1", "SaveStation3");
+			THSoundEffect loop = PlayLoop();
+			mHost.Invoke(() => DalviLin.mGame.AddUIState(new THHackingState(Npc("HackSnare"), null)));
+			Assert.True(mHost.Until(() => GameplayUtil.HasUIState<THHackingState>() && DalviLin.mGame.GetGameplayPaused() && Paused(loop), 5), Describe());
+			FrontEndUtil.RunFor(mHost, 300);
+			FrontEndUtil.Tap(mHost, Keys.Escape);
+			Assert.True(mHost.Until(() => GameplayUtil.IsFree(), 5), Describe());
+			Assert.False(mHost.Invoke(() => Paused(loop)), "the looped sound stays paused");
+		}
+
+		// A looped sound (the waterfall) set playing, as a room's loops play while the tools pause
+		// play.
+		private THSoundEffect PlayLoop()
+		{
+			return mHost.Invoke(() =>
+			{
+				THSoundEffect sound = DalviLin.mGame.mAudio.mWaterfallSound;
+				sound.SetLooped(true);
+				sound.Play();
+				sound.Resume();
+				return sound;
+			});
+		}
+
+		private static bool Paused(THSoundEffect sound)
+		{
+			((System.Collections.Generic.List<FMOD.Studio.EventInstance>)FrontEndUtil.Field(sound, "mInstances"))[0].getPaused(out bool paused);
+			return paused;
 		}
 
 		// Glitch ray: AddressDisruptor1, taken in ToolRoom1, is put on Item3 (D) in the equipment

@@ -546,15 +546,16 @@ namespace WelveRex
 
         public override THDamageResult TakeDamage(THWeapon weapon, THCharacter attacker, ref THCollisionResults collisionResults)
         {
-            // Being hit reveals the attacker even from outside the field of view. Only a drone
-            // already in AGGRO has its attack cooldown cleared, and a patrolling drone switches on
-            // its next update because mTargetEnemy is now set.
-            mTargetEnemy = attacker;
+            // Being hit reveals the attacker even from outside the field of view; a hit with no
+            // attacker keeps the current target. Only a drone already in AGGRO has its attack
+            // cooldown cleared, and a patrolling drone switches on its next update because
+            // mTargetEnemy is now set.
             if (attacker != null)
             {
+                mTargetEnemy = attacker;
                 mLastKnownEnemyPosition = attacker.GetWorldHurtBounds().mCenter;
+                mEnemyVisible = true;
             }
-            mEnemyVisible = true;
             if (mState == THSkyDroneStates.AGGRO)
             {
                 EnterAggro();

@@ -57,7 +57,6 @@ namespace WelveRex
         public override void BeginDeath()
         {
             base.BeginDeath();
-            mParent.OnSubNPCDied(this);
         }
         /// <summary>
         /// Shatters only the parent sprite's parts matching this render prefix, once per iteration

@@ -132,7 +132,7 @@ namespace WelveRex
                 // Damage uses the hidden base sprite's hit bounds. The explosion below is placed
                 // on the visible sprite's edge facing the hit.
                 var damageResult = mWeapon.ComputeCharacterCollisionAndDamage(mCharacter, mAllegiance, mSprite.GetWorldHitBounds(), ref characterCollisionResult);
-                if (damageResult != THDamageResult.DAMAGE_APPLIED_NONE_KILLED)
+                if (damageResult != THDamageResult.NONE)
                 {
                     var collisionDirs = characterCollisionResult.mCollisionDirs;
                     var followRect = mFollowSprite.GetWorldCollisionBounds().CreateBoundingRect();

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -104,6 +105,102 @@ namespace WelveRex.Tests
 				}
 				Assert.Equal(THDamageResult.WOUNDED, skewers.SkewerCharacter(weapon, npc, null, ref results, THCollisionDirs.None));
 				Assert.Equal(80, npc.GetHitPoints());
+			});
+		}
+
+		private class PartCountingNPC : THNPC
+		{
+			public int mPartsDied;
+
+			public PartCountingNPC() : base(DalviLin.mGame.Content, new THNPCData { mName = "TestParent", mHitPoints = 10 }, new Vector2(40, 40))
+			{
+			}
+
+			internal override void OnSubNPCDied(THSubNPC subNPC)
+			{
+				mPartsDied++;
+			}
+		}
+
+		// A Spine body part (as the hunter drone's gatling and cannons) killed by a hit tells its
+		// parent once that it died.
+		[Fact]
+		public void SpinePartDeathIsReportedToItsParentOnce()
+		{
+			mHost.Invoke(() => RuleTestUtil.WithSave(new THSaveData(), () =>
+			{
+				PartCountingNPC parent = new PartCountingNPC();
+				THNPCData data = new THNPCData { mName = "TestPart", mHitPoints = 5, mDeathDuration = 30f };
+				THSpineSubNPC part = new THSpineSubNPC(DalviLin.mGame.Content, data, new Vector2(40, 40));
+				part.SetParent(parent, "Bone", "Part", "CollisionBounds");
+
+				Assert.Equal(THDamageResult.DIED, Hit(part, MakeWeapon(5)));
+
+				Assert.Equal(1, parent.mPartsDied);
+				return 0;
+			}));
+		}
+
+		// A sky drone (built from test data) is hit by the hero and turns to aggro, then takes a
+		// hit with no attacker (as from the environment): it keeps updating with the hero as its
+		// target.
+		[Fact]
+		public void SkyDroneInAggroHitWithoutAttackerKeepsUpdating()
+		{
+			GameplayUtil.Playing(mHost);
+			mHost.Invoke(() =>
+			{
+				string animations = "";
+				foreach (string name in new[] { "Head", "TurbineIdle", "MissilePodLeft", "MissilePodRight", "MissilePodsBase", "TurbineBase", "LargeSegment", "MediumSegment", "SmallSegment" })
+				{
+					animations += "<THSpriteAnimationData mName=\"" + name + "\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-8\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList>" +
+						"<THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"8\"/></THSpriteAnimationData>";
+				}
+				RuleTestUtil.ProvideXml("Content/Art/Sprites/Packed/RuleTestSkyDrone.xml", typeof(THSpriteSheetData),
+					"<THSpriteSheetData><mSpriteData mTextureName=\"Enemies\">" + animations + "</mSpriteData></THSpriteSheetData>");
+				RuleTestUtil.ProvideXml("RuleTest/SkyDrone.xml", typeof(THNPCSettings),
+					"<THNPCSettings>" +
+					"<THNPCData mName=\"RuleTestSkyDrone\" mClass=\"THSkyDrone\" mHitPoints=\"100\"><mSpriteSheet>RuleTestSkyDrone.xml</mSpriteSheet><mStunResistance>1</mStunResistance></THNPCData>" +
+					"<THNPCData mName=\"SkyDroneTurbine\" mClass=\"THSkyDroneTurbine\" mHitPoints=\"10\"/>" +
+					"<THNPCData mName=\"SkyDroneMissilePod\" mClass=\"THSkyDroneMissilePod\" mHitPoints=\"10\"/>" +
+					"</THNPCSettings>");
+				THNPCFactory factory = DalviLin.GetGameplay().GetNPCFactory();
+				factory.LoadNPCs("RuleTest/SkyDrone.xml");
+				THRoom room = GameplayUtil.Room();
+				THHero hero = GameplayUtil.Hero();
+				// The path runs along the room's top at the side away from the hero, out of the
+				// drone's 220 px sight, so only the hero's hit makes it aggro.
+				RectangleF bounds = (RectangleF)room.GetPixelBounds();
+				float x = hero.GetPosition().X < bounds.Center.X ? bounds.Right - 48 : bounds.Left + 48;
+				THMapObject path = new THMapObject();
+				path.mVertices = new[] { new Vector2(x, bounds.Top + 48), new Vector2(x, bounds.Top + 64) };
+				room.GetPathObjects().Add(path);
+				THParticleManager particles = DalviLin.GetGameplay().GetEffectsManager().GetParticleManager();
+				Dictionary<string, THParticleSpawnerData> spawnerData = (Dictionary<string, THParticleSpawnerData>)FrontEndUtil.Field(particles, "mSpawnerDataDictionary");
+				spawnerData["SkyDroneFlames"] = particles.GetSpawnerData("TurboZipSparks");
+				List<DalviLinObject> pending = (List<DalviLinObject>)FrontEndUtil.Field(room, "mNPCsToAdd");
+				int pendingBefore = pending.Count;
+				THNPC drone = null;
+				try
+				{
+					drone = factory.Create(DalviLin.GetGameplay().GetContent(), null, "RuleTestSkyDrone", path.mVertices[0]);
+					THCollisionResults results = new THCollisionResults(drone.GetPosition(), Vector2.Zero, 0);
+					drone.TakeDamage(MakeWeapon(1), hero, ref results);
+					drone.Update(1f);
+					Assert.Equal("AGGRO", FrontEndUtil.Field(drone, "mState").ToString());
+
+					drone.TakeDamage(MakeWeapon(1), null, ref results);
+					drone.Update(1f);
+
+					Assert.Same(hero, FrontEndUtil.Field(drone, "mTargetEnemy"));
+				}
+				finally
+				{
+					drone?.OnRoomDeactivate();
+					pending.RemoveRange(pendingBefore, pending.Count - pendingBefore);
+					spawnerData.Remove("SkyDroneFlames");
+					room.GetPathObjects().Remove(path);
+				}
 			});
 		}
 	}

@@ -659,6 +659,7 @@ namespace WelveRex
             mClimbWalls = false;
             mEnterBreach = false;
             mCrawlMultiplier = 1f;
+            mBackStabMultiplier = 1f;
             mAvatarState = THAvatarState.NORMAL;
 
             mIndraEquippableItemData.Clear();
@@ -1118,8 +1119,8 @@ namespace WelveRex
                 }
                 else if (key == "BackStab")
                 {
-                    // This multiplier is not reset at the top of the method, so it is not restored
-                    // to 1 before the counts are added again.
+                    // Like the crawl multiplier, this starts at 1 each rebuild and each level adds
+                    // half.
                     mBackStabMultiplier += value * 0.5f;
                 }
             }
@@ -2159,12 +2160,12 @@ namespace WelveRex
 
         internal float GetDroneJumpHeight()
         {
-            return mIndraJumpHeight;
+            return mDroneJumpHeight;
         }
 
         internal float GetDroneUnderwaterJumpHeight()
         {
-            return mIndraUnderwaterJumpHeight;
+            return mDroneUnderwaterJumpHeight;
         }
 
         internal float GetDroneGravity()

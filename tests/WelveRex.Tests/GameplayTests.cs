@@ -121,6 +121,23 @@ namespace WelveRex.Tests
 			Assert.False(mHost.Invoke(() => DalviLin.GetGameplay().GetDrone().GetIsActiveHero()));
 		}
 
+		// The drone swapped in (S) reports its own jump height: the peak its own jump velocity and
+		// gravity reach (v^2 / 2g = 56), not the heroine's (72 with the swap arm held).
+		[Fact]
+		public void DroneJumpHeightIsTheDrones()
+		{
+			GameplayUtil.NewGame(mHost);
+			FrontEndUtil.Tap(mHost, Keys.S);
+			Assert.True(mHost.Until(() => GameplayUtil.Hero() is THDrone && GameplayUtil.IsFree(), 10), Describe());
+			mHost.Invoke(() =>
+			{
+				THHero drone = GameplayUtil.Hero();
+				float v = drone.GetInitialJumpVelocity();
+				Assert.Equal(v * v / (2f * drone.GetGravity()), drone.GetJumpHeight(), 1);
+				Assert.NotEqual(drone.GetSaveData().GetIndraJumpHeight(), drone.GetJumpHeight());
+			});
+		}
+
 		// Item1 fires the Blaster; its shots hurt the Potato in Room2 until it dies.
 		[Fact]
 		public void BlasterShotsKillThePotato()
@@ -551,6 +568,37 @@ namespace WelveRex.Tests
 			});
 			Color expected = mHost.Invoke(() => (Color)FrontEndUtil.Field(FrontEndUtil.Field(DalviLin.GetGameplay().GetHUD(), "mIndraHealthBarUI"), "mColor"));
 			Assert.True(Math.Abs(pixel.R - expected.R) < 8 && Math.Abs(pixel.G - expected.G) < 8 && Math.Abs(pixel.B - expected.B) < 8 && pixel.A > 200, "pixel " + pixel + " expected " + expected);
+		}
+
+		// A wall-trace shot (the WallTrace weapon's creator, built from test data) flying through
+		// empty air in Room1 touches no character, so it keeps flying instead of detonating.
+		[Fact]
+		public void WallTraceShotThatHitsNoOneKeepsFlying()
+		{
+			GameplayUtil.Playing(mHost);
+			mHost.Invoke(() =>
+			{
+				RuleTestUtil.ProvideXml("Content/Art/Sprites/Packed/RuleTestWallTrace.xml", typeof(THSpriteSheetData),
+					"<THSpriteSheetData><mSpriteData mTextureName=\"Projectiles\">" +
+					"<THSpriteAnimationData mName=\"WallTraceProj\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-3\" mY=\"-3\" mWidth=\"6\" mHeight=\"6\"/></mCollisionList><THFrameData mWidth=\"6\" mHeight=\"6\" mUVWidth=\"6\" mUVHeight=\"6\" mOriginX=\"3\" mOriginY=\"3\"/></THSpriteAnimationData>" +
+					"<THSpriteAnimationData mName=\"WallTrace\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-3\" mY=\"-3\" mWidth=\"6\" mHeight=\"6\"/></mCollisionList><THFrameData mWidth=\"6\" mHeight=\"6\" mUVWidth=\"6\" mUVHeight=\"6\" mOriginX=\"3\" mOriginY=\"3\"/></THSpriteAnimationData>" +
+					"</mSpriteData></THSpriteSheetData>");
+				RuleTestUtil.ProvideXml("RuleTest/WallTraceWeapons.xml", typeof(THWeaponSettings),
+					"<THWeaponSettings><THWeaponData mName=\"WallTrace\"><mSpriteSheet>RuleTestWallTrace.xml</mSpriteSheet>" +
+					"<mProjectileAnimation>WallTraceProj</mProjectileAnimation><mProjectileSpeed>3</mProjectileSpeed><mDamage>10</mDamage>" +
+					"<mBypassPhysics>true</mBypassPhysics><mProjectileCausesDamage>false</mProjectileCausesDamage></THWeaponData></THWeaponSettings>");
+				THWeaponFactory factory = new THWeaponFactory(DalviLin.GetGameplay().GetContent());
+				factory.LoadWeapons(DalviLin.GetGameplay().GetContent(), "RuleTest/WallTraceWeapons.xml");
+				THWeapon weapon = factory.GetWeapon("WallTrace");
+				Assert.IsType<THWallTrace>(weapon);
+
+				THProjectile shot = weapon.CreateProjectile();
+				THHero hero = GameplayUtil.Hero();
+				shot.Fire(hero, THAllegiance.FRIEND, hero.GetPosition() - new Vector2(0, 64), 0f);
+				shot.Update(1f);
+
+				Assert.False(shot.IsDestroyed());
+			});
 		}
 
 		// A queued animation asked to start past its last key frame (as THFungine queues Idle at

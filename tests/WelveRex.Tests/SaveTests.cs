@@ -91,6 +91,21 @@ namespace WelveRex.Tests
 			});
 		}
 
+		// A held BackStab skill adds half to the multiplier once, however often the inventory is
+		// rebuilt afterwards.
+		[Fact]
+		public void BackStabMultiplierHoldsAcrossRebuilds()
+		{
+			mHost.Invoke(() =>
+			{
+				THSaveData save = new THSaveData();
+				save.Initialize();
+				save.AcquireSkill(new THSkillData { mType = "BackStab", mName = "RuleTestBackStab" });
+				save.RebuildInventory();
+				Assert.Equal(1.5f, save.GetBackStabMultiplier());
+			});
+		}
+
 		[Fact]
 		public void GameSaveRoundTripsThroughSlotAndDeleteEmptiesIt()
 		{

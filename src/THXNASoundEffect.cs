@@ -76,9 +76,7 @@ namespace WelveRex
             mIsLooped = onoff;
             for(int i = 0; i < mInstances.Count; ++i)
             {
-                // This only switches looping on; an instance that is already looped stays looped
-                // even when onoff is false.
-                if(!mInstances[i].IsLooped)
+                if(mInstances[i].IsLooped != onoff)
                     mInstances[i].IsLooped = onoff;
             }
         }
@@ -160,7 +158,7 @@ namespace WelveRex
 
         internal SoundEffectInstance GetInstance(int index)
         {
-            return mInstances[0];
+            return mInstances[index];
         }
     }
 }

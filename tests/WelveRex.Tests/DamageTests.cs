@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -150,14 +151,9 @@ namespace WelveRex.Tests
 			GameplayUtil.Playing(mHost);
 			mHost.Invoke(() =>
 			{
-				string animations = "";
-				foreach (string name in new[] { "Head", "TurbineIdle", "MissilePodLeft", "MissilePodRight", "MissilePodsBase", "TurbineBase", "LargeSegment", "MediumSegment", "SmallSegment" })
-				{
-					animations += "<THSpriteAnimationData mName=\"" + name + "\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-8\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList>" +
-						"<THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"8\"/></THSpriteAnimationData>";
-				}
-				RuleTestUtil.ProvideXml("Content/Art/Sprites/Packed/RuleTestSkyDrone.xml", typeof(THSpriteSheetData),
-					"<THSpriteSheetData><mSpriteData mTextureName=\"Enemies\">" + animations + "</mSpriteData></THSpriteSheetData>");
+				RuleTestUtil.ProvideSpriteSheet("RuleTestSkyDrone.xml", "Enemies", Array.ConvertAll(
+					new[] { "Head", "TurbineIdle", "MissilePodLeft", "MissilePodRight", "MissilePodsBase", "TurbineBase", "LargeSegment", "MediumSegment", "SmallSegment" },
+					name => RuleTestUtil.SheetAnimation(name, 16, 8)));
 				RuleTestUtil.ProvideXml("RuleTest/SkyDrone.xml", typeof(THNPCSettings),
 					"<THNPCSettings>" +
 					"<THNPCData mName=\"RuleTestSkyDrone\" mClass=\"THSkyDrone\" mHitPoints=\"100\"><mSpriteSheet>RuleTestSkyDrone.xml</mSpriteSheet><mStunResistance>1</mStunResistance></THNPCData>" +

@@ -44,14 +44,6 @@ namespace WelveRex.Tests
 			"<THAIActionData mName=\"Bite\" mActionType=\"MELEE_ATTACK\" mClass=\"THAIWalkingMeleeAttackAction\"><mMinRange>8</mMinRange><mMaxRange>24</mMaxRange></THAIActionData></THNPCData>" +
 			"</THNPCSettings>";
 
-		private const string EnemySheetXml =
-			"<THSpriteSheetData><mSpriteData mTextureName=\"ToolEnemies\">" +
-			"<THSpriteAnimationData mName=\"Idle\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-16\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList><THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"16\"></THFrameData></THSpriteAnimationData>" +
-			"<THSpriteAnimationData mName=\"Emerge\" mIsLooping=\"false\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-16\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList><THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"16\"></THFrameData></THSpriteAnimationData>" +
-			"<THSpriteAnimationData mName=\"Walk\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-16\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList><THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"16\"></THFrameData></THSpriteAnimationData>" +
-			"<THSpriteAnimationData mName=\"SpitBugBossSpawnIdle\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-8\" mY=\"-8\" mWidth=\"16\" mHeight=\"16\"/></mCollisionList><THFrameData mWidth=\"16\" mHeight=\"16\" mUVWidth=\"16\" mUVHeight=\"16\" mOriginX=\"8\" mOriginY=\"8\"></THFrameData></THSpriteAnimationData>" +
-			"</mSpriteData></THSpriteSheetData>";
-
 		private const string WeaponXml =
 			"<THWeaponSettings>" +
 			"<THWeaponData mName=\"RuleTestGun\"><mDamage>7</mDamage><mOwnerType>NPC</mOwnerType></THWeaponData>" +
@@ -71,7 +63,8 @@ namespace WelveRex.Tests
 				RuleTestUtil.ProvideXml("RuleTest/NPCs.xml", typeof(THNPCSettings), NPCXml);
 				RuleTestUtil.ProvideXml("RuleTest/GlitchNPCs.xml", typeof(THNPCSettings), GlitchNPCXml);
 				RuleTestUtil.ProvideXml("RuleTest/Enemies.xml", typeof(THNPCSettings), EnemyXml);
-				RuleTestUtil.ProvideXml("Content/Art/Sprites/Packed/RuleTestEnemies.xml", typeof(THSpriteSheetData), EnemySheetXml);
+				RuleTestUtil.ProvideSpriteSheet("RuleTestEnemies.xml", "ToolEnemies", RuleTestUtil.SheetAnimation("Idle", 16, 16),
+					RuleTestUtil.SheetAnimation("Emerge", 16, 16, false), RuleTestUtil.SheetAnimation("Walk", 16, 16), RuleTestUtil.SheetAnimation("SpitBugBossSpawnIdle", 16, 8));
 				RuleTestUtil.ProvideXml("RuleTest/Weapons.xml", typeof(THWeaponSettings), WeaponXml);
 			});
 		}

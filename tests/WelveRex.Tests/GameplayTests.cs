@@ -578,11 +578,8 @@ namespace WelveRex.Tests
 			GameplayUtil.Playing(mHost);
 			mHost.Invoke(() =>
 			{
-				RuleTestUtil.ProvideXml("Content/Art/Sprites/Packed/RuleTestWallTrace.xml", typeof(THSpriteSheetData),
-					"<THSpriteSheetData><mSpriteData mTextureName=\"Projectiles\">" +
-					"<THSpriteAnimationData mName=\"WallTraceProj\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-3\" mY=\"-3\" mWidth=\"6\" mHeight=\"6\"/></mCollisionList><THFrameData mWidth=\"6\" mHeight=\"6\" mUVWidth=\"6\" mUVHeight=\"6\" mOriginX=\"3\" mOriginY=\"3\"/></THSpriteAnimationData>" +
-					"<THSpriteAnimationData mName=\"WallTrace\" mIsLooping=\"true\"><mCollisionList><THSpriteCollisionData mX=\"-3\" mY=\"-3\" mWidth=\"6\" mHeight=\"6\"/></mCollisionList><THFrameData mWidth=\"6\" mHeight=\"6\" mUVWidth=\"6\" mUVHeight=\"6\" mOriginX=\"3\" mOriginY=\"3\"/></THSpriteAnimationData>" +
-					"</mSpriteData></THSpriteSheetData>");
+				RuleTestUtil.ProvideSpriteSheet("RuleTestWallTrace.xml", "Projectiles",
+					RuleTestUtil.SheetAnimation("WallTraceProj", 6, 3), RuleTestUtil.SheetAnimation("WallTrace", 6, 3));
 				RuleTestUtil.ProvideXml("RuleTest/WallTraceWeapons.xml", typeof(THWeaponSettings),
 					"<THWeaponSettings><THWeaponData mName=\"WallTrace\"><mSpriteSheet>RuleTestWallTrace.xml</mSpriteSheet>" +
 					"<mProjectileAnimation>WallTraceProj</mProjectileAnimation><mProjectileSpeed>3</mProjectileSpeed><mDamage>10</mDamage>" +

@@ -60,5 +60,26 @@ namespace WelveRex.Tests
 			Dictionary<string, object> cache = (Dictionary<string, object>)field.GetValue(null);
 			cache[path] = new XmlSerializer(type).Deserialize(new StringReader(xml));
 		}
+
+		/// <summary>
+		/// Makes the packed sprite sheet of the given name answer with the given animations on the
+		/// given texture (see SheetAnimation).
+		/// </summary>
+		public static void ProvideSpriteSheet(string sheet, string texture, params string[] animations)
+		{
+			ProvideXml("Content/Art/Sprites/Packed/" + sheet, typeof(THSpriteSheetData),
+				"<THSpriteSheetData><mSpriteData mTextureName=\"" + texture + "\">" + string.Concat(animations) + "</mSpriteData></THSpriteSheetData>");
+		}
+
+		/// <summary>
+		/// One animation of one square frame, its origin centred across and originY down, with a
+		/// collision box over the frame.
+		/// </summary>
+		public static string SheetAnimation(string name, int size, int originY, bool looping = true)
+		{
+			return "<THSpriteAnimationData mName=\"" + name + "\" mIsLooping=\"" + (looping ? "true" : "false") + "\"><mCollisionList>" +
+				"<THSpriteCollisionData mX=\"" + -size / 2 + "\" mY=\"" + -originY + "\" mWidth=\"" + size + "\" mHeight=\"" + size + "\"/></mCollisionList>" +
+				"<THFrameData mWidth=\"" + size + "\" mHeight=\"" + size + "\" mUVWidth=\"" + size + "\" mUVHeight=\"" + size + "\" mOriginX=\"" + size / 2 + "\" mOriginY=\"" + originY + "\"/></THSpriteAnimationData>";
+		}
 	}
 }
